@@ -1,0 +1,11 @@
+using System.Reflection;
+
+namespace QuaviZo.sources
+{
+    [Obfuscation(Exclude = true)]
+    public class RoomFloor
+    {
+        public int id;
+        public int order;
+    }
+}
