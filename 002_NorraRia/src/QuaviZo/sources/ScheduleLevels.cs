@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using System.Web;
-using calteNix;
 using System.Reflection;
 
 namespace QuaviZo.sources

@@ -303,7 +303,7 @@ namespace QuaviZo.sources
 		public List<rensCategory> m_rensCategory;
 		public List<RensListeDef> m_RensListeDef;
 		public List<string> templateList;
-        public List<TVTDashboard> list_tvapl;
+        public List<TELREVEXDashboard> list_tvapl;
         public List<TVTMessage> list_tvmpl;
         public List<ScheduledJobs> list_jobs;
 

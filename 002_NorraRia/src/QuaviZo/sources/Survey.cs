@@ -149,8 +149,8 @@ namespace QuaviZo.sources
 			if (issues.Count > 0) {
 				for (int i = 0; i < issues.Count; i++)
 				{
-					issues[i].stats = new List<TVTStats>();
-					issues[i].total = new TVTStatsTotal();
+					issues[i].stats = new List<TELREVEXStats>();
+					issues[i].total = new TELREVEXStatsTotal();
 				}
 			}
 		}
@@ -361,7 +361,7 @@ namespace QuaviZo.sources
                                         if (prepare && deviceID != 0 && devID != deviceID) prepare = false;
                                         if (prepare)
                                         {
-                                            TVTStats sts = new TVTStats();
+                                            TELREVEXStats sts = new TELREVEXStats();
                                             sts.original = ligne1;
                                             sts.deviceID = devID;
                                             sts.dt = dt;

@@ -30,8 +30,8 @@ namespace QuaviZo.sources
         [XmlIgnore]
         public bool IsSelected = false;
 
-        public List<TELREVEXDashboardItem> ldi = new List<TELREVEXDashboardItem>();
-        public List<TELREVEXDashboardItem> ldiD = new List<TELREVEXDashboardItem>();
+        public List<TVTDashboardItem> ldi = new List<TVTDashboardItem>();
+        public List<TVTDashboardItem> ldiD = new List<TVTDashboardItem>();
 
         public TELREVEXDashboard()
         {

@@ -32,9 +32,9 @@ namespace QuaviZo.sources
 		public string answer9 = "";
 		public string answer10 = "";
 		[XmlIgnore]
-		public List<TVTStats> stats;
+		public List<TELREVEXStats> stats;
 		[XmlIgnore]
-		public TVTStatsTotal total;
+		public TELREVEXStatsTotal total;
 		[XmlIgnore]
 		public string traduc5 = "";
 		[XmlIgnore]
@@ -300,7 +300,7 @@ namespace QuaviZo.sources
 		/// Tells whether this stats entry holds a vote for choice q (1 to 10); any other q returns
 		/// false.
 		/// </summary>
-		public bool bonneQuestion(int q, TVTStats s)
+		public bool bonneQuestion(int q, TELREVEXStats s)
 		{
 			switch (q)
 			{

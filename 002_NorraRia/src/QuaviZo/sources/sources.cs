@@ -15,13 +15,9 @@ using Newtonsoft.Json;
 
 
 
-using Chilkat;
 
-using DevExpress.CodeParser;
-using DevExpress.Utils;
 using SkiaSharp;
 
-using DevExpress.Docs;
 
 using System.Threading.Channels;
 
@@ -30,7 +26,6 @@ using System.Threading.Channels;
 using Microsoft.Extensions.Localization;
 
 
-using DevExpress.Spreadsheet;
 
 using System.Linq.Expressions;
 

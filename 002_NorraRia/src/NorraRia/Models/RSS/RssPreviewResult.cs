@@ -14,7 +14,7 @@ namespace NorraRia.Models.RSS
         /// </summary>
         public int TotalItems { get; set; }
 
-        public List<NorraRia.Models.Shared.PreviewItem> Items { get; set; } = new();
+        public List<TVTools.Plugins.Interfaces.Models.PreviewItem> Items { get; set; } = new();
 
         public DateTime GeneratedAt { get; set; } = DateTime.UtcNow;
 

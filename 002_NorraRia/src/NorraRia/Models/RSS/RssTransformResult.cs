@@ -9,7 +9,7 @@ namespace NorraRia.Models.RSS
 
         public string TransformedXml { get; set; }
 
-        public List<NorraRia.Models.Shared.PreviewItem> Items { get; set; } = new();
+        public List<TVTools.Plugins.Interfaces.Models.PreviewItem> Items { get; set; } = new();
 
         /// <summary>
         /// Untyped extra details about the transform, keyed by name.

@@ -1,0 +1,12 @@
+using System.Reflection;
+
+namespace QuaviZo.sources
+{
+    /// <summary>
+    /// Publication element.
+    /// </summary>
+    [Obfuscation(Exclude = true)]
+    public class TVTPublishElt
+    {
+    }
+}
