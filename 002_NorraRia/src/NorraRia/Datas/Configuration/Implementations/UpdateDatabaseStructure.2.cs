@@ -5,8 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using NorraRia.Datas.Configuration.Interfaces;
-using NorraRia.Datas.Interfaces;
-using NorraRia.Helper.CommonHelper;
 
 namespace NorraRia.Datas.Configuration.Implementations
 {

@@ -4,8 +4,6 @@ using System;
 using System.Threading.Tasks;
 using NorraRia.Datas.Configuration.Interfaces;
 using FenleVia;
-using FenleVia.Models;
-using static NorraRia.Common.Includes;
 namespace NorraRia.Datas.Configuration.Implementations
 {
     public partial class UpdateDatabaseStructure : IUpdateDatabaseStructure

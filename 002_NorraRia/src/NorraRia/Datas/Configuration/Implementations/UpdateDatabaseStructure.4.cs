@@ -148,13 +148,6 @@ namespace NorraRia.Datas.Configuration.Implementations
         }
 
         /// <summary>
-        /// Ensure default scheduled tasks exist in the database
-        /// </summary>
-        private async Task EnsureDefaultScheduledTasksAsync(SqlConnection connection)
-        {
-        }
-
-        /// <summary>
         /// Create the UpdateTaskHeartbeat stored procedure
         /// </summary>
         private async Task CreateUpdateTaskHeartbeatProcedureAsync(SqlConnection connection)

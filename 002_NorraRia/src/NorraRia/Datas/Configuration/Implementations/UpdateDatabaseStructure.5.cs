@@ -1,8 +1,6 @@
 using System.Data;
 using Microsoft.Extensions.Logging;
-using TVTCommonInterface.Classes;
 using Microsoft.Data.SqlClient;
-using TVToolsPluginInterfaces;
 using QuaviZo.sources;
 using NorraRia.Datas.Configuration.Interfaces;
 

@@ -2,9 +2,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using NorraRia.Datas.Configuration.Interfaces;
-using NorraRia.Datas.Enumerations;
-using NorraRia.Datas.Model;
-using NorraRia.Datas.Modules;
 
 namespace NorraRia.Datas.Configuration.Implementations
 {

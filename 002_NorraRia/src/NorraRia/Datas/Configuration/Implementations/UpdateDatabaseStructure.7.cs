@@ -155,10 +155,10 @@ public partial class UpdateDatabaseStructure : IUpdateDatabaseStructure
                     using (SqlCommand insertCommand = new SqlCommand(insertTaskSql, connection))
                     {
                         insertCommand.Parameters.AddWithValue("@TaskName", "RecordSet Update");
-                        insertCommand.Parameters.AddWithValue("@TaskType", (int)NorraRia.Datas.Models.Tasks.TaskType.RecordSetUpdate);
+                        insertCommand.Parameters.AddWithValue("@TaskType", (int)NorraRia.Models.Scheduling.TaskType.RecordSetUpdate);
                         insertCommand.Parameters.AddWithValue("@Description", "Updates all active RecordSets (RSS, JSON, etc.)");
                         insertCommand.Parameters.AddWithValue("@IsEnabled", true);
-                        insertCommand.Parameters.AddWithValue("@RecurrenceType", (int)NorraRia.Datas.Models.Tasks.RecurrenceType.Daily);
+                        insertCommand.Parameters.AddWithValue("@RecurrenceType", (int)NorraRia.Models.Scheduling.RecurrenceType.Daily);
                         // Runs daily between 08:00 and 21:00, every 10 minutes within that window.
                         insertCommand.Parameters.AddWithValue("@StartTime", new TimeSpan(8, 0, 0));
                         insertCommand.Parameters.AddWithValue("@EndTime", new TimeSpan(21, 0, 0));
@@ -210,10 +210,10 @@ public partial class UpdateDatabaseStructure : IUpdateDatabaseStructure
                         using (SqlCommand insertEnrichmentCommand = new SqlCommand(insertEnrichmentSql, connection))
                         {
                             insertEnrichmentCommand.Parameters.AddWithValue("@TaskName", "Device Enrichment");
-                            insertEnrichmentCommand.Parameters.AddWithValue("@TaskType", (int)NorraRia.Datas.Models.Tasks.TaskType.DeviceEnrichment);
+                            insertEnrichmentCommand.Parameters.AddWithValue("@TaskType", (int)NorraRia.Models.Scheduling.TaskType.DeviceEnrichment);
                             insertEnrichmentCommand.Parameters.AddWithValue("@Description", "Enriches device data with manufacturer information from DataHub");
                             insertEnrichmentCommand.Parameters.AddWithValue("@IsEnabled", true);
-                            insertEnrichmentCommand.Parameters.AddWithValue("@RecurrenceType", (int)NorraRia.Datas.Models.Tasks.RecurrenceType.Daily);
+                            insertEnrichmentCommand.Parameters.AddWithValue("@RecurrenceType", (int)NorraRia.Models.Scheduling.RecurrenceType.Daily);
                             // 00:00 to 23:59 with a 2-minute interval covers almost the whole day.
                             insertEnrichmentCommand.Parameters.AddWithValue("@StartTime", new TimeSpan(0, 0, 0));
                             insertEnrichmentCommand.Parameters.AddWithValue("@EndTime", new TimeSpan(23, 59, 0));

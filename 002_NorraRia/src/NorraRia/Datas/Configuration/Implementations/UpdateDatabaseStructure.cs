@@ -2,9 +2,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Threading.Tasks;
-using NorraRia.Databases.SQLConnections;
 using NorraRia.Datas.Configuration.Interfaces;
-using NorraRia.Datas.Database.Common;
 using NorraRia.Datas.Databases;
 using NorraRia.Datas.Databases.Users.Interfaces;
 

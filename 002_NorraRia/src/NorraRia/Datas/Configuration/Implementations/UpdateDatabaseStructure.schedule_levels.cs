@@ -1,10 +1,7 @@
 using Microsoft.Data.SqlClient;
 using System;
 using System.Threading.Tasks;
-using NorraRia.Datas.Model;
 using NorraRia.Datas.Configuration.Interfaces;
-using static NorraRia.Constantes;
-using static NorraRia.Common;
 using Microsoft.Extensions.Logging;
 
 namespace NorraRia.Datas.Configuration.Implementations

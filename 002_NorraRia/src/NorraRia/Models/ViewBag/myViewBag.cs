@@ -1,0 +1,12 @@
+using NorraRia.Models.Users;
+
+namespace NorraRia.Models.ViewBag
+{
+    /// <summary>
+    /// What a controller knows of the calling user.
+    /// </summary>
+    public class myViewBag
+    {
+        public TVTUser? tvtUser { get; set; }
+    }
+}
