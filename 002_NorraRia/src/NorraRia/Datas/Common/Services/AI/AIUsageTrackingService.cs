@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using NorraRia.Datas.Databases.AI;
 using System.Text.Json;
@@ -11,6 +12,8 @@ namespace NorraRia.Datas.Common.Services.AI
     {
         private readonly IAIUsageRepository _repository;
         private readonly ILogger<AIUsageTrackingService> _logger;
+        // Model of each call in progress, for the costs when the result does not name it
+        private readonly ConcurrentDictionary<Guid, string> _models = new();
 
         public AIUsageTrackingService(
             IAIUsageRepository repository,
@@ -26,6 +29,7 @@ namespace NorraRia.Datas.Common.Services.AI
         public async Task<Guid> StartTrackingAsync(AIUsageContext context)
         {
             var requestId = Guid.NewGuid();
+            _models[requestId] = context.Model;
 
             // Tracking failures are logged and never thrown. The requestId is always returned,
             // even when the insert failed, and a later completion for that id then has no row to
@@ -69,25 +73,28 @@ namespace NorraRia.Datas.Common.Services.AI
         {
             try
             {
+                _models.TryRemove(requestId, out var startModel);
+
                 // Calculer les coûts en euros
                 var (inputCost, outputCost, totalCost) = CalculateCosts(
-                    result.Model,
+                    result.Model ?? startModel,
                     result.InputTokens,
                     result.OutputTokens
                 );
 
                 // Mettre à jour l'enregistrement
-                await _repository.UpdateAsync(requestId, (
-                    InputTokens: result.InputTokens,
-                    OutputTokens: result.OutputTokens,
-                    TotalTokens: result.InputTokens + result.OutputTokens,
-                    InputCost: inputCost,
-                    OutputCost: outputCost,
-                    TotalCost: totalCost,
-                    ResponseTimeMs: result.ResponseTimeMs,
-                    IsSuccess: result.IsSuccess,
-                    ErrorMessage: result.ErrorMessage
-                ));
+                await _repository.UpdateAsync(requestId, new
+                {
+                    InputTokens = result.InputTokens,
+                    OutputTokens = result.OutputTokens,
+                    TotalTokens = result.InputTokens + result.OutputTokens,
+                    InputCostCents = inputCost,
+                    OutputCostCents = outputCost,
+                    TotalCostCents = totalCost,
+                    ResponseTimeMs = result.ResponseTimeMs,
+                    IsSuccess = result.IsSuccess,
+                    ErrorMessage = result.ErrorMessage
+                });
 
                 _logger.LogInformation(
                     $"[AI-Tracking] Completed: {requestId} - " +
@@ -100,6 +107,19 @@ namespace NorraRia.Datas.Common.Services.AI
             {
                 _logger.LogError(ex, $"[AI-Tracking] Failed to complete tracking for {requestId}");
             }
+        }
+
+        /// <summary>
+        /// Enregistre les tokens réellement comptés par le provider
+        /// </summary>
+        public async Task UpdateTokensAsync(Guid requestId, int inputTokens, int outputTokens)
+        {
+            await _repository.UpdateAsync(requestId, new
+            {
+                InputTokens = inputTokens,
+                OutputTokens = outputTokens,
+                TotalTokens = inputTokens + outputTokens
+            });
         }
 
         /// <summary>

@@ -35,3 +35,32 @@ namespace NorraRia.Datas.Common.Services.Translation
         public string? Text { get; set; }
     }
 }
+
+namespace NorraRia.Datas.Common.Services.Translation
+{
+    /// <summary>
+    /// Translation through the configured provider; on failure or when disabled the input comes back.
+    /// </summary>
+    public interface ITranslationService
+    {
+        Task<string> TranslateAsync(string text, string targetLanguage, TranslationContext? context = null);
+        Task<(string TranslatedTitle, string TranslatedDescription)> TranslateTitleAndDescriptionAsync(
+            string title, string description, string targetLanguage, TranslationContext? context = null);
+        Task<List<TranslatedItem>> TranslateBatchAsync(List<string> texts, string targetLanguage, string sourceLanguage = "en");
+        Task<string> DetectLanguageAsync(string text);
+        Task<bool> IsAvailableAsync();
+    }
+
+    /// <summary>
+    /// Per record set and target language store of translations already made.
+    /// </summary>
+    public interface ITranslationCacheService
+    {
+        Task<string?> GetCachedTranslationAsync(int recordSetId, string text, string targetLang);
+        Task SaveTranslationAsync(int recordSetId, string sourceText, string translatedText, string sourceLang, string targetLang);
+        Task<bool> CacheExistsAsync(int recordSetId, string targetLang);
+        Task<List<string>> GetActivatedLanguagesAsync(int recordSetId);
+        Task RemoveLanguageCacheAsync(int recordSetId, string targetLang);
+        Task<int> GetCacheCountAsync(int recordSetId, string targetLang);
+    }
+}
