@@ -14,7 +14,7 @@ public class OAuthRepository : IOAuthRepository
     private readonly string _connectionString;
     private readonly ILogger<OAuthRepository> _logger;
 
-    public OAuthRepository(IBraraLinConfiguration braraLinConfiguration, ILogger<OAuthRepository> logger)
+    public OAuthRepository(ITVToolsConfiguration braraLinConfiguration, ILogger<OAuthRepository> logger)
     {
         // Construction fails at startup when no connection string is configured, rather than on
         // the first query.

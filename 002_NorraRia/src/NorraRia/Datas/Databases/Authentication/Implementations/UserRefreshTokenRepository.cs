@@ -15,7 +15,7 @@ namespace NorraRia.Datas.Databases.Authentication.Implementations
         private readonly ILogger<UserRefreshTokenRepository> _logger;
 
         public UserRefreshTokenRepository(
-            IBraraLinConfiguration braraLinConfiguration,
+            ITVToolsConfiguration braraLinConfiguration,
             ILogger<UserRefreshTokenRepository> logger)
         {
             // The connection string is read once here; a null value fails construction rather than
