@@ -8,5 +8,6 @@ namespace NorraRia.Models.ViewBag
     public class myViewBag
     {
         public TVTUser? tvtUser { get; set; }
+        public string userEmail { get; set; } = "";
     }
 }

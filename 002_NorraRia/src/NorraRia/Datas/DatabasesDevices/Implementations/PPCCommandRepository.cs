@@ -32,7 +32,7 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
         /// <param name="logger">Logger instance</param>
         public PPCCommandRepository(ITVToolsConfiguration configuration, ILogger<PPCCommandRepository> logger)
         {
-            _connectionString = configuration.DeviceConnectionString ?? throw new ArgumentNullException(nameof(Datas.Configuration.Config.DeviceConnectionString));
+            _connectionString = configuration.DeviceConnectionString ?? throw new ArgumentNullException(nameof(configuration.DeviceConnectionString));
             // Reads and writes currently use the same connection string; methods already choose
             // between the two fields, so giving reads their own string later needs only this line
             // to change.

@@ -11,6 +11,8 @@ using NorraRia.Models.DeviceInfo;
 
 namespace NorraRia.Datas.Common.Services.DeviceInfo.Implementations
 {
+    using DeviceInfo = NorraRia.Models.DeviceInfo.DeviceInfo;
+
     /// <summary>
     /// Service for parsing device info responses from TV devices.
     /// Handles parsing of 060¤info, 066¤GetIniFile, and 092¤license responses.

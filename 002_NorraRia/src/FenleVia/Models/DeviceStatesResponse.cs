@@ -1,0 +1,9 @@
+namespace FenleVia.Models
+{
+    /// <summary>
+    /// Documents the answer of GetDeviceStateFromDeviceIds.
+    /// </summary>
+    public class DeviceStatesResponse
+    {
+    }
+}
