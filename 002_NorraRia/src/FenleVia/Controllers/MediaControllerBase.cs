@@ -14,11 +14,8 @@ using NorraRia.Datas.Common.Services.Web;
 using NorraRia.Datas.Common.Middleware.Medias.Interfaces;
 
 using NorraRia.Models.ViewBag;
-using NorraRia.Models.Link;
 using NorraRia.Models.Medias;
-using NorraRia.Models.Http;
 using NorraRia.Models.Medias.DTOs;
-using NorraRia.Constants.Exceptions;
 using Microsoft.Extensions.Logging;
 
 namespace FenleVia.Controllers

@@ -224,6 +224,15 @@ namespace QuaviZo.sources
             }
         }
 
+        /// <summary>
+        /// Media item types that hold a downloadable file. SVG files are stored as media files too.
+        /// </summary>
+        public enum MediaTypes
+        {
+            Fichier = 1,
+            Fichier_SVG = 1,
+        }
+
         public MediaItems()
         {
             this.compteur = 0;

@@ -8,5 +8,11 @@ namespace NorraRia.Models.ViewBag
     public class myViewBag
     {
         public TVTUser? tvtUser { get; set; }
+        public string userEmail { get; set; } = "";
+
+        /// <summary>
+        /// True when the request came in with an AI client's API key.
+        /// </summary>
+        public bool IsAIAccess { get; set; }
     }
 }

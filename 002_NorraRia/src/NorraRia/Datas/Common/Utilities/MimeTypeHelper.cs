@@ -69,7 +69,7 @@ namespace NorraRia.Datas.Common.Utilities
         /// Returns 0 when valid and -1 when not; null or empty is valid only when canbeNullOrEmpty
         /// is true.
         /// </summary>
-        public static int validateString(string name, bool canbeNullOrEmpty)
+        public static int validateString(string name, bool canbeNullOrEmpty = false)
         {
             if (name == null || name == "")
             {

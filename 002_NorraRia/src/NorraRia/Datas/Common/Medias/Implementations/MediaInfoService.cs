@@ -407,7 +407,8 @@ namespace NorraRia.Datas.Common.Medias.Implementations
                     if (image.Metadata.ExifProfile != null)
                     {
                         var exif = image.Metadata.ExifProfile;
-                        if (exif.TryGetValue(ExifTag.Orientation, out var orientation))
+                        var orientation = exif.GetValue(ExifTag.Orientation);
+                        if (orientation != null)
                         {
                             // The EXIF orientation tag holds a value from 1 to 8 that describes
                             // how the stored pixels must be rotated or mirrored for display.

@@ -38,7 +38,7 @@ namespace NorraRia.Datas.Common.Services.Implementations
             if (user == null && !string.IsNullOrEmpty(email))
                 user = await _userRepository.GetUserByNameAsync(email);
 
-            return user == null ? null : new myViewBag { tvtUser = user };
+            return user == null ? null : new myViewBag { tvtUser = user, userEmail = user.email, IsAIAccess = principal.HasClaim("AIAccess", "true") };
         }
     }
 }

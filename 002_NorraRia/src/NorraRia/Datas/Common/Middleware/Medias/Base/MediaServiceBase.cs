@@ -1,5 +1,5 @@
 using System.Xml.Serialization;
-using MediaType = NorraRia.Models.Media.MediaType;
+using MediaType = NorraRia.Models.MediaType;
 
 namespace NorraRia.Datas.Common.Middleware.Medias.Base;
 

@@ -18,7 +18,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
     public class MediaLibraryService : IMediaLibraryService
     {
         private readonly IMediaItemRepository _mediaItemRepository;
-        private readonly IBraraLinConfiguration _configuration;
+        private readonly ITVToolsConfiguration _configuration;
         private readonly ITVTUserRepository _userRepo;
         private readonly ILogger<MediaLibraryService> _logger;
         private readonly ICacheService _cacheService;
@@ -27,7 +27,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
 
         public MediaLibraryService(
             IMediaItemRepository mediaItemRepository,
-            IBraraLinConfiguration configuration,
+            ITVToolsConfiguration configuration,
             ITVTUserRepository userRepo,
             ICacheService cacheService,
             ILogger<MediaLibraryService> logger)
@@ -197,7 +197,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
             return res;
         }
 
-        public async Task<string> GetFullPathAsync(TELREVEXUser user, int id)
+        public async Task<string> GetFullPathAsync(TVTUser user, int id)
         {
             try
             {
@@ -263,7 +263,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
         }
 
 
-        public async Task<int> GetIdFromPathAsync(TELREVEXUser user, string path)
+        public async Task<int> GetIdFromPathAsync(TVTUser user, string path)
         {
             try
             {
@@ -332,7 +332,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
         /// Returns the ids of the parent chain separated by ';', from the nearest parent upward. If
         /// the user's starting video folder is not in that chain, the result is cleared to empty.
         /// </summary>
-        public async Task<string> GetMediaItemDirectoriesAsync(TELREVEXUser user, int id)
+        public async Task<string> GetMediaItemDirectoriesAsync(TVTUser user, int id)
         {
             string res = "";
             try
@@ -390,7 +390,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
         /// the matching granted folder, or the folders walked before a database file shared with
         /// everyone was found.
         /// </summary>
-        public async Task<List<MediaItems>> VerifyIfUserCanAccessMediaAsync(TELREVEXUser myTELREVEXUser, string name, int type, bool modeWrite, MediaItems mis, bool admin = false)
+        public async Task<List<MediaItems>> VerifyIfUserCanAccessMediaAsync(TVTUser myTELREVEXUser, string name, int type, bool modeWrite, MediaItems mis, bool admin = false)
         {
             // Trailing backslashes are removed so that "a\b\" and "a\b" split into the same
             // segments and a final empty segment is never looked up.
@@ -905,10 +905,10 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
         /// <summary>
         /// Always returns an empty list.
         /// </summary>
-        public async Task<List<TelrevexAngMediaItem>> GetMediasFromUserIdAsync(TELREVEXUser user, int id, int type, int notBase64, int specialParameter = 0)
+        public async Task<List<TvtAngMediaItem>> GetMediasFromUserIdAsync(TVTUser user, int id, int type, int notBase64, int specialParameter = 0)
         {
 
-            var res = new List<TelrevexAngMediaItem>();
+            var res = new List<TvtAngMediaItem>();
             return res;
         }
 

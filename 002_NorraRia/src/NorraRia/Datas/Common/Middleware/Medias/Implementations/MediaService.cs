@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using System.Xml.Serialization;
-using ChilkatDnCore;
 using DevExpress.Pdf;
 using Microsoft.AspNetCore.Http;
 using Serilog;
@@ -15,7 +14,6 @@ using NorraRia.Datas.Configuration.Interfaces;
 using NorraRia.Datas.Databases.Medias.Interfaces;
 using NorraRia.Datas.Databases.JournalModif.Interfaces;
 using NorraRia.Datas.Databases.Users.Interfaces;
-using NorraRia.Datas.Databases.Workspaces.Interfaces;
 using NorraRia.Models.Medias;
 using NorraRia.Models.Users;
 
@@ -27,7 +25,7 @@ public class MediaService : IMediaService
     private readonly IMediaItemRepository _mediaItemRepository;
     private readonly IJournalModifRepository _journalModifRepository;
     private readonly IMediaItemDatabaseRepository _mediaItemDatabaseRepository;
-    private readonly IBraraLinConfiguration _configuration;
+    private readonly ITVToolsConfiguration _configuration;
     private readonly ITVTUserRepository _userRepo;
     private readonly ILogger<MediaService> _logger;
     private readonly ICacheService _cacheService;
@@ -46,7 +44,7 @@ public class MediaService : IMediaService
 
 
     public MediaService(IMediaItemRepository mediaItemRepository, IJournalModifRepository JournalModifRepository, IMediaItemDatabaseRepository MediaItemDatabaseRepository,
-   IBraraLinConfiguration configuration,ITVTUserRepository userRepo, IThumbnailService thumbnailService, IMediaInfoService mediaInfoService, 
+   ITVToolsConfiguration configuration,ITVTUserRepository userRepo, IThumbnailService thumbnailService, IMediaInfoService mediaInfoService, 
         ICacheService cacheService, IMediaLibraryService mediaLibraryService, ILogger<MediaService> logger)
     {
         _mediaItemRepository = mediaItemRepository;
@@ -2874,7 +2872,7 @@ public class MediaService : IMediaService
             {
                 AjouteDebug("succeed");
                 //C'est un Sharepoint
-                var ss1 = AppConfig.Configuration.BraraLinDir + "\\prive\\dotnet\\QuaviZoScanner\\TVTCore\\sharepointWeb.xml";
+                var ss1 = _configuration.TVToolsDir + "\\prive\\dotnet\\QuaviZoScanner\\TVTCore\\sharepointWeb.xml";
                 AjouteDebug("save to " + ss1);
                 var nomDir = "SharepointFiles";
                 var root = AppConfig.Configuration.mediasDir + "\\videos\\" + root1;
@@ -2886,7 +2884,7 @@ public class MediaService : IMediaService
                 // After that it is killed and the result file is read.
                 startTVTCore(2);
 
-                var ss2 = AppConfig.Configuration.BraraLinDir + "\\prive\\dotnet\\QuaviZoScanner\\TVTCore\\sharepointresWeb.xml";
+                var ss2 = _configuration.TVToolsDir + "\\prive\\dotnet\\QuaviZoScanner\\TVTCore\\sharepointresWeb.xml";
                 if (File.Exists(ss2))
                 {
                     var t2 = ss.load(ss2);
@@ -3068,7 +3066,7 @@ public class MediaService : IMediaService
             ddd.FileName = "QuaviZoScannerCore.exe";
 
             ddd.Arguments = com.ToString();
-            var cas = AppConfig.Configuration.BraraLinDir + "\\prive\\dotNET\\QuaviZoScanner\\" + "TVTCore";
+            var cas = _configuration.TVToolsDir + "\\prive\\dotNET\\QuaviZoScanner\\" + "TVTCore";
             ddd.WorkingDirectory = cas;
 
             System.Diagnostics.Process? appProcess = null;
@@ -4058,7 +4056,7 @@ public class MediaService : IMediaService
                                         for (var st = 0; st < nbreCols; st++)
                                         {
                                             var rr=new myField();
-                                            rr.Name = "C" + (st + 1);
+                                            rr.name = "C" + (st + 1);
                                             ss.fields.Add(rr);
                                         }
 

@@ -70,7 +70,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
         /// <param name="metaDataObject">Metadata about the chunk</param>
         /// <param name="tempPath">Temporary path to store chunks</param>
         /// <returns>Tuple indicating if upload is complete, response message, temp filename and destination filename</returns>
-        public async Task<(bool isComplete, string message, string tempFileName, string destFileName)> ProcessChunkAsync(
+        public async Task<(bool Success, string ErrorMessage, string UploadPath, string MediaPath)> ProcessChunkAsync(
             IFormFile file, ChunkMetadata metaDataObject, string tempPath)
         {
             string tempFileName = string.Empty;

@@ -1,5 +1,4 @@
 using IOPath = System.IO.Path;
-using PuppeteerSharp;
 using NorraRia.Datas.Databases.Medias.Interfaces;
 using NorraRia.Datas.Common.Middleware.Medias.Interfaces;
 namespace NorraRia.Datas.Common.Middleware.Medias.Implementations;
