@@ -59,6 +59,11 @@ namespace NorraRia.Datas.Common.Utilities
                 Marshal.FreeCoTaskMem(mimetype);
                 return mime ?? "unknown/unknown";
             }
+            catch (DllNotFoundException)
+            {
+                // No urlmon.dll outside Windows: the managed stand-in sniffs the same bytes.
+                return UrlMon.Urlmon.FindMimeFromData(buffer, 256);
+            }
             catch (Exception)
             {
                 return "unknown/unknown";
