@@ -59,6 +59,11 @@ namespace NorraRia.Datas.Common.Utilities
                 Marshal.FreeCoTaskMem(mimetype);
                 return mime ?? "unknown/unknown";
             }
+            catch (DllNotFoundException)
+            {
+                // No urlmon.dll outside Windows: the managed stand-in sniffs the same bytes.
+                return UrlMon.Urlmon.FindMimeFromData(buffer, 256);
+            }
             catch (Exception)
             {
                 return "unknown/unknown";
@@ -69,7 +74,7 @@ namespace NorraRia.Datas.Common.Utilities
         /// Returns 0 when valid and -1 when not; null or empty is valid only when canbeNullOrEmpty
         /// is true.
         /// </summary>
-        public static int validateString(string name, bool canbeNullOrEmpty)
+        public static int validateString(string name, bool canbeNullOrEmpty = false)
         {
             if (name == null || name == "")
             {
