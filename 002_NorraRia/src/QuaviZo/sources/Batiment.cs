@@ -30,10 +30,12 @@ namespace QuaviZo.sources
         public DateTime lastModified = new DateTime(1900, 1, 1);
         public bool modifs = false;
         public List<Room> Rooms = new List<Room>();
+        public List<Floor> Floors = new List<Floor>();
         public List<ressource> ressources = new List<ressource>();
         public List<capteur> capteurs = new List<capteur>();
         public List<IPX800> IPX800s = new List<IPX800>();
         public List<int> deletedRooms = new List<int>();
+        public List<int> deletedFloors = new List<int>();
         public List<int> deletedRessources = new List<int>();
         public List<int> deletedCapteurs = new List<int>();
         public List<int> deletedIPX800s = new List<int>();

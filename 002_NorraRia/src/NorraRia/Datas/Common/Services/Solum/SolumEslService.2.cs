@@ -9,16 +9,10 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Xml.Serialization;
-using NorraRia.Datas.Common.Services.AsciiTds;
-using NorraRia.Datas.Common.Services.DatabaseAccess.Interfaces.EpaperBooking;
 using NorraRia.Datas.Common.Services.EpaperBooking.Models;
 using NorraRia.Datas.Configuration;
 using NorraRia.Datas.Configuration.Interfaces;
-using NorraRia.Extensions;
-using NorraRia.Models.EpaperBooking;
-using NorraRia.Models.Linkeo;
 using NorraRia.Models.Solum;
-using NorraRia.Parsers.SolumResponseParser;
 
 namespace NorraRia.Datas.Common.Services.Solum;
 

@@ -416,7 +416,7 @@ namespace NorraRia.Datas.Common.Services.Solum
 
                     // Record failed operation
                     await RecordOperationAsync(labelCode, SolumOperationType.SendMedia, false, result.Message,
-                        duration: (int)(DateTime.UtcNow - startTime).TotalMilliseconds);
+                        executionTimeMs: (int)(DateTime.UtcNow - startTime).TotalMilliseconds);
 
                     return result;
                 }
@@ -458,7 +458,7 @@ namespace NorraRia.Datas.Common.Services.Solum
                 // No message is passed on success, so the base64 payload never reaches the
                 // operation history.
                 await RecordOperationAsync(labelCode, SolumOperationType.SendMedia, true,
-                    duration: duration);
+                    executionTimeMs: duration);
 
                 result.Success = true;
                 result.Message = $"Image sent successfully (MediaItem {mediaItemId}, {targetWidth}x{targetHeight})";
@@ -474,7 +474,7 @@ namespace NorraRia.Datas.Common.Services.Solum
 
                 // Record failed operation
                 await RecordOperationAsync(labelCode, SolumOperationType.SendMedia, false, result.Message,
-                    duration: (int)(DateTime.UtcNow - startTime).TotalMilliseconds);
+                    executionTimeMs: (int)(DateTime.UtcNow - startTime).TotalMilliseconds);
 
                 return result;
             }

@@ -8,17 +8,9 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using SkiaSharp;
-using NorraRia.Connectivity.SQLSERVER.SQLDTVTOOLSCONFIG;
 using NorraRia.Datas.Common.Services.EpaperBooking.Interfaces;
 using NorraRia.Datas.Common.Services.EpaperBooking.Models;
-using NorraRia.Datas.Common.Services.Solum.Interfaces;
-using NorraRia.ExternalServers.Solum.Interfaces;
-using NorraRia.ExternalServers.Solum.Models;
-using NorraRia.Models.Parameters;
-using NorraRia.Models.Settings;
 using NorraRia.Models.Solum;
-using NorraRia.Models.Solum.Requests;
-using NorraRia.Repositories.Solum.Interfaces;
 
 namespace NorraRia.Datas.Common.Services.Solum
 {
@@ -128,7 +120,7 @@ namespace NorraRia.Datas.Common.Services.Solum
                     // keeps a long. Both are measured from the same start time.
                     var durationMs1 = (int)(DateTime.UtcNow - startTime).TotalMilliseconds;
                     await RecordOperationAsync(labelCode, SolumOperationType.UploadImage, false, error,
-                        durationMs: durationMs1);
+                        executionTimeMs: durationMs1);
 
                     result.Success = false;
                     result.ErrorMessage = error;
@@ -144,7 +136,7 @@ namespace NorraRia.Datas.Common.Services.Solum
 
                     var durationMs1 = (int)(DateTime.UtcNow - startTime).TotalMilliseconds;
                     await RecordOperationAsync(labelCode, SolumOperationType.UploadImage, false, error,
-                        durationMs: durationMs1);
+                        executionTimeMs: durationMs1);
 
                     result.Success = false;
                     result.ErrorMessage = error;
@@ -628,7 +620,7 @@ namespace NorraRia.Datas.Common.Services.Solum
 
                     var durationMs1 = (int)(DateTime.UtcNow - startTime).TotalMilliseconds;
                     await RecordOperationAsync(labelCode, SolumOperationType.UploadImage, true,
-                        "No changes needed", pngPageA, pngPageB, nextSwitchAt, durationMs: durationMs1);
+                        "No changes needed", pngPageA, pngPageB, nextSwitchAt, executionTimeMs: durationMs1);
 
                     result.Success = true;
                     result.Mode = "NO_CHANGES";
@@ -1386,7 +1378,7 @@ namespace NorraRia.Datas.Common.Services.Solum
                 _logger.LogInformation("[SOLUM] ========== INTELLIGENT SCHEDULING END ==========");
 
                 await RecordOperationAsync(labelCode, SolumOperationType.UploadImage, true,
-                    null, pngPageA, pngPageB, nextSwitchAt, durationMs: durationMs);
+                    null, pngPageA, pngPageB, nextSwitchAt, executionTimeMs: durationMs);
 
                 // ✅ NOUVEAU : Stocker métriques de résultat dans labelResult (si fourni)
                 if (labelResult != null)
@@ -1419,7 +1411,7 @@ namespace NorraRia.Datas.Common.Services.Solum
 
                 var durationMs = (int)(DateTime.UtcNow - startTime).TotalMilliseconds;
                 await RecordOperationAsync(labelCode, SolumOperationType.UploadImage, false,
-                    error, pngPageA, pngPageB, nextSwitchAt, durationMs: durationMs);
+                    error, pngPageA, pngPageB, nextSwitchAt, executionTimeMs: durationMs);
 
                 result.Success = false;
                 result.ErrorMessage = error;

@@ -407,7 +407,7 @@ public partial class SolumEslService : ISolumEslService
                 SolumOperationType.ImageUpload,
                 success: true,
                 executionTimeMs: executionTimeMs,
-                imagePath: imagePath);
+                currentImagePath: imagePath);
 
             return true;
         }
@@ -425,7 +425,7 @@ public partial class SolumEslService : ISolumEslService
                 SolumOperationType.ImageUpload,
                 success: false,
                 errorMessage: errorMessage,
-                imagePath: imagePath,
+                currentImagePath: imagePath,
                 executionTimeMs: executionTimeMs);
 
             return false;

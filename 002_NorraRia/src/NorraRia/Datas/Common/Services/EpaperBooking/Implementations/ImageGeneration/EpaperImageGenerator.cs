@@ -75,7 +75,10 @@ namespace NorraRia.Datas.Common.Services.EpaperBooking.Implementations.ImageGene
             // Télécharger et lancer Chromium
             var browserFetcher = new BrowserFetcher();
             // The browser download is awaited on every image generation, before each launch.
-            await browserFetcher.DownloadAsync();
+            // PUPPETEER_EXECUTABLE_PATH names an installed browser that the launch below uses
+            // instead, and then nothing is downloaded.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PUPPETEER_EXECUTABLE_PATH")))
+                await browserFetcher.DownloadAsync();
 
             // A new browser is launched for every image, and `await using` disposes it on exit.
             // Generating current and next images therefore starts two browsers one after the
