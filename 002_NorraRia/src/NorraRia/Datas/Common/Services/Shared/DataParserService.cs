@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
-using NorraRia.Models.Shared;
+using TVTools.Plugins.Interfaces.Models;
 using NorraRia.Datas.Common.Services.Interfaces;
 
 namespace NorraRia.Datas.Common.Services.Shared

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using NorraRia.Models.Shared;
+using TVTools.Plugins.Interfaces.Models;
 
 namespace NorraRia.Datas.Common.Services.Shared
 {

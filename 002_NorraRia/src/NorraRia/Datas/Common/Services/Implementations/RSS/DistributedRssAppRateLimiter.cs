@@ -117,7 +117,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS
             while (true)
             {
                 // Try to acquire distributed lock
-                var acquired = await _repository.TryAcquireLockAsync(_processId);
+                var acquired = await _repository.TryAcquireSlotAsync(_processId, operationName, _minimumDelay.TotalMilliseconds);
                 
                 if (acquired)
                 {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using NorraRia.Datas.Common.Services.Interfaces;
+using NorraRia.Datas.Common.Services.Shared.RecordSet;
 using NorraRia.Datas.Databases.Recordset.Interfaces;
 using NorraRia.Models.Recordset;
 using NorraRia.Datas.Configuration.Interfaces;

@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using NorraRia.Models.Recordset;
-using NorraRia.Models.Shared;
+using TVTools.Plugins.Interfaces.Models;
 using NorraRia.Datas.Configuration.Interfaces;
 using NorraRia.Datas.Common.Services.Interfaces.RecordSet;
 using NorraRia.Datas.Common.Services.Shared;

@@ -1,7 +1,6 @@
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
-using NorraRia.Datas.Common.Services.Interfaces.RSS.Pipeline;
 using NorraRia.Models.RSS;
 using TVTools.Plugins.Interfaces;
 using TVTools.Plugins.Interfaces.Models;

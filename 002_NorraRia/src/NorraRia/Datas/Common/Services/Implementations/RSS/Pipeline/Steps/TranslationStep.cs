@@ -1,4 +1,3 @@
-using NorraRia.Datas.Common.Models.Pipeline;
 using NorraRia.Datas.Common.Services.Interfaces;
 using NorraRia.Datas.Common.Services.Translation;
 using NorraRia.Models.RSS;

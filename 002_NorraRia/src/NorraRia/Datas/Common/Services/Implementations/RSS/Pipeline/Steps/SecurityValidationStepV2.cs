@@ -1,0 +1,109 @@
+using System.Diagnostics;
+using Microsoft.Extensions.Logging;
+using NorraRia.Datas.Common.Security.Xml;
+using NorraRia.Datas.Common.Services.Interfaces;
+using NorraRia.Models.RSS;
+
+namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
+{
+    /// <summary>
+    /// Étape 1 : validation de l'URL, téléchargement sécurisé et analyse XML sûre du flux
+    /// </summary>
+    public class SecurityValidationStepV2 : IRssProcessingStep
+    {
+        private readonly ISecurityValidator _securityValidator;
+        private readonly ISecureDownloadService _downloadService;
+        private readonly ISecureXmlParser _xmlParser;
+        private readonly IDataSourceTransformer _dataSourceTransformer;
+        private readonly ILocalizationService _localizationService;
+        private readonly ILogger<SecurityValidationStepV2> _logger;
+
+        public string StepName => "Security Validation";
+        public int Order => 1;
+
+        public SecurityValidationStepV2(
+            ISecurityValidator securityValidator,
+            ISecureDownloadService downloadService,
+            ISecureXmlParser xmlParser,
+            IDataSourceTransformer dataSourceTransformer,
+            ILocalizationService localizationService,
+            ILogger<SecurityValidationStepV2> logger)
+        {
+            _securityValidator = securityValidator;
+            _downloadService = downloadService;
+            _xmlParser = xmlParser;
+            _dataSourceTransformer = dataSourceTransformer;
+            _localizationService = localizationService;
+            _logger = logger;
+        }
+
+        public bool CanSkip(RssProcessingContext context) => false;
+
+        public async Task<StepResult> ExecuteAsync(RssProcessingContext context)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            context.LogStepStart(nameof(SecurityValidationStepV2));
+
+            var validation = _securityValidator.ValidateRssUrl(context.Request.Url);
+            if (!validation.IsValid)
+            {
+                return Fail(context, stopwatch, "SECURITY_VALIDATION_FAILED",
+                    _localizationService.GetStringOrDefault("RSS.Pipeline.Security.InvalidUrl", "SECURITY: invalid URL: {0}"), validation.ErrorMessage);
+            }
+
+            var download = await _downloadService.DownloadRssAsync(context.Request.Url);
+            context.Statistics.DownloadTimeMs = stopwatch.ElapsedMilliseconds;
+            context.Statistics.DownloadTime = stopwatch.ElapsedMilliseconds;
+            if (!download.Success)
+            {
+                return Fail(context, stopwatch, "DOWNLOAD_FAILED",
+                    _localizationService.GetStringOrDefault("RSS.Pipeline.Security.DownloadFailed", "Download failed: {0}"), download.ErrorMessage);
+            }
+
+            var content = download.Content ?? string.Empty;
+            context.RawContent = content;
+            context.Statistics.SourceSizeBytes = download.ContentLength;
+            context.SecureDownloadResult = new RssDownloadResult
+            {
+                Content = content,
+                DetectedEncoding = download.Encoding,
+                ContentLength = download.ContentLength,
+                StatusCode = download.StatusCode
+            };
+
+            var trimmed = content.TrimStart('\uFEFF', ' ', '\r', '\n', '\t');
+            if (trimmed.StartsWith("<!DOCTYPE html", StringComparison.OrdinalIgnoreCase) || trimmed.StartsWith("<html", StringComparison.OrdinalIgnoreCase))
+            {
+                return Fail(context, stopwatch, "HTML_INSTEAD_OF_RSS",
+                    _localizationService.GetStringOrDefault("RSS.Pipeline.Security.Html", "HTML page received instead of an RSS/XML feed: {0}"), context.Request.Url);
+            }
+
+            // Une source JSON est d'abord convertie en flux RSS
+            if (trimmed.StartsWith("{") || trimmed.StartsWith("["))
+            {
+                content = await _dataSourceTransformer.TransformToRssAsync(content, "json", new Dictionary<string, string>());
+            }
+
+            var parsed = await _xmlParser.ParseAsync(content);
+            if (!parsed.Success || parsed.Document == null)
+            {
+                return Fail(context, stopwatch, "INVALID_XML",
+                    _localizationService.GetStringOrDefault("RSS.Pipeline.Security.InvalidXml", "Invalid or unsafe XML: {0}"), string.Join(", ", parsed.Errors));
+            }
+
+            context.XmlDocument = parsed.Document;
+            context.ProcessedContent = content;
+            context.LogStepEnd(nameof(SecurityValidationStepV2));
+            _logger.LogInformation("[SecurityStep] Flux validé ({Length} caractères)", content.Length);
+            return new StepResult { Success = true, Message = "Feed validated", ElapsedMilliseconds = stopwatch.ElapsedMilliseconds };
+        }
+
+        private static StepResult Fail(RssProcessingContext context, Stopwatch stopwatch, string code, string format, string? detail)
+        {
+            var message = string.Format(format, detail);
+            context.Errors.Add(message);
+            context.LogStepEnd(nameof(SecurityValidationStepV2), null, false, message);
+            return new StepResult { Success = false, Message = message, ErrorCode = code, ElapsedMilliseconds = stopwatch.ElapsedMilliseconds };
+        }
+    }
+}

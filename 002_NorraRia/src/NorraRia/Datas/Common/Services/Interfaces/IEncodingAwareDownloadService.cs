@@ -1,0 +1,9 @@
+namespace NorraRia.Datas.Common.Services.Interfaces
+{
+    /// <summary>
+    /// Téléchargement tenant compte de l'encodage
+    /// </summary>
+    public interface IEncodingAwareDownloadService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace NorraRia.Datas.Common.Services.Interfaces
+{
+    /// <summary>
+    /// Nettoyage du cache des RecordSets
+    /// </summary>
+    public interface IRecordSetCleanupService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace NorraRia.Datas.Common.Services.Interfaces
+{
+    /// <summary>
+    /// Accès aux communautés Viva Engage
+    /// </summary>
+    public interface IVivaEngageService
+    {
+    }
+}

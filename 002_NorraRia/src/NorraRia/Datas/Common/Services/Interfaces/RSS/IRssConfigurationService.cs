@@ -1,0 +1,9 @@
+namespace NorraRia.Datas.Common.Services.Interfaces.RSS
+{
+    /// <summary>
+    /// Configuration des flux
+    /// </summary>
+    public interface IRssConfigurationService
+    {
+    }
+}

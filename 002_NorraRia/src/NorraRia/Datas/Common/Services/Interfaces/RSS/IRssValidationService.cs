@@ -1,0 +1,9 @@
+namespace NorraRia.Datas.Common.Services.Interfaces.RSS
+{
+    /// <summary>
+    /// Validation des flux
+    /// </summary>
+    public interface IRssValidationService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace NorraRia.Datas.Common.Services.Shared
+{
+    /// <summary>
+    /// Configuration centralisée des médias
+    /// </summary>
+    public interface IMediaConfiguration
+    {
+    }
+}

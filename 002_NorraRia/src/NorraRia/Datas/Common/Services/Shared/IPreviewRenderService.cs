@@ -1,0 +1,9 @@
+namespace NorraRia.Datas.Common.Services.Shared
+{
+    /// <summary>
+    /// Rendu HTML des aperçus
+    /// </summary>
+    public interface IPreviewRenderService
+    {
+    }
+}
