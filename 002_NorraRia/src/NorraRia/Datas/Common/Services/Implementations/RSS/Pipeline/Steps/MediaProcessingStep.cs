@@ -41,7 +41,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
             var options = context.Request.MediaOptions ?? new RssMediaProcessingOptions
             {
                 MediasDir = _configuration.MediasDir,
-                MaxItems = context.Request.MaxItems ?? 0,
+                MaxItems = context.Request.MaxItems ?? context.TransformResult.Items.Count,
                 PreserveRecentFiles = context.Request.PreserveRecentFiles,
                 ForceRefreshMedia = context.Request.Mode == ProcessingMode.Refresh
             };

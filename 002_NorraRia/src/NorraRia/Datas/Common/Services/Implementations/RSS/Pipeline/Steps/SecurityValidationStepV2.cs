@@ -14,7 +14,6 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
         private readonly ISecurityValidator _securityValidator;
         private readonly ISecureDownloadService _downloadService;
         private readonly ISecureXmlParser _xmlParser;
-        private readonly IDataSourceTransformer _dataSourceTransformer;
         private readonly ILocalizationService _localizationService;
         private readonly ILogger<SecurityValidationStepV2> _logger;
 
@@ -25,14 +24,12 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
             ISecurityValidator securityValidator,
             ISecureDownloadService downloadService,
             ISecureXmlParser xmlParser,
-            IDataSourceTransformer dataSourceTransformer,
             ILocalizationService localizationService,
             ILogger<SecurityValidationStepV2> logger)
         {
             _securityValidator = securityValidator;
             _downloadService = downloadService;
             _xmlParser = xmlParser;
-            _dataSourceTransformer = dataSourceTransformer;
             _localizationService = localizationService;
             _logger = logger;
         }
@@ -76,12 +73,6 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
             {
                 return Fail(context, stopwatch, "HTML_INSTEAD_OF_RSS",
                     _localizationService.GetStringOrDefault("RSS.Pipeline.Security.Html", "HTML page received instead of an RSS/XML feed: {0}"), context.Request.Url);
-            }
-
-            // Une source JSON est d'abord convertie en flux RSS
-            if (trimmed.StartsWith("{") || trimmed.StartsWith("["))
-            {
-                content = await _dataSourceTransformer.TransformToRssAsync(content, "json", new Dictionary<string, string>());
             }
 
             var parsed = await _xmlParser.ParseAsync(content);
