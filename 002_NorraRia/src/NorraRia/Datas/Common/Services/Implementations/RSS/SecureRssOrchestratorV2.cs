@@ -24,6 +24,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS
             typeof(TransformationStep),
             typeof(PluginExecutionStep),
             typeof(HtmlSanitizationStep),
+            typeof(TranslationStep),
             typeof(MediaProcessingStep),
             typeof(PersistenceStep)
         };
