@@ -352,6 +352,8 @@ internal class Program
 
         // Research repositories for diagnostic query auditing
         builder.Services.AddScoped<IResearchAuditRepository, ResearchAuditRepository>();
+        // The diagnostic explorer counts each IP's queries per hour in the memory cache
+        builder.Services.AddMemoryCache();
         WriteLog("Registered ResearchAuditRepository for diagnostic query auditing");
 
         // User authentication repositories

@@ -237,7 +237,7 @@ namespace FenleVia.Controllers
             // If no TOP clause, add one
             if (!upperQuery.Contains("TOP") && !upperQuery.Contains("LIMIT"))
             {
-                var selectIndex = upperQuery.IndexOf("SELECT");
+                var selectIndex = query.IndexOf("SELECT", StringComparison.OrdinalIgnoreCase);
                 query = query.Insert(selectIndex + 6, $" TOP {maxRows}");
             }
 

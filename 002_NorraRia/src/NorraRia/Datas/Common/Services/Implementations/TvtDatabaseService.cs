@@ -1303,7 +1303,7 @@ public class TvtDatabaseService : ITvtDatabaseService
             }
 
             // Save XML
-            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, heritage: true, full: false));
+            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, true, false));
 
             _logger.LogInformation("Created record {RecordId} in database {DatabaseId}", newId, databaseId);
 
@@ -1407,7 +1407,7 @@ public class TvtDatabaseService : ITvtDatabaseService
             }
 
             // Save XML
-            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, heritage: false, full: false));
+            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, false, false));
 
             _logger.LogInformation("Updated record {RecordId} in database {DatabaseId}", recordId, databaseId);
 
@@ -1498,7 +1498,7 @@ public class TvtDatabaseService : ITvtDatabaseService
             }
 
             // Save XML
-            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, heritage: true, full: false));
+            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, true, false));
 
             _logger.LogInformation("Deleted {Count} records from database {DatabaseId}", indicesToDelete.Count, databaseId);
 
@@ -1568,7 +1568,7 @@ public class TvtDatabaseService : ITvtDatabaseService
             }
 
             // Save XML
-            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, heritage: true, full: false));
+            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, true, false));
 
             _logger.LogInformation("Deleted all {Count} records from database {DatabaseId}", recordCount, databaseId);
 
@@ -1749,7 +1749,7 @@ public class TvtDatabaseService : ITvtDatabaseService
             }
 
             // Save XML
-            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, heritage: true, full: false));
+            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, true, false));
 
             _logger.LogInformation("Moved record {RecordId} {Direction} in database {DatabaseId}", recordId, direction, databaseId);
 
@@ -1849,7 +1849,7 @@ public class TvtDatabaseService : ITvtDatabaseService
             }
 
             // Save XML
-            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, heritage: true, full: false));
+            await Task.Run(() => xmlData.saveMyXML(accessResult.FilePath!, true, false));
 
             _logger.LogInformation("Reordered {Count} records in database {DatabaseId}", updatedCount, databaseId);
 

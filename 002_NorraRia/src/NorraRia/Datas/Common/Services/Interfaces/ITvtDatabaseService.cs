@@ -1,0 +1,25 @@
+using NorraRia.Models.Users;
+
+namespace NorraRia.Datas.Common.Services.Interfaces
+{
+    /// <summary>
+    /// Custom databases and playlists stored as XML files under MediasDir/misc/Databases: their
+    /// schema and their records. Access is checked for the given user on every call.
+    /// </summary>
+    public interface ITvtDatabaseService
+    {
+        Task<TvtDatabaseSchemaResult> GetSchemaAsync(TVTUser? user, int databaseId, bool includeAllMetadata = false);
+        Task<TvtDatabaseOperationResult> UpdateSchemaAsync(TVTUser? user, int databaseId, TvtDatabaseMetadataInput? metadata, List<TvtFieldDefinitionInput>? fields);
+        Task<TvtDatabaseCreateResult> CreateDatabaseAsync(TVTUser? user, int parentId, string name, string? title = null);
+        Task<TvtPlaylistCreateResult> CreatePlaylistAsync(TVTUser? user, int parentId, string name, string? title = null);
+        Task<TvtRecordListResult> GetRecordsAsync(TVTUser? user, int databaseId, int page, int pageSize, string? sortBy, string? sortDirection, string? filter, bool includeFields);
+        Task<TvtRecordResult?> GetRecordAsync(TVTUser? user, int databaseId, int recordId);
+        Task<TvtRecordOperationResult> CreateRecordAsync(TVTUser? user, int databaseId, Dictionary<string, object?> values, int? insertAtOrder);
+        Task<TvtRecordOperationResult> UpdateRecordAsync(TVTUser? user, int databaseId, int recordId, Dictionary<string, object?> values);
+        Task<TvtDatabaseOperationResult> DeleteRecordAsync(TVTUser? user, int databaseId, int recordId);
+        Task<TvtDatabaseOperationResult> DeleteRecordsAsync(TVTUser? user, int databaseId, List<int> recordIds);
+        Task<TvtDatabaseOperationResult> DeleteAllRecordsAsync(TVTUser? user, int databaseId);
+        Task<TvtDatabaseOperationResult> MoveRecordAsync(TVTUser? user, int databaseId, int recordId, string direction);
+        Task<TvtDatabaseOperationResult> SetRecordsOrderAsync(TVTUser? user, int databaseId, List<int> orderedRecordIds);
+    }
+}
