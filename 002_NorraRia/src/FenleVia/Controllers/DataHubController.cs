@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using NorraRia.Datas.Common.Services.DataHub.Interfaces;
-using NorraRia.Datas.Common.Services.DataHub.Services;
 using NorraRia.Datas.Configuration.Interfaces;
 using NorraRia.Models.DataHub;
 

@@ -12,6 +12,7 @@ namespace NorraRia.Models.RSS
         Update = 1,   // Mise à jour existant
         Preview = 2,  // Aperçu sans sauvegarde
         ValidateOnly = 3, // Validation uniquement
-        Refresh = 4   // Forcer la mise à jour des données
+        Refresh = 4,  // Forcer la mise à jour des données
+        Create = New  // Nom de New côté DataHub
     }
 }

@@ -609,12 +609,12 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
                     // The response is read as dynamic JSON. It requires Success to be true and a
                     // non-null RecordSetId. Anything else, including an unparsable body that
                     // yields null, is reported as INVALID_DATA.
-                    if (result?.Success == true && result?.RecordSetId != null)
+                    if (result?.success == true && result?.recordSetId != null)
                     {
                         // This ID belongs to the central server and differs from localRecordSetId.
                         // The download uses the remote ID in the URL and the local ID for the
                         // folder.
-                        int prod7RecordSetId = (int)result.RecordSetId;
+                        int prod7RecordSetId = (int)result.recordSetId;
                         _logger.LogInformation("Successfully created RecordSet {Prod7Id} on DataHub central for URL: {Url}",
                             prod7RecordSetId, sourceUrl);
 
@@ -738,7 +738,7 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
                     ReleasedAt = DateTime.UtcNow
                 };
 
-                var response = await SendRequestAsync("api/data-hub/release", HttpMethod.Post, releaseRequest);
+                var response = await SendRequestAsync("api/data-hub/release", HttpMethod.Delete, releaseRequest);
 
                 if (response.IsSuccessStatusCode)
                 {

@@ -1,10 +1,8 @@
 using NorraRia.Datas.Common.Services.DataHub.Interfaces;
 using NorraRia.Datas.Common.Services.Interfaces;
-using NorraRia.Datas.Database.Interfaces;
 using NorraRia.Datas.Databases.DataHub.Interfaces;
 using NorraRia.Datas.Databases.DataHub.Implementations;
 using NorraRia.Datas.Databases.Recordset.Interfaces;
-using NorraRia.Datas.Databases.Settings.Interfaces;
 using NorraRia.Models.DataHub;
 using NorraRia.Models.RSS;
 using Microsoft.Extensions.Logging;
@@ -17,12 +15,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using RssParser = NorraRia.Datas.Common.Services.RSS.Implementations.RssParser;
 using NorraRia.Datas.Common.Services.Utilities;
 using NorraRia.Datas.Common.Services.Interfaces.RSS;
 using NorraRia.Datas.Common.Services.RssApp;
 using NorraRia.Datas.Configuration;
-using NorraRia.Utilities;
 
 
 namespace NorraRia.Datas.Common.Services.DataHub.Implementations

@@ -649,7 +649,7 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
         /// Only the first five items are sampled, so a field appearing only in later items is not
         /// reported. Names are returned sorted and without duplicates.
         /// </summary>
-        private List<string> ExtractDetectedFields(List<Models.Shared.PreviewItem>? items)
+        private List<string> ExtractDetectedFields(List<TVTools.Plugins.Interfaces.Models.PreviewItem>? items)
         {
             if (items == null || !items.Any())
             {
