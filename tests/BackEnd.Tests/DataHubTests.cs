@@ -1,0 +1,115 @@
+using System.IO.Compression;
+using System.Net;
+using FenleVia.Controllers;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using NorraRia.Datas.Common.Security;
+using NorraRia.Datas.Common.Services.DataHub.Implementations;
+using NorraRia.Datas.Common.Services.DataHub.Interfaces;
+using NorraRia.Datas.Common.Services.Interfaces;
+using NorraRia.Datas.Configuration.Interfaces;
+using NorraRia.Datas.Databases.DataHub.Implementations;
+using NorraRia.Datas.Databases.Recordset.Interfaces;
+using NSubstitute;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    public class DataHubTests : IDisposable
+    {
+        private readonly string _mediasDir = Directory.CreateTempSubdirectory("datahub").FullName;
+
+        public void Dispose() => Directory.Delete(_mediasDir, true);
+
+        private static byte[] Zip(params (string Name, string Content)[] entries)
+        {
+            using var stream = new MemoryStream();
+            using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
+            {
+                foreach (var (name, content) in entries)
+                {
+                    using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+                    writer.Write(content);
+                }
+            }
+            return stream.ToArray();
+        }
+
+        [Fact]
+        public async Task CacheBundleZipsTheRecordSetCacheFolderWithRelativePaths()
+        {
+            var cacheDir = Path.Combine(_mediasDir, "misc", "cache", "rss", "42");
+            Directory.CreateDirectory(Path.Combine(cacheDir, "img"));
+            File.WriteAllText(Path.Combine(cacheDir, "recordset.json"), "[]");
+            File.WriteAllText(Path.Combine(cacheDir, "img", "a.png"), "png");
+            var config = Substitute.For<ITVToolsConfiguration>();
+            config.MediasDir.Returns(_mediasDir);
+            var controller = new DataHubController(Substitute.For<IDataHubProxyService>(), config, NullLogger<DataHubController>.Instance);
+
+            var file = Assert.IsType<FileStreamResult>(await controller.GetCacheBundle(42));
+            using var archive = new ZipArchive(file.FileStream);
+
+            Assert.Equal("application/zip", file.ContentType);
+            Assert.Equal(new[] { Path.Combine("img", "a.png"), "recordset.json" }, archive.Entries.Select(e => e.FullName).Order());
+            Assert.IsType<NotFoundObjectResult>(await controller.GetCacheBundle(43));
+        }
+
+        [Fact]
+        public async Task ClientCreatesOnCentralThenUnpacksTheBundleUnderTheLocalId()
+        {
+            var requests = new List<HttpRequestMessage>();
+            var handler = new CentralServer(requests, request => request.RequestUri!.AbsolutePath switch
+            {
+                "/FenleVia/api/data-hub/create-from-url" => new StringContent("""{"recordSetId":7,"bundleUrl":"/api/data-hub/cache-bundle/7","success":true}"""),
+                "/FenleVia/api/data-hub/cache-bundle/7" => new ByteArrayContent(Zip(
+                    ("recordset.json", """{"CacheUrl":"https://hub/medias/misc/cache/rss/7/a.png"}"""),
+                    ("../escape.txt", "outside"))),
+                _ => null
+            });
+            var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["DataHub:CentralServerUrl"] = "https://hub.example/FenleVia",
+                ["DataHub:ApiKey"] = "DATAHUB_key"
+            }).Build();
+            var factory = Substitute.For<IHttpClientFactory>();
+            factory.CreateClient("DataHubClient").Returns(new HttpClient(handler));
+            var config = Substitute.For<ITVToolsConfiguration>();
+            config.MediasDir.Returns(_mediasDir);
+            var client = new DataHubClientService(settings, config, NullLogger<DataHubClientService>.Instance, factory,
+                Substitute.For<IRecordsetCacheRepository>(), Substitute.For<IRecordSetAdministrationService>(),
+                new ApiKeyDecryptionService(NullLogger<ApiKeyDecryptionService>.Instance));
+
+            var result = await client.CreateRecordSetOnCentralAsync("https://www.instagram.com/acme/", 3);
+
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.Equal(7, result.Value!.RecordSetId);
+            var localDir = Path.Combine(_mediasDir, "misc", "cache", "rss", "3");
+            Assert.Contains("/rss/3/a.png", File.ReadAllText(Path.Combine(localDir, "recordset.json")));
+            Assert.False(File.Exists(Path.Combine(_mediasDir, "misc", "cache", "rss", "escape.txt")));
+            Assert.All(requests, r => Assert.Equal("DATAHUB_key", r.Headers.GetValues("X-DataHub-API-Key").Single()));
+        }
+
+        [Fact]
+        public void SourceHashIgnoresCaseSpacesAndTrailingSlashButNotThePath()
+        {
+            var hash = DataHubRepository.GenerateSourceHash("https://feeds.example/news");
+
+            Assert.Equal(64, hash.Length);
+            Assert.Equal(hash, DataHubRepository.GenerateSourceHash("  HTTPS://Feeds.Example/News/ "));
+            Assert.NotEqual(hash, DataHubRepository.GenerateSourceHash("https://feeds.example/news/2"));
+        }
+
+        private sealed class CentralServer(List<HttpRequestMessage> requests, Func<HttpRequestMessage, HttpContent?> answer) : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                requests.Add(request);
+                var content = answer(request);
+                return Task.FromResult(content == null
+                    ? new HttpResponseMessage(HttpStatusCode.NotFound)
+                    : new HttpResponseMessage(HttpStatusCode.OK) { Content = content });
+            }
+        }
+    }
+}
