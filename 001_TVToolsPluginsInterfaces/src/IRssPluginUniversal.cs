@@ -113,6 +113,18 @@ namespace TVTools.Plugins.Interfaces
         /// </summary>
         PrePersistence = 1 << 3,
         /// <summary>
+        /// Antes de la descarga del feed (redirección de la URL hacia otra fuente)
+        /// </summary>
+        PreDownload = 1 << 4,
+        /// <summary>
+        /// Filtrado de los items (moderación del contenido)
+        /// </summary>
+        Filtering = 1 << 5,
+        /// <summary>
+        /// Enriquecimiento de los items tras el procesamiento (contenido de las páginas enlazadas)
+        /// </summary>
+        EnrichmentPostProcessing = 1 << 6,
+        /// <summary>
         /// Todas las etapas
         /// </summary>
         All = PreProcessing | PostProcessing | PostTransformation | PrePersistence

@@ -516,7 +516,7 @@ namespace NorraRia.Datas.Common.Services.Plugins
                     {
                         TVTools.Plugins.Interfaces.LogLevel.Trace => Microsoft.Extensions.Logging.LogLevel.Trace,
                         TVTools.Plugins.Interfaces.LogLevel.Debug => Microsoft.Extensions.Logging.LogLevel.Debug,
-                        TVTools.Plugins.Interfaces.LogLevel.Info => Microsoft.Extensions.Logging.LogLevel.Information,
+                        TVTools.Plugins.Interfaces.LogLevel.Information => Microsoft.Extensions.Logging.LogLevel.Information,
                         TVTools.Plugins.Interfaces.LogLevel.Warning => Microsoft.Extensions.Logging.LogLevel.Warning,
                         TVTools.Plugins.Interfaces.LogLevel.Error => Microsoft.Extensions.Logging.LogLevel.Error,
                         TVTools.Plugins.Interfaces.LogLevel.Critical => Microsoft.Extensions.Logging.LogLevel.Critical,

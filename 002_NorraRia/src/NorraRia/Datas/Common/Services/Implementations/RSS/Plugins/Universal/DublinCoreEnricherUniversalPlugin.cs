@@ -19,7 +19,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
         public string Description => "Extrait et mappe les métadonnées Dublin Core depuis le XML RSS";
         public string Version => "1.0.0";
         public string Author => "TVTools Team";
-        public ProcessingStage SupportedStages => ProcessingStage.PreProcess;
+        public ProcessingStage SupportedStages => ProcessingStage.PreProcessing;
         public int Priority => 70;
         public string[] Tags => new[] { "metadata", "dublin-core" };
         public string? ConfigurationSchema => null;
@@ -81,7 +81,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
 
         public bool CanProcess(object? input, UniversalPluginContext context)
         {
-            if (!IsEnabled || context.CurrentStage != ProcessingStage.PreProcess)
+            if (!IsEnabled || context.CurrentStage != ProcessingStage.PreProcessing)
                 return false;
 
             if (string.IsNullOrEmpty(context.RawXml))
