@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using NorraRia.Datas.Common.Security.Xml;
 using NorraRia.Datas.Common.Services.Interfaces;
 using NorraRia.Models.RSS;
+using TVTools.Plugins.Interfaces;
 
 namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
 {
@@ -16,6 +17,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
         private readonly ISecureXmlParser _xmlParser;
         private readonly ILocalizationService _localizationService;
         private readonly ILogger<SecurityValidationStepV2> _logger;
+        private readonly IEnumerable<IRssUniversalPlugin> _plugins;
 
         public string StepName => "Security Validation";
         public int Order => 1;
@@ -25,8 +27,10 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
             ISecureDownloadService downloadService,
             ISecureXmlParser xmlParser,
             ILocalizationService localizationService,
-            ILogger<SecurityValidationStepV2> logger)
+            ILogger<SecurityValidationStepV2> logger,
+            IEnumerable<IRssUniversalPlugin> plugins)
         {
+            _plugins = plugins;
             _securityValidator = securityValidator;
             _downloadService = downloadService;
             _xmlParser = xmlParser;
@@ -48,7 +52,11 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
                     _localizationService.GetStringOrDefault("RSS.Pipeline.Security.InvalidUrl", "SECURITY: invalid URL: {0}"), validation.ErrorMessage);
             }
 
-            var download = await _downloadService.DownloadRssAsync(context.Request.Url);
+            // Un plugin PreProcessing (RSS.app) peut fournir lui-même le flux d'une page sociale
+            var provided = await RunPreProcessingPluginsAsync(context);
+            var download = provided != null
+                ? new DownloadResult { Success = true, Content = provided, ContentLength = provided.Length, Url = context.Request.Url, StatusCode = 200 }
+                : await _downloadService.DownloadRssAsync(context.Request.Url);
             context.Statistics.DownloadTimeMs = stopwatch.ElapsedMilliseconds;
             context.Statistics.DownloadTime = stopwatch.ElapsedMilliseconds;
             if (!download.Success)
@@ -87,6 +95,36 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
             context.LogStepEnd(nameof(SecurityValidationStepV2));
             _logger.LogInformation("[SecurityStep] Flux validé ({Length} caractères)", content.Length);
             return new StepResult { Success = true, Message = "Feed validated", ElapsedMilliseconds = stopwatch.ElapsedMilliseconds };
+        }
+
+        private async Task<string?> RunPreProcessingPluginsAsync(RssProcessingContext context)
+        {
+            var pluginContext = new UniversalPluginContext
+            {
+                FeedUrl = context.Request.Url,
+                RecordSetId = context.RecordSetId,
+                CurrentStage = ProcessingStage.PreProcessing
+            };
+            foreach (var plugin in _plugins
+                .Where(p => p.IsEnabled && (p.SupportedStages & ProcessingStage.PreProcessing) != 0)
+                .OrderByDescending(p => p.Priority))
+            {
+                try
+                {
+                    if (plugin.CanProcess(null!, pluginContext)
+                        && (await plugin.ProcessAsync(null!, pluginContext)).Success
+                        && !string.IsNullOrEmpty(pluginContext.ProcessedXml))
+                    {
+                        _logger.LogInformation("[SecurityStep] Flux fourni par le plugin {Plugin}", plugin.Name);
+                        return pluginContext.ProcessedXml;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "[SecurityStep] Plugin {Plugin} en erreur", plugin.Name);
+                }
+            }
+            return null;
         }
 
         private static StepResult Fail(RssProcessingContext context, Stopwatch stopwatch, string code, string format, string? detail)
