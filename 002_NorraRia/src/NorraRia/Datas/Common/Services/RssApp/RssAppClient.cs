@@ -25,16 +25,20 @@ namespace NorraRia.Datas.Common.Services.RssApp
 
         public RssAppClient(
             HttpClient httpClient,
+            IHttpClientFactory httpClientFactory,
             IOptions<RssAppSettings> settings,
             DistributedRssAppRateLimiter rateLimiter,
             IConfiguration configuration,
             ILogger<RssAppClient> logger)
         {
-            _httpClient = httpClient;
             _rateLimiter = rateLimiter;
             _logger = logger;
 
+            // Sans adresse dans les réglages ni dans le client reçu : le client nommé "RssAppClient"
             var rssAppSettings = settings.Value;
+            _httpClient = !string.IsNullOrEmpty(rssAppSettings.BaseUrl) || httpClient.BaseAddress != null
+                ? httpClient
+                : httpClientFactory.CreateClient("RssAppClient");
             if (!string.IsNullOrEmpty(rssAppSettings.BaseUrl))
             {
                 _httpClient.BaseAddress = new Uri(rssAppSettings.BaseUrl.TrimEnd('/') + "/");
@@ -53,19 +57,6 @@ namespace NorraRia.Datas.Common.Services.RssApp
             // Même règle que le client DataHub : un serveur non central avec une adresse centrale
             IsDataHubMode = !configuration.GetValue<bool>("DataHub:IsDataHubServer", false)
                 && !string.IsNullOrEmpty(configuration["DataHub:CentralServerUrl"]);
-        }
-
-        /// <summary>
-        /// Enregistrement sans client typé : le client nommé "RssAppClient"
-        /// </summary>
-        public RssAppClient(
-            IHttpClientFactory httpClientFactory,
-            IOptions<RssAppSettings> settings,
-            DistributedRssAppRateLimiter rateLimiter,
-            IConfiguration configuration,
-            ILogger<RssAppClient> logger)
-            : this(httpClientFactory.CreateClient("RssAppClient"), settings, rateLimiter, configuration, logger)
-        {
         }
 
         public bool RequiresRssApp(string url) => SocialMediaDetector.RequiresRssApp(url);
