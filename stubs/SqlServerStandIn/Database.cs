@@ -1,10 +1,12 @@
 // Part of the SQL Server stand-in: a stand-in for Microsoft SQL Server used on machines where it
 // does not run. This file holds one database: its SQLite file, shared by every client connection
 // behind one lock, the catalog of declared column types kept in the file, the T-SQL functions
-// that SQLite lacks, and the sys.* and INFORMATION_SCHEMA views.
+// that SQLite lacks (the xml type's methods among them), and the sys.* and INFORMATION_SCHEMA views.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using System.Xml.XPath;
 using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn;
@@ -241,6 +243,24 @@ static class Functions
             return start > hay.Length ? 0L : (long)(hay.IndexOf(Str(a[0])!, start, StringComparison.OrdinalIgnoreCase) + 1);
         });
         F(c, "tssplit", a => a[0] == null ? "[]" : System.Text.Json.JsonSerializer.Serialize(Str(a[0])!.Split(Str(a[1]) ?? ",")));
+        F(c, "xmlvalue", a => a[0] == null ? null : XPath(Str(a[0])!, Str(a[1])!).FirstOrDefault() switch
+        {
+            null => null, XElement e => e.Value, XDocument d => d.Root?.Value, XAttribute x => x.Value, XText x => x.Value, var v => SqlType.ToText(v),
+        });
+        F(c, "xmlnodes", a => System.Text.Json.JsonSerializer.Serialize(a[0] == null ? new List<string>()
+            : XPath(Str(a[0])!, Str(a[1])!).OfType<XElement>().Select(e => e.ToString(SaveOptions.DisableFormatting)).ToList()));
+        F(c, "xmlreplace", a =>
+        {
+            if (a[0] == null || a[2] == null) return a[0];
+            var doc = XDocument.Parse(Str(a[0])!, LoadOptions.PreserveWhitespace);
+            switch (XPath(doc, Str(a[1])!).FirstOrDefault())
+            {
+                case XElement e: e.Value = Str(a[2])!; break;
+                case XAttribute x: x.Value = Str(a[2])!; break;
+                case XText x: x.Value = Str(a[2])!; break;
+            }
+            return doc.ToString(SaveOptions.DisableFormatting);
+        });
         F(c, "replicate", a => a[0] == null || a[1] == null ? null : string.Concat(Enumerable.Repeat(Str(a[0]), (int)Math.Max(0, SqlType.ToLong(a[1]!)))));
         F(c, "dateadd", a => a[1] == null || a[2] == null ? null : SqlType.FormatDate(DateAdd(Str(a[0])!, SqlType.ToLong(a[1]!), SqlType.ParseDate(a[2])!.Value)));
         F(c, "datediff", a => a[1] == null || a[2] == null ? null : DateDiff(Str(a[0])!, SqlType.ParseDate(a[1])!.Value, SqlType.ParseDate(a[2])!.Value));
@@ -258,6 +278,12 @@ static class Functions
             return (q == "]" ? "[" : q) + Str(a[0])!.Replace(close, close + close) + close;
         });
     }
+
+    /// <summary>The nodes or value an XPath selects in an XML text (the xml type's value(), nodes() and modify()).</summary>
+    static IEnumerable<object> XPath(string xml, string path) => XPath(XDocument.Parse(xml, LoadOptions.PreserveWhitespace), path);
+
+    static IEnumerable<object> XPath(XDocument doc, string path) =>
+        doc.XPathEvaluate(path) switch { string v => new[] { v }, System.Collections.IEnumerable nodes => nodes.Cast<object>(), var v => new[] { v } };
 
     static readonly Dictionary<string, Regex> likeCache = new();
 

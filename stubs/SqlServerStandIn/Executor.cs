@@ -1,7 +1,8 @@
 // Part of the SQL Server stand-in: a stand-in for Microsoft SQL Server used on machines where it
 // does not run. This file runs a T-SQL batch statement by statement: queries and DML through the
-// translator, DDL against SQLite and the catalog, and the few control-flow statements a batch or a
-// simple procedure body uses (IF, WHILE, DECLARE, SET, EXEC, RETURN, transactions).
+// translator, DDL against SQLite and the catalog, and the statements a batch or a procedure body
+// uses (IF, WHILE, DECLARE, SET, EXEC, RETURN, transactions, table variables, #temp tables,
+// cursors, INSERT ... EXEC, MERGE).
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
@@ -18,6 +19,10 @@ sealed class Session
     public long RowCount;
     public bool NoCount;
     public int TranCount;
+    public int FetchStatus = -1;
+    /// <summary>#temp tables, and cursors by name (declared, then opened with their rows).</summary>
+    public readonly Dictionary<string, TableInfo> Temp = new(StringComparer.OrdinalIgnoreCase);
+    public readonly Dictionary<string, (SelectStatement Query, List<object?[]>? Rows, int Next)> Cursors = new(StringComparer.OrdinalIgnoreCase);
     long tranId;
     static long lastTranId;
     string Savepoint => $"tran_{Spid}";
@@ -68,6 +73,11 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
     Database Db => session.Db;
     public byte DoneToken = Tds.Done;
     string text = "";
+    /// <summary>The temporary tables of the running batch or procedure, dropped when it ends.</summary>
+    List<TableInfo> frame = new();
+    /// <summary>Under INSERT ... EXEC: where the result rows go instead of the client.</summary>
+    List<object?[]>? capture;
+    static int tableVariables;
 
     /// <summary>
     /// Parses a batch. SQL Server takes some keywords as names where ScriptDom does not (a column
@@ -131,8 +141,24 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
     {
         string saved = text;
         text = sql;
-        try { foreach (var b in Parse(sql).Batches) foreach (var st in b.Statements) Run(st, vars); }
+        try { InFrame(() => { foreach (var b in Parse(sql).Batches) foreach (var st in b.Statements) Run(st, vars); }); }
         finally { text = saved; }
+    }
+
+    void InFrame(Action run)
+    {
+        var outer = frame;
+        frame = new List<TableInfo>();
+        try { run(); }
+        finally
+        {
+            foreach (var t in frame)
+            {
+                Db.Exec($"DROP TABLE IF EXISTS temp.{Q(t.SqliteName)}");
+                if (session.Temp.GetValueOrDefault(t.Name) == t) session.Temp.Remove(t.Name);
+            }
+            frame = outer;
+        }
     }
 
     Translator T(Dictionary<string, Variable> vars) => new(Db, session, vars);
@@ -143,7 +169,29 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
         switch (st)
         {
             case SelectStatement s: Execute(T(vars).Select(s), vars); break;
+            case InsertStatement { InsertSpecification.InsertSource: ExecuteInsertSource x } s: InsertExec(s.InsertSpecification, x, vars); break;
             case InsertStatement s: Execute(T(vars).Insert(s), vars); break;
+            case MergeStatement s: Merge(s.MergeSpecification, vars); break;
+            case DeclareCursorStatement s: session.Cursors[s.Name.Value] = (s.CursorDefinition.Select, null, 0); break;
+            case OpenCursorStatement s: session.Cursors[Cursor(s.Cursor).Name] = (Cursor(s.Cursor).Query, Query(T(vars).Select(Cursor(s.Cursor).Query), vars), 0); break;
+            case FetchCursorStatement s:
+            {
+                var (name, query, rows, next) = Cursor(s.Cursor);
+                if (rows == null) throw new SqlError(16917, "Cursor is not open.");
+                if (s.FetchType is { Orientation: not (FetchOrientation.Next or FetchOrientation.None) } || s.IntoVariables.Count == 0)
+                    throw new SqlError(40000, "The SQL Server stand-in supports FETCH NEXT ... INTO only.");
+                session.FetchStatus = next < rows.Count ? 0 : -1;
+                if (next >= rows.Count) break;
+                for (int i = 0; i < s.IntoVariables.Count; i++)
+                {
+                    var v = vars.GetValueOrDefault(s.IntoVariables[i].Name.ToLowerInvariant()) ?? throw new SqlError(137, $"Must declare the scalar variable \"{s.IntoVariables[i].Name}\".");
+                    v.Value = Store(rows[next][i], v.Type);
+                }
+                session.Cursors[name] = (query, rows, next + 1);
+                break;
+            }
+            case CloseCursorStatement s: session.Cursors[Cursor(s.Cursor).Name] = (Cursor(s.Cursor).Query, null, 0); break;
+            case DeallocateCursorStatement s: session.Cursors.Remove(Cursor(s.Cursor).Name); break;
             case UpdateStatement s: Execute(T(vars).Update(s), vars); break;
             case DeleteStatement s: Execute(T(vars).Delete(s), vars); break;
             case IfStatement s:
@@ -222,6 +270,13 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
         }
     }
 
+    (string Name, SelectStatement Query, List<object?[]>? Rows, int Next) Cursor(CursorId id)
+    {
+        string name = id.Name.Value;
+        if (!session.Cursors.TryGetValue(name, out var c)) throw new SqlError(16916, $"A cursor with the name '{name}' does not exist.");
+        return (name, c.Query, c.Rows, c.Next);
+    }
+
     object? Eval(ScalarExpression e, Dictionary<string, Variable> vars)
     {
         var rows = Query(T(vars).Scalar(e), vars);
@@ -267,7 +322,20 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
     {
         long count;
         List<object?[]>? rows = null;
-        if (p.ReturnsRows)
+        if (p.RowByRow)
+        {
+            // Each row is read with the variables as the previous rows left them.
+            string sql = p.Sql;
+            for (count = 0; ; count++)
+            {
+                p.Sql = $"SELECT * FROM ({sql}) LIMIT 1 OFFSET {count}";
+                var row = Query(p, vars);
+                if (row.Count == 0) break;
+                for (int i = 0; i < p.Assignments!.Count; i++) vars[p.Assignments[i]].Value = Store(row[0][i], vars[p.Assignments[i]].Type);
+            }
+            p.Sql = sql;
+        }
+        else if (p.ReturnsRows)
         {
             rows = Query(p, vars);
             count = p.CurCmd == Tds.CmdSelect ? rows.Count : p.Affected;
@@ -280,10 +348,16 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
         session.RowCount = count;
         if (p.InsertTable is { } it && count > 0)
             session.Identity = it.HasIdentity ? (long)Db.Scalar("SELECT last_insert_rowid()")! : null;
-        if (p.Assignments != null)
+        if (p.RowByRow) { }
+        else if (p.Assignments != null)
         {
             if (rows!.Count > 0)
                 for (int i = 0; i < p.Assignments.Count; i++) vars[p.Assignments[i]].Value = Store(rows[^1][i], vars[p.Assignments[i]].Type);
+        }
+        else if (rows != null && capture != null && p.CurCmd == Tds.CmdSelect)
+        {
+            capture.AddRange(rows);
+            return;
         }
         else if (rows != null)
         {
@@ -313,6 +387,67 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
         }
     }
 
+    /// <summary>INSERT ... EXEC: the rows the procedure or batch selects become the VALUES of the INSERT.</summary>
+    void InsertExec(InsertSpecification spec, ExecuteInsertSource source, Dictionary<string, Variable> vars)
+    {
+        var rows = new List<object?[]>();
+        var outer = capture;
+        capture = rows;
+        try { RunExecute(source.Execute, vars); }
+        finally { capture = outer; }
+        if (rows.Count == 0)
+        {
+            session.RowCount = 0;
+            w.Done(DoneToken, session.NoCount ? (ushort)0 : Tds.Count, Tds.CmdInsert, 0);
+            return;
+        }
+        var insert = new InsertStatement { InsertSpecification = new InsertSpecification { Target = spec.Target } };
+        foreach (var c in spec.Columns) insert.InsertSpecification.Columns.Add(c);
+        var values = new ValuesInsertSource();
+        var all = new Dictionary<string, Variable>(vars);
+        for (int i = 0; i < rows.Count; i++)
+        {
+            var row = new RowValue();
+            for (int j = 0; j < rows[i].Length; j++)
+            {
+                all[$"@exec_{i}_{j}"] = new Variable(null, rows[i][j]);
+                row.ColumnValues.Add(new VariableReference { Name = $"@exec_{i}_{j}" });
+            }
+            values.RowValues.Add(row);
+        }
+        insert.InsertSpecification.InsertSource = values;
+        Execute(T(all).Insert(insert), all);
+    }
+
+    static string Script(TSqlFragment f)
+    {
+        new Sql170ScriptGenerator().GenerateScript(f, out string s);
+        return s;
+    }
+
+    /// <summary>MERGE as an upsert: the UPDATE (or DELETE) of the matched rows, then the INSERT of the source rows still unmatched.</summary>
+    void Merge(MergeSpecification m, Dictionary<string, Variable> vars)
+    {
+        if (m.Target is not NamedTableReference target) throw new SqlError(40000, "The SQL Server stand-in does not support this MERGE target.");
+        string table = Script(target.SchemaObject), alias = "[" + (m.TableAlias ?? target.Alias ?? target.SchemaObject.BaseIdentifier).Value.Replace("]", "]]") + "]";
+        string source = Script(m.TableReference), on = Script(m.SearchCondition);
+        var sql = new List<string>();
+        foreach (var a in m.ActionClauses.OrderBy(a => a.Action is InsertMergeAction))
+        {
+            if (a.SearchCondition != null || a.Condition == MergeCondition.NotMatchedBySource)
+                throw new SqlError(40000, "The SQL Server stand-in supports MERGE with WHEN MATCHED and WHEN NOT MATCHED only.");
+            sql.Add(a.Action switch
+            {
+                UpdateMergeAction u => $"UPDATE {alias} SET {string.Join(", ", u.SetClauses.Select(Script))} FROM {table} AS {alias} INNER JOIN {source} ON {on}",
+                DeleteMergeAction => $"DELETE {alias} FROM {table} AS {alias} INNER JOIN {source} ON {on}",
+                InsertMergeAction i => $"INSERT INTO {table} ({string.Join(", ", i.Columns.Select(Script))}) SELECT {string.Join(", ", ((ValuesInsertSource)i.Source).RowValues[0].ColumnValues.Select(Script))}"
+                    + $" FROM {source} WHERE NOT EXISTS (SELECT 1 FROM {table} AS {alias} WHERE {on})",
+                _ => throw new SqlError(40000, "The SQL Server stand-in does not support this MERGE action."),
+            });
+        }
+        Run(string.Join(";\n", sql), vars);
+    }
+
     /// <summary>Runs a stored procedure's body with its parameters; returns its RETURN value.</summary>
     public int CallProcedure(string name, List<(string? Name, object? Value)> args)
     {
@@ -336,7 +471,7 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
         text = o.Definition!;
         try
         {
-            foreach (var st in body.StatementList.Statements) Run(st, vars);
+            InFrame(() => { foreach (var st in body.StatementList.Statements) Run(st, vars); });
             return 0;
         }
         catch (ReturnSignal r) { return r.Value ?? 0; }
@@ -368,7 +503,10 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
     {
         switch (st)
         {
-            case CreateTableStatement s: CreateTable(s, vars); break;
+            case CreateTableStatement s: CreateTable(s.SchemaObjectName.BaseIdentifier.Value, s.Definition, vars); break;
+            case DeclareTableVariableStatement s:
+                vars[s.Body.VariableName.Value.ToLowerInvariant()] = new Variable(null) { Table = CreateTable(s.Body.VariableName.Value, s.Body.Definition, vars) };
+                break;
             case AlterTableAddTableElementStatement s:
             {
                 var t = Table(s.SchemaObjectName);
@@ -440,6 +578,11 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
                 foreach (var o in s.Objects)
                 {
                     string name = o.BaseIdentifier.Value;
+                    if (session.Temp.Remove(name, out var temp))
+                    {
+                        Db.Exec($"DROP TABLE temp.{Q(temp.SqliteName)}");
+                        continue;
+                    }
                     if (!Db.Tables.ContainsKey(name))
                     {
                         if (s.IsIfExists) continue;
@@ -492,15 +635,15 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
         col.DefaultName = d.ConstraintIdentifier?.Value ?? $"DF__{t.Name}__{col.Name}";
     }
 
-    void CreateTable(CreateTableStatement s, Dictionary<string, Variable> vars)
+    /// <summary>A table; a #temp table or a table variable (@name) is a temporary SQLite table that the running batch or procedure drops.</summary>
+    TableInfo CreateTable(string name, TableDefinition def, Dictionary<string, Variable> vars)
     {
-        string name = s.SchemaObjectName.BaseIdentifier.Value;
-        if (name.StartsWith('#')) throw new SqlError(40000, "The SQL Server stand-in does not support temporary tables.");
-        if (Db.Tables.ContainsKey(name)) throw new SqlError(2714, $"There is already an object named '{name}' in the database.");
-        var t = new TableInfo { Name = name, SqliteName = name };
+        bool temp = name[0] is '#' or '@';
+        if (temp ? session.Temp.ContainsKey(name) : Db.Tables.ContainsKey(name)) throw new SqlError(2714, $"There is already an object named '{name}' in the database.");
+        var t = new TableInfo { Name = name, SqliteName = name[0] == '@' ? $"{name}#{Interlocked.Increment(ref tableVariables)}" : name };
         var defs = new List<string>();
-        bool identity = s.Definition.ColumnDefinitions.Any(c => c.IdentityOptions != null);
-        foreach (var cd in s.Definition.ColumnDefinitions)
+        bool identity = def.ColumnDefinitions.Any(c => c.IdentityOptions != null);
+        foreach (var cd in def.ColumnDefinitions)
         {
             var col = Column(cd, t, vars);
             t.Columns.Add(col);
@@ -511,20 +654,27 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
                 : $"{Q(col.Name)} {col.Type.Affinity}" + (col.Nullable ? "" : " NOT NULL")
                   + (keys.Any(k => k.IsPrimaryKey) && !identity ? " PRIMARY KEY" : keys.Count > 0 ? " UNIQUE" : ""));
         }
-        foreach (var u in s.Definition.TableConstraints.OfType<UniqueConstraintDefinition>())
+        foreach (var u in def.TableConstraints.OfType<UniqueConstraintDefinition>())
         {
             var cols = u.Columns.Select(c => c.Column.MultiPartIdentifier.Identifiers[^1].Value).ToList();
             if (u.IsPrimaryKey && identity && cols.Count == 1 && t.Find(cols[0])?.Identity == true) continue;
             if (u.IsPrimaryKey) foreach (var c in cols) if (t.Find(c) is { } pc) pc.Nullable = false;
             defs.Add($"{(u.IsPrimaryKey && !identity ? "PRIMARY KEY" : "UNIQUE")} ({string.Join(", ", cols.Select(Q))})");
         }
-        Db.Exec($"CREATE TABLE {Q(name)} ({string.Join(", ", defs)})");
+        Db.Exec($"CREATE {(temp ? "TEMP " : "")}TABLE {Q(t.SqliteName)} ({string.Join(", ", defs)})");
+        if (temp)
+        {
+            frame.Add(t);
+            if (name[0] == '#') session.Temp[name] = t;
+            return t;
+        }
         Db.Tables[name] = t;
-        TableConstraints(t, s.Definition.TableConstraints, vars, create: true);
-        foreach (var cd in s.Definition.ColumnDefinitions)
+        TableConstraints(t, def.TableConstraints, vars, create: true);
+        foreach (var cd in def.ColumnDefinitions)
             foreach (var fk in cd.Constraints.OfType<ForeignKeyConstraintDefinition>())
                 Db.SetObject(fk.ConstraintIdentifier?.Value ?? $"FK__{name}__{cd.ColumnIdentifier.Value}", "F", name, fk.ReferenceTableName.BaseIdentifier.Value);
         Db.SaveTable(t);
+        return t;
     }
 
     /// <summary>DEFAULT ... FOR and FOREIGN KEY go to the catalog; PRIMARY KEY and UNIQUE added later become unique indexes.</summary>

@@ -27,6 +27,15 @@ sealed class Variable(SqlType? type, object? value = null)
 {
     public SqlType? Type = type;
     public object? Value = value;
+    /// <summary>A table variable: its table, a temporary one in SQLite.</summary>
+    public TableInfo? Table;
+}
+
+/// <summary>The variables an expression reads.</summary>
+sealed class VariableNames : TSqlFragmentVisitor
+{
+    public readonly HashSet<string> Names = new(StringComparer.OrdinalIgnoreCase);
+    public override void Visit(VariableReference node) => Names.Add(node.Name);
 }
 
 /// <summary>A translated statement, ready to run on SQLite.</summary>
@@ -40,6 +49,8 @@ sealed class Plan
     public long Affected;
     /// <summary>For SELECT @v = ...: the variables given the values of the last row.</summary>
     public List<string>? Assignments;
+    /// <summary>SELECT @s = @s + x ...: the assignments read the variables they set, so they run row by row.</summary>
+    public bool RowByRow;
     public HashSet<string> Used = new();
 }
 
@@ -48,6 +59,7 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
     readonly HashSet<string> used = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, List<Col>> ctes = new(StringComparer.OrdinalIgnoreCase);
     List<string>? assignments;
+    bool rowByRow;
 
     public static string Q(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
     static string Lit(string s) => "'" + s.Replace("'", "''") + "'";
@@ -66,7 +78,7 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
         string with = Ctes(st.WithCtesAndXmlNamespaces);
         assignments = null;
         string sql = Query(st.QueryExpression, null, out var cols);
-        var p = new Plan { Sql = with + sql, Columns = cols, ReturnsRows = true, Assignments = assignments };
+        var p = new Plan { Sql = with + sql, Columns = cols, ReturnsRows = true, Assignments = assignments, RowByRow = rowByRow };
         return Done(p);
     }
 
@@ -139,6 +151,12 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
         var sets = new List<string>();
         foreach (var sc in spec.SetClauses)
         {
+            if (sc is FunctionCallSetClause { MutatorFunction: { CallTarget: MultiPartIdentifierCallTarget xt } mf } && mf.FunctionName.Value.Equals("modify", StringComparison.OrdinalIgnoreCase))
+            {
+                var xcol = table.Find(Last(xt.MultiPartIdentifier)) ?? throw InvalidColumn(Last(xt.MultiPartIdentifier));
+                sets.Add($"{Q(xcol.Name)} = {XmlModify(Q(xcol.Name), mf.Parameters[0])}");
+                continue;
+            }
             if (sc is not AssignmentSetClause a || a.Column == null) throw Unsupported("assigning a variable in UPDATE");
             var col = table.Find(Last(a.Column.MultiPartIdentifier)) ?? throw InvalidColumn(Last(a.Column.MultiPartIdentifier));
             SqlType? tv = col.Type;
@@ -183,7 +201,7 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
             string self = Q(table.SqliteName) + (alias != null ? " AS " + Q(alias) : "");
             string limit = spec.TopRowFilter != null ? " LIMIT " + Expr(spec.TopRowFilter.Expression, null, out _) : "";
             string rows = from.Length > 0 ? $"{self}, {from[6..]}" : self;
-            where = $" WHERE rowid IN (SELECT {Q(alias ?? table.Name)}.rowid FROM {rows}{where}{limit})";
+            where = $" WHERE rowid IN (SELECT {Q(alias ?? table.SqliteName)}.rowid FROM {rows}{where}{limit})";
         }
         p.Sql = with + $"DELETE FROM {Q(table.SqliteName)}{where}" + Returning(spec.OutputClause, table, p);
         return Done(p);
@@ -195,14 +213,13 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
     /// </summary>
     (TableInfo Table, string? Alias, string From) DmlTarget(TableReference target, FromClause? fromClause, Scope scope, List<BooleanExpression> conds)
     {
-        if (target is not NamedTableReference named) throw Unsupported("this UPDATE or DELETE target");
-        string targetName = named.SchemaObject.BaseIdentifier.Value;
+        string? targetName = (target as NamedTableReference)?.SchemaObject.BaseIdentifier.Value;
         var refs = new List<TableReference>();
         if (fromClause != null) foreach (var r in fromClause.TableReferences) Flatten(r, refs, conds);
         var inFrom = refs.OfType<NamedTableReference>().FirstOrDefault(r => (r.Alias?.Value ?? r.SchemaObject.BaseIdentifier.Value).Equals(targetName, StringComparison.OrdinalIgnoreCase));
-        if (inFrom != null) { refs.Remove(inFrom); named = inFrom; }
-        var table = UserTable(named);
-        string? alias = named.Alias?.Value;
+        if (inFrom != null) { refs.Remove(inFrom); target = inFrom; }
+        var table = UserTable(target);
+        string? alias = (target as TableReferenceWithAlias)?.Alias?.Value;
         scope.Sources.Add(new Source(alias ?? table.Name, Columns(table), table));
         string from = refs.Count > 0 ? " FROM " + string.Join(", ", refs.Select(r => Table(r, scope))) : "";
         return (table, alias, from);
@@ -274,7 +291,8 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
 
     TableInfo UserTable(TableReference r)
     {
-        if (r is not NamedTableReference n) throw Unsupported("table variables and derived tables as a target");
+        if (r is VariableTableReference v) return TableVariable(v.Variable);
+        if (r is not NamedTableReference n) throw Unsupported("derived tables as a target");
         var t = FindTable(n.SchemaObject);
         return t != null && t.SqliteName == t.Name ? t : throw InvalidObject(n.SchemaObject.BaseIdentifier.Value);
     }
@@ -282,10 +300,13 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
     TableInfo? FindTable(SchemaObjectName n)
     {
         string name = n.BaseIdentifier.Value;
-        if (name.StartsWith('#')) throw Unsupported("temporary tables");
+        if (name.StartsWith('#')) return session.Temp.GetValueOrDefault(name);
         string? schema = n.SchemaIdentifier?.Value;
         return schema != null && !schema.Equals("dbo", StringComparison.OrdinalIgnoreCase) ? db.FindTable(schema + "." + name) : db.Tables.GetValueOrDefault(name);
     }
+
+    TableInfo TableVariable(VariableReference v) =>
+        vars.GetValueOrDefault(v.Name.ToLowerInvariant())?.Table ?? throw new SqlError(1087, $"Must declare the table variable \"{v.Name}\".");
 
     public static SqlError InvalidObject(string name) => new(208, $"Invalid object name '{name}'.");
     static SqlError InvalidColumn(string name) => new(207, $"Invalid column name '{name}'.");
@@ -386,6 +407,9 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
                     parts.Add(ve);
                     cols.Add(new Col("", vt));
                     (assignments ??= new()).Add(var);
+                    var reads = new VariableNames();
+                    sv.Expression.Accept(reads);
+                    rowByRow |= qs.SelectElements.OfType<SelectSetVariable>().Any(x => reads.Names.Contains(x.Variable.Name));
                     break;
             }
         }
@@ -416,6 +440,19 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
                 string exposed = alias ?? name;
                 scope.Sources.Add(new Source(exposed, Columns(t), t));
                 return Q(t.SqliteName) + (exposed != t.SqliteName ? " AS " + Q(exposed) : "");
+            }
+            case VariableTableReference v:
+            {
+                var t = TableVariable(v.Variable);
+                string exposed = v.Alias?.Value ?? t.Name;
+                scope.Sources.Add(new Source(exposed, Columns(t), t));
+                return Q(t.SqliteName) + " AS " + Q(exposed);
+            }
+            case VariableMethodCallTableReference m when m.MethodName.Value.Equals("nodes", StringComparison.OrdinalIgnoreCase):
+            {
+                string column = m.Columns.Count > 0 ? m.Columns[0].Value : "c";
+                scope.Sources.Add(new Source(m.Alias.Value, new List<Col> { new(column, new SqlType(TypeKind.Xml, -1)) }));
+                return $"(SELECT value AS {Q(column)} FROM json_each(xmlnodes({Variable(m.Variable.Name, out _)}, {Expr(m.Parameters[0], scope.Parent, out _)}))) AS {Q(m.Alias.Value)}";
             }
             case QualifiedJoin j:
             {
@@ -541,6 +578,7 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
                     case "@@IDENTITY": return Identity(out t);
                     case "@@ROWCOUNT": t = SqlType.Int; return session.RowCount.ToString(CultureInfo.InvariantCulture);
                     case "@@TRANCOUNT": t = SqlType.Int; return session.TranCount.ToString(CultureInfo.InvariantCulture);
+                    case "@@FETCH_STATUS": t = SqlType.Int; return session.FetchStatus.ToString(CultureInfo.InvariantCulture);
                     case "@@SPID": t = new SqlType(TypeKind.SmallInt); return session.Spid.ToString(CultureInfo.InvariantCulture);
                     case "@@ERROR": t = SqlType.Int; return "0";
                     case "@@VERSION": t = SqlType.NVarChar(300); return Lit("Microsoft SQL Server 2022 (SQL Server stand-in over SQLite)");
@@ -644,9 +682,12 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
     string Cast(DataTypeReference dt, ScalarExpression x, Scope? s, out SqlType? t)
     {
         string a = Expr(x, s, out var from);
-        var to = SqlType.FromDataType(dt);
-        t = to;
-        bool sized = dt is SqlDataTypeReference { Parameters.Count: > 0 };
+        t = SqlType.FromDataType(dt);
+        return Cast(a, from, t, dt is SqlDataTypeReference { Parameters.Count: > 0 });
+    }
+
+    static string Cast(string a, SqlType? from, SqlType to, bool sized)
+    {
         return to.Kind switch
         {
             TypeKind.Bit => $"tsbit({a})",
@@ -695,7 +736,7 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
     {
         t = null;
         string name = f.FunctionName.Value.ToUpperInvariant();
-        if (f.CallTarget != null) throw Unsupported($"the method call .{f.FunctionName.Value}()");
+        if (f.CallTarget != null) return XmlValue(f, s, out t);
         var ps = f.Parameters;
         var types = new SqlType?[ps.Count];
         string A(int i) => Expr(ps[i], s, out types[i]);
@@ -764,6 +805,32 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
             sql += $" OVER ({string.Join(" ", over)})";
         }
         return sql;
+    }
+
+    // ---- XML methods: value() and modify() on a column or variable, nodes() in FROM ----
+
+    string XmlValue(FunctionCall f, Scope? s, out SqlType? t)
+    {
+        if (!f.FunctionName.Value.Equals("value", StringComparison.OrdinalIgnoreCase) || f.Parameters.Count != 2 || f.Parameters[1] is not StringLiteral type)
+            throw Unsupported($"the method call .{f.FunctionName.Value}()");
+        string target = f.CallTarget switch
+        {
+            MultiPartIdentifierCallTarget m => Expr(new ColumnReferenceExpression { MultiPartIdentifier = m.MultiPartIdentifier }, s, out _),
+            ExpressionCallTarget e => Expr(e.Expression, s, out _),
+            _ => throw Unsupported("this method call"),
+        };
+        var dt = new TSql170Parser(true).ParseScalarDataType(new StringReader(type.Value), out _) ?? throw new SqlError(9500, $"The data type '{type.Value}' used in the VALUE method is invalid.");
+        t = SqlType.FromDataType(dt);
+        return Cast($"xmlvalue({target}, {Expr(f.Parameters[0], s, out _)})", SqlType.NVarCharMax, t, dt is SqlDataTypeReference { Parameters.Count: > 0 });
+    }
+
+    /// <summary>XML DML as the project writes it: replace value of (path)[1] with sql:variable("@v") or a "literal".</summary>
+    string XmlModify(string column, ScalarExpression dml)
+    {
+        var m = Regex.Match(dml is StringLiteral l ? l.Value : "", @"^\s*replace\s+value\s+of\s+(.+?)\s+with\s+(?:sql:variable\(""([^""]+)""\)|""([^""]*)"")\s*$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+        if (!m.Success) throw Unsupported("this XML DML in modify()");
+        string value = m.Groups[2].Success ? Variable(m.Groups[2].Value, out _) : Lit(m.Groups[3].Value);
+        return $"xmlreplace({column}, {Lit(m.Groups[1].Value)}, {value})";
     }
 
     // ---- predicates ----
