@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using NorraRia.Datas.Databases.Scheduling.Models;
 
 namespace NorraRia.Datas.Common.Services.Scheduling;
 

@@ -1,8 +1,5 @@
 using PuppeteerSharp;
 using NorraRia.Datas.Databases.Scheduling.Interfaces;
-using NorraRia.Helpers;
-using NorraRia.Services.Logging.Interfaces;
-using NorraRia.Utilities;
 using QuaviZo.sources;
 
 namespace NorraRia.Datas.Databases.Scheduling.Interfaces

@@ -5,11 +5,7 @@ using NorraRia.Models;
 using NorraRia.Models.RSS;
 using NorraRia.Models.Recordset;
 using NorraRia.Models.Scheduling;
-using NorraRia.Models.Scheduling.Interfaces;
-using NorraRia.RSS;
 using System.Collections.Generic;
-using NorraRia.Logging;
-using NorraRia.Tools.EnumUtils;
 
 namespace NorraRia.Datas.Common.Services.Scheduling.Tasks
 {
