@@ -168,7 +168,7 @@ public class PlaylistController : GenericMediaController
                 var stateDto = new DeviceStateDto
                 {
                     DeviceId = device.Id,
-                    DeviceType = device.Extra?.DeviceType ?? 0,
+                    DeviceType = deviceState?.Extra?.DeviceType ?? 0,
                     DeviceName = device.Name,
                     LastUpdateTime = deviceState?.LastUpdateTime,
                     SecondsSinceLastUpdate = 0,
