@@ -55,10 +55,8 @@ using NorraRia.Datas.Common.Services.Interfaces.RecordSet;
 using NorraRia.Datas.Common.Services.Interfaces.RSS;
 using NorraRia.Datas.Common.Services.Interfaces.RSS.Plugins;
 using NorraRia.Datas.Common.Services.Plugins;
-using NorraRia.Datas.Common.Services.RecordSet;
 using NorraRia.Datas.Common.Services.RssApp;
-using NorraRia.Datas.Common.Services.RSS;
-using NorraRia.Datas.Common.Services.RSS.Models;
+using NorraRia.Datas.Common.Services.Scheduling;
 using NorraRia.Datas.Common.Services.Scheduling.Tasks;
 using NorraRia.Datas.Common.Services.Shared;
 using NorraRia.Datas.Common.Services.Shared.RecordSet;
@@ -300,7 +298,8 @@ internal class Program
         }
         
         // Enregistrement du service de chiffrement/déchiffrement simple
-        builder.Services.AddSingleton<ICryptoService, DefaultCryptoService>();
+        builder.Services.AddSingleton<ICryptoService>(provider =>
+            new DefaultCryptoService(provider.GetRequiredService<ILogger<DefaultCryptoService>>(), b64_key_value));
         
         // Enregistrement du cache en mémoire optimisé pour les fichiers RecordSet volumineux
         builder.Services.AddSingleton<ICacheService, CacheService>();
@@ -325,6 +324,14 @@ internal class Program
         builder.Services.AddScoped<IScheduleLevelsService, ScheduleLevelsService>();
         builder.Services.AddScoped<ISchedulingServices, SchedulingServices>();
         builder.Services.AddScoped<IScheduledTaskRepository, ScheduledTaskRepository>();
+
+        // Runner of the ScheduledTasks rows: it polls them, takes their TaskLocks and runs each task
+        builder.Services.AddSingleton<IBackgroundTaskQueue, BackgroundTaskQueue>();
+        builder.Services.AddSingleton<IDistributedTaskLock, DistributedTaskLock>();
+        builder.Services.AddSingleton<ITaskHeartbeatFactory, TaskHeartbeatFactory>();
+        builder.Services.AddSingleton<TaskSchedulerService>();
+        builder.Services.AddSingleton<ITaskSchedulerService>(provider => provider.GetRequiredService<TaskSchedulerService>());
+        builder.Services.AddHostedService(provider => provider.GetRequiredService<TaskSchedulerService>());
 
         // Média database repositories
         builder.Services.AddScoped<IMediaItemRepository, MediaItemRepository>();
@@ -682,6 +689,9 @@ internal class Program
         // ============================================================
         // INTEGRATED PLUGIN SYSTEM - CRITICAL FOR EXTERNAL PLUGINS
         // ============================================================
+
+        // Fichiers des plugins, que UnifiedPluginManager leur passe
+        builder.Services.AddSingleton<IPluginFileService, NorraRia.Datas.Common.Services.Plugins.PluginFileService>();
 
         // Register PluginFileExchangeService first (required dependency)
         builder.Services.AddSingleton<NorraRia.Datas.Common.Services.Plugins.PluginFileExchangeService>(provider =>

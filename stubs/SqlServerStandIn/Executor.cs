@@ -22,7 +22,7 @@ sealed class Session
     public int FetchStatus = -1;
     /// <summary>#temp tables, and cursors by name (declared, then opened with their rows).</summary>
     public readonly Dictionary<string, TableInfo> Temp = new(StringComparer.OrdinalIgnoreCase);
-    public readonly Dictionary<string, (SelectStatement Query, List<object?[]>? Rows, int Next)> Cursors = new(StringComparer.OrdinalIgnoreCase);
+    public readonly Dictionary<string, Cursor> Cursors = new(StringComparer.OrdinalIgnoreCase);
     long tranId;
     static long lastTranId;
     string Savepoint => $"tran_{Spid}";
@@ -62,6 +62,14 @@ sealed class Session
         try { Db.Exec(sql); }
         catch (SqliteException e) when (e.Message.Contains("no such savepoint")) { }
     }
+}
+
+/// <summary>A cursor: its query, and once open a snapshot of its rows and the next one to fetch.</summary>
+sealed class Cursor(SelectStatement query)
+{
+    public readonly SelectStatement Query = query;
+    public List<object?[]>? Rows;
+    public int Next;
 }
 
 sealed class ReturnSignal(int? value) : Exception { public int? Value { get; } = value; }
@@ -172,26 +180,26 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
             case InsertStatement { InsertSpecification.InsertSource: ExecuteInsertSource x } s: InsertExec(s.InsertSpecification, x, vars); break;
             case InsertStatement s: Execute(T(vars).Insert(s), vars); break;
             case MergeStatement s: Merge(s.MergeSpecification, vars); break;
-            case DeclareCursorStatement s: session.Cursors[s.Name.Value] = (s.CursorDefinition.Select, null, 0); break;
-            case OpenCursorStatement s: session.Cursors[Cursor(s.Cursor).Name] = (Cursor(s.Cursor).Query, Query(T(vars).Select(Cursor(s.Cursor).Query), vars), 0); break;
+            case DeclareCursorStatement s: session.Cursors[s.Name.Value] = new Cursor(s.CursorDefinition.Select); break;
+            case OpenCursorStatement s: { var c = Cursor(s.Cursor); c.Rows = Query(T(vars).Select(c.Query), vars); c.Next = 0; break; }
             case FetchCursorStatement s:
             {
-                var (name, query, rows, next) = Cursor(s.Cursor);
-                if (rows == null) throw new SqlError(16917, "Cursor is not open.");
+                var c = Cursor(s.Cursor);
+                if (c.Rows == null) throw new SqlError(16917, "Cursor is not open.");
                 if (s.FetchType is { Orientation: not (FetchOrientation.Next or FetchOrientation.None) } || s.IntoVariables.Count == 0)
                     throw new SqlError(40000, "The SQL Server stand-in supports FETCH NEXT ... INTO only.");
-                session.FetchStatus = next < rows.Count ? 0 : -1;
-                if (next >= rows.Count) break;
+                session.FetchStatus = c.Next < c.Rows.Count ? 0 : -1;
+                if (session.FetchStatus < 0) break;
+                var row = c.Rows[c.Next++];
                 for (int i = 0; i < s.IntoVariables.Count; i++)
                 {
                     var v = vars.GetValueOrDefault(s.IntoVariables[i].Name.ToLowerInvariant()) ?? throw new SqlError(137, $"Must declare the scalar variable \"{s.IntoVariables[i].Name}\".");
-                    v.Value = Store(rows[next][i], v.Type);
+                    v.Value = Store(row[i], v.Type);
                 }
-                session.Cursors[name] = (query, rows, next + 1);
                 break;
             }
-            case CloseCursorStatement s: session.Cursors[Cursor(s.Cursor).Name] = (Cursor(s.Cursor).Query, null, 0); break;
-            case DeallocateCursorStatement s: session.Cursors.Remove(Cursor(s.Cursor).Name); break;
+            case CloseCursorStatement s: Cursor(s.Cursor).Rows = null; break;
+            case DeallocateCursorStatement s: Cursor(s.Cursor); session.Cursors.Remove(s.Cursor.Name.Value); break;
             case UpdateStatement s: Execute(T(vars).Update(s), vars); break;
             case DeleteStatement s: Execute(T(vars).Delete(s), vars); break;
             case IfStatement s:
@@ -270,12 +278,7 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
         }
     }
 
-    (string Name, SelectStatement Query, List<object?[]>? Rows, int Next) Cursor(CursorId id)
-    {
-        string name = id.Name.Value;
-        if (!session.Cursors.TryGetValue(name, out var c)) throw new SqlError(16916, $"A cursor with the name '{name}' does not exist.");
-        return (name, c.Query, c.Rows, c.Next);
-    }
+    Cursor Cursor(CursorId id) => session.Cursors.GetValueOrDefault(id.Name.Value) ?? throw new SqlError(16916, $"A cursor with the name '{id.Name.Value}' does not exist.");
 
     object? Eval(ScalarExpression e, Dictionary<string, Variable> vars)
     {
@@ -348,10 +351,9 @@ sealed class Executor(Session session, TdsWriter w, string server, CancellationT
         session.RowCount = count;
         if (p.InsertTable is { } it && count > 0)
             session.Identity = it.HasIdentity ? (long)Db.Scalar("SELECT last_insert_rowid()")! : null;
-        if (p.RowByRow) { }
-        else if (p.Assignments != null)
+        if (p.Assignments != null)
         {
-            if (rows!.Count > 0)
+            if (!p.RowByRow && rows!.Count > 0)
                 for (int i = 0; i < p.Assignments.Count; i++) vars[p.Assignments[i]].Value = Store(rows[^1][i], vars[p.Assignments[i]].Type);
         }
         else if (rows != null && capture != null && p.CurCmd == Tds.CmdSelect)

@@ -220,7 +220,7 @@ sealed class Translator(Database db, Session session, Dictionary<string, Variabl
         if (inFrom != null) { refs.Remove(inFrom); target = inFrom; }
         var table = UserTable(target);
         string? alias = (target as TableReferenceWithAlias)?.Alias?.Value;
-        scope.Sources.Add(new Source(alias ?? table.Name, Columns(table), table));
+        scope.Sources.Add(new Source(alias ?? table.SqliteName, Columns(table), table));
         string from = refs.Count > 0 ? " FROM " + string.Join(", ", refs.Select(r => Table(r, scope))) : "";
         return (table, alias, from);
     }

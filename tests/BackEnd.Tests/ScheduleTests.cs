@@ -92,12 +92,13 @@ namespace BackEnd.Tests
             repository.LogExecutionAsync(Arg.Any<TaskExecution>()).Returns(ci => { var e = ci.Arg<TaskExecution>(); e.Id = 9; return e; });
             var enrichment = Substitute.For<IDeviceEnrichmentService>();
             enrichment.EnrichAllDevicesAsync().Returns(new DeviceEnrichmentResult { Success = true, TotalDevicesProcessed = 3 });
-            var services = new ServiceCollection().AddLogging().AddSingleton(repository).AddSingleton(enrichment).BuildServiceProvider();
             var taskLock = Substitute.For<IDistributedTaskLock>();
             taskLock.TryAcquireAsync(5, Arg.Any<string>(), Arg.Any<TimeSpan>()).Returns(true);
             var heartbeats = Substitute.For<ITaskHeartbeatFactory>();
+            var services = new ServiceCollection().AddLogging().AddSingleton(repository).AddSingleton(enrichment)
+                .AddSingleton(taskLock).AddSingleton(heartbeats).BuildServiceProvider();
             var scheduler = new TaskSchedulerService(services.GetRequiredService<IServiceScopeFactory>(),
-                new BackgroundTaskQueue(NullLogger<BackgroundTaskQueue>.Instance), taskLock, heartbeats, NullLogger<TaskSchedulerService>.Instance);
+                new BackgroundTaskQueue(NullLogger<BackgroundTaskQueue>.Instance), NullLogger<TaskSchedulerService>.Instance);
             var before = DateTime.UtcNow;
 
             await scheduler.RunTaskAsync(5, CancellationToken.None);

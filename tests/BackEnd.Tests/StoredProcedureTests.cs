@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraRia.Datas.Configuration.Implementations;
 using NorraRia.Datas.Databases.Medias.Implementations;
+using NorraRia.Datas.Databases.Scheduling.Implementations;
 using NorraRia.Datas.Databases.Users.Implementations;
 using Xunit;
 
@@ -38,9 +39,10 @@ namespace BackEnd.Tests
             using var db = new SqlDatabase();
             Assert.Null(await Structure(db, NullLogger<UpdateDatabaseStructure>.Instance).UpdateDatabaseDefinitionSQLAsync());
             // The root of the medias is found by its title; the migration leaves its name empty.
-            int root = AddMediaItem(db, 0, "", "Medias", 1);
-            int folder = AddMediaItem(db, root, "Films", "Films", 1);
-            int clip = AddMediaItem(db, folder, "clip.mp4", "Clip", 0);
+            const string insert = "INSERT INTO MediaItems (type, level, name, title, dirType, company_ID) VALUES (1, @p0, @p1, @p2, @p3, 1)";
+            int root = Add(db, insert, 0, "", "Medias", 1);
+            int folder = Add(db, insert, root, "Films", "Films", 1);
+            int clip = Add(db, insert, folder, "clip.mp4", "Clip", 0);
             var media = new MediaItemRepository(db.Configuration, NullLogger<MediaItemRepository>.Instance, new LogsRepository(db.Configuration, NullLogger<LogsRepository>.Instance));
 
             Assert.Equal(@"Films\clip.mp4", await media.GetMediaFullPathSQLAsync(clip));
@@ -49,15 +51,30 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { root, folder, clip }, (await media.GetMediaItemsHierarchyAsync(1, root)).Select(m => m.compteur));
         }
 
-        private static int AddMediaItem(SqlDatabase db, int level, string name, string title, int dirType)
+        [Fact]
+        public async Task TheLevelsUnderAScheduleLevelComeParentsFirstAndAFullNameLeadsBackToItsLevel()
+        {
+            using var db = new SqlDatabase();
+            Assert.Null(await Structure(db, NullLogger<UpdateDatabaseStructure>.Instance).UpdateDatabaseDefinitionSQLAsync());
+            const string insert = "INSERT INTO ScheduleLevels (level, name, company_ID) VALUES (@p0, @p1, @p2)";
+            int master = Add(db, insert, 0, "Master Level", 1);
+            int paris = Add(db, insert, master, "Paris", 1);
+            int hall = Add(db, insert, paris, "Hall", 1);
+            Add(db, insert, master, "Lyon", 2);
+            var levels = new ScheduleLevelRepository(db.Configuration, NullLogger<ScheduleLevelRepository>.Instance, new LogsRepository(db.Configuration, NullLogger<LogsRepository>.Instance));
+
+            Assert.Equal(new[] { master, paris, hall }, (await levels.GetScheduleLevelsHierarchyAsync(1, master, null)).Select(l => l.compteur));
+            Assert.Equal(@"Paris\Hall", await levels.GetFullScheduleLevelNameAsync(hall));
+            Assert.Equal(hall, await levels.GetScheduleLevelIdFromPathAsync(@"Paris\Hall", 1));
+        }
+
+        /// <summary>Runs an INSERT with the values as @p0, @p1, ... and returns the new row's identity.</summary>
+        private static int Add(SqlDatabase db, string insert, params object[] values)
         {
             using var connection = new SqlConnection(db.Configuration.ConnectionString);
             connection.Open();
-            using var command = new SqlCommand("INSERT INTO MediaItems (type, level, name, title, dirType, company_ID) VALUES (1, @level, @name, @title, @dirType, 1); SELECT SCOPE_IDENTITY();", connection);
-            command.Parameters.AddWithValue("@level", level);
-            command.Parameters.AddWithValue("@name", name);
-            command.Parameters.AddWithValue("@title", title);
-            command.Parameters.AddWithValue("@dirType", dirType);
+            using var command = new SqlCommand(insert + "; SELECT SCOPE_IDENTITY();", connection);
+            for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
             return Convert.ToInt32(command.ExecuteScalar());
         }
 

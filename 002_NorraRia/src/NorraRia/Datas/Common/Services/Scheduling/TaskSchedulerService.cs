@@ -23,8 +23,6 @@ public class TaskSchedulerService : BackgroundService, ITaskSchedulerService
 
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly IBackgroundTaskQueue _queue;
-    private readonly IDistributedTaskLock _taskLock;
-    private readonly ITaskHeartbeatFactory _heartbeatFactory;
     private readonly ILogger<TaskSchedulerService> _logger;
     private readonly string _instanceId = $"{Environment.MachineName}:{Environment.ProcessId}";
 
@@ -36,14 +34,10 @@ public class TaskSchedulerService : BackgroundService, ITaskSchedulerService
     public TaskSchedulerService(
         IServiceScopeFactory scopeFactory,
         IBackgroundTaskQueue queue,
-        IDistributedTaskLock taskLock,
-        ITaskHeartbeatFactory heartbeatFactory,
         ILogger<TaskSchedulerService> logger)
     {
         _scopeFactory = scopeFactory ?? throw new ArgumentNullException(nameof(scopeFactory));
         _queue = queue ?? throw new ArgumentNullException(nameof(queue));
-        _taskLock = taskLock ?? throw new ArgumentNullException(nameof(taskLock));
-        _heartbeatFactory = heartbeatFactory ?? throw new ArgumentNullException(nameof(heartbeatFactory));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
 
@@ -173,7 +167,10 @@ public class TaskSchedulerService : BackgroundService, ITaskSchedulerService
             return;
         }
 
-        if (!await _taskLock.TryAcquireAsync(task.Id, _instanceId, LockDuration))
+        // The lock and the heartbeats are taken per run, like the repository: the configuration
+        // they need is only built when a task runs, so the host starts without it.
+        var taskLock = scope.ServiceProvider.GetRequiredService<IDistributedTaskLock>();
+        if (!await taskLock.TryAcquireAsync(task.Id, _instanceId, LockDuration))
         {
             _logger.LogInformation("[SCHEDULER] Task {TaskId} '{Name}' is locked by another instance", task.Id, task.TaskName);
             return;
@@ -193,7 +190,7 @@ public class TaskSchedulerService : BackgroundService, ITaskSchedulerService
             _logger.LogInformation("[SCHEDULER] Task {TaskId} '{Name}' started (execution {ExecutionId})", task.Id, task.TaskName, execution.Id);
             var stopwatch = Stopwatch.StartNew();
             TaskExecutionResult result;
-            using (_heartbeatFactory.CreateHeartbeat(execution.Id))
+            using (scope.ServiceProvider.GetRequiredService<ITaskHeartbeatFactory>().CreateHeartbeat(execution.Id))
             {
                 try
                 {
@@ -226,7 +223,7 @@ public class TaskSchedulerService : BackgroundService, ITaskSchedulerService
         }
         finally
         {
-            await _taskLock.ReleaseAsync(task.Id, _instanceId);
+            await taskLock.ReleaseAsync(task.Id, _instanceId);
         }
     }
 
