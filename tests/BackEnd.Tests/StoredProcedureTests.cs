@@ -31,6 +31,8 @@ namespace BackEnd.Tests
             Assert.Null(await structure.UpdateDatabaseDefinitionSQLAsync());
             Assert.DoesNotContain(log.Lines, l => l.StartsWith("Error") || l.Contains("Procédure stockée") || l.Contains("procedure created"));
             Assert.Equal(12, db.Execute("SELECT COUNT(*) FROM sys.procedures"));
+            // ... and the default scheduled tasks are not seeded a second time.
+            Assert.Equal(1, db.Execute("SELECT COUNT(*) FROM ScheduledTasks WHERE TaskName = 'RecordSet Update'"));
         }
 
         [Fact]

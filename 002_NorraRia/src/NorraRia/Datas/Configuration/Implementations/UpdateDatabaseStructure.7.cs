@@ -124,7 +124,7 @@ public partial class UpdateDatabaseStructure : IUpdateDatabaseStructure
             string checkTaskSql = @"
                     SELECT COUNT(*) 
                     FROM ScheduledTasks 
-                    WHERE TaskName = 'RecordSet Update' AND TaskType = 1";
+                    WHERE TaskName = 'RecordSet Update' AND TaskType = 0";
 
             // The insert for this task runs on the same connection inside this using block, after
             // the count has been read.
