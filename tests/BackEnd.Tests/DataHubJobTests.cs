@@ -2,12 +2,16 @@ using System.Net;
 using System.Security.Claims;
 using System.Text.Json;
 using FenleVia.Controllers;
+using FenleVia.HealthChecks;
 using FenleVia.Services;
+using Microsoft.AspNetCore.Diagnostics.HealthChecks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using NorraRia.Datas.Common.Extensions;
 using NorraRia.Datas.Common.Security.Content;
 using NorraRia.Datas.Common.Services;
@@ -24,6 +28,7 @@ using NorraRia.Datas.Databases.DataHub.Interfaces;
 using NorraRia.Datas.Databases.Recordset.Implementations;
 using NorraRia.Datas.Databases.Recordset.Interfaces;
 using NorraRia.Datas.Databases.Users.Implementations;
+using NorraRia.Models.DataHub;
 using NSubstitute;
 using Xunit;
 
@@ -63,7 +68,139 @@ namespace BackEnd.Tests
             Assert.Equal("First", items[0].GetProperty("Title").GetString());
             Assert.Equal(1, _db.Execute($"SELECT COUNT(*) FROM DataHubMappings WHERE ClientServerId = '{Spoke}' AND ClientRecordSetId = 12 AND ServerRecordSetId = {id}"));
             Assert.Equal(1, _db.Execute("SELECT COUNT(*) FROM DataHubSubscriptions WHERE IsActive = 1"));
+
+            // Asked again, the hub refreshes the same RecordSet from the feed.
+            int fetched = _feeds.Requests;
+            Assert.Equal(id, Json(await controller.CreateFromUrl(new CreateFromUrlRequest { SourceUrl = FeedUrl, LocalRecordSetId = 12 })).GetProperty("recordSetId").GetInt32());
+            Assert.Equal(fetched + 1, _feeds.Requests);
         }
+
+        [Fact]
+        public async Task AFeedThatCannotBeFetchedIsAProcessingErrorAndMapsNothing()
+        {
+            _feeds.Status = HttpStatusCode.NotFound;
+
+            var result = Assert.IsType<ObjectResult>(await (await DataHubAsync(Spoke)).CreateFromUrl(new CreateFromUrlRequest { SourceUrl = FeedUrl, LocalRecordSetId = 12 }));
+
+            Assert.Equal(500, result.StatusCode);
+            Assert.Equal("PROCESSING_ERROR", JsonSerializer.SerializeToElement(result.Value).GetProperty("errorCode").GetString());
+            Assert.Equal(0, _db.Execute("SELECT COUNT(*) FROM DataHubMappings"));
+        }
+
+        [Fact]
+        public async Task RecordSetByUrlFindsTheSpokesOwnMappingButNotAnotherSpokes()
+        {
+            int id = await RegisterAsync();
+
+            Assert.Equal(id, Json(await (await DataHubAsync(Spoke)).GetRecordSetByUrl(FeedUrl)).GetProperty("recordSetId").GetInt32());
+            // Another spoke's lookup maps the RecordSet to it, and still answers 404.
+            Assert.IsType<NotFoundObjectResult>(await (await DataHubAsync("other-server")).GetRecordSetByUrl(FeedUrl));
+            Assert.Equal(1, _db.Execute($"SELECT COUNT(*) FROM DataHubMappings WHERE ClientServerId = 'other-server' AND ServerRecordSetId = {id}"));
+        }
+
+        [Fact]
+        public async Task ReleaseAnswersSuccessAndLeavesTheMappingInPlace()
+        {
+            await RegisterAsync();
+
+            var body = Json(await (await DataHubAsync(Spoke)).ReleaseRecordSet(new ReleaseRequest { SourceUrl = FeedUrl, LocalRecordSetId = 12 }));
+
+            Assert.True(body.GetProperty("success").GetBoolean());
+            Assert.Equal(1, _db.Execute("SELECT COUNT(*) FROM DataHubMappings"));
+        }
+
+        [Fact]
+        public async Task SyncFetchesTheFeedAgainForOneMappingOrAllAndFailsAnUnknownMapping()
+        {
+            await RegisterAsync();
+            int mapping = MappingId();
+            var sync = await ControllerAsync<DataHubSyncController>(Spoke);
+            int fetched = _feeds.Requests;
+
+            Assert.IsType<OkObjectResult>(await sync.SyncMapping(mapping, force: true));
+            Assert.IsType<DateTime>(_db.Execute("SELECT LastSyncedAt FROM DataHubMappings"));
+            Assert.Equal(1, Assert.IsType<OkObjectResult>(await sync.SyncAllMappings(default)).Value);
+            Assert.Equal(fetched + 2, _feeds.Requests);
+            Assert.IsType<BadRequestObjectResult>(await sync.SyncMapping(mapping + 1));
+        }
+
+        [Fact]
+        public async Task StatusHistoryAndDebugDescribeTheMappingsAndTheLastSync()
+        {
+            await RegisterAsync();
+            int mapping = MappingId();
+            var sync = await ControllerAsync<DataHubSyncController>(Spoke);
+            await sync.SyncAllMappings(default);
+
+            var status = Assert.IsType<SyncStatus>(Assert.IsType<OkObjectResult>(await sync.GetSyncStatus()).Value);
+            Assert.Equal((false, 1, 0, "Idle"), (status.IsRunning, status.ActiveMappings, status.FailedSync, status.CurrentOperation));
+            Assert.NotNull(status.LastSyncTime);
+            var history = Assert.IsType<List<DataHubActivity>>(Assert.IsType<OkObjectResult>(await sync.GetSyncHistory(10)).Value);
+            Assert.Contains(history, a => a.ActivityType == "Mapping" && a.MappingId == mapping);
+            Assert.Equal(mapping, Json(await sync.GetMappingDebugInfo(mapping)).GetProperty("activeSubscriptions")[0].GetInt32());
+            Assert.IsType<NotFoundObjectResult>(await sync.GetMappingDebugInfo(mapping + 1));
+        }
+
+        [Fact]
+        public async Task CleanupDeletesLongUnusedMappingsWithoutAnActiveSubscriptionAndLogsThem()
+        {
+            await RegisterAsync();
+            await RegisterAsync(FeedUrl + "?page=2", 13);
+            int unused = MappingId();
+            _db.Execute("UPDATE DataHubMappings SET LastAccessedAt = DATEADD(DAY, -40, GETUTCDATE())");
+            _db.Execute($"UPDATE DataHubSubscriptions SET IsActive = 0 WHERE MappingId = {unused}");
+
+            var cleaned = Assert.IsType<OkObjectResult>(await (await ControllerAsync<DataHubSyncController>(Spoke)).CleanupInactiveMappings(30));
+
+            Assert.Equal(1, cleaned.Value);
+            Assert.Equal(0, _db.Execute($"SELECT COUNT(*) FROM DataHubMappings WHERE Id = {unused}"));
+            Assert.Equal(1, _db.Execute("SELECT COUNT(*) FROM DataHubMappings"));
+            Assert.Equal(unused, _db.Execute("SELECT MappingId FROM DataHubCleanupLog"));
+        }
+
+        [Fact]
+        public async Task TheHostedServiceRunsASyncCycleWhenSyncIsEnabled()
+        {
+            await HubAsync(new() { ["DataHub:Sync:Enabled"] = "true", ["DataHub:Sync:InitialDelaySeconds"] = "0" });
+            await RegisterAsync();
+            var service = ActivatorUtilities.CreateInstance<DataHubSyncHostedService>(_hub!);
+            Assert.IsType<DBNull>(_db.Execute("SELECT LastSyncedAt FROM DataHubMappings"));
+
+            await service.StartAsync(default);
+            for (int i = 0; i < 100 && _db.Execute("SELECT LastSyncedAt FROM DataHubMappings") is DBNull; i++)
+                await Task.Delay(100);
+            await service.StopAsync(default);
+
+            Assert.IsType<DateTime>(_db.Execute("SELECT LastSyncedAt FROM DataHubMappings"));
+        }
+
+        [Fact]
+        public async Task ReadinessIsHealthyWithSubscribedMappingsAndDegradedWhenNoKeyIsActive()
+        {
+            await RegisterAsync();
+            var ready = new HealthCheckMiddleware(_ => Task.CompletedTask,
+                Options.Create(new HealthCheckOptions { Predicate = check => check.Tags.Contains("ready") }), _hub!.GetRequiredService<HealthCheckService>());
+
+            Assert.Equal((200, "Healthy"), await CheckAsync(ready));
+            _db.Execute("UPDATE DataHubApiKeys SET IsActive = 0");
+            Assert.Equal((200, "Degraded"), await CheckAsync(ready));
+        }
+
+        private static async Task<(int, string)> CheckAsync(HealthCheckMiddleware health)
+        {
+            var context = new DefaultHttpContext();
+            context.Response.Body = new MemoryStream();
+            await health.InvokeAsync(context);
+            context.Response.Body.Position = 0;
+            return (context.Response.StatusCode, new StreamReader(context.Response.Body).ReadToEnd());
+        }
+
+        /// <summary>Registers the feed for the spoke through create-from-url; returns the hub's RecordSet id.</summary>
+        private async Task<int> RegisterAsync(string url = FeedUrl, int localId = 12) =>
+            Json(await (await DataHubAsync(Spoke)).CreateFromUrl(new CreateFromUrlRequest { SourceUrl = url, LocalRecordSetId = localId }))
+                .GetProperty("recordSetId").GetInt32();
+
+        private int MappingId() => (int)_db.Execute("SELECT MIN(Id) FROM DataHubMappings")!;
 
         private static JsonElement Json(IActionResult result) =>
             JsonSerializer.SerializeToElement(Assert.IsType<OkObjectResult>(result).Value);
@@ -93,6 +230,7 @@ namespace BackEnd.Tests
             // Only injected into the proxy, never called on these paths
             services.AddScoped(_ => Substitute.For<IRecordSetAdministrationService>());
             services.AddScoped(_ => Substitute.For<IRssAppClient>());
+            services.AddHealthChecks().AddCheck<DataHubHealthCheck>("datahub", tags: new[] { "datahub", "ready" });
             return _hub = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = false });
         }
 
