@@ -48,12 +48,7 @@ namespace BackEnd.Tests
         private readonly FeedHost _feeds = new();
         private ServiceProvider? _hub;
 
-        public void Dispose()
-        {
-            _hub?.Dispose();
-            _db.Dispose();
-            Directory.Delete(_mediasDir, true);
-        }
+        public void Dispose() { _hub?.Dispose(); _db.Dispose(); Directory.Delete(_mediasDir, true); }
 
         [Fact]
         public async Task CreateFromUrlProcessesTheFeedIntoACachedRecordSetMappedToTheSpoke()
@@ -133,8 +128,8 @@ namespace BackEnd.Tests
             await sync.SyncAllMappings(default);
 
             var status = Assert.IsType<SyncStatus>(Assert.IsType<OkObjectResult>(await sync.GetSyncStatus()).Value);
-            Assert.Equal((false, 1, 0, "Idle"), (status.IsRunning, status.ActiveMappings, status.FailedSync, status.CurrentOperation));
-            Assert.NotNull(status.LastSyncTime);
+            Assert.Equal((false, 1, 0, "Idle", true),
+                (status.IsRunning, status.ActiveMappings, status.FailedSync, status.CurrentOperation, status.LastSyncTime.HasValue));
             var history = Assert.IsType<List<DataHubActivity>>(Assert.IsType<OkObjectResult>(await sync.GetSyncHistory(10)).Value);
             Assert.Contains(history, a => a.ActivityType == "Mapping" && a.MappingId == mapping);
             Assert.Equal(mapping, Json(await sync.GetMappingDebugInfo(mapping)).GetProperty("activeSubscriptions")[0].GetInt32());
@@ -188,11 +183,9 @@ namespace BackEnd.Tests
 
         private static async Task<(int, string)> CheckAsync(HealthCheckMiddleware health)
         {
-            var context = new DefaultHttpContext();
-            context.Response.Body = new MemoryStream();
+            var context = new DefaultHttpContext { Response = { Body = new MemoryStream() } };
             await health.InvokeAsync(context);
-            context.Response.Body.Position = 0;
-            return (context.Response.StatusCode, new StreamReader(context.Response.Body).ReadToEnd());
+            return (context.Response.StatusCode, System.Text.Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray()));
         }
 
         /// <summary>Registers the feed for the spoke through create-from-url; returns the hub's RecordSet id.</summary>
@@ -231,7 +224,7 @@ namespace BackEnd.Tests
             services.AddScoped(_ => Substitute.For<IRecordSetAdministrationService>());
             services.AddScoped(_ => Substitute.For<IRssAppClient>());
             services.AddHealthChecks().AddCheck<DataHubHealthCheck>("datahub", tags: new[] { "datahub", "ready" });
-            return _hub = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = false });
+            return _hub = services.BuildServiceProvider();
         }
 
         /// <summary>A controller of the hub, called as the spoke whose API key carries this ServerId.</summary>
