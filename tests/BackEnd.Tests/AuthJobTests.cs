@@ -70,23 +70,23 @@ namespace BackEnd.Tests
             return key;
         }
 
-        /// <summary>The caller that the DataHub scheme makes of a request carrying this key, as Program.cs sets the scheme up.</summary>
-        private async Task<ClaimsPrincipal> DataHubCallerAsync(string key)
+        private static IOptionsMonitor<T> Options<T>(T value) where T : class
         {
-            var options = Substitute.For<IOptionsMonitor<DataHubAuthenticationOptions>>();
-            options.Get("DataHub").Returns(new DataHubAuthenticationOptions { CacheValidationSeconds = 60 });
-            var handler = new DataHubAuthenticationHandler(options, NullLoggerFactory.Instance, UrlEncoder.Default, Keys);
-            var context = new DefaultHttpContext();
-            context.Request.Headers["X-DataHub-API-Key"] = key;
-            await handler.InitializeAsync(new AuthenticationScheme("DataHub", null, typeof(DataHubAuthenticationHandler)), context);
-            return (await handler.AuthenticateAsync()).Principal!;
+            var options = Substitute.For<IOptionsMonitor<T>>();
+            options.Get(Arg.Any<string>()).Returns(value);
+            return options;
         }
 
-        private static T Called<T>(T controller, HttpContext context) where T : ControllerBase
+        /// <summary>Runs an authentication handler on a request that carries the key in the header.</summary>
+        private static async Task<(AuthenticateResult Result, HttpContext Context)> SignInAsync(IAuthenticationHandler handler, string scheme, string header, string key)
         {
-            controller.ControllerContext = new ControllerContext { HttpContext = context };
-            return controller;
+            var context = new DefaultHttpContext();
+            context.Request.Headers[header] = key;
+            await handler.InitializeAsync(new AuthenticationScheme(scheme, null, handler.GetType()), context);
+            return (await handler.AuthenticateAsync(), context);
         }
+
+        private static ControllerContext Request(ClaimsPrincipal? user = null) => new() { HttpContext = new DefaultHttpContext { User = user ?? new() } };
 
         private static IConfiguration Settings(params (string Key, string Value)[] values) =>
             new ConfigurationBuilder().AddInMemoryCollection(values.Select(v => KeyValuePair.Create(v.Key, (string?)v.Value))).Build();
@@ -94,7 +94,7 @@ namespace BackEnd.Tests
         private static T Body<T>(IActionResult result) =>
             JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(Assert.IsAssignableFrom<ObjectResult>(result).Value))!;
 
-        /// <summary>Other FenleVia servers, answering per URL; null is an unreachable server.</summary>
+        /// <summary>Other FenleVia servers, answering per request; null is an unreachable server.</summary>
         private sealed class FakeServers(Func<HttpRequestMessage, HttpResponseMessage?> answer) : HttpMessageHandler
         {
             public readonly List<HttpRequestMessage> Requests = new();
@@ -104,16 +104,17 @@ namespace BackEnd.Tests
                 lock (Requests) Requests.Add(request);
                 return Task.FromResult(answer(request) ?? throw new HttpRequestException("Connection refused"));
             }
-
-            public IHttpClientFactory Factory()
-            {
-                var factory = Substitute.For<IHttpClientFactory>();
-                factory.CreateClient(Arg.Any<string>()).Returns(_ => new HttpClient(this, false));
-                return factory;
-            }
         }
 
         private static HttpResponseMessage Json(object body) => new(HttpStatusCode.OK) { Content = JsonContent.Create(body) };
+
+        private OAuthRouterController Router(FakeServers spokes)
+        {
+            var factory = Substitute.For<IHttpClientFactory>();
+            factory.CreateClient(Arg.Any<string>()).Returns(_ => new HttpClient(spokes, false));
+            return new OAuthRouterController(new OAuthRouterService(Servers, factory, NullLogger<OAuthRouterService>.Instance), Servers,
+                NullLogger<OAuthRouterController>.Instance) { ControllerContext = Request() };
+        }
 
         [Fact]
         public async Task ALoginTokenPassesTheBearerValidationAndAForeignOrEndlessOneDoesNot()
@@ -155,16 +156,8 @@ namespace BackEnd.Tests
         public async Task AUsersAIKeySignsInThroughTheApiKeySchemeAndAnUnknownKeyFails()
         {
             var user = await AddUserAsync("bot@corp.example", "ai-key-123");
-            var options = Substitute.For<IOptionsMonitor<AuthenticationSchemeOptions>>();
-            options.Get("ApiKey").Returns(new AuthenticationSchemeOptions());
-            async Task<(AuthenticateResult, HttpContext)> Authenticate(string key)
-            {
-                var handler = new ApiKeyAuthenticationHandler(options, NullLoggerFactory.Instance, UrlEncoder.Default, Users);
-                var context = new DefaultHttpContext();
-                context.Request.Headers["X-API-Key"] = key;
-                await handler.InitializeAsync(new AuthenticationScheme("ApiKey", null, typeof(ApiKeyAuthenticationHandler)), context);
-                return (await handler.AuthenticateAsync(), context);
-            }
+            async Task<(AuthenticateResult, HttpContext)> Authenticate(string key) => await SignInAsync(new ApiKeyAuthenticationHandler(
+                Options(new AuthenticationSchemeOptions()), NullLoggerFactory.Instance, UrlEncoder.Default, Users), "ApiKey", "X-API-Key", key);
 
             var (known, context) = await Authenticate("ai-key-123");
             Assert.True(known.Succeeded, known.Failure?.Message);
@@ -172,6 +165,165 @@ namespace BackEnd.Tests
             Assert.Equal("true", known.Principal.FindFirst("AIAccess")!.Value);
             Assert.Equal("bot@corp.example", ((TVTUser)context.Items["TVTUser"]!).email);
             Assert.Equal("Invalid API key", (await Authenticate("ai-key-999")).Item1.Failure!.Message);
+        }
+
+        private OAuthLookupController Lookup(IConfiguration settings, ClaimsPrincipal? caller = null) =>
+            new(Users, new OAuthRepository(_db.Configuration, NullLogger<OAuthRepository>.Instance), settings,
+                NullLogger<OAuthLookupController>.Instance) { ControllerContext = Request(caller) };
+
+        [Fact]
+        public async Task TheHubLearnsHowAKnownUserSignsInHereAndWhatThisServerIs()
+        {
+            await AddUserAsync("alice@corp.example");
+            // The hub calls with its DataHub key, which the DataHub scheme checks in DataHubApiKeys.
+            var (hub, _) = await SignInAsync(new DataHubAuthenticationHandler(Options(new DataHubAuthenticationOptions()), NullLoggerFactory.Instance,
+                UrlEncoder.Default, Keys), "DataHub", "X-DataHub-API-Key", await AddDataHubKeyAsync("hub", "OAuthLookup"));
+            Assert.Equal("hub", hub.Principal!.FindFirst("ServerId")!.Value);
+            var controller = Lookup(Settings(("OAuth:BaseUrl", "https://eu1.example/"), ("DataHub:ServerId", "eu1"),
+                ("DataHub:ClientName", "Europe"), ("Authentication:Microsoft:ClientId", "ms-app")), hub.Principal);
+
+            var found = Body<OAuthLookupResponse>(await controller.Lookup(" Alice@Corp.example"));
+            Assert.True(found.Exists);
+            Assert.Equal(("Europe", "password"), (found.WorkspaceName, found.AuthMethod));
+            Assert.Equal("https://eu1.example/TVToolsBlazor/oauth/authorize", found.AuthorizeUrl);
+            Assert.Equal("https://eu1.example/FenleVia/oauth/token", found.TokenUrl);
+            Assert.False(Body<OAuthLookupResponse>(await controller.Lookup("bob@corp.example")).Exists);
+            Assert.IsType<BadRequestObjectResult>(await controller.Lookup("alice"));
+
+            var info = Body<OAuthServerInfo>(controller.ServerInfo());
+            Assert.Equal("eu1", info.ServerId);
+            Assert.Equal(new[] { "password", "microsoft_sso" }, info.SupportedAuthMethods);
+        }
+
+        [Fact]
+        public async Task SyncMakesTheLocalOAuthClientsThoseOfTheHub()
+        {
+            var controller = Lookup(Settings());
+            var clients = new OAuthRepository(_db.Configuration, NullLogger<OAuthRepository>.Instance);
+            await clients.EnsureTablesExistAsync();
+            await clients.CreateClientAsync(new OAuthClient { ClientId = "old-app", ClientSecret = "s", ClientName = "Old" });
+
+            var synced = Body<OAuthSyncResponse>(await controller.SyncClients(new OAuthSyncRequest
+            {
+                Clients = [new OAuthClient { ClientId = "canva-app", ClientSecret = "c", ClientName = "Canva" },
+                           new OAuthClient { ClientId = "test-client", ClientSecret = "t2", ClientName = "Renamed", IsActive = false }]
+            }));
+            Assert.Equal((true, 1, 1, 1, 2), (synced.Success, synced.Added, synced.Updated, synced.Deleted, synced.TotalClients));
+            var local = await clients.GetAllClientsAsync();
+            Assert.Equal(new[] { "canva-app", "test-client" }, local.Select(c => c.ClientId).Order());
+            var renamed = local.Single(c => c.ClientId == "test-client");
+            Assert.Equal(("Renamed", false), (renamed.ClientName, renamed.IsActive));
+
+            Assert.Equal(2, Body<OAuthSyncResponse>(await controller.SyncClients(new OAuthSyncRequest())).Deleted);
+            Assert.Empty(await clients.GetAllClientsAsync());
+        }
+
+        [Fact]
+        public async Task FindWorkspacesAsksEachActiveServerAndListsThoseThatKnowTheUser()
+        {
+            foreach (var (id, active) in new[] { ("eu1", true), ("us1", true), ("asia", true), ("old", false) })
+                await Servers.AddServerAsync(new OAuthFederatedServer { ServerId = id, WorkspaceName = id == "eu1" ? "" : id, ServerUrl = $"https://{id}.example", LookupApiKey = "DATAHUB_" + id, IsActive = active });
+            var spokes = new FakeServers(request => request.RequestUri!.Host switch
+            {
+                "eu1.example" => Json(OAuthLookupResponse.Found("Europe", null, "password", "https://eu1.example/TVToolsBlazor/oauth/authorize", "https://eu1.example/FenleVia/oauth/token")),
+                "us1.example" => Json(OAuthLookupResponse.NotFound()),
+                _ => null
+            });
+
+            var found = Body<FindWorkspacesResponse>(await Router(spokes).FindWorkspaces(new FindWorkspacesRequest { Email = "Alice@corp.example" }));
+
+            Assert.True(found.Success);
+            Assert.Equal((3, 2), (found.ServersQueried, found.ServersResponded));
+            var workspace = Assert.Single(found.Workspaces);
+            Assert.Equal(("eu1", "Europe", "https://eu1.example/FenleVia/oauth/token"), (workspace.ServerId, workspace.WorkspaceName, workspace.TokenUrl));
+            var lookup = spokes.Requests.Single(r => r.RequestUri!.Host == "eu1.example");
+            Assert.Equal("https://eu1.example/FenleVia/api/oauth/lookup?email=alice%40corp.example", lookup.RequestUri!.ToString());
+            Assert.Equal("DATAHUB_eu1", lookup.Headers.GetValues("X-DataHub-API-Key").Single());
+            Assert.DoesNotContain(spokes.Requests, r => r.RequestUri!.Host == "old.example");
+        }
+
+        [Fact]
+        public async Task AServerIsRegisteredOnlyWhenItAnswersAndOnlyOnce()
+        {
+            var controller = Router(new FakeServers(request => request.RequestUri!.Host == "eu1.example"
+                ? Json(new OAuthServerInfo { ServerId = "eu1", WorkspaceName = "Europe" }) : null));
+            OAuthFederatedServer Eu1() => new() { ServerId = "eu1", ServerUrl = "https://eu1.example", LookupApiKey = "DATAHUB_secret-eu1" };
+
+            var created = Assert.IsType<CreatedAtActionResult>(await controller.AddServer(Eu1()));
+            int id = Body<JsonElement>(created).GetProperty("id").GetInt32();
+            Assert.Equal("Europe", (await Servers.GetServerByIdAsync(id))!.WorkspaceName);
+            var listed = Body<JsonElement>(await controller.GetServers()).EnumerateArray().Single();
+            Assert.Equal("DATAHUB_...", listed.GetProperty("LookupApiKey").GetString());
+            Assert.Equal("already_exists", Body<JsonElement>(await controller.AddServer(Eu1())).GetProperty("error").GetString());
+            var unreachable = await controller.AddServer(new OAuthFederatedServer { ServerId = "us1", ServerUrl = "https://us1.example", LookupApiKey = "DATAHUB_x" });
+            Assert.Equal("connection_failed", Body<JsonElement>(unreachable).GetProperty("error").GetString());
+            Assert.Null(await Servers.GetServerByServerIdAsync("us1"));
+
+            Assert.IsType<OkObjectResult>(await controller.ToggleServer(id, false));
+            Assert.Empty(Body<JsonElement>(await controller.GetServers()).EnumerateArray());
+            Assert.IsType<OkObjectResult>(await controller.DeleteServer(id));
+            Assert.IsType<NotFoundObjectResult>(await controller.DeleteServer(id));
+        }
+
+        private ApiKeyManagementController KeyManagement(string key, string address)
+        {
+            var request = Request();
+            request.HttpContext.Connection.RemoteIpAddress = IPAddress.Parse(address);
+            request.HttpContext.Request.Headers["X-DataHub-API-Key"] = key;
+            return new ApiKeyManagementController(Keys, new ApiKeyDecryptionService(NullLogger<ApiKeyDecryptionService>.Instance),
+                Settings(("DiagnosticFeatures:LegacyExplorer:AllowedIPs", "10.0.0.5, 10.0.0.6")),
+                NullLogger<ApiKeyManagementController>.Instance, _db.Configuration) { ControllerContext = request };
+        }
+
+        [Fact]
+        public async Task AnAdminListsTheClientKeysAndRegeneratesOneWhoseOldKeyStopsWorking()
+        {
+            string admin = await AddDataHubKeyAsync("console", "Admin");
+            var controller = KeyManagement(admin, "10.0.0.6");
+            string oldKey = await AddDataHubKeyAsync("spoke1", "read");
+
+            var listed = Body<JsonElement>(await controller.GetClientKeys()).GetProperty("apiKeys").EnumerateArray()
+                .Single(k => k.GetProperty("ServerId").GetString() == "spoke1");
+            Assert.Equal(oldKey[..12], listed.GetProperty("ApiKey").GetString());
+
+            var generated = Body<JsonElement>(await controller.GenerateClientKey(new GenerateKeyRequest { ServerId = "spoke1", ValidityDays = 30 }));
+            string newKey = generated.GetProperty("apiKey").GetString()!;
+            Assert.StartsWith("DATAHUB_", newKey);
+            var (valid, serverId, expiresAt) = await Keys.ValidateApiKeyWithExpirationAsync(Hash(newKey));
+            Assert.Equal((true, "spoke1"), (valid, serverId));
+            Assert.InRange(expiresAt!.Value, DateTime.UtcNow.AddDays(29), DateTime.UtcNow.AddDays(31));
+            Assert.False((await Keys.ValidateApiKeyWithExpirationAsync(Hash(oldKey))).IsValid);
+            Assert.IsType<NotFoundObjectResult>(await controller.GenerateClientKey(new GenerateKeyRequest { ServerId = "nobody" }));
+
+            // Only an Admin key, from an allowed address or this machine, manages keys.
+            Assert.IsType<UnauthorizedObjectResult>(await KeyManagement(admin, "10.0.0.7").GetClientKeys());
+            Assert.IsType<UnauthorizedObjectResult>(await KeyManagement(newKey, "127.0.0.1").GetClientKeys());
+            Assert.IsType<UnauthorizedObjectResult>(await KeyManagement("DATAHUB_unknown", "127.0.0.1").UpdateMyKey(new UpdateKeyRequest { NewApiKeyPlain = "k" }));
+        }
+
+        [Fact]
+        public async Task ThisServersOwnKeyIsWrittenEncryptedIntoItsAppSettingsAfterABackup()
+        {
+            string appSettings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+            string original = File.ReadAllText(appSettings);
+            try
+            {
+                var result = Body<JsonElement>(await KeyManagement(await AddDataHubKeyAsync("console", "Admin"), "::1")
+                    .UpdateMyKey(new UpdateKeyRequest { NewApiKeyPlain = "DATAHUB_mine" }));
+
+                Assert.Equal(1, result.GetProperty("filesUpdated").GetInt32());
+                var dataHub = JsonDocument.Parse(File.ReadAllText(appSettings)).RootElement.GetProperty("DataHub");
+                string stored = dataHub.GetProperty("ApiKey").GetString()!;
+                Assert.NotEqual("DATAHUB_mine", stored);
+                Assert.Equal("DATAHUB_mine", new ApiKeyDecryptionService(NullLogger<ApiKeyDecryptionService>.Instance).DecryptApiKeyIfNeeded(stored));
+                Assert.True(dataHub.GetProperty("IsDataHubServer").GetBoolean());
+                Assert.Equal(original, File.ReadAllText(Directory.GetFiles(AppContext.BaseDirectory, "appsettings.json.backup.*").Single()));
+            }
+            finally
+            {
+                File.WriteAllText(appSettings, original);
+                foreach (var backup in Directory.GetFiles(AppContext.BaseDirectory, "appsettings.json.backup.*")) File.Delete(backup);
+            }
         }
     }
 }
