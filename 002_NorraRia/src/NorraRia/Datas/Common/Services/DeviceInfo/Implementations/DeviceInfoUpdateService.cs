@@ -1307,31 +1307,32 @@ public class DeviceInfoUpdateService : IDeviceInfoUpdateService
             var storedTvService = GetArgument(param1, 10);
             var storedLicence = GetArgument(param1, 31);
 
+            // An absent group reads as "", so a value the player did not send is compared as "".
             // Compare fields
-            if (!string.Equals(storedVersion, newDeviceInfo.Version, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(storedVersion, newDeviceInfo.Version ?? "", StringComparison.OrdinalIgnoreCase))
                 changedFields.Add("Version");
 
             // The dedicated column is preferred over the Param1 group when it is not null. This
             // mirrors the UPDATE, which writes both the column and Param1.
-            if (!string.Equals(brand ?? storedBrand, newDeviceInfo.Brand, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(brand ?? storedBrand, newDeviceInfo.Brand ?? "", StringComparison.OrdinalIgnoreCase))
                 changedFields.Add("Brand");
 
-            if (!string.Equals(displayFirmware ?? storedDisplay, newDeviceInfo.Display, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(displayFirmware ?? storedDisplay, newDeviceInfo.Display ?? "", StringComparison.OrdinalIgnoreCase))
                 changedFields.Add("Display");
 
-            if (!string.Equals(hardware ?? storedHardware, newDeviceInfo.Hardware, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(hardware ?? storedHardware, newDeviceInfo.Hardware ?? "", StringComparison.OrdinalIgnoreCase))
                 changedFields.Add("Hardware");
 
-            if (!string.Equals(storedAndroidVersion, newDeviceInfo.AndroidVersion, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(storedAndroidVersion, newDeviceInfo.AndroidVersion ?? "", StringComparison.OrdinalIgnoreCase))
                 changedFields.Add("AndroidVersion");
 
-            if (!string.Equals(storedTvLauncher, newDeviceInfo.TVLauncher, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(storedTvLauncher, newDeviceInfo.TVLauncher ?? "", StringComparison.OrdinalIgnoreCase))
                 changedFields.Add("TVLauncher");
 
-            if (!string.Equals(storedTvService, newDeviceInfo.TVService, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(storedTvService, newDeviceInfo.TVService ?? "", StringComparison.OrdinalIgnoreCase))
                 changedFields.Add("TVService");
 
-            if (!string.Equals(storedLicence, newDeviceInfo.Licence, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(storedLicence, newDeviceInfo.Licence ?? "", StringComparison.OrdinalIgnoreCase))
                 changedFields.Add("Licence");
 
             if (changedFields.Count == 0)
