@@ -29,6 +29,7 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
+    [Collection(nameof(AppConfig))]
     public class AuthTests
     {
         private readonly IOAuthRepository _oauthRepository = Substitute.For<IOAuthRepository>();

@@ -48,7 +48,7 @@ namespace BackEnd.Tests
             try { Directory.Delete(_dataDir, true); } catch (IOException) { }
         }
 
-        private sealed class TestConfiguration : ITVToolsConfiguration
+        internal sealed class TestConfiguration : ITVToolsConfiguration
         {
             public TestConfiguration(string connectionString, string deviceConnectionString)
             {

@@ -71,7 +71,7 @@ namespace BackEnd.Tests
         }
 
         /// <summary>Runs an INSERT with the values as @p0, @p1, ... and returns the new row's identity.</summary>
-        private static int Add(SqlDatabase db, string insert, params object[] values)
+        internal static int Add(SqlDatabase db, string insert, params object[] values)
         {
             using var connection = new SqlConnection(db.Configuration.ConnectionString);
             connection.Open();

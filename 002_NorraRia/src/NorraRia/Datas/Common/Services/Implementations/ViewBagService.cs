@@ -37,6 +37,8 @@ namespace NorraRia.Datas.Common.Services.Implementations
             string? email = principal.FindFirstValue(ClaimTypes.Email) ?? principal.FindFirstValue("email") ?? principal.FindFirstValue(ClaimTypes.Name);
             if (user == null && !string.IsNullOrEmpty(email))
                 user = await _userRepository.GetUserByNameAsync(email);
+            // The repository leaves the packed parameters (webAccessRights, ...) unread; the API key handler reads them the same way.
+            user?.putArgument();
 
             return user == null ? null : new myViewBag { tvtUser = user, userEmail = user.email, IsAIAccess = principal.HasClaim("AIAccess", "true") };
         }
