@@ -176,7 +176,7 @@ namespace FenleVia.Controllers.Media
             var relativePath = await _mediaService.GetFullPath(viewbag.tvtUser, assetId);
             // An empty path is refused with 401 rather than 404, so that an ID the user cannot
             // resolve looks the same as one they may not see.
-            if (relativePath == "")
+            if (string.IsNullOrEmpty(relativePath))
             {
                 AjouteDebug("DownloadById  no relativePath");
                 return Unauthorized(new { success = false, message = "Non autorisé" });
