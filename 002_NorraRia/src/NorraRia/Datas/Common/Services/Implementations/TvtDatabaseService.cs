@@ -374,7 +374,7 @@ public class TvtDatabaseService : ITvtDatabaseService
                     {
                         // Database files live at MediasDir/misc/Databases/<media full path>.
                         // VerifyAccessAsync and both create methods build the same path.
-                        var xmlPath = Path.Combine(_configuration.MediasDir, "misc", "Databases", fullPath);
+                        var xmlPath = Path.Combine(_configuration.MediasDir, "misc", "Databases", fullPath.Replace('\\', Path.DirectorySeparatorChar));
                         if (System.IO.File.Exists(xmlPath))
                         {
                             var xmlData = LoadXmlFile(xmlPath);
@@ -509,7 +509,7 @@ public class TvtDatabaseService : ITvtDatabaseService
             var fullPath = await _mediaService.GetMediaFullPathAsync(createdItem.compteur);
 
             // 5. Build the database file path
-            var dbPath = Path.Combine(_configuration.MediasDir, "misc", "Databases", fullPath);
+            var dbPath = Path.Combine(_configuration.MediasDir, "misc", "Databases", fullPath.Replace('\\', Path.DirectorySeparatorChar));
             var dbTemplatePath = Path.Combine(_configuration.MediasDir, "misc", "Databases", "_default", "masterdb.xml");
 
             _logger.LogInformation("[TvtDatabase] Creating database file: {FilePath}", dbPath);
@@ -705,7 +705,7 @@ public class TvtDatabaseService : ITvtDatabaseService
             // Get full path for the level
             var levelFullPath = await _mediaService.GetMediaFullPathAsync(createdLevel.compteur);
 
-            var masterDbDir = Path.Combine(_configuration.MediasDir, "misc", "Databases", levelFullPath!);
+            var masterDbDir = Path.Combine(_configuration.MediasDir, "misc", "Databases", levelFullPath!.Replace('\\', Path.DirectorySeparatorChar));
             var masterDbPath = Path.Combine(masterDbDir, "masterDb.xml");
             var templatePath = Path.Combine(_configuration.MediasDir, "misc", "Databases", "_default", "masterdb.xml");
 
@@ -1995,7 +1995,7 @@ public class TvtDatabaseService : ITvtDatabaseService
 
             // Build full file path - fullPath already includes subfolders like "Bureau/test.xml"
             var databaseDir = Path.Combine(_configuration.MediasDir, "misc", "Databases");
-            var filePath = Path.Combine(databaseDir, fullPath);
+            var filePath = Path.Combine(databaseDir, fullPath.Replace('\\', Path.DirectorySeparatorChar));
             var dbName = Path.GetFileNameWithoutExtension(fullPath);
 
             _logger.LogInformation("[TvtDatabase] Access granted - DatabaseName: {DatabaseName}, RelativePath: {RelativePath}, AbsolutePath: {AbsolutePath}",

@@ -37,6 +37,8 @@ namespace NorraRia.Datas.Common.Services.Implementations
             string? email = principal.FindFirstValue(ClaimTypes.Email) ?? principal.FindFirstValue("email") ?? principal.FindFirstValue(ClaimTypes.Name);
             if (user == null && !string.IsNullOrEmpty(email))
                 user = await _userRepository.GetUserByNameAsync(email);
+            // The web access rights are packed in the param strings, as the API-key handler unpacks them.
+            user?.putArgument();
 
             return user == null ? null : new myViewBag { tvtUser = user, userEmail = user.email, IsAIAccess = principal.HasClaim("AIAccess", "true") };
         }
