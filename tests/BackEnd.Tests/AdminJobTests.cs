@@ -83,10 +83,11 @@ namespace BackEnd.Tests
         }
 
         /// <summary>Program.cs's registrations for these jobs.</summary>
-        private ServiceProvider Services(IConfiguration? settings = null, HttpMessageHandler? solum = null)
+        private ServiceProvider Services(Dictionary<string, string?>? settings = null, HttpMessageHandler? solum = null)
         {
+            var configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
             var services = new ServiceCollection().AddLogging().AddHttpContextAccessor()
-                .AddSingleton(_config).AddSingleton(settings ?? new ConfigurationBuilder().Build())
+                .AddSingleton(_config).AddSingleton<IConfiguration>(configuration)
                 .AddSingleton<ICacheService, CacheService>()
                 .AddTransient<IThumbnailService, ThumbnailService>()
                 .AddTransient<IMediaInfoService, MediaInfoService>()
@@ -121,7 +122,7 @@ namespace BackEnd.Tests
                 .AddScoped<ITvtDatabaseService, TvtDatabaseService>()
                 .AddScoped<IDeviceRepository, DeviceRepository>()
                 .AddScoped<IDeviceStateRepository, DeviceStateRepository>();
-            services.Configure<SolumConfiguration>(services.BuildServiceProvider().GetRequiredService<IConfiguration>().GetSection("Solum"));
+            services.Configure<SolumConfiguration>(configuration.GetSection("Solum"));
             services.AddHttpClient("SolumClient").ConfigurePrimaryHttpMessageHandler(() => solum ?? new HttpClientHandler());
             services.AddHttpClient<ISolumSyncService, SolumSyncService>().ConfigurePrimaryHttpMessageHandler(() => solum ?? new HttpClientHandler());
             services.AddScoped<ISolumEslService>(p => ActivatorUtilities.CreateInstance<SolumEslService>(p,
@@ -231,6 +232,81 @@ namespace BackEnd.Tests
             // The missing template is reported once both rows exist; its "not found" makes it a 404.
             Assert.IsType<NotFoundObjectResult>(await SignedIn<PlaylistController>(services, user).CreatePlaylist(new TvtPlaylistCreateDto { ParentId = parent, Name = "promo" }));
             Assert.Equal(1, _db.Execute("SELECT COUNT(*) FROM MediaItems WHERE name = 'masterDb.xml'"));
+        }
+
+        [Fact]
+        public async Task ABookingElementSavedWithItsBuildingComesBackWithRoomsFloorsAndTheRoomSensor()
+        {
+            using var services = Services();
+            // Nothing calls these repositories through their interfaces yet: the registered classes are used as they are.
+            var bookings = (TVTBookingEltRepository)services.GetRequiredService<ITVTBookingEltRepository>();
+            var hq = new Batiment { name = "Siege", Rooms = { new Room { name = "Salle A", capacity = 8 } } };
+            var element = new TVTBookingElt { filename = "hq.xml", Batiments = { hq } };
+            await bookings.UpdateCompleteAsync(element, 1);
+            // The second save adds what needs the building's id: a floor and the room's presence sensor.
+            hq.Floors.Add(new Floor { name = "RDC" });
+            hq.capteurs.Add(new capteur { name = "PIR", roomID = hq.Rooms[0].id, ctype = 0, Flags = 2 });
+            await bookings.UpdateCompleteAsync(element, 1);
+
+            Assert.Equal("hq.xml", Assert.Single(await bookings.GetTVTRoomBookingEltsAsync(1, 0)).filename);
+            var read = Assert.Single(await ((BatimentRepository)services.GetRequiredService<IBatimentRepository>()).GetBatimentsAsync(element.idBElt));
+            var room = Assert.Single(read.Rooms);
+            Assert.Equal(("Siege", "Salle A", 8), (read.name, room.name, room.capacity));
+            Assert.Equal((hq.capteurs[0].id, element.idBElt), (room.idCapteur, room.idBElt));
+            Assert.Equal("RDC", Assert.Single(read.Floors).name);
+        }
+
+        [Fact]
+        public async Task ASolumRunRenewsTheExpiringTokenKeepsItInTheSettingsAndSyncsTheLabels()
+        {
+            var settingsFile = Path.Combine(_dir, "webaccessapi", "FenleVia", "appsettings.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(settingsFile)!);
+            File.WriteAllText(settingsFile, "{\"Logging\":{\"LogLevel\":{\"Default\":\"Warning\"}},\"Solum\":{}}");
+            var solum = new FakeSolum();
+            using var services = Services(new Dictionary<string, string?>
+            {
+                ["Solum:BaseUrl"] = "http://solum.test/common/api/v2",
+                ["Solum:CompanyCode"] = "TVT",
+                ["Solum:StoreCode"] = "0001",
+                ["Solum:AccessToken"] = "access-1",
+                ["Solum:RefreshToken"] = "refresh-1",
+                ["Solum:TokenExpiresAt"] = DateTime.UtcNow.AddMinutes(30).ToString("O"),
+            }, solum);
+            var tasks = services.GetRequiredService<IScheduledTaskRepository>();
+            var task = await tasks.CreateTaskAsync(new ScheduledTask { TaskName = "Solum", TaskType = TaskType.SolumManagement, IsEnabled = true, RecurrenceType = RecurrenceType.Daily, IntervalMinutes = 5 });
+
+            await new TaskSchedulerService(services.GetRequiredService<IServiceScopeFactory>(),
+                new BackgroundTaskQueue(NullLogger<BackgroundTaskQueue>.Instance), NullLogger<TaskSchedulerService>.Instance).RunTaskAsync(task.Id, CancellationToken.None);
+
+            var run = Assert.Single(await tasks.GetTaskExecutionsAsync(task.Id));
+            Assert.Equal((TaskExecutionStatus.Success, 2), (run.Status, run.ItemsProcessed));
+            Assert.Equal(new[] { "POST /common/api/token/refresh", "GET /common/api/v2/labels" }, solum.Calls);
+            var saved = JsonDocument.Parse(File.ReadAllText(settingsFile)).RootElement;
+            Assert.Equal(("access-2", "refresh-2"), (saved.GetProperty("Solum").GetProperty("AccessToken").GetString(), saved.GetProperty("Solum").GetProperty("RefreshToken").GetString()));
+            Assert.Equal("Warning", saved.GetProperty("Logging").GetProperty("LogLevel").GetProperty("Default").GetString());
+            var label = await services.GetRequiredService<ISolumLabelRepository>().GetByLabelCodeAsync("L1");
+            Assert.Equal((672, 960, "BW"), (label!.ImageWidth, label.ImageHeight, label.ColorDepth));
+            Assert.NotNull(label.GatewayCompteur);
+        }
+
+        /// <summary>The Solum cloud: a token refresh that takes the saved refresh token, and the store's labels.</summary>
+        private sealed class FakeSolum : HttpMessageHandler
+        {
+            public readonly List<string> Calls = new();
+
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                Calls.Add($"{request.Method} {request.RequestUri!.AbsolutePath}");
+                string? body = request.RequestUri.PathAndQuery switch
+                {
+                    "/common/api/token/refresh?company=TVT" when (await request.Content!.ReadAsStringAsync(cancellationToken)).Contains("\"refreshToken\":\"refresh-1\"")
+                        => "{\"responseMessage\":{\"access_token\":\"access-2\",\"refresh_token\":\"refresh-2\",\"expires_in\":86400}}",
+                    "/common/api/v2/labels?company=TVT&store=0001"
+                        => "{\"labelList\":[{\"labelCode\":\"L1\",\"type\":\"GRAPHIC_9_7_BW\",\"networkStatus\":true,\"gateway\":{\"name\":\"GW1\"}}]}",
+                    _ => null
+                };
+                return new HttpResponseMessage(body == null ? HttpStatusCode.NotFound : HttpStatusCode.OK) { Content = new StringContent(body ?? "") };
+            }
         }
     }
 }
