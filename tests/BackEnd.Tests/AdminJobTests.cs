@@ -87,41 +87,24 @@ namespace BackEnd.Tests
         {
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
             var services = new ServiceCollection().AddLogging().AddHttpContextAccessor()
-                .AddSingleton(_config).AddSingleton<IConfiguration>(configuration)
-                .AddSingleton<ICacheService, CacheService>()
-                .AddTransient<IThumbnailService, ThumbnailService>()
-                .AddTransient<IMediaInfoService, MediaInfoService>()
-                .AddScoped<ITVTUserRepository, TVTUserRepository>()
-                .AddScoped<ILogsRepository, LogsRepository>()
-                .AddScoped<IScheduleLevelRepository, ScheduleLevelRepository>()
-                .AddScoped<IScheduleLevelsService, ScheduleLevelsService>()
+                .AddSingleton(_config).AddSingleton<IConfiguration>(configuration).AddSingleton<ICacheService, CacheService>()
+                .AddTransient<IThumbnailService, ThumbnailService>().AddTransient<IMediaInfoService, MediaInfoService>()
+                .AddScoped<ITVTUserRepository, TVTUserRepository>().AddScoped<ILogsRepository, LogsRepository>()
+                .AddScoped<IScheduleLevelRepository, ScheduleLevelRepository>().AddScoped<IScheduleLevelsService, ScheduleLevelsService>()
                 .AddScoped<IScheduledTaskRepository, ScheduledTaskRepository>()
-                .AddSingleton<IDistributedTaskLock, DistributedTaskLock>()
-                .AddSingleton<ITaskHeartbeatFactory, TaskHeartbeatFactory>()
-                .AddScoped<IMediaItemRepository, MediaItemRepository>()
-                .AddScoped<IMediaItemDatabaseRepository, MediaItemDatabaseRepository>()
-                .AddScoped<IJournalModifRepository, JournalModifRepository>()
-                .AddScoped<IViewBagService, ViewBagService>()
-                .AddScoped<IMediaService, MediaService>()
-                .AddScoped<IMediaLibraryService, MediaLibraryService>()
-                .AddScoped<IBookingScreenProcessor, BookingScreenProcessorV2>()
-                .AddScoped<IEpaperImageGenerator, EpaperImageGenerator>()
-                .AddScoped<SolumManagementTask>()
-                .AddScoped<ISolumMetricsService, SolumMetricsService>()
-                .AddScoped<ISolumCompanyRepository, SolumCompanyRepository>()
-                .AddScoped<ISolumGatewayRepository, SolumGatewayRepository>()
-                .AddScoped<ISolumLabelRepository, SolumLabelRepository>()
-                .AddScoped<ISolumLabelHistoryRepository, SolumLabelHistoryRepository>()
-                .AddScoped<ICapteurRepository, CapteurRepository>()
-                .AddScoped<IIPX800Repository, IPX800Repository>()
-                .AddScoped<IRessourceRepository, RessourceRepository>()
-                .AddScoped<IFloorRepository, FloorRepository>()
-                .AddScoped<IRoomRepository, RoomRepository>()
-                .AddScoped<IBatimentRepository, BatimentRepository>()
-                .AddScoped<ITVTBookingEltRepository, TVTBookingEltRepository>()
-                .AddScoped<ITvtDatabaseService, TvtDatabaseService>()
-                .AddScoped<IDeviceRepository, DeviceRepository>()
-                .AddScoped<IDeviceStateRepository, DeviceStateRepository>();
+                .AddSingleton<IDistributedTaskLock, DistributedTaskLock>().AddSingleton<ITaskHeartbeatFactory, TaskHeartbeatFactory>()
+                .AddScoped<IMediaItemRepository, MediaItemRepository>().AddScoped<IMediaItemDatabaseRepository, MediaItemDatabaseRepository>()
+                .AddScoped<IJournalModifRepository, JournalModifRepository>().AddScoped<IViewBagService, ViewBagService>()
+                .AddScoped<IMediaService, MediaService>().AddScoped<IMediaLibraryService, MediaLibraryService>()
+                .AddScoped<IBookingScreenProcessor, BookingScreenProcessorV2>().AddScoped<IEpaperImageGenerator, EpaperImageGenerator>()
+                .AddScoped<SolumManagementTask>().AddScoped<ISolumMetricsService, SolumMetricsService>()
+                .AddScoped<ISolumCompanyRepository, SolumCompanyRepository>().AddScoped<ISolumGatewayRepository, SolumGatewayRepository>()
+                .AddScoped<ISolumLabelRepository, SolumLabelRepository>().AddScoped<ISolumLabelHistoryRepository, SolumLabelHistoryRepository>()
+                .AddScoped<ICapteurRepository, CapteurRepository>().AddScoped<IIPX800Repository, IPX800Repository>()
+                .AddScoped<IRessourceRepository, RessourceRepository>().AddScoped<IFloorRepository, FloorRepository>()
+                .AddScoped<IRoomRepository, RoomRepository>().AddScoped<IBatimentRepository, BatimentRepository>()
+                .AddScoped<ITVTBookingEltRepository, TVTBookingEltRepository>().AddScoped<ITvtDatabaseService, TvtDatabaseService>()
+                .AddScoped<IDeviceRepository, DeviceRepository>().AddScoped<IDeviceStateRepository, DeviceStateRepository>();
             services.Configure<SolumConfiguration>(configuration.GetSection("Solum"));
             services.AddHttpClient("SolumClient").ConfigurePrimaryHttpMessageHandler(() => solum ?? new HttpClientHandler());
             services.AddHttpClient<ISolumSyncService, SolumSyncService>().ConfigurePrimaryHttpMessageHandler(() => solum ?? new HttpClientHandler());
@@ -168,7 +151,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task ACustomDatabaseIsAMediaItemAndAnXmlFileWithItsDefaultFields()
         {
-            var services = Services();
+            using var services = Services();
             var (user, bureau) = await Library(services);
             var controller = SignedIn<DatabaseController>(services, user);
 
@@ -186,7 +169,7 @@ namespace BackEnd.Tests
         public async Task APlaylistIsALevelWithItsOwnCopyOfTheMasterDatabase()
         {
             WritePlaylistTemplate();
-            var services = Services();
+            using var services = Services();
             var (user, bureau) = await Library(services);
             var controller = SignedIn<PlaylistController>(services, user);
 
@@ -203,7 +186,7 @@ namespace BackEnd.Tests
         public async Task ARecordAddedToAPlaylistIsListedWithItsIdAndOrder()
         {
             WritePlaylistTemplate();
-            var services = Services();
+            using var services = Services();
             var (user, bureau) = await Library(services);
             var controller = SignedIn<PlaylistController>(services, user);
             var playlist = (TvtPlaylistCreateResultDto)((CreatedAtActionResult)await controller.CreatePlaylist(new TvtPlaylistCreateDto { ParentId = bureau, Name = "promo" })).Value!;
@@ -220,7 +203,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task CreationIsRefusedOutsideTheUsersFoldersUnderAnUnknownParentAndWithoutTheTemplate()
         {
-            var services = Services();
+            using var services = Services();
             var (user, bureau) = await Library(services, startsElsewhere: true);
             var databases = SignedIn<DatabaseController>(services, user);
 
