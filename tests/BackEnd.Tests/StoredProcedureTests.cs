@@ -33,6 +33,8 @@ namespace BackEnd.Tests
             Assert.Equal(12, db.Execute("SELECT COUNT(*) FROM sys.procedures"));
             // ... and the default scheduled tasks are not seeded a second time.
             Assert.Equal(1, db.Execute("SELECT COUNT(*) FROM ScheduledTasks WHERE TaskName = 'RecordSet Update'"));
+            // The seeded device info task carries the type the scheduler runs.
+            Assert.Equal((int)NorraRia.Models.Scheduling.TaskType.DeviceInfoUpdate, db.Execute("SELECT TaskType FROM ScheduledTasks WHERE TaskName = 'Device Info Update'"));
         }
 
         [Fact]

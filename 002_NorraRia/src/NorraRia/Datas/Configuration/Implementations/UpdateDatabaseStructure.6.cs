@@ -268,7 +268,7 @@ namespace NorraRia.Datas.Configuration.Implementations
                     // TaskType and RecurrenceType are stored as raw integers. They must agree with
                     // whatever enumeration reads ScheduledTasks, because nothing here ties them to
                     // a named value.
-                    insertCommand.Parameters.AddWithValue("@TaskType", 11);
+                    insertCommand.Parameters.AddWithValue("@TaskType", (int)NorraRia.Models.Scheduling.TaskType.DeviceInfoUpdate);
                     insertCommand.Parameters.AddWithValue("@Description", "Updates device information (hardware, storage, versions) via OTA commands");
                     insertCommand.Parameters.AddWithValue("@IsEnabled", true);
                     insertCommand.Parameters.AddWithValue("@RecurrenceType", 2);
