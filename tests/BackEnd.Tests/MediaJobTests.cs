@@ -55,6 +55,7 @@ namespace BackEnd.Tests
             ((SqlDatabase.TestConfiguration)_db.Configuration).MediasDir = _medias;
             AppConfig.Configuration ??= new QuaviZo.sources.configuration();
             AppConfig.Configuration.mediasDir = _medias;
+            AppConfig.Configuration.uploadMedias = Directory.CreateDirectory(Path.Combine(_medias, "uploads")).FullName;
             var services = new ServiceCollection();
             // Program.cs leaves VeldaniaClient unconfigured; here it reaches the fake feed host.
             services.AddHttpClient("VeldaniaClient").ConfigurePrimaryHttpMessageHandler(() => _feed);
@@ -165,7 +166,7 @@ namespace BackEnd.Tests
         {
             int films = Add(1, _mediasClient, "Films", "Films", 1);
             _db.Execute($"UPDATE MediaItems SET paramSEI = '1,262144' WHERE compteur = {films}"); // var1: transcode what is put here
-            File.WriteAllBytes(_medias + @"\uploads\u1.tmp", new byte[] { 0, 0, 0, 0x18, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'m', (byte)'p', (byte)'4', (byte)'2' });
+            File.WriteAllBytes(Path.Combine(AppConfig.Configuration.uploadMedias, "u1.tmp"), new byte[] { 0, 0, 0, 0x18, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'m', (byte)'p', (byte)'4', (byte)'2' });
 
             var result = await Controller<MediaUploadController>().FinalizeUpload(new UploadFinalizationRequest { UploadId = "u1", FileName = "clip.mp4", TargetDirectoryId = films });
 
@@ -182,7 +183,7 @@ namespace BackEnd.Tests
             int other = Add(1, _mediasRoot, "Other", "Other", 1);
             int secret = Add(1, other, "logo.png", "Logo", 0);
             File.WriteAllBytes(Path.Combine(_medias, @"videos\Other\logo.png"), Png);
-            File.WriteAllBytes(_medias + @"\uploads\u2.tmp", Png);
+            File.WriteAllBytes(Path.Combine(AppConfig.Configuration.uploadMedias, "u2.tmp"), Png);
             var download = Controller<MediaDownloadController>();
 
             Assert.IsType<UnauthorizedObjectResult>(await download.DownloadById(secret));

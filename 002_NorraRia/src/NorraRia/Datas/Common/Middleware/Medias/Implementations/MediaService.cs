@@ -3148,7 +3148,8 @@ public class MediaService : IMediaService
         try
         {
             AjouteDebug("UploadFileEnd A5");
-            tempFilename = AppConfig.Configuration.mediasDir + "\\uploads\\" + tempFilename;
+            // The chunks were written into uploadMedias (MediaUploadController): read them from there.
+            tempFilename = Path.Combine(AppConfig.Configuration.uploadMedias, tempFilename);
             var mimeType = MimeTypeHelper.GetMimeFromFile(tempFilename);
             AjouteDebug("UploadFileEnd mimeType=" + mimeType + " for temp=" + tempFilename);
 
