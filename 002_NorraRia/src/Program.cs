@@ -1272,6 +1272,10 @@ This API supports different response formats via the X-API-Format header:
                         logger.LogInformation("Database structure updated successfully");
                         WriteLog("Database structure updated successfully");
                     }
+
+                    // The devices database has no migration of its own: its tables are created here too.
+                    var devicesUpdated = await scope.ServiceProvider.GetRequiredService<IUpdateDatabaseDevicesStructure>().UpdateDatabaseDefinitionSQLAsync();
+                    WriteLog($"Devices database structure updated: {devicesUpdated}");
                 }
                 catch (Exception ex)
                 {
