@@ -204,7 +204,7 @@ namespace BackEnd.Tests
             if (_hub != null) return _hub;
             Assert.Null(await new UpdateDatabaseStructure(_db.Configuration, NullLogger<UpdateDatabaseStructure>.Instance,
                 new LogsRepository(_db.Configuration, NullLogger<LogsRepository>.Instance)).UpdateDatabaseDefinitionSQLAsync());
-            _db.Configuration.GetType().GetProperty("MediasDir")!.SetValue(_db.Configuration, _mediasDir);
+            ((SqlDatabase.TestConfiguration)_db.Configuration).MediasDir = _mediasDir;
             var services = new ServiceCollection().AddLogging();
             services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(settings ?? new()).Build());
             services.AddSingleton(_db.Configuration);
