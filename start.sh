@@ -77,7 +77,7 @@ cat > "$WEB/config.xml" <<XML
   <corsOrigin>http://127.0.0.1:$PORT,http://localhost:$PORT</corsOrigin>
   <pfxName>FenleVia.pfx</pfxName>
   <secretKey>$SECRET</secretKey>
-  <issuer>FenleVia</issuer>
+  <issuer>http://127.0.0.1:$PORT/FenleVia</issuer>
   <audience>FenleVia</audience>
 </configuration>
 XML

@@ -28,12 +28,13 @@ CREATE TABLE [usersOptions] (
     [bufMemo1] NVARCHAR(MAX)
 );
 
--- key1 is added by the migration.
+-- key1 is read by the configuration before the migration runs (the migration adds it to older databases).
 CREATE TABLE [Companies] (
     [companyID] INT IDENTITY(1,1) PRIMARY KEY,
     [Name] NVARCHAR(255),
     [password] NVARCHAR(255),
-    [key] NVARCHAR(4000)
+    [key] NVARCHAR(4000),
+    [key1] INT
 );
 
 -- Columns 0-12 as TVTUserRepository reads them; the migration appends flag ... AIApiKey.

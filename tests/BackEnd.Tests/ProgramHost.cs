@@ -1,0 +1,155 @@
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using NorraRia.Datas.Configuration.Interfaces;
+using NorraRia.Datas.Databases.DataHub.Interfaces;
+using NorraRia.Datas.Databases.DataHub.Implementations;
+using NorraRia.Datas.Databases.Users.Interfaces;
+using NorraRia.Datas.Common.Security.Login;
+using NorraRia.Models.Users;
+using Xunit;
+
+// Program.Main loads config.xml into a static (AppConfig) and the hosts share the run's folders:
+// the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// The real Program.Main in a test server, laid out as start.sh lays out the run: config.xml in
+    /// the parent of the app folder, a self-signed .pfx whose password is secretKey, the medias and
+    /// uploads folders, 002_NorraRia's appsettings.json, environment Production. The only
+    /// registration replaced is ITVToolsConfiguration, with the configuration that begins behind
+    /// the licence check, pointed at a fresh pair of databases on the SQL Server stand-in.
+    /// </summary>
+    public class ProgramHost : IDisposable
+    {
+        /// <summary>The server's address in the test server, the base of config.xml's URLs.</summary>
+        public const string BaseUrl = "http://localhost";
+
+        /// <summary>One run folder for the process: Program.Main loads config.xml into a static.</summary>
+        public static readonly string RunDir = LayOut();
+        public static string MediasDir => Path.Combine(RunDir, "medias");
+        public static string UploadDir => Path.Combine(RunDir, "uploads");
+
+        private readonly Dictionary<string, string?> _settings;
+        private readonly Factory _factory;
+
+        public ProgramHost() : this(new Dictionary<string, string?>()) { }
+
+        /// <summary>Settings go in as host configuration, so Program.Main reads them before Build.</summary>
+        protected ProgramHost(Dictionary<string, string?> settings)
+        {
+            _settings = settings;
+            Database = new SqlDatabase();
+            Configuration = (SqlDatabase.TestConfiguration)Database.Configuration;
+            Configuration.MediasDir = MediasDir;
+            Configuration.UploadPath = UploadDir;
+            Configuration.MediasUrl = BaseUrl + "/medias";
+            _factory = new Factory(this);
+            // Starts the program now: the migration at start has run when a test begins.
+            using (Services.CreateScope()) { }
+            // The seeded scheduled tasks are left to the tests that run them.
+            Database.Execute("UPDATE ScheduledTasks SET IsEnabled = 0");
+        }
+
+        public SqlDatabase Database { get; }
+        internal SqlDatabase.TestConfiguration Configuration { get; }
+
+        /// <summary>The program's own container.</summary>
+        public IServiceProvider Services => _factory.Services;
+
+        private sealed class Factory(ProgramHost host) : WebApplicationFactory<Program>
+        {
+            protected override void ConfigureWebHost(IWebHostBuilder builder)
+            {
+                builder.UseEnvironment("Production");
+                foreach (var setting in host._settings)
+                    builder.UseSetting(setting.Key, setting.Value);
+                builder.ConfigureTestServices(services => services.AddSingleton<ITVToolsConfiguration>(host.Configuration));
+            }
+        }
+
+        /// <summary>Resolves a service in a new scope of the program's container.</summary>
+        public T Get<T>(out IServiceScope scope) where T : notnull
+        {
+            scope = Services.CreateScope();
+            return scope.ServiceProvider.GetRequiredService<T>();
+        }
+
+        /// <summary>A client that calls the API with the Bearer token (or none).</summary>
+        public HttpClient Client(string? bearer = null)
+        {
+            var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri(BaseUrl), AllowAutoRedirect = false });
+            if (bearer != null)
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+            return client;
+        }
+
+        /// <summary>Adds the user and returns an access token from the program's own LoginService.</summary>
+        public async Task<string> TokenAsync(TVTUser user)
+        {
+            user.faitArgument();
+            using (var users = Services.CreateScope())
+                Assert.True(await users.ServiceProvider.GetRequiredService<ITVTUserRepository>().AddUserAsync(user, 1));
+            using var scope = Services.CreateScope();
+            var login = await scope.ServiceProvider.GetRequiredService<ILoginService>().CreateTokensForUserAsync(user.Compteur, user.email, 0);
+            Assert.True(login.Success);
+            return login.token.Token;
+        }
+
+        /// <summary>Stores a DataHub key for the server in the program's own repository; returns it in plain text.</summary>
+        public async Task<string> DataHubKeyAsync(string serverId, string accessLevel)
+        {
+            string key = "DATAHUB_" + Guid.NewGuid().ToString("N");
+            string hash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
+            using var scope = Services.CreateScope();
+            await ((DataHubApiKeyRepository)scope.ServiceProvider.GetRequiredService<IDataHubApiKeyRepository>()).CreateApiKeyAsync(serverId, serverId + " client", hash, key[..12], accessLevel);
+            return key;
+        }
+
+        public void Dispose()
+        {
+            _factory.Dispose();
+            Database.Dispose();
+        }
+
+        /// <summary>Writes config.xml where Program.Main reads it, with the run's folders and certificate.</summary>
+        private static string LayOut()
+        {
+            string runDir = Directory.CreateTempSubdirectory("fenlevia-run").FullName;
+            string webDir = Path.Combine(runDir, "webaccessapi");
+            Directory.CreateDirectory(webDir);
+            Directory.CreateDirectory(Path.Combine(runDir, "medias"));
+            Directory.CreateDirectory(Path.Combine(runDir, "uploads"));
+            string secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+            using (var rsa = RSA.Create(2048))
+            {
+                var request = new CertificateRequest("CN=FenleVia", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+                File.WriteAllBytes(Path.Combine(webDir, "FenleVia.pfx"), certificate.Export(X509ContentType.Pfx, secret));
+            }
+            // The issuer follows start.sh's rule: the server's base URL and /FenleVia.
+            string configDir = Path.GetDirectoryName(Path.GetDirectoryName(AppContext.BaseDirectory))!;
+            File.WriteAllText(Path.Combine(configDir, "config.xml"), $@"<?xml version=""1.0"" encoding=""utf-8""?>
+<configuration>
+  <applicationDir>{webDir}</applicationDir>
+  <mediasDir>{runDir}/medias</mediasDir>
+  <mediasURL>{BaseUrl}/medias</mediasURL>
+  <uploadMedias>{runDir}/uploads</uploadMedias>
+  <tvtslideURL>{BaseUrl}/TVTSlide</tvtslideURL>
+  <corsOrigin>{BaseUrl}</corsOrigin>
+  <pfxName>FenleVia.pfx</pfxName>
+  <secretKey>{secret}</secretKey>
+  <issuer>{BaseUrl}/FenleVia</issuer>
+  <audience>FenleVia</audience>
+</configuration>");
+            return runDir;
+        }
+    }
+}
