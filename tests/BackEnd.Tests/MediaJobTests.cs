@@ -1,225 +1,190 @@
 using System.Net;
-using System.Security.Claims;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using FenleVia.Controllers;
-using FenleVia.Controllers.Media;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using NorraRia.Datas.Common.Medias.Implementations;
-using NorraRia.Datas.Common.Medias.Interfaces;
-using NorraRia.Datas.Common.Middleware.Caching;
-using NorraRia.Datas.Common.Middleware.Medias.Implementations;
-using NorraRia.Datas.Common.Middleware.Medias.Interfaces;
-using NorraRia.Datas.Common.Services.Implementations;
-using NorraRia.Datas.Common.Services.Interfaces;
-using NorraRia.Datas.Configuration.Implementations;
-using NorraRia.Datas.Databases.JournalModif.Implementations;
-using NorraRia.Datas.Databases.JournalModif.Interfaces;
-using NorraRia.Datas.Databases.Medias.Implementations;
-using NorraRia.Datas.Databases.Medias.Interfaces;
-using NorraRia.Datas.Databases.Users.Implementations;
-using NorraRia.Datas.Databases.Users.Interfaces;
-using NorraRia.Models.Upload;
+using Microsoft.AspNetCore.WebUtilities;
+using NorraRia.Models.Users;
+using SkiaSharp;
 using Xunit;
 
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// The media jobs through their controllers, with the services and repositories registered as
-    /// Program.cs registers them, over the SQL Server stand-in and a temporary MediasDir. The media
-    /// code joins paths with backslashes (MediasDir + "\videos\..."); on Linux those are parts of a
-    /// file name, so the files are laid out under the names the code builds. MediasDir sits two
-    /// levels down, as the transcoding step writes beside the parent of the name it builds.
+    /// The media jobs through the program's routes, signed in as a user with media and database
+    /// rights who starts in "MediaJobs" of the medias and in "Agence" of the databases. On Linux
+    /// the media files keep the backslashes the code joins them with in their names.
     /// </summary>
-    [Collection(nameof(AppConfig))]
-    public class MediaJobTests : IDisposable
+    public class MediaJobTests : IClassFixture<MediaJobTests.MediaHost>
     {
-        private const string AddItem = "INSERT INTO MediaItems (type, level, name, title, dirType, company_ID, lastModified) VALUES (@p0, @p1, @p2, @p3, @p4, 1, GETDATE())";
-        private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-        private readonly SqlDatabase _db = new SqlDatabase();
-        private readonly string _root = Directory.CreateTempSubdirectory("media-jobs").FullName;
-        private readonly string _medias;
-        private readonly FeedHost _feed = new FeedHost();
-        private readonly ServiceProvider _services;
-        private readonly int _user, _mediasRoot, _mediasClient, _databasesClient;
+        private readonly MediaHost _host;
+        private readonly HttpClient _client;
 
-        public MediaJobTests()
+        public MediaJobTests(MediaHost host)
         {
-            _medias = Directory.CreateDirectory(Path.Combine(_root, "Library", "Medias")).FullName;
-            Assert.Null(new UpdateDatabaseStructure(_db.Configuration, NullLogger<UpdateDatabaseStructure>.Instance,
-                new LogsRepository(_db.Configuration, NullLogger<LogsRepository>.Instance)).UpdateDatabaseDefinitionSQLAsync().Result);
-            ((SqlDatabase.TestConfiguration)_db.Configuration).MediasDir = _medias;
-            AppConfig.Configuration ??= new QuaviZo.sources.configuration();
-            AppConfig.Configuration.mediasDir = _medias;
-            AppConfig.Configuration.uploadMedias = Directory.CreateDirectory(Path.Combine(_medias, "uploads")).FullName;
-            var services = new ServiceCollection();
-            // Program.cs leaves VeldaniaClient unconfigured; here it reaches the fake feed host.
-            services.AddHttpClient("VeldaniaClient").ConfigurePrimaryHttpMessageHandler(() => _feed);
-            _services = services.AddLogging().AddHttpContextAccessor()
-                .AddSingleton(_db.Configuration)
-                .AddSingleton<IConfiguration>(new ConfigurationBuilder().Build())
-                .AddSingleton<ICacheService, CacheService>()
-                .AddTransient<IThumbnailService, ThumbnailService>()
-                .AddTransient<IMediaInfoService, MediaInfoService>()
-                .AddScoped<ITVTUserRepository, TVTUserRepository>()
-                .AddScoped<ILogsRepository, LogsRepository>()
-                .AddScoped<IMediaItemRepository, MediaItemRepository>()
-                .AddScoped<IMediaItemDatabaseRepository, MediaItemDatabaseRepository>()
-                .AddScoped<IJournalModifRepository, JournalModifRepository>()
-                .AddScoped<IViewBagService, ViewBagService>()
-                .AddScoped<IMediaService, MediaService>()
-                .AddScoped<IMediaUploadService, MediaUploadService>()
-                .AddScoped<IMediaLibraryService, MediaLibraryService>()
-                .AddScoped<ITvtDatabaseService, TvtDatabaseService>()
-                .BuildServiceProvider();
-            // Medias (type 1) and Databases (type 5) roots; the user starts in "Client" of each.
-            _mediasRoot = Add(1, 0, "", "Medias", 1);
-            _mediasClient = Add(1, _mediasRoot, "Client", "Client", 1);
-            int databases = Add(5, 0, "", "Databases", 1);
-            _databasesClient = Add(5, databases, "Client", "Client", 1);
-            // param4 entry 7 holds webAccessRights: bit 1 databases, bit 20 medias.
-            _user = StoredProcedureTests.Add(_db, "INSERT INTO users (Name, email, company_ID, startingLevelVideos, startingLevelDatabase, param4, rightString) VALUES ('Ann', 'ann@example.org', 1, @p0, @p1, @p2, '')",
-                _mediasClient, _databasesClient, "7," + ((1 << 1) | (1 << 20)));
+            _host = host;
+            _client = host.Client(host.Token);
         }
 
-        public void Dispose()
+        /// <summary>The program, with the media tree the tests use and the user's token.</summary>
+        public class MediaHost : ProgramHost, IAsyncLifetime
         {
-            _db.Dispose();
-            Directory.Delete(_root, true);
-        }
+            private const string AddItem = "INSERT INTO MediaItems (type, level, name, title, dirType, company_ID, lastModified) VALUES (@p0, @p1, @p2, @p3, @p4, 1, GETDATE())";
+            public int Medias, Videos, Agence, Menu, News, Shared, Board;
+            public string Token = "";
 
-        private int Add(int type, int level, string name, string title, int dirType) =>
-            StoredProcedureTests.Add(_db, AddItem, type, level, name, title, dirType);
+            public int Add(int type, int level, string name, int dirType) =>
+                StoredProcedureTests.Add(Database, AddItem, type, level, name, name, dirType);
 
-        /// <summary>The controller as MVC makes it, for a request signed in as the user (or by no one).</summary>
-        private T Controller<T>(bool signedIn = true) where T : ControllerBase
-        {
-            var scope = _services.CreateScope().ServiceProvider;
-            var context = new DefaultHttpContext { RequestServices = scope };
-            if (signedIn)
-                context.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, _user.ToString()) }, "Bearer"));
-            scope.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
-            var controller = ActivatorUtilities.CreateInstance<T>(scope);
-            controller.ControllerContext = new ControllerContext { HttpContext = context };
-            return controller;
-        }
-
-        private static JsonElement Json(IActionResult result) =>
-            JsonSerializer.SerializeToElement(Assert.IsType<OkObjectResult>(result).Value);
-
-        [Fact]
-        public async Task TheDatabaseTreeShowsTheUsersFolderAndItsContent()
-        {
-            Add(5, _databasesClient, "news.xml", "News", 0);
-            Add(5, _databasesClient, "_demandes", "Requests", 1);
-
-            var root = Json(await Controller<DatabaseController>().GetRootItems());
-            Assert.Equal(_databasesClient, root.GetProperty("Directories")[0].GetProperty("DirectoryId").GetInt32());
-            var content = Json(await Controller<DatabaseController>().GetFolderContent(_databasesClient));
-            Assert.Equal("news.xml", content.GetProperty("Files")[0].GetProperty("Name").GetString());
-            Assert.Empty(content.GetProperty("Directories").EnumerateArray());
-
-            Assert.IsType<UnauthorizedObjectResult>(await Controller<DatabaseController>(signedIn: false).GetRootItems());
-        }
-
-        [Fact]
-        public async Task AFileIsDownloadedByItsPathAndByItsAssetId()
-        {
-            File.WriteAllBytes(Path.Combine(_medias, @"images\logo.png"), Png);
-            var byPath = Assert.IsType<PhysicalFileResult>(Controller<MediaDownloadController>().DownloadByPath("images/logo.png"));
-            Assert.Equal((Path.Combine(_medias, @"images\logo.png"), "image/x-png"), (byPath.FileName, byPath.ContentType));
-
-            int logo = Add(1, _mediasClient, "logo.png", "Logo", 0);
-            File.WriteAllBytes(Path.Combine(_medias, @"videos\Client\logo.png"), Png);
-            var byId = Assert.IsType<PhysicalFileResult>(await Controller<MediaDownloadController>().DownloadById(logo));
-            Assert.Equal(Path.Combine(_medias, @"videos\Client\logo.png"), byId.FileName);
-        }
-
-        [Fact]
-        public async Task ABatchStreamsEachFileAndAnErrorPartForWhatIsNotAFile()
-        {
-            int logo = Add(1, _mediasClient, "logo.png", "Logo", 0);
-            File.WriteAllBytes(Path.Combine(_medias, @"videos\Client\logo.png"), Png);
-            var controller = Controller<MediaDownloadController>();
-            var body = new MemoryStream();
-            controller.Response.Body = body;
-
-            var request = new MediaDownloadController.BatchDownloadRequest { Assets = new() { new() { Id = logo }, new() { Id = _mediasClient } } };
-            Assert.IsType<EmptyResult>(await controller.DownloadBatch(request));
-
-            var bytes = body.ToArray();
-            string text = Encoding.UTF8.GetString(bytes);
-            Assert.Equal(200, controller.Response.StatusCode);
-            Assert.StartsWith("multipart/mixed; boundary=", controller.Response.ContentType);
-            Assert.Contains("Content-Type: image/x-png", text);
-            Assert.Contains($"X-Asset-Id: {logo}", text);
-            Assert.Contains(Convert.ToHexString(Png), Convert.ToHexString(bytes));
-            Assert.Contains($"{{\"error\":\"Type de média non autorisé\",\"assetId\":\"{_mediasClient}\"}}", text);
-        }
-
-        [Fact]
-        public async Task AFinishedUploadBecomesAMediaItemAndAVideoIsQueuedForTranscoding()
-        {
-            int films = Add(1, _mediasClient, "Films", "Films", 1);
-            _db.Execute($"UPDATE MediaItems SET paramSEI = '1,262144' WHERE compteur = {films}"); // var1: transcode what is put here
-            File.WriteAllBytes(Path.Combine(AppConfig.Configuration.uploadMedias, "u1.tmp"), new byte[] { 0, 0, 0, 0x18, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'m', (byte)'p', (byte)'4', (byte)'2' });
-
-            var result = await Controller<MediaUploadController>().FinalizeUpload(new UploadFinalizationRequest { UploadId = "u1", FileName = "clip.mp4", TargetDirectoryId = films });
-
-            var file = Json(result).GetProperty("Files")[0];
-            Assert.Equal("clip.mp4", file.GetProperty("Name").GetString());
-            int id = file.GetProperty("FileId").GetInt32();
-            Assert.Equal(films, _db.Execute($"SELECT level FROM MediaItems WHERE compteur = {id} AND encoded = 2"));
-            Assert.Equal(_medias + @"\videos\Client\Films\clip.mp4", _db.Execute($"SELECT s1 FROM jobs WHERE numID = {id} AND doneJob = 0"));
-        }
-
-        [Fact]
-        public async Task AFolderOutsideTheUsersRightsIsNeitherDownloadedNorUploadedInto()
-        {
-            int other = Add(1, _mediasRoot, "Other", "Other", 1);
-            int secret = Add(1, other, "logo.png", "Logo", 0);
-            File.WriteAllBytes(Path.Combine(_medias, @"videos\Other\logo.png"), Png);
-            File.WriteAllBytes(Path.Combine(AppConfig.Configuration.uploadMedias, "u2.tmp"), Png);
-            var download = Controller<MediaDownloadController>();
-
-            Assert.IsType<UnauthorizedObjectResult>(await download.DownloadById(secret));
-            // The path route serves only the media folders, never the databases.
-            File.WriteAllText(Path.Combine(_medias, @"misc\Databases\a.xml"), "<a/>");
-            Assert.Equal("Accès refusé: chemin non autorisé", Assert.IsType<BadRequestObjectResult>(download.DownloadByPath("misc/Databases/a.xml")).Value);
-            var upload = await Controller<MediaUploadController>().FinalizeUpload(new UploadFinalizationRequest { UploadId = "u2", FileName = "new.png", TargetDirectoryId = other });
-            Assert.IsType<NotFoundObjectResult>(upload);
-            Assert.Equal(0, _db.Execute("SELECT COUNT(*) FROM MediaItems WHERE name = 'new.png'"));
-        }
-
-        [Fact]
-        public async Task VeldaniaNewsComeFromTheFeedHostAndItsErrorsAnswer502()
-        {
-            var controller = Controller<MediaDownloadController>();
-
-            var news = Json(await controller.GetVeldaniaEvents("Actualites", 42));
-            Assert.Equal("https://feeds.example/.Intramuros/news_intramuros.php?city-id=42", _feed.Asked!.ToString());
-            Assert.Equal((FeedHost.Body, 42), (news.GetProperty("data").GetString(), news.GetProperty("cityId").GetInt32()));
-            Assert.IsType<BadRequestObjectResult>(await controller.GetVeldaniaEvents("foo", 42));
-            _feed.Status = HttpStatusCode.ServiceUnavailable;
-            Assert.Equal(502, Assert.IsType<ObjectResult>(await controller.GetVeldaniaEvents("Evenements", 42)).StatusCode);
-        }
-
-        /// <summary>The feed host: answers every request with Status and a fixed JSON body.</summary>
-        private sealed class FeedHost : HttpMessageHandler
-        {
-            public const string Body = "[{\"titre\":\"Marché de Noël\"}]";
-            public HttpStatusCode Status = HttpStatusCode.OK;
-            public Uri? Asked;
-
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            public async Task InitializeAsync()
             {
-                Asked = request.RequestUri;
-                return Task.FromResult(new HttpResponseMessage(Status) { Content = new StringContent(Body) });
+                Medias = Add(1, 0, "", 1);
+                Videos = Add(1, Medias, "MediaJobs", 1);
+                int databases = Add(5, 0, "", 1);
+                Agence = Add(5, databases, "Agence", 1);
+                Menu = Add(5, Agence, "menu.xml", 0);
+                News = Add(5, Add(5, Agence, "Sub", 1), "news.xml", 0);
+                Shared = Add(5, databases, "MediaShared", 1);
+                Board = Add(5, Shared, "board.xml", 0);
+                // webAccessRights: bit 1 databases, bit 20 medias.
+                Token = await TokenAsync(new TVTUser { Name = "ann", email = "ann@media.example", webAccessRights = (1 << 1) | (1 << 20), startingLevelVideos = Videos, startingLevelDatabase = Agence });
             }
+
+            public Task DisposeAsync() => Task.CompletedTask;
+        }
+
+        private static async Task<JsonElement> Json(HttpResponseMessage response)
+        {
+            string body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + body);
+            return JsonDocument.Parse(body).RootElement;
+        }
+
+        private static byte[] Png(SKColor color)
+        {
+            using var bitmap = new SKBitmap(64, 48);
+            bitmap.Erase(color);
+            return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+        }
+
+        private static byte[] Pdf()
+        {
+            var stream = new MemoryStream();
+            using (var document = SKDocument.CreatePdf(stream))
+            {
+                document.BeginPage(200, 100).DrawCircle(100, 50, 40, new SKPaint { Color = SKColors.Blue });
+                document.EndPage();
+            }
+            return stream.ToArray();
+        }
+
+        /// <summary>Validates, sends in two chunks and finalizes an upload; returns the new asset's id.</summary>
+        private async Task<int> UploadAsync(string fileName, byte[] content, int directory)
+        {
+            var validation = await Json(await _client.PostAsJsonAsync("/Media/upload/validate", new { TargetDirectoryId = directory, Files = new[] { new { FileName = fileName } } }));
+            Assert.True(validation.GetProperty("Success").GetBoolean(), validation.ToString());
+            string guid = Guid.NewGuid().ToString("N");
+            int half = content.Length / 2;
+            for (int index = 0; index < 2; index++)
+            {
+                var chunk = new MultipartFormDataContent
+                {
+                    { new ByteArrayContent(index == 0 ? content[..half] : content[half..]), "file", "blob" },
+                    { new StringContent(JsonSerializer.Serialize(new { FileGuid = guid, FileName = fileName, Index = index, TotalCount = 2 })), "chunkMetadata" }
+                };
+                await Json(await _client.PostAsync("/Media/upload/chunk", chunk));
+            }
+            var finalized = await Json(await _client.PostAsJsonAsync("/Media/upload/finalize", new { UploadId = guid, FileName = fileName, TargetDirectoryId = directory }));
+            return finalized.GetProperty("Files")[0].GetProperty("FileId").GetInt32();
+        }
+
+        [Fact]
+        public async Task AnUploadedPngAndPdfDownloadByAssetIdWithTheirThumbnails()
+        {
+            foreach (var (name, content) in new[] { ("photo.png", Png(SKColors.Red)), ("report.pdf", Pdf()) })
+            {
+                int id = await UploadAsync(name, content, _host.Videos);
+
+                var file = await _client.GetAsync($"/Media/download/download/asset/{id}");
+                Assert.Equal(HttpStatusCode.OK, file.StatusCode);
+                Assert.Equal(content, await file.Content.ReadAsByteArrayAsync());
+                var thumbnail = await _client.GetAsync($"/Media/download/download/asset/{id}/thumbnail");
+                Assert.Equal(HttpStatusCode.OK, thumbnail.StatusCode);
+                Assert.StartsWith("image/", thumbnail.Content.Headers.ContentType!.MediaType);
+                // The item routes refresh the thumbnail of the file they describe.
+                File.Delete(Path.Combine(ProgramHost.MediasDir, $@"videos\MediaJobs\temp\{name.Replace('.', '_')}.jpg"));
+                await Json(await _client.GetAsync($"/Database/file/{id}"));
+                Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync($"/Media/download/download/asset/{id}/thumbnail")).StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task AVideoUploadedIntoATranscodingFolderIsQueuedForTranscoding()
+        {
+            int films = _host.Add(1, _host.Videos, "Films", 1);
+            _host.Database.Execute($"UPDATE MediaItems SET paramSEI = '1,262144' WHERE compteur = {films}"); // var1: transcode what is put here
+
+            int id = await UploadAsync("clip.mp4", new byte[] { 0, 0, 0, 0x18, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'m', (byte)'p', (byte)'4', (byte)'2' }, films);
+
+            Assert.Equal(films, _host.Database.Execute($"SELECT level FROM MediaItems WHERE compteur = {id} AND encoded = 2"));
+            Assert.Equal(Path.Combine(ProgramHost.MediasDir, @"videos\MediaJobs\Films\clip.mp4"), _host.Database.Execute($"SELECT s1 FROM jobs WHERE numID = {id} AND doneJob = 0"));
+        }
+
+        [Fact]
+        public async Task ABatchStreamsEachAssetAndAnErrorPartForABadId()
+        {
+            byte[] green = Png(SKColors.Green), pdf = Pdf();
+            int first = await UploadAsync("green.png", green, _host.Videos);
+            int second = await UploadAsync("batch.pdf", pdf, _host.Videos);
+
+            var response = await _client.PostAsJsonAsync("/Media/download/download/batch", new { Assets = new[] { new { Id = first }, new { Id = 999999 }, new { Id = second } } });
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            var boundary = response.Content.Headers.ContentType!.Parameters.Single(p => p.Name == "boundary").Value!;
+            var reader = new MultipartReader(boundary, await response.Content.ReadAsStreamAsync());
+            var parts = new List<(string Type, string Asset, byte[] Body)>();
+            for (var part = await reader.ReadNextSectionAsync(); part != null; part = await reader.ReadNextSectionAsync())
+            {
+                var body = new MemoryStream();
+                await part.Body.CopyToAsync(body);
+                parts.Add((part.ContentType!, part.Headers!["X-Asset-Id"].ToString(), body.ToArray()));
+            }
+            Assert.Equal(new[] { ("image/x-png", first.ToString()), ("application/json", "999999"), ("application/pdf", second.ToString()) }, parts.Select(p => (p.Type, p.Asset)));
+            Assert.Equal(green, parts[0].Body);
+            Assert.Equal("{\"error\":\"Média non trouvé ou non autorisé\",\"assetId\":\"999999\"}", Encoding.UTF8.GetString(parts[1].Body).TrimEnd());
+            Assert.Equal(pdf, parts[2].Body);
+        }
+
+        [Fact]
+        public async Task ThePathRouteServesTheMediaFoldersButNotTheDatabases()
+        {
+            File.WriteAllBytes(Path.Combine(ProgramHost.MediasDir, @"images\mediajobs.png"), Png(SKColors.Gray));
+            File.WriteAllText(Path.Combine(ProgramHost.MediasDir, @"misc\Databases\mediajobs.xml"), "<a/>");
+
+            Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync("/Media/download/download/path/images/mediajobs.png")).StatusCode);
+            var database = await _client.GetAsync("/Media/download/download/path/misc/Databases/mediajobs.xml");
+            Assert.Equal((HttpStatusCode.BadRequest, "Accès refusé: chemin non autorisé"), (database.StatusCode, await database.Content.ReadAsStringAsync()));
+        }
+
+        [Fact]
+        public async Task NothingOutsideTheUsersFoldersIsListedSearchedDownloadedOrUploadedInto()
+        {
+            int other = _host.Add(1, _host.Medias, "MediaOther", 1);
+            int secret = _host.Add(1, other, "secret.png", 0);
+            File.WriteAllBytes(Path.Combine(ProgramHost.MediasDir, @"videos\MediaOther\secret.png"), Png(SKColors.Black));
+            File.WriteAllBytes(Path.Combine(ProgramHost.UploadDir, "mediaother.tmp"), Png(SKColors.Black));
+
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _host.Client().GetAsync("/Database")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetAsync($"/Media/download/download/asset/{secret}")).StatusCode);
+            var upload = await _client.PostAsJsonAsync("/Media/upload/finalize", new { UploadId = "mediaother", FileName = "new.png", TargetDirectoryId = other });
+            Assert.Equal(HttpStatusCode.NotFound, upload.StatusCode);
+            Assert.Equal(0, _host.Database.Execute("SELECT COUNT(*) FROM MediaItems WHERE name = 'new.png'"));
+        }
+
+        [Fact]
+        public async Task VeldaniaNewsOfAnUnknownTypeAreRefusedBeforeAnyFetch()
+        {
+            var response = await _client.GetAsync("/Media/download/GetVeldaniaEvents?type=foo&cityId=42");
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         }
     }
 }

@@ -22,21 +22,6 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task ChunksAreAppendedAndOnlyTheLastOneNamesTheFiles()
-        {
-            var service = NewUploadService();
-            var first = await service.ProcessChunkAsync(Chunk("abc"), new ChunkMetadata { FileGuid = "u1", FileName = "clip.mp4", Index = 0, TotalCount = 2 }, _dir);
-            var last = await service.ProcessChunkAsync(Chunk("def"), new ChunkMetadata { FileGuid = "u1", FileName = "clip.mp4", Index = 1, TotalCount = 2 }, _dir);
-
-            Assert.True(first.Success);
-            Assert.Equal("", first.UploadPath);
-            Assert.True(last.Success);
-            Assert.Equal("u1.tmp", last.UploadPath);
-            Assert.Equal("clip.mp4", last.MediaPath);
-            Assert.Equal("abcdef", File.ReadAllText(Path.Combine(_dir, "u1.tmp")));
-        }
-
-        [Fact]
         public async Task AChunkWhoseIdLeavesTheUploadFolderIsRefused()
         {
             var uploads = Directory.CreateDirectory(Path.Combine(_dir, "uploads")).FullName;

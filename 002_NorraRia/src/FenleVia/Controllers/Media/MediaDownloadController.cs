@@ -497,7 +497,7 @@ namespace FenleVia.Controllers.Media
                 Response.ContentType = $"multipart/mixed; boundary={boundary}";
 
                 // Utiliser un StreamWriter pour crire les donnes
-                using (var writer = new StreamWriter(Response.Body, leaveOpen: true))
+                await using (var writer = new StreamWriter(Response.Body, leaveOpen: true) { NewLine = "\r\n" })
                 {
                     // Traiter chaque fichier
                     foreach (var assetRequest in request.Assets)

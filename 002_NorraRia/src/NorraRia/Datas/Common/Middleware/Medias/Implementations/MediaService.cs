@@ -2389,7 +2389,7 @@ public class MediaService : IMediaService
                 var origName = await getFullMediaItemName(fileId, "");
                 origName = origName.TrimEnd('\\');
 
-                var filename = AppConfig.Configuration.mediasDir + "\\videos\\" + origName;
+                var filename = Path.Combine(AppConfig.Configuration.mediasDir, "videos\\" + origName);
                 AjouteDebug("updateThumbnailFromId filename=" + filename);
                 var res = await updateThumbnail(mi, filename, idUser);
                 return res;
@@ -3386,7 +3386,7 @@ public class MediaService : IMediaService
             if (res != "")
             {
 
-                res = AppConfig.Configuration.mediasDir + "\\videos\\" + res;
+                res = Path.Combine(AppConfig.Configuration.mediasDir, "videos\\" + res);
             }
             else
             {
