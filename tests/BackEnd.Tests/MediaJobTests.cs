@@ -166,6 +166,30 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task ASearchAnswersItsHitsAndAnEmptyListWhenNothingMatches()
+        {
+            Assert.Empty((await Json(await _client.GetAsync("/Database/file/search?term=zzz"))).GetProperty("Files").EnumerateArray());
+
+            var hits = await Json(await _client.GetAsync("/Database/file/search?term=news&includeSubdir=true"));
+            Assert.Equal(_host.News, hits.GetProperty("Files").EnumerateArray().Single().GetProperty("FileId").GetInt32());
+        }
+
+        [Fact]
+        public async Task TheDatabaseTreeGivesEachItemItsPathAndItsItemsAnswerOnTheirOwn()
+        {
+            var tree = await Json(await _client.GetAsync("/Database?depth=3"));
+            Assert.Equal(new[] { "TVTCloud:/medias/misc/databases/Agence/menu.xml", "TVTCloud:/medias/misc/databases/Agence/Sub/news.xml" },
+                tree.GetProperty("Files").EnumerateArray().Select(f => f.GetProperty("FileUrl").GetString()));
+
+            var menu = await Json(await _client.GetAsync($"/Database/file/{_host.Menu}"));
+            Assert.Equal("TVTCloud:/medias/misc/databases/Agence/menu.xml", menu.GetProperty("Path").GetString());
+            // A database shared with everyone (Flag1 16) answers outside the user's folders.
+            string shared = Directory.CreateDirectory(Path.Combine(ProgramHost.MediasDir, "misc", "Databases", "MediaShared")).FullName;
+            File.WriteAllText(Path.Combine(shared, "board.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><TVTDatabase><Flag1>16</Flag1><FIELDS><Id>0</Id><Text>0</Text></FIELDS></TVTDatabase>");
+            await Json(await _client.GetAsync($"/Database/file/{_host.Board}/metadata"));
+        }
+
+        [Fact]
         public async Task NothingOutsideTheUsersFoldersIsListedSearchedDownloadedOrUploadedInto()
         {
             int other = _host.Add(1, _host.Medias, "MediaOther", 1);
@@ -174,6 +198,8 @@ namespace BackEnd.Tests
             File.WriteAllBytes(Path.Combine(ProgramHost.UploadDir, "mediaother.tmp"), Png(SKColors.Black));
 
             Assert.Equal(HttpStatusCode.Unauthorized, (await _host.Client().GetAsync("/Database")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetAsync($"/Database/folder/{_host.Shared}/content")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetAsync($"/Database/file/search?term=board&level={_host.Shared}")).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetAsync($"/Media/download/download/asset/{secret}")).StatusCode);
             var upload = await _client.PostAsJsonAsync("/Media/upload/finalize", new { UploadId = "mediaother", FileName = "new.png", TargetDirectoryId = other });
             Assert.Equal(HttpStatusCode.NotFound, upload.StatusCode);

@@ -201,6 +201,9 @@ namespace FenleVia.Controllers
                 // The zero passed as the sixth argument is fixed, so callers cannot set it; level,
                 // term, includeSubdir and createDateMode come straight from the query string.
                 var mediaItems = await _mediaService.searchMedias(viewBag.tvtUser, _typeId, level, term, includeSubdir, 0, createDateMode);
+                // No list means the folder searched is outside the user's rights.
+                if (mediaItems == null)
+                    return Unauthorized(new { success = false, message = "Non autorisé" });
                 // Only items with dirType 0 are kept, so folders matched by the search never
                 // appear in the file results.
                 mediaItems = mediaItems.Where(item => item.dirType == 0).ToList();

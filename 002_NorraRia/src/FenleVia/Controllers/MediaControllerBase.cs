@@ -83,6 +83,9 @@ namespace FenleVia.Controllers
                     // Récupération simple
                     mediaItems = await _mediaService.getMediasFromUserId(viewBag.tvtUser, parentId, typeId, searchType, 0);
                 }
+                // No list means the folder is outside the user's rights.
+                if (mediaItems == null)
+                    return Unauthorized(new { success = false, error = "Non autorisé" });
 
                 // Traiter l'arborescence des répertoires attachés
                 if (parentId == 0 && typeId == 0)

@@ -869,7 +869,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
                 //pour DB, pas besoin de droits, ils sign, voir hérité de lecture seule:
                 if (mediaType == 5 && !modeWrite)
                 {
-                    string f = AppConfig.Configuration.mediasDir + "\\misc\\Databases\\" + name;
+                    string f = Path.Combine(AppConfig.Configuration.mediasDir, "misc", "Databases", name.Replace('\\', Path.DirectorySeparatorChar));
                     if (System.IO.File.Exists(f))
                     {
                         var xml = new myXML();

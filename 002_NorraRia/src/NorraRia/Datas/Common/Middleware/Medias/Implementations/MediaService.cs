@@ -1234,7 +1234,9 @@ public class MediaService : IMediaService
                             // Ne pas dupliquer le parent
                             if (child.compteur != dir.id)
                             {
-                                var childRoot = dir.root ?? "";
+                                // Each child sits in its own parent's folder, which is dir
+                                // only for the first level below it.
+                                var childRoot = await getFullMediaItemName(child.level, "");
                                 var ang = await addMediaItem(myTVTUser, child, childRoot, type, 0, false, 0);
                                 if (ang != null)
                                 {
@@ -1261,21 +1263,24 @@ public class MediaService : IMediaService
             var origName = await getFullMediaItemName(id, "");
             origName = origName.TrimEnd('\\');
 
-            var _ = await verifyIfUserCanAccessMedia(myTVTUser, origName, 0, false, null, false);
+            var mi = await _mediaItemRepository.GetByIdAsync(id);
+            // A database item (type 5) is checked and placed in the databases' tree, any other in
+            // the medias' tree.
+            var tree = mi?.type == 5 ? 5 : 0;
+            var _ = await verifyIfUserCanAccessMedia(myTVTUser, origName, tree, false, null, false);
             if (_ == null)
             {
                 AjouteDebug("getMediaPropertiesFromId1 not authorized for ID=" + id + " name=" + origName);
                 return null;
             }
 
-            var mi = await _mediaItemRepository.GetByIdAsync(id);
             if (mi != null)
             {
 
                 var root = await getFullMediaItemName(mi.level, "");
 
                 var res1 = new List<TvtAngMediaItem>();
-                var ang = await addMediaItem(myTVTUser, mi, root, 0, 1, false, 0);
+                var ang = await addMediaItem(myTVTUser, mi, root, tree, 1, false, 0);
                 if (ang != null)
                 {
                     res1.Add(ang);
@@ -2208,7 +2213,7 @@ public class MediaService : IMediaService
 
 
         AjouteDebug("searchMedias2 pahse2");
-        List<TvtAngMediaItem> res = null;
+        List<TvtAngMediaItem> res = new List<TvtAngMediaItem>();
         try
         {
             // A level of 0 means the type's starting level. If that is also 0, the method returns
@@ -2249,7 +2254,7 @@ public class MediaService : IMediaService
             {
                 modeSubdir = 1;
                 // With subfolders included, every descendant folder id is collected, both as a
-                // quoted comma list and as ids, for the repository search.
+                // comma list and as ids, for the repository search.
                 fs = await getSubDirMediaItems(level, "");
                 if (fs.ids != null)
                 {
@@ -2338,9 +2343,9 @@ public class MediaService : IMediaService
         {
             fs.listSubDirs += ",";
         }
-        // Ids are quoted, giving "'12','15'", for use as an SQL IN list. The traversal is depth
-        // first and includes level itself.
-        fs.listSubDirs += "'" + level + "'";
+        // Ids are joined as "12,15", the form the repository reads for its SQL IN list. The
+        // traversal is depth first and includes level itself.
+        fs.listSubDirs += level;
         if (fs.ids != null)
         {
             fs.ids.Add(level);
