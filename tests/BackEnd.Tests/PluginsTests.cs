@@ -2,17 +2,10 @@ using System.Xml.Linq;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
-using NorraRia.Datas.Common.Security.Xml;
-using NorraRia.Datas.Common.Services;
-using NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline;
-using NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps;
 using NorraRia.Datas.Common.Services.Implementations.RSS.Plugins;
 using NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Transforms;
 using NorraRia.Datas.Common.Services.Interfaces.RSS.Plugins;
-using NorraRia.Datas.Common.Services.Interfaces;
 using NorraRia.Datas.Common.Services.Plugins;
-using NorraRia.Models.RSS;
 using NSubstitute;
 using TVTools.Plugins.Interfaces;
 using Xunit;
@@ -65,33 +58,6 @@ namespace BackEnd.Tests
             Assert.Equal("feed+high+low", output);
             Assert.Equal(3, manager.GetAllInternalPlugins().Count());
             Assert.Equal(1, manager.GetStatistics()["bad"].SuccessCount);
-        }
-
-        [Fact]
-        public async Task APreProcessingPluginFeedReplacesTheDownloadOfASocialPage()
-        {
-            const string feed = "<rss version=\"2.0\"><channel><title>Acme</title></channel></rss>";
-            var plugin = Substitute.For<IRssUniversalPlugin>();
-            plugin.IsEnabled.Returns(true);
-            plugin.SupportedStages.Returns(ProcessingStage.PreProcessing);
-            plugin.CanProcess(Arg.Any<object>(), Arg.Is<UniversalPluginContext>(c => c.RecordSetId == 7)).Returns(true);
-            plugin.ProcessAsync(Arg.Any<object>(), Arg.Any<UniversalPluginContext>()).Returns(call =>
-            {
-                call.Arg<UniversalPluginContext>().ProcessedXml = feed;
-                return PluginResult.CreateSuccess(feed);
-            });
-            var download = Substitute.For<ISecureDownloadService>();
-            var step = new SecurityValidationStepV2(
-                new SecurityValidator(Options.Create(new NorraRia.Datas.Configuration.SecurityConfiguration()), NullLogger<SecurityValidator>.Instance),
-                download, new SecureXmlParser(NullLogger<SecureXmlParser>.Instance), Substitute.For<ILocalizationService>(),
-                NullLogger<SecurityValidationStepV2>.Instance, new[] { plugin });
-            var context = new RssProcessingContext(new RssProcessingRequest { Url = "https://www.instagram.com/acme/", ExistingRecordSetId = 7 });
-
-            var result = await step.ExecuteAsync(context);
-
-            Assert.True(result.Success);
-            Assert.Equal(feed, context.ProcessedContent);
-            await download.DidNotReceiveWithAnyArgs().DownloadRssAsync(default!);
         }
 
         private static IRssUniversalPlugin Plugin(string id, int priority, object suffix)

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using NorraRia.Datas.Common.Security.Xml;
 using NorraRia.Datas.Common.Services.Interfaces;
+using NorraRia.Datas.Common.Services.Plugins;
 using NorraRia.Models.RSS;
 using TVTools.Plugins.Interfaces;
 
@@ -28,9 +29,11 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
             ISecureXmlParser xmlParser,
             ILocalizationService localizationService,
             ILogger<SecurityValidationStepV2> logger,
-            IEnumerable<IRssUniversalPlugin> plugins)
+            IEnumerable<IRssUniversalPlugin> plugins,
+            IUnifiedPluginManager? pluginManager = null)
         {
-            _plugins = plugins;
+            // The DI plugins and those the UnifiedPluginManager loaded, as PluginExecutionStep runs them
+            _plugins = plugins.Concat(pluginManager?.GetAllInternalPlugins() ?? Enumerable.Empty<IRssUniversalPlugin>());
             _securityValidator = securityValidator;
             _downloadService = downloadService;
             _xmlParser = xmlParser;
