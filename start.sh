@@ -1,8 +1,10 @@
 #!/usr/bin/env bash
-# Starts the back end here, laid out as its code expects, with the SQL Server stand-in beside it.
-#   ./start.sh          build, lay out and start both; returns once the API answers
-#   ./start.sh stop     stop both
+# Starts the back end here, laid out as its code expects, with the SQL Server stand-in and the
+# outside services stand-in (stubs/OutsideServices) beside it.
+#   ./start.sh          build, lay out and start them; returns once the API answers
+#   ./start.sh stop     stop them
 # Settings (environment): PORT (API, default 5080), SQL_PORT (stand-in, default 14330),
+# OUTSIDE_PORT (outside services stand-in, default 14331; appsettings.json points at 14331),
 # RUN_DIR (default .run in this folder).
 #
 # Layout under RUN_DIR, the TVTools folder of the code:
@@ -11,10 +13,12 @@
 #   webaccessapi/FenleVia/        the program and its appsettings.json; the working directory
 #   medias/, uploads/             mediasDir and uploadMedias
 #   sql/                          the stand-in's databases
+#   outside/                      the outside services stand-in's data
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")" && pwd)"
 PORT="${PORT:-5080}"
 SQL_PORT="${SQL_PORT:-14330}"
+OUTSIDE_PORT="${OUTSIDE_PORT:-14331}"
 RUN_DIR="${RUN_DIR:-$ROOT/.run}"
 mkdir -p "$RUN_DIR"
 RUN_DIR="$(cd "$RUN_DIR" && pwd)"
@@ -33,6 +37,7 @@ stop_one() {
 if [ "${1:-}" = "stop" ]; then
     stop_one fenlevia
     stop_one sqlserver
+    stop_one outside
     exit 0
 fi
 
@@ -88,6 +93,12 @@ setsid dotnet run --project "$ROOT/stubs/SqlServerStandIn" -- "$SQL_PORT" "$RUN_
 echo $! > "$RUN_DIR/sqlserver.pid"
 wait_for_port "$SQL_PORT" sqlserver || { echo "The SQL Server stand-in did not start: see $RUN_DIR/sqlserver.log"; exit 1; }
 
+stop_one outside
+setsid dotnet run --project "$ROOT/stubs/OutsideServices" -- "$OUTSIDE_PORT" "$RUN_DIR/outside" \
+    > "$RUN_DIR/outside.log" 2>&1 &
+echo $! > "$RUN_DIR/outside.pid"
+wait_for_port "$OUTSIDE_PORT" outside || { echo "The outside services stand-in did not start: see $RUN_DIR/outside.log"; exit 1; }
+
 # The base schema goes into the empty main database once, before the program's migration runs.
 if [ ! -f "$RUN_DIR/sql/TVTools.applied" ]; then
     dotnet run "$ROOT/apply-sql.cs" -- \
@@ -97,7 +108,9 @@ if [ ! -f "$RUN_DIR/sql/TVTools.applied" ]; then
 fi
 
 stop_one fenlevia
-(cd "$APP" && exec setsid dotnet FenleVia.dll --urls "http://127.0.0.1:$PORT") > "$RUN_DIR/fenlevia.log" 2>&1 &
+# The Claude stand-in's key comes from the environment: a plaintext key in appsettings.json would be
+# rewritten encrypted, with a backup, into every copy the program starts from (the tests' too).
+(cd "$APP" && AIProviders__Claude__ApiKey=standin-claude-key exec setsid dotnet FenleVia.dll --urls "http://127.0.0.1:$PORT") > "$RUN_DIR/fenlevia.log" 2>&1 &
 echo $! > "$RUN_DIR/fenlevia.pid"
 wait_for_port "$PORT" fenlevia || { echo "FenleVia did not start: see $RUN_DIR/fenlevia.log"; exit 1; }
 echo "FenleVia: http://127.0.0.1:$PORT/FenleVia/swagger (JSON: /FenleVia/swagger/v1/swagger.json)"

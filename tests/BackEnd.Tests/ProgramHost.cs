@@ -12,6 +12,7 @@ using NorraRia.Datas.Databases.DataHub.Implementations;
 using NorraRia.Datas.Databases.Users.Interfaces;
 using NorraRia.Datas.Common.Security.Login;
 using NorraRia.Models.Users;
+using OutsideServices;
 using Xunit;
 
 // Program.Main loads config.xml into a static (AppConfig) and the hosts share the run's folders:
@@ -25,7 +26,9 @@ namespace BackEnd.Tests
     /// the parent of the app folder, a self-signed .pfx whose password is secretKey, the medias and
     /// uploads folders, 002_NorraRia's appsettings.json, environment Production. The only
     /// registration replaced is ITVToolsConfiguration, with the configuration that begins behind
-    /// the licence check, pointed at a fresh pair of databases on the SQL Server stand-in.
+    /// the licence check, pointed at a fresh pair of databases on the SQL Server stand-in. The
+    /// outside services (Claude, RSS.app, Solum cloud, legacy device service) are reached at their
+    /// stand-in, started beside it.
     /// </summary>
     public class ProgramHost : IDisposable
     {
@@ -45,12 +48,24 @@ namespace BackEnd.Tests
         /// <summary>Settings go in as host configuration, so Program.Main reads them before Build.</summary>
         protected ProgramHost(Dictionary<string, string?> settings)
         {
-            _settings = settings;
+            Outside = OutsideServer.Start(0, Directory.CreateTempSubdirectory("outside").FullName);
+            _settings = new Dictionary<string, string?>
+            {
+                ["AIProviders:Claude:BaseUrl"] = Outside.BaseUrl + "claude/v1/",
+                ["AIProviders:Claude:ApiKey"] = "standin-claude-key",
+                ["RssApp:BaseUrl"] = Outside.BaseUrl + "rssapp/v1/",
+                ["Solum:BaseUrl"] = Outside.BaseUrl + "solum/common/api/v2"
+            };
+            foreach (var setting in settings)
+                _settings[setting.Key] = setting.Value;
             Database = new SqlDatabase();
             Configuration = (SqlDatabase.TestConfiguration)Database.Configuration;
             Configuration.MediasDir = MediasDir;
             Configuration.UploadPath = UploadDir;
             Configuration.MediasUrl = BaseUrl + "/medias";
+            // The legacy device web service's address, as TVToolsConfiguration.UpdateServerUrl builds it
+            // from mainOptions.bufSX11.
+            Configuration.Options.serverURL = Outside.BaseUrl + "legacy/nvs/TVToolsWebservice.asmx";
             _factory = new Factory(this);
             // Starts the program now: the migration at start has run when a test begins.
             using (Services.CreateScope()) { }
@@ -59,6 +74,7 @@ namespace BackEnd.Tests
         }
 
         public SqlDatabase Database { get; }
+        public OutsideServer Outside { get; }
         internal SqlDatabase.TestConfiguration Configuration { get; }
 
         /// <summary>The program's own container.</summary>
@@ -117,6 +133,7 @@ namespace BackEnd.Tests
         {
             _factory.Dispose();
             Database.Dispose();
+            Outside.Dispose();
         }
 
         /// <summary>Writes config.xml where Program.Main reads it, with the run's folders and certificate.</summary>

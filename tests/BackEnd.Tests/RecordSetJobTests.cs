@@ -140,7 +140,7 @@ namespace BackEnd.Tests
             _web.Answer("https://rss.app/api/v1/feeds?limit=100&offset=0", """{"data":[],"total":0}""");
             _web.Answer("https://rss.app/api/v1/feeds", """{"id":"f1","title":"Acme","source_url":"https://www.instagram.com/acme/","rss_feed_url":"https://rss.app/feeds/f1.xml"}""");
             _web.Answer("https://rss.app/feeds/f1.xml", Feed.Replace("<title>News</title>", "<title>Acme on Instagram</title>"));
-            var services = Services(new() { ["RssApp:Enabled"] = "true", ["RssApp:ApiKey"] = "key", ["RssApp:ApiSecret"] = "secret" });
+            var services = Services(new() { ["RssApp:Enabled"] = "true", ["RssApp:BaseUrl"] = "", ["RssApp:ApiKey"] = "key", ["RssApp:ApiSecret"] = "secret" });
             int id = await services.GetRequiredService<IRecordsetCacheRepository>().CreateRecordSetAsync(page, "", "RSS", null);
 
             var result = await services.GetRequiredService<IRssOrchestrator>().ProcessRssFeedAsync(page, id);
