@@ -216,7 +216,7 @@ namespace NorraRia.Datas.Common.Services.Translation
             try
             {
                 // Ten tokens is enough for a two-letter code. The reply is passed through
-                // unchecked, and a failed call returns the prompt text itself, not "en".
+                // unchecked, and a failed call throws, which gives "en" below.
                 var response = await CallClaudeApiAsync(prompt, maxTokens: 10);
                 return response.Trim().ToLowerInvariant();
             }
@@ -482,8 +482,7 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
                 var response = await _httpClient.PostAsJsonAsync("messages", request);
                 stopwatch.Stop();
                 
-                // On an HTTP error the prompt is returned, not thrown. Callers receive the full
-                // prompt text as if it were a translation.
+                // An HTTP error is thrown to the caller, which falls back to the original text.
                 if (!response.IsSuccessStatusCode)
                 {
                     var errorContent = await response.Content.ReadAsStringAsync();
@@ -510,7 +509,7 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
                         }
                     }
                     
-                    return prompt; // Fallback: recevoir prompt original
+                    throw new HttpRequestException($"Claude API error: {response.StatusCode}", null, response.StatusCode);
                 }
                 
                 // The JSON is read with the library's web defaults, so lower-case "content",
@@ -569,10 +568,10 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
                 _logger.LogDebug("Claude API success: {ResultLength} chars", result.Length);
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not HttpRequestException { StatusCode: not null })
             {
-                // Timeouts, network errors and parse failures all end here and return the prompt
-                // instead of throwing.
+                // Timeouts, network errors and parse failures all end here and are thrown to the
+                // caller once tracked; the API's own error answer was tracked above.
                 _logger.LogError(ex, "Error calling Claude API");
                 
                 // Tracking: Erreur
@@ -594,7 +593,7 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
                     }
                 }
                 
-                return prompt; // Fallback
+                throw;
             }
         }
         
