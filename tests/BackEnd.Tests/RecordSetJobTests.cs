@@ -20,7 +20,7 @@ namespace BackEnd.Tests
         {
             private static readonly string PluginsDir = Compile();
 
-            public PluginHost() : base(new() { ["Plugins:EnableExternalPlugins"] = "true", ["Plugins:PluginsPath"] = PluginsDir }) { }
+            public PluginHost() : base(new() { ["Plugins:EnableExternalPlugins"] = "true", ["Plugins:PluginsPath"] = PluginsDir, ["RssApp:Enabled"] = "true" }) { }
 
             /// <summary>An outside plugin assembly, built against the contract into the run's plugins folder.</summary>
             private static string Compile()
@@ -97,6 +97,35 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "5", "6" }, items.Select(i => (string?)i!["Plugin_score"]));
             Assert.Equal(2, XDocument.Load(Path.Combine(dir, "recordset.xml")).Descendants("Item").Count());
             Assert.Equal(2, (int)Json(dir, "metadata.json")["itemCount"]!);
+        }
+
+        [Fact]
+        public async Task ARecordSetWhoseMetadataAsksForTranslationIsRefreshedTranslatedWithThePluginsEditKept()
+        {
+            const string page = "https://plugin.example/translated";
+            int id = await CreateAsync(page);
+            var metadata = Json(CacheDir(id), "metadata.json");
+            metadata["Translation"] = new JsonObject { ["EnableTranslation"] = true, ["SourceLanguage"] = "en", ["TargetLanguage"] = "fr" };
+            File.WriteAllText(Path.Combine(CacheDir(id), "metadata.json"), metadata.ToJsonString());
+
+            Assert.Equal(id, await CreateAsync(page));
+
+            var items = Json(CacheDir(id), "recordset.json").AsArray();
+            Assert.Equal(new[] { "[fr] First", "[fr] Second" }, items.Select(i => (string?)i!["Title"]));
+            Assert.Equal(new[] { "[fr] Summary of First", "[fr] Summary of Second" }, items.Select(i => (string?)i!["Description"]));
+            Directory.Delete(CacheDir(id), true); // the run's medias folder is shared with the other hosts
+        }
+
+        [Fact]
+        public async Task ASocialPageBecomesAnRssAppFeedRecordSet()
+        {
+            int id = await CreateAsync("https://www.instagram.com/acme/");
+
+            Assert.NotEmpty(Json(CacheDir(id), "recordset.json").AsArray());
+            Assert.False(string.IsNullOrEmpty((string?)Json(CacheDir(id), "metadata.json")["RssApp"]!["FeedId"]));
+            var recordSets = _host.Get<IRecordsetCacheRepository>(out var scope);
+            using (scope)
+                Assert.Equal("RSSAPP", (await recordSets.GetRecordSetByIdAsync(id)).SourceType);
         }
 
         [Fact]

@@ -490,6 +490,9 @@ public class PluginExecutionStep : IRssProcessingStep
                         // Setting Value replaces all child content of the element with a single
                         // text node. Any nested markup inside Description is lost.
                         descElement.Value = newDescription;
+                        // The items too: the translation step rewrites the XML from them.
+                        if (i < rssContext.TransformResult.Items.Count)
+                            rssContext.TransformResult.Items[i].Description = newDescription;
                     }
                 }
 

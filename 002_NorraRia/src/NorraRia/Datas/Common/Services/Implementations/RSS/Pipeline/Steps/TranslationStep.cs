@@ -1,5 +1,6 @@
 using NorraRia.Datas.Common.Services.Interfaces;
 using NorraRia.Datas.Common.Services.Translation;
+using NorraRia.Datas.Configuration.Interfaces;
 using NorraRia.Models.RSS;
 using System.Text.Json;
 using System.Diagnostics;
@@ -18,6 +19,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
         private readonly ITranslationService _translationService;
         private readonly ITranslationCacheService _cacheService;
         private readonly ILocalizationService _localizationService;
+        private readonly ITVToolsConfiguration _configuration;
         private readonly ILogger<TranslationStep> _logger;
 
         /// <summary>
@@ -31,11 +33,13 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
             ITranslationService translationService,
             ITranslationCacheService cacheService,
             ILocalizationService localizationService,
+            ITVToolsConfiguration configuration,
             ILogger<TranslationStep> logger)
         {
             _translationService = translationService ?? throw new ArgumentNullException(nameof(translationService));
             _cacheService = cacheService ?? throw new ArgumentNullException(nameof(cacheService));
             _localizationService = localizationService ?? throw new ArgumentNullException(nameof(localizationService));
+            _configuration = configuration;
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
@@ -116,8 +120,8 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
                 try
                 {
                     // The cache folder is keyed by record set id, e.g. id 42 reads
-                    // D:\Medias\misc\cache\rss\42\metadata.json.
-                    var cacheDir = Path.Combine(@"D:\Medias", "misc", "cache", "rss", recordSetIdForTranslation.ToString());
+                    // <MediasDir>/misc/cache/rss/42/metadata.json.
+                    var cacheDir = Path.Combine(_configuration.MediasDir, "misc", "cache", "rss", recordSetIdForTranslation.ToString());
                     var metadataPath = Path.Combine(cacheDir, "metadata.json");
 
                     _logger.LogInformation("[TranslationStep] 📂 Lecture metadata.json: {Path}", metadataPath);
