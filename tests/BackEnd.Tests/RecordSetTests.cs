@@ -1,9 +1,15 @@
+using System.Xml.Linq;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using NorraRia.Datas.Common.Security.Http;
 using NorraRia.Datas.Common.Security.Validation;
 using NorraRia.Datas.Common.Services;
+using NorraRia.Datas.Common.Services.Implementations;
 using NorraRia.Datas.Common.Services.Implementations.RSS;
+using NorraRia.Datas.Common.Services.Interfaces.RSS;
+using NorraRia.Datas.Configuration.Interfaces;
 using NorraRia.Models.RSS;
+using NSubstitute;
 using Xunit;
 using RecordSetSecurity = NorraRia.Datas.Configuration.SecurityConfiguration;
 
@@ -33,6 +39,48 @@ namespace BackEnd.Tests
             Assert.Equal(new DateTime(2003, 6, 11, 9, 30, 0), result.Items[1].PublishDate);
             Assert.Equal(2, System.Xml.Linq.XDocument.Parse(result.TransformedXml).Descendants("Item").Count());
             Assert.Contains("https://feeds.example/a.jpg", result.TransformedXml);
+        }
+
+        /// <summary>
+        /// The pipeline's media step on its own: the test host cannot serve media the SSRF filter lets
+        /// through (a loopback address, a port other than 80/443/8080/8443).
+        /// </summary>
+        [Fact]
+        public async Task AnItemsImageIsDownloadedIntoTheRecordSetCacheRewrittenAndNotFetchedAgain()
+        {
+            string mediasDir = Directory.CreateTempSubdirectory("medias").FullName;
+            var config = Substitute.For<ITVToolsConfiguration>();
+            config.MediasDir.Returns(mediasDir);
+            var images = new Images();
+            var factory = Substitute.For<IHttpClientFactory>();
+            factory.CreateClient("SecureDownload").Returns(_ => new HttpClient(images));
+            var validator = new UrlValidator(NullLogger<UrlValidator>.Instance);
+            var processor = new RssMediaProcessor(NullLogger<RssMediaProcessor>.Instance,
+                new SecureDownloadService(Substitute.For<ISecureHttpClient>(), validator, factory, Options.Create(new RecordSetSecurity()), NullLogger<SecureDownloadService>.Instance),
+                new RssMediaMappingService(config), config, validator);
+            const string xml = "<TVToolsDatas><Items><Item><Enclosure>https://tvtools.local/img/a.jpg</Enclosure></Item></Items></TVToolsDatas>";
+
+            var first = await processor.ProcessMediaAndUpdateXmlAsync(xml, 7, new RssMediaProcessingOptions { MaxItems = 1 });
+            var again = await processor.ProcessMediaAndUpdateXmlAsync(xml, 7, new RssMediaProcessingOptions { MaxItems = 1 });
+
+            string path = XDocument.Parse(first).Descendants("Enclosure").Single().Value;
+            Assert.StartsWith("TVTCloud:Medias/misc/cache/rss/7/media_", path);
+            Assert.Equal("jpg", File.ReadAllText(Path.Combine(mediasDir, "misc", "cache", "rss", "7", path.Split('/').Last())));
+            Assert.Equal(first, again);
+            Assert.Equal(1, images.Requests);
+            Directory.Delete(mediasDir, true);
+        }
+
+        /// <summary>A media host: every URL is a small JPEG.</summary>
+        private sealed class Images : HttpMessageHandler
+        {
+            public int Requests;
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                Requests++;
+                return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("jpg", null, "image/jpeg") });
+            }
         }
 
         [Theory]
