@@ -51,6 +51,9 @@ if ! command -v ffmpeg >/dev/null && command -v apt-get >/dev/null && [ "$(id -u
 fi
 
 mkdir -p "$APP" "$RUN_DIR/medias" "$RUN_DIR/uploads" "$RUN_DIR/sql"
+# The template that each new playlist copies (002_NorraRia/Databases), laid out where the code reads it.
+TEMPLATE="$RUN_DIR/medias/misc/Databases/_default/masterdb.xml"
+[ -f "$TEMPLATE" ] || { mkdir -p "$(dirname "$TEMPLATE")"; cp "$ROOT/002_NorraRia/Databases/_default/masterdb.xml" "$TEMPLATE"; }
 dotnet publish "$ROOT/002_NorraRia/FenleVia.csproj" -c Release -o "$APP" > "$RUN_DIR/publish.log" 2>&1 \
     || { grep -E " error " "$RUN_DIR/publish.log" | sort -u; exit 1; }
 

@@ -125,7 +125,12 @@ namespace BackEnd.Tests
             string runDir = Directory.CreateTempSubdirectory("fenlevia-run").FullName;
             string webDir = Path.Combine(runDir, "webaccessapi");
             Directory.CreateDirectory(webDir);
-            Directory.CreateDirectory(Path.Combine(runDir, "medias"));
+            // The playlists' template, laid out as start.sh lays it out.
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "002_NorraRia")))
+                root = Path.GetDirectoryName(root)!;
+            string defaults = Directory.CreateDirectory(Path.Combine(runDir, "medias", "misc", "Databases", "_default")).FullName;
+            File.Copy(Path.Combine(root, "002_NorraRia", "Databases", "_default", "masterdb.xml"), Path.Combine(defaults, "masterdb.xml"));
             Directory.CreateDirectory(Path.Combine(runDir, "uploads"));
             string secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             using (var rsa = RSA.Create(2048))
