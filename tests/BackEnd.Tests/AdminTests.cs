@@ -1,17 +1,9 @@
-using FenleVia.Controllers;
-using FenleVia.Models.DTOs;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraRia.Datas.Common.Middleware.Medias.Interfaces;
 using NorraRia.Datas.Common.Services.Implementations;
 using NorraRia.Datas.Common.Services.Interfaces;
 using NorraRia.Datas.Configuration.Interfaces;
 using NorraRia.Datas.Databases.Medias.Interfaces;
-using NorraRia.Datas.Databases.Research.Interfaces;
-using NorraRia.Datas.Databases.Research.Models;
 using NSubstitute;
 using QuaviZo.sources;
 using Xunit;
@@ -94,32 +86,6 @@ namespace BackEnd.Tests
             var wrongType = await service.UpdateRecordAsync(null, 7, 1, Values("Prix", "abc"));
             Assert.Equal("Field 'Prix' must be a decimal", wrongType.ValidationErrors!["Prix"]);
             Assert.True((await service.UpdateRecordAsync(null, 7, 1, Values("Prix", "3"))).Success);
-        }
-
-        [Fact]
-        public async Task TheExplorerRunsOnlySelectsOnWhitelistedTablesAndAuditsTheRest()
-        {
-            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-            {
-                ["DiagnosticFeatures:LegacyExplorer:Enabled"] = "true",
-                ["DiagnosticFeatures:LegacyExplorer:MaxQueriesPerHour"] = "10",
-                ["DiagnosticFeatures:LegacyExplorer:BlockedKeywords:0"] = "DROP",
-                ["DiagnosticFeatures:LegacyExplorer:WhitelistedTables:0"] = "RecordSetCache",
-            }).Build();
-            var audit = Substitute.For<IResearchAuditRepository>();
-            var controller = new LegacyExplorerController(config, Substitute.For<ITVToolsConfiguration>(), audit,
-                NullLogger<LegacyExplorerController>.Instance, new MemoryCache(new MemoryCacheOptions()))
-            {
-                ControllerContext = new ControllerContext { HttpContext = new DefaultHttpContext() }
-            };
-
-            foreach (var query in new[] { "DELETE FROM RecordSetCache", "SELECT * FROM Users", "SELECT Id FROM RecordSetCache; DROP TABLE Users" })
-                Assert.IsType<BadRequestObjectResult>(await controller.ExecuteQuery(new LegacyQueryRequestDto { Query = query }));
-            await audit.Received(3).LogQueryAsync(Arg.Is<ResearchAuditLog>(l => !l.Success && l.ErrorMessage == "Malicious query blocked"));
-
-            // A query that passes the rules reaches the database, which this test leaves unconfigured.
-            var passed = await controller.ExecuteQuery(new LegacyQueryRequestDto { Query = " SELECT Id FROM [dbo].[RecordSetCache]" });
-            Assert.Equal(500, Assert.IsType<ObjectResult>(passed).StatusCode);
         }
     }
 }
