@@ -81,6 +81,22 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task ARecordMovedUpInADatabaseIsListedAtItsNewPlace()
+        {
+            var client = _host.Client(_host.Token);
+            var database = await Json(await client.PostAsJsonAsync("/Database", new { ParentId = _host.Affiches, Name = "news", Title = "News" }), HttpStatusCode.Created);
+            int id = database.GetProperty("DatabaseId").GetInt32();
+            Assert.Equal("news.xml", database.GetProperty("Name").GetString());
+            foreach (var title in new[] { "a", "b", "c" })
+                await Json(await client.PostAsJsonAsync($"/Database/{id}/Data/Records", Titre(title)), HttpStatusCode.Created);
+
+            await Json(await client.PostAsJsonAsync($"/Database/{id}/Data/Records/3/Move", new { Direction = "up" }), HttpStatusCode.OK);
+
+            var records = (await Json(await client.GetAsync($"/Database/{id}/Data/Records"), HttpStatusCode.OK)).GetProperty("Records");
+            Assert.Equal(new[] { "a", "c", "b" }, records.EnumerateArray().Select(r => r.GetProperty("Titre").GetProperty("Value").GetString()));
+        }
+
+        [Fact]
         public async Task ADatabaseIsRefusedOutsideTheUsersFoldersAndUnderAnUnknownParent()
         {
             var client = _host.Client(await _host.UserAsync("bob", _host.Guichet));

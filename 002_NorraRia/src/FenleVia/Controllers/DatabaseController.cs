@@ -227,7 +227,7 @@ public class DatabaseController : GenericMediaController
     public async Task<IActionResult> GetRecords(int id,
         [FromQuery] int page = 1,
         [FromQuery] int pageSize = 50,
-        [FromQuery] string sortBy = "Order",
+        [FromQuery] string sortBy = "tvtorder",
         [FromQuery] string sortDirection = "asc",
         [FromQuery] string? filter = null,
         [FromQuery] bool includeFields = false)

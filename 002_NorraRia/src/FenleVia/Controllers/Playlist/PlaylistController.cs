@@ -540,7 +540,7 @@ public class PlaylistController : GenericMediaController
     /// <param name="id">Playlist ID</param>
     /// <param name="page">Page number (default: 1)</param>
     /// <param name="pageSize">Records per page (default: 50)</param>
-    /// <param name="sortBy">Field name to sort by (default: "Order")</param>
+    /// <param name="sortBy">Field name to sort by (default: "tvtorder")</param>
     /// <param name="sortDirection">Sort direction: asc or desc (default: asc)</param>
     /// <param name="filter">Search text to filter records</param>
     /// <param name="includeFields">Include field definitions in response (default: false)</param>
@@ -557,7 +557,7 @@ public class PlaylistController : GenericMediaController
         int id,
         [FromQuery] int page = 1,
         [FromQuery] int pageSize = 50,
-        [FromQuery] string? sortBy = "Order",
+        [FromQuery] string? sortBy = "tvtorder",
         [FromQuery] string? sortDirection = "asc",
         [FromQuery] string? filter = null,
         [FromQuery] bool includeFields = false)

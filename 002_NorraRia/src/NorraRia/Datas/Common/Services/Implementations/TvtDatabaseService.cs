@@ -968,7 +968,7 @@ public class TvtDatabaseService : ITvtDatabaseService
             }
 
             // Apply sorting
-            // If sortBy is not specified or is "tvtorder", keep file order unless descending by tvtorder is requested
+            // If sortBy is not specified or is "tvtorder", records are listed by tvtorder
             var effectiveSortBy = string.IsNullOrEmpty(sortBy) || sortBy == "tvtorder"
                 ? "tvtorder"
                 : sortBy;
@@ -982,11 +982,11 @@ public class TvtDatabaseService : ITvtDatabaseService
                     ? records.OrderByDescending(r => r.ContainsKey(effectiveSortBy) ? GetFieldValue(r[effectiveSortBy])?.ToString() : "").ToList()
                     : records.OrderBy(r => r.ContainsKey(effectiveSortBy) ? GetFieldValue(r[effectiveSortBy])?.ToString() : "").ToList();
             }
-            else if (sortDirection?.ToLowerInvariant() == "desc")
+            else
             {
-                records = records.OrderByDescending(r =>
-                    r.ContainsKey("tvtorder") ? r["tvtorder"] : 0
-                ).ToList();
+                records = sortDirection?.ToLowerInvariant() == "desc"
+                    ? records.OrderByDescending(r => r.ContainsKey("tvtorder") ? r["tvtorder"] : 0).ToList()
+                    : records.OrderBy(r => r.ContainsKey("tvtorder") ? r["tvtorder"] : 0).ToList();
             }
 
             // Smart pagination: if total records < 50 (TVT limit) and pageSize not specified,
