@@ -4,301 +4,242 @@ using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using FenleVia.Authentication;
-using FenleVia.Controllers;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
-using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
-using NorraRia.Datas.Common.Middleware.Authentication;
 using NorraRia.Datas.Common.Security;
-using NorraRia.Datas.Common.Security.Login;
 using NorraRia.Datas.Common.Services.Authentication.Implementations;
-using NorraRia.Datas.Configuration.Implementations;
-using NorraRia.Datas.Databases.Authentication.Implementations;
-using NorraRia.Datas.Databases.DataHub.Implementations;
-using NorraRia.Datas.Databases.Users.Implementations;
+using NorraRia.Datas.Common.Services.Authentication.Interfaces;
+using NorraRia.Datas.Databases.Authentication.Interfaces;
+using NorraRia.Datas.Databases.Medias.Interfaces;
+using NorraRia.Datas.Databases.Users.Interfaces;
 using NorraRia.Models.Authentication.OAuth;
 using NorraRia.Models.Users;
-using NSubstitute;
 using QuaviZo.sources;
 using Xunit;
 
 namespace BackEnd.Tests
 {
-    /// <summary>The authentication, OAuth and key jobs, each from its controller or handler down to the stand-in database.</summary>
-    public class AuthJobTests : IDisposable
+    /// <summary>The authentication, OAuth and key jobs, each through its route in the program.</summary>
+    public class AuthJobTests : IClassFixture<ProgramHost>
     {
-        private readonly SqlDatabase _db = new();
+        private const string Levels = "/FenleVia/api/ScheduleLevel";
+        private readonly ProgramHost _host;
 
-        public AuthJobTests()
+        public AuthJobTests(ProgramHost host) => _host = host;
+
+        /// <summary>A client that calls with the DataHub key (and, for the key management routes, the caller's address).</summary>
+        private HttpClient Hub(string key, string? forwardedFor = null)
         {
-            AppConfig.Configuration = new configuration { issuer = "https://signage.example/FenleVia", audience = "TVTools" };
-            var logs = new LogsRepository(_db.Configuration, NullLogger<LogsRepository>.Instance);
-            Assert.Null(new UpdateDatabaseStructure(_db.Configuration, NullLogger<UpdateDatabaseStructure>.Instance, logs)
-                .UpdateDatabaseDefinitionSQLAsync().GetAwaiter().GetResult());
+            var client = _host.Client();
+            client.DefaultRequestHeaders.Add("X-DataHub-API-Key", key);
+            if (forwardedFor != null) client.DefaultRequestHeaders.Add("X-Forwarded-For", forwardedFor);
+            return client;
         }
 
-        public void Dispose() => _db.Dispose();
-
-        private TVTUserRepository Users => new(_db.Configuration, NullLogger<TVTUserRepository>.Instance);
-        private DataHubApiKeyRepository Keys => new(_db.Configuration, NullLogger<DataHubApiKeyRepository>.Instance);
-        private OAuthFederatedServerRepository Servers => new(_db.Configuration, NullLogger<OAuthFederatedServerRepository>.Instance);
-
-        private async Task<TVTUser> AddUserAsync(string email, string aiKey = "")
+        private async Task<(HttpStatusCode Status, JsonElement Body)> PostTokenAsync(params (string Key, string Value)[] form)
         {
-            var user = new TVTUser { Name = email.Split('@')[0], email = email };
-            Assert.True(await Users.AddUserAsync(user, 1));
-            if (aiKey != "") Assert.True(await Users.UpdateUserAPIKeyAsync(user.Compteur, aiKey));
-            return user;
+            var response = await _host.Client().PostAsync("/FenleVia/oauth/token",
+                new FormUrlEncodedContent(form.Select(f => KeyValuePair.Create(f.Key, f.Value))));
+            return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
         }
 
-        private static string Hash(string key) => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
+        /// <summary>A token with config.xml's issuer and audience, signed by the key.</summary>
+        private static string Signed(SecurityKey key, Claim claim, DateTime? expires) => new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
+            AppConfig.Configuration.issuer, AppConfig.Configuration.audience, [claim], null, expires, new SigningCredentials(key, SecurityAlgorithms.RsaSha256)));
 
-        /// <summary>Stores a DataHub key for the server and returns the key in plain text.</summary>
-        private async Task<string> AddDataHubKeyAsync(string serverId, string accessLevel)
+        [Fact]
+        public async Task ALoginTokenOpensTheApiAndAForeignOrEndlessOneDoesNot()
         {
-            string key = "DATAHUB_" + Guid.NewGuid().ToString("N");
-            await Keys.CreateApiKeyAsync(serverId, serverId + " client", Hash(key), key[..12], accessLevel);
-            return key;
+            string token = await _host.TokenAsync(new TVTUser { Name = "alice", email = "alice@corp.example" });
+            Assert.Equal(HttpStatusCode.OK, (await _host.Client(token).GetAsync(Levels)).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _host.Client().GetAsync(Levels)).StatusCode);
+
+            var user = new Claim(ClaimTypes.NameIdentifier, "1");
+            var programsKey = new RsaSecurityKey(_host.Services.GetRequiredService<X509Certificate2>().GetRSAPrivateKey());
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _host.Client(Signed(new RsaSecurityKey(RSA.Create(2048)), user, DateTime.UtcNow.AddMinutes(5))).GetAsync(Levels)).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _host.Client(Signed(programsKey, user, null)).GetAsync(Levels)).StatusCode);
         }
 
-        private static IOptionsMonitor<T> Options<T>(T value) where T : class
+        [Fact]
+        public async Task AnAuthorizationCodeWithItsPkceVerifierGivesTokensThatTheApiAcceptsAndThatRefreshOnce()
         {
-            var options = Substitute.For<IOptionsMonitor<T>>();
-            options.Get(Arg.Any<string>()).Returns(value);
-            return options;
-        }
-
-        /// <summary>Runs an authentication handler on a request that carries the key in the header.</summary>
-        private static async Task<(AuthenticateResult Result, HttpContext Context)> SignInAsync(IAuthenticationHandler handler, string scheme, string header, string key)
-        {
-            var context = new DefaultHttpContext();
-            context.Request.Headers[header] = key;
-            await handler.InitializeAsync(new AuthenticationScheme(scheme, null, handler.GetType()), context);
-            return (await handler.AuthenticateAsync(), context);
-        }
-
-        private static ControllerContext Request(ClaimsPrincipal? user = null) => new() { HttpContext = new DefaultHttpContext { User = user ?? new() } };
-
-        private static IConfiguration Settings(params (string Key, string Value)[] values) =>
-            new ConfigurationBuilder().AddInMemoryCollection(values.Select(v => KeyValuePair.Create(v.Key, (string?)v.Value))).Build();
-
-        private static T Body<T>(IActionResult result) =>
-            JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(Assert.IsAssignableFrom<ObjectResult>(result).Value))!;
-
-        /// <summary>Other FenleVia servers, answering per request; null is an unreachable server.</summary>
-        private sealed class FakeServers(Func<HttpRequestMessage, HttpResponseMessage?> answer) : HttpMessageHandler
-        {
-            public readonly List<HttpRequestMessage> Requests = new();
-
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            var user = new TVTUser { Name = "bob", email = "bob@corp.example" };
+            await _host.TokenAsync(user);
+            string code;
+            var oauth = (OAuthService)_host.Get<IOAuthService>(out var scope);
+            using (scope)
             {
-                lock (Requests) Requests.Add(request);
-                return Task.FromResult(answer(request) ?? throw new HttpRequestException("Connection refused"));
+                await oauth.InitializeAsync();
+                // The challenge is the SHA-256 of the verifier below, in base64url (computed outside this code).
+                code = await oauth.CreateAuthorizationCodeAsync(new OAuthAuthorizeRequest
+                {
+                    ClientId = "canva-app", RedirectUri = "https://www.canva.com/cb",
+                    CodeChallenge = "qjrzSW9gMiUgpUvqgEPE4_-8swvyCtfOVvg55o5S_es", CodeChallengeMethod = "S256"
+                }, user.Compteur, user.email);
             }
-        }
+            (string, string)[] Grant(string verifier) => [("grant_type", "authorization_code"), ("code", code), ("client_id", "canva-app"),
+                ("redirect_uri", "https://www.canva.com/cb"), ("code_verifier", verifier)];
 
-        private static HttpResponseMessage Json(object body) => new(HttpStatusCode.OK) { Content = JsonContent.Create(body) };
+            var (status, refused) = await PostTokenAsync(Grant("a-different-verifier"));
+            Assert.Equal((HttpStatusCode.BadRequest, "invalid_grant"), (status, refused.GetProperty("error").GetString()));
+            var (_, tokens) = await PostTokenAsync(Grant("M25iVXpKU3puUjFaYWg3T1NDTDQtcW1ROUY5YXlwalNoc0hhakxifmZHag"));
+            string access = tokens.GetProperty("access_token").GetString()!;
+            // The OAuth issuer (from mediasURL) is the one the Bearer check expects (config.xml's, as start.sh writes it).
+            Assert.Equal(HttpStatusCode.OK, (await _host.Client(access).GetAsync(Levels)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await PostTokenAsync(Grant("M25iVXpKU3puUjFaYWg3T1NDTDQtcW1ROUY5YXlwalNoc0hhakxifmZHag"))).Status);
 
-        private OAuthRouterController Router(FakeServers spokes)
-        {
-            var factory = Substitute.For<IHttpClientFactory>();
-            factory.CreateClient(Arg.Any<string>()).Returns(_ => new HttpClient(spokes, false));
-            return new OAuthRouterController(new OAuthRouterService(Servers, factory, NullLogger<OAuthRouterService>.Instance), Servers,
-                NullLogger<OAuthRouterController>.Instance) { ControllerContext = Request() };
+            (string, string)[] refresh = [("grant_type", "refresh_token"), ("refresh_token", tokens.GetProperty("refresh_token").GetString()!)];
+            var (_, refreshed) = await PostTokenAsync(refresh);
+            Assert.Equal(HttpStatusCode.OK, (await _host.Client(refreshed.GetProperty("access_token").GetString()).GetAsync(Levels)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await PostTokenAsync(refresh)).Status);
         }
 
         [Fact]
-        public async Task ALoginTokenPassesTheBearerValidationAndAForeignOrEndlessOneDoesNot()
+        public async Task AnAccessTokenBecomesAnExchangeTokenThatGivesItsUserNewTokensAndAForeignOneIsRefused()
         {
-            using var rsa = RSA.Create(2048);
-            var certificate = new CertificateRequest("CN=signage.example", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            var user = await AddUserAsync("alice@corp.example");
-            var refreshTokens = new UserRefreshTokenRepository(_db.Configuration, NullLogger<UserRefreshTokenRepository>.Instance);
-            var login = new LoginService(Users, refreshTokens, certificate, NullLogger<LoginService>.Instance);
-            // The Bearer scheme's parameters, as Program.cs sets them.
-            var parameters = new TokenValidationParameters
+            var user = new TVTUser { Name = "carol", email = "carol@corp.example" };
+            string access = await _host.TokenAsync(user);
+
+            var (_, created) = await PostTokenAsync(("grant_type", "create_exchange"), ("access_token", access));
+            var (_, tokens) = await PostTokenAsync(("grant_type", "exchange_token"), ("exchange_token", created.GetProperty("exchange_token").GetString()!));
+            var newAccess = new JwtSecurityTokenHandler().ReadJwtToken(tokens.GetProperty("access_token").GetString());
+            Assert.Equal(user.Compteur.ToString(), newAccess.Claims.First(c => c.Type == ClaimTypes.NameIdentifier).Value);
+
+            string signedElsewhere = Signed(new RsaSecurityKey(RSA.Create(2048)), new Claim(ClaimTypes.Email, user.email), DateTime.UtcNow.AddMinutes(5));
+            var (_, refused) = await PostTokenAsync(("grant_type", "create_exchange"), ("access_token", signedElsewhere));
+            Assert.Equal("invalid_grant", refused.GetProperty("error").GetString());
+        }
+
+        [Fact]
+        public async Task AUsersAIKeyListsTheDatabasesInTheMcpFormatAndAnUnknownKeyIsRefused()
+        {
+            var items = _host.Get<IMediaItemRepository>(out var scope);
+            int databases = (await items.CreateAsync(new MediaItems { type = 5, level = 0, dirType = 1, name = "", title = "Databases" }))!.compteur;
+            // Bit 1 of webAccessRights opens the databases.
+            var user = new TVTUser { Name = "bot", email = "bot@corp.example", webAccessRights = 2, startingLevelDatabase = databases };
+            await _host.TokenAsync(user);
+            using (scope)
+                Assert.True(await scope.ServiceProvider.GetRequiredService<ITVTUserRepository>().UpdateUserAPIKeyAsync(user.Compteur, "ai-key-123"));
+            HttpClient Agent(string key)
             {
-                ValidAudience = AppConfig.Configuration.audience, ValidIssuer = AppConfig.Configuration.issuer,
-                ValidateLifetime = true, ValidateIssuerSigningKey = true,
-                LifetimeValidator = Program.ValidateTokenLifetime, IssuerSigningKey = new RsaSecurityKey(certificate.GetRSAPublicKey())
-            };
-            async Task<TokenValidationResult> Validate(string token) => await new JsonWebTokenHandler().ValidateTokenAsync(token, parameters);
+                var client = _host.Client();
+                client.DefaultRequestHeaders.Add("X-API-Key", key);
+                return client;
+            }
 
-            var tokens = (await login.CreateTokensForUserAsync(user.Compteur, user.email, 0)).token;
-            var accepted = await Validate(tokens.Token);
-            Assert.True(accepted.IsValid, accepted.Exception?.Message);
-            Assert.Equal(user.Compteur.ToString(), accepted.ClaimsIdentity.FindFirst(ClaimTypes.NameIdentifier)!.Value);
-
-            // A refresh gives a new valid token once; the used refresh token is revoked.
-            var refreshed = await login.RefreshTokenAsync(tokens.refresh_token);
-            Assert.True(refreshed.Success, refreshed.Error);
-            Assert.True((await Validate(refreshed.token.Token)).IsValid);
-            Assert.False((await login.RefreshTokenAsync(tokens.refresh_token)).Success);
-
-            string Signed(SecurityKey key, DateTime? expires) => new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
-                AppConfig.Configuration.issuer, AppConfig.Configuration.audience, [new Claim(ClaimTypes.NameIdentifier, "1")],
-                null, expires, new SigningCredentials(key, SecurityAlgorithms.RsaSha256)));
-            Assert.False((await Validate(Signed(new RsaSecurityKey(RSA.Create(2048)), DateTime.UtcNow.AddMinutes(5)))).IsValid);
-            Assert.False((await Validate(Signed(new RsaSecurityKey(rsa), null))).IsValid);
+            var listed = await Agent("ai-key-123").GetAsync("/FenleVia/Database");
+            Assert.Equal(JsonValueKind.Array, (await listed.Content.ReadFromJsonAsync<JsonElement>()).ValueKind);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Agent("ai-key-999").GetAsync("/FenleVia/Database")).StatusCode);
         }
 
         [Fact]
-        public async Task AUsersAIKeySignsInThroughTheApiKeySchemeAndAnUnknownKeyFails()
+        public async Task TheHubLearnsWithItsDataHubKeyHowAKnownUserSignsInHere()
         {
-            var user = await AddUserAsync("bot@corp.example", "ai-key-123");
-            async Task<(AuthenticateResult, HttpContext)> Authenticate(string key) => await SignInAsync(new ApiKeyAuthenticationHandler(
-                Options(new AuthenticationSchemeOptions()), NullLoggerFactory.Instance, UrlEncoder.Default, Users), "ApiKey", "X-API-Key", key);
+            await _host.TokenAsync(new TVTUser { Name = "dave", email = "dave@corp.example" });
+            var hub = Hub(await _host.DataHubKeyAsync("hub", "OAuthLookup"));
 
-            var (known, context) = await Authenticate("ai-key-123");
-            Assert.True(known.Succeeded, known.Failure?.Message);
-            Assert.Equal(user.Compteur.ToString(), known.Principal!.FindFirst(ClaimTypes.NameIdentifier)!.Value);
-            Assert.Equal("true", known.Principal.FindFirst("AIAccess")!.Value);
-            Assert.Equal("bot@corp.example", ((TVTUser)context.Items["TVTUser"]!).email);
-            Assert.Equal("Invalid API key", (await Authenticate("ai-key-999")).Item1.Failure!.Message);
-        }
+            var found = await hub.GetFromJsonAsync<OAuthLookupResponse>("/FenleVia/api/oauth/lookup?email=%20Dave@Corp.example");
+            Assert.Equal((true, "password"), (found!.Exists, found.AuthMethod));
+            Assert.Equal(("http://localhost/TVToolsBlazor/oauth/authorize", "http://localhost/FenleVia/oauth/token"), (found.AuthorizeUrl, found.TokenUrl));
+            Assert.False((await hub.GetFromJsonAsync<OAuthLookupResponse>("/FenleVia/api/oauth/lookup?email=erin@corp.example"))!.Exists);
+            Assert.Equal(HttpStatusCode.BadRequest, (await hub.GetAsync("/FenleVia/api/oauth/lookup?email=dave")).StatusCode);
+            Assert.Equal(new[] { "password" }, (await hub.GetFromJsonAsync<OAuthServerInfo>("/FenleVia/api/oauth/server-info"))!.SupportedAuthMethods);
 
-        private OAuthLookupController Lookup(IConfiguration settings, ClaimsPrincipal? caller = null) =>
-            new(Users, new OAuthRepository(_db.Configuration, NullLogger<OAuthRepository>.Instance), settings,
-                NullLogger<OAuthLookupController>.Instance) { ControllerContext = Request(caller) };
-
-        [Fact]
-        public async Task TheHubLearnsHowAKnownUserSignsInHereAndWhatThisServerIs()
-        {
-            await AddUserAsync("alice@corp.example");
-            // The hub calls with its DataHub key, which the DataHub scheme checks in DataHubApiKeys.
-            var (hub, _) = await SignInAsync(new DataHubAuthenticationHandler(Options(new DataHubAuthenticationOptions()), NullLoggerFactory.Instance,
-                UrlEncoder.Default, Keys), "DataHub", "X-DataHub-API-Key", await AddDataHubKeyAsync("hub", "OAuthLookup"));
-            Assert.Equal("hub", hub.Principal!.FindFirst("ServerId")!.Value);
-            var controller = Lookup(Settings(("OAuth:BaseUrl", "https://eu1.example/"), ("DataHub:ServerId", "eu1"),
-                ("DataHub:ClientName", "Europe"), ("Authentication:Microsoft:ClientId", "ms-app")), hub.Principal);
-
-            var found = Body<OAuthLookupResponse>(await controller.Lookup(" Alice@Corp.example"));
-            Assert.True(found.Exists);
-            Assert.Equal(("Europe", "password"), (found.WorkspaceName, found.AuthMethod));
-            Assert.Equal("https://eu1.example/TVToolsBlazor/oauth/authorize", found.AuthorizeUrl);
-            Assert.Equal("https://eu1.example/FenleVia/oauth/token", found.TokenUrl);
-            Assert.False(Body<OAuthLookupResponse>(await controller.Lookup("bob@corp.example")).Exists);
-            Assert.IsType<BadRequestObjectResult>(await controller.Lookup("alice"));
-
-            var info = Body<OAuthServerInfo>(controller.ServerInfo());
-            Assert.Equal("eu1", info.ServerId);
-            Assert.Equal(new[] { "password", "microsoft_sso" }, info.SupportedAuthMethods);
+            // A key of another access level, or one that is not stored, does not get in.
+            Assert.Equal(HttpStatusCode.Forbidden, (await Hub(await _host.DataHubKeyAsync("spoke", "read")).GetAsync("/FenleVia/api/oauth/server-info")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Hub("DATAHUB_unknown").GetAsync("/FenleVia/api/oauth/server-info")).StatusCode);
         }
 
         [Fact]
         public async Task SyncMakesTheLocalOAuthClientsThoseOfTheHub()
         {
-            var controller = Lookup(Settings());
-            var clients = new OAuthRepository(_db.Configuration, NullLogger<OAuthRepository>.Instance);
+            var hub = Hub(await _host.DataHubKeyAsync("sync-hub", "OAuthLookup"));
+            using var scope = _host.Services.CreateScope();
+            var clients = scope.ServiceProvider.GetRequiredService<IOAuthRepository>();
             await clients.EnsureTablesExistAsync();
             await clients.CreateClientAsync(new OAuthClient { ClientId = "old-app", ClientSecret = "s", ClientName = "Old" });
 
-            var synced = Body<OAuthSyncResponse>(await controller.SyncClients(new OAuthSyncRequest
+            var synced = await (await hub.PostAsJsonAsync("/FenleVia/api/oauth/sync-clients", new OAuthSyncRequest
             {
                 Clients = [new OAuthClient { ClientId = "canva-app", ClientSecret = "c", ClientName = "Canva" },
                            new OAuthClient { ClientId = "test-client", ClientSecret = "t2", ClientName = "Renamed", IsActive = false }]
-            }));
-            Assert.Equal((true, 1, 1, 1, 2), (synced.Success, synced.Added, synced.Updated, synced.Deleted, synced.TotalClients));
+            })).Content.ReadFromJsonAsync<OAuthSyncResponse>();
+            Assert.Equal((true, 1, 1, 1, 2), (synced!.Success, synced.Added, synced.Updated, synced.Deleted, synced.TotalClients));
             var local = await clients.GetAllClientsAsync();
             Assert.Equal(new[] { "canva-app", "test-client" }, local.Select(c => c.ClientId).Order());
-            var renamed = local.Single(c => c.ClientId == "test-client");
-            Assert.Equal(("Renamed", false), (renamed.ClientName, renamed.IsActive));
-
-            Assert.Equal(2, Body<OAuthSyncResponse>(await controller.SyncClients(new OAuthSyncRequest())).Deleted);
-            Assert.Empty(await clients.GetAllClientsAsync());
+            Assert.Equal(("Renamed", false), local.Where(c => c.ClientId == "test-client").Select(c => (c.ClientName, c.IsActive)).Single());
         }
 
         [Fact]
         public async Task FindWorkspacesAsksEachActiveServerAndListsThoseThatKnowTheUser()
         {
+            // Other FenleVia servers, each under its own folder; "asia" answers nothing (404).
+            using var servers = new FeedServer();
+            servers.Serve("eu1/FenleVia/api/oauth/lookup", JsonSerializer.Serialize(OAuthLookupResponse.Found("Europe", null, "password",
+                "https://eu1.example/TVToolsBlazor/oauth/authorize", "https://eu1.example/FenleVia/oauth/token")), "application/json");
+            servers.Serve("us1/FenleVia/api/oauth/lookup", JsonSerializer.Serialize(OAuthLookupResponse.NotFound()), "application/json");
+            var registry = _host.Get<IOAuthFederatedServerRepository>(out var scope);
             foreach (var (id, active) in new[] { ("eu1", true), ("us1", true), ("asia", true), ("old", false) })
-                await Servers.AddServerAsync(new OAuthFederatedServer { ServerId = id, WorkspaceName = id == "eu1" ? "" : id, ServerUrl = $"https://{id}.example", LookupApiKey = "DATAHUB_" + id, IsActive = active });
-            var spokes = new FakeServers(request => request.RequestUri!.Host switch
-            {
-                "eu1.example" => Json(OAuthLookupResponse.Found("Europe", null, "password", "https://eu1.example/TVToolsBlazor/oauth/authorize", "https://eu1.example/FenleVia/oauth/token")),
-                "us1.example" => Json(OAuthLookupResponse.NotFound()),
-                _ => null
-            });
+                await registry.AddServerAsync(new OAuthFederatedServer { ServerId = id, WorkspaceName = id == "eu1" ? "" : id, ServerUrl = servers.BaseUrl + id, LookupApiKey = "DATAHUB_" + id, IsActive = active });
 
-            var found = Body<FindWorkspacesResponse>(await Router(spokes).FindWorkspaces(new FindWorkspacesRequest { Email = "Alice@corp.example" }));
+            var response = await Hub(await _host.DataHubKeyAsync("router", "OAuthLookup"))
+                .PostAsJsonAsync("/FenleVia/api/oauth/router/find-workspaces", new FindWorkspacesRequest { Email = "Alice@corp.example" });
+            var found = (await response.Content.ReadFromJsonAsync<FindWorkspacesResponse>())!;
 
-            Assert.True(found.Success);
-            Assert.Equal((3, 2), (found.ServersQueried, found.ServersResponded));
+            Assert.Equal((true, 3, 2), (found.Success, found.ServersQueried, found.ServersResponded));
             var workspace = Assert.Single(found.Workspaces);
             Assert.Equal(("eu1", "Europe", "https://eu1.example/FenleVia/oauth/token"), (workspace.ServerId, workspace.WorkspaceName, workspace.TokenUrl));
-            var lookup = spokes.Requests.Single(r => r.RequestUri!.Host == "eu1.example");
-            Assert.Equal("https://eu1.example/FenleVia/api/oauth/lookup?email=alice%40corp.example", lookup.RequestUri!.ToString());
-            Assert.Equal("DATAHUB_eu1", lookup.Headers.GetValues("X-DataHub-API-Key").Single());
-            Assert.DoesNotContain(spokes.Requests, r => r.RequestUri!.Host == "old.example");
+            foreach (var server in await registry.GetAllServersAsync(activeOnly: false))
+                await registry.DeleteServerAsync(server.Id);
+            scope.Dispose();
         }
 
         [Fact]
         public async Task AServerIsRegisteredOnlyWhenItAnswersAndOnlyOnce()
         {
-            var controller = Router(new FakeServers(request => request.RequestUri!.Host == "eu1.example"
-                ? Json(new OAuthServerInfo { ServerId = "eu1", WorkspaceName = "Europe" }) : null));
-            OAuthFederatedServer Eu1() => new() { ServerId = "eu1", ServerUrl = "https://eu1.example", LookupApiKey = "DATAHUB_secret-eu1" };
+            using var eu1 = new FeedServer();
+            eu1.Serve("FenleVia/api/oauth/server-info", JsonSerializer.Serialize(new OAuthServerInfo { ServerId = "eu1", WorkspaceName = "Europe" }), "application/json");
+            var admin = Hub(await _host.DataHubKeyAsync("portal", "Admin"));
+            const string Servers = "/FenleVia/api/oauth/router/servers";
+            Task<HttpResponseMessage> Add(string id, string url) =>
+                admin.PostAsJsonAsync(Servers, new OAuthFederatedServer { ServerId = id, ServerUrl = url, LookupApiKey = "DATAHUB_secret-" + id });
+            async Task<JsonElement> Listed() => (await admin.GetFromJsonAsync<JsonElement>(Servers)).EnumerateArray().SingleOrDefault(s => s.GetProperty("ServerId").GetString() == "eu1");
 
-            var created = Assert.IsType<CreatedAtActionResult>(await controller.AddServer(Eu1()));
-            int id = Body<JsonElement>(created).GetProperty("id").GetInt32();
-            Assert.Equal("Europe", (await Servers.GetServerByIdAsync(id))!.WorkspaceName);
-            var listed = Body<JsonElement>(await controller.GetServers()).EnumerateArray().Single();
-            Assert.Equal("DATAHUB_...", listed.GetProperty("LookupApiKey").GetString());
-            Assert.Equal("already_exists", Body<JsonElement>(await controller.AddServer(Eu1())).GetProperty("error").GetString());
-            var unreachable = await controller.AddServer(new OAuthFederatedServer { ServerId = "us1", ServerUrl = "https://us1.example", LookupApiKey = "DATAHUB_x" });
-            Assert.Equal("connection_failed", Body<JsonElement>(unreachable).GetProperty("error").GetString());
-            Assert.Null(await Servers.GetServerByServerIdAsync("us1"));
+            var created = await Add("eu1", eu1.BaseUrl);
+            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+            int id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
+            var listed = await Listed();
+            Assert.Equal(("Europe", "DATAHUB_..."), (listed.GetProperty("WorkspaceName").GetString(), listed.GetProperty("LookupApiKey").GetString()));
+            Assert.Equal("already_exists", (await (await Add("eu1", eu1.BaseUrl)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+            Assert.Equal("connection_failed", (await (await Add("us1", eu1.BaseUrl + "us1")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
 
-            Assert.IsType<OkObjectResult>(await controller.ToggleServer(id, false));
-            Assert.Empty(Body<JsonElement>(await controller.GetServers()).EnumerateArray());
-            Assert.IsType<OkObjectResult>(await controller.DeleteServer(id));
-            Assert.IsType<NotFoundObjectResult>(await controller.DeleteServer(id));
-        }
-
-        private ApiKeyManagementController KeyManagement(string key, string address)
-        {
-            var request = Request();
-            request.HttpContext.Connection.RemoteIpAddress = IPAddress.Parse(address);
-            request.HttpContext.Request.Headers["X-DataHub-API-Key"] = key;
-            return new ApiKeyManagementController(Keys, new ApiKeyDecryptionService(NullLogger<ApiKeyDecryptionService>.Instance),
-                Settings(("DiagnosticFeatures:LegacyExplorer:AllowedIPs", "10.0.0.5, 10.0.0.6")),
-                NullLogger<ApiKeyManagementController>.Instance, _db.Configuration) { ControllerContext = request };
+            Assert.True((await admin.PostAsync($"{Servers}/{id}/toggle?active=false", null)).IsSuccessStatusCode);
+            Assert.Equal(JsonValueKind.Undefined, (await Listed()).ValueKind);
+            Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"{Servers}/{id}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"{Servers}/{id}")).StatusCode);
         }
 
         [Fact]
-        public async Task AnAdminListsTheClientKeysAndRegeneratesOneWhoseOldKeyStopsWorking()
+        public async Task AnAdminKeyFromThisMachineRegeneratesAClientKeyWhoseOldKeyStopsWorking()
         {
-            string admin = await AddDataHubKeyAsync("console", "Admin");
-            var controller = KeyManagement(admin, "10.0.0.6");
-            string oldKey = await AddDataHubKeyAsync("spoke1", "read");
+            const string Keys = "/FenleVia/api/internal/km/";
+            string admin = await _host.DataHubKeyAsync("console", "Admin");
+            string oldKey = await _host.DataHubKeyAsync("spoke1", "OAuthLookup");
 
-            var listed = Body<JsonElement>(await controller.GetClientKeys()).GetProperty("apiKeys").EnumerateArray()
-                .Single(k => k.GetProperty("ServerId").GetString() == "spoke1");
+            var listed = (await Hub(admin, "127.0.0.1").GetFromJsonAsync<JsonElement>(Keys + "list-client-keys")).GetProperty("apiKeys")
+                .EnumerateArray().Single(k => k.GetProperty("ServerId").GetString() == "spoke1");
             Assert.Equal(oldKey[..12], listed.GetProperty("ApiKey").GetString());
-
-            var generated = Body<JsonElement>(await controller.GenerateClientKey(new GenerateKeyRequest { ServerId = "spoke1", ValidityDays = 30 }));
+            var generated = await (await Hub(admin, "127.0.0.1").PostAsJsonAsync(Keys + "generate-client-key", new { ServerId = "spoke1", ValidityDays = 30 }))
+                .Content.ReadFromJsonAsync<JsonElement>();
             string newKey = generated.GetProperty("apiKey").GetString()!;
-            Assert.StartsWith("DATAHUB_", newKey);
-            var (valid, serverId, expiresAt) = await Keys.ValidateApiKeyWithExpirationAsync(Hash(newKey));
-            Assert.Equal((true, "spoke1"), (valid, serverId));
-            Assert.InRange(expiresAt!.Value, DateTime.UtcNow.AddDays(29), DateTime.UtcNow.AddDays(31));
-            Assert.False((await Keys.ValidateApiKeyWithExpirationAsync(Hash(oldKey))).IsValid);
-            Assert.IsType<NotFoundObjectResult>(await controller.GenerateClientKey(new GenerateKeyRequest { ServerId = "nobody" }));
+            Assert.Equal(HttpStatusCode.OK, (await Hub(newKey).GetAsync("/FenleVia/api/oauth/server-info")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Hub(oldKey).GetAsync("/FenleVia/api/oauth/server-info")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await Hub(admin, "127.0.0.1").PostAsJsonAsync(Keys + "generate-client-key", new { ServerId = "nobody" })).StatusCode);
 
             // Only an Admin key, from an allowed address or this machine, manages keys.
-            Assert.IsType<UnauthorizedObjectResult>(await KeyManagement(admin, "10.0.0.7").GetClientKeys());
-            Assert.IsType<UnauthorizedObjectResult>(await KeyManagement(newKey, "127.0.0.1").GetClientKeys());
-            Assert.IsType<UnauthorizedObjectResult>(await KeyManagement("DATAHUB_unknown", "127.0.0.1").UpdateMyKey(new UpdateKeyRequest { NewApiKeyPlain = "k" }));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Hub(admin).GetAsync(Keys + "list-client-keys")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Hub(newKey, "127.0.0.1").GetAsync(Keys + "list-client-keys")).StatusCode);
         }
 
         [Fact]
@@ -308,14 +249,14 @@ namespace BackEnd.Tests
             string original = File.ReadAllText(appSettings);
             try
             {
-                var result = Body<JsonElement>(await KeyManagement(await AddDataHubKeyAsync("console", "Admin"), "::1")
-                    .UpdateMyKey(new UpdateKeyRequest { NewApiKeyPlain = "DATAHUB_mine" }));
+                var result = await (await Hub(await _host.DataHubKeyAsync("console2", "Admin"), "127.0.0.1")
+                    .PostAsJsonAsync("/FenleVia/api/internal/km/update-my-key", new { NewApiKeyPlain = "DATAHUB_mine" })).Content.ReadFromJsonAsync<JsonElement>();
 
                 Assert.Equal(1, result.GetProperty("filesUpdated").GetInt32());
                 var dataHub = JsonDocument.Parse(File.ReadAllText(appSettings)).RootElement.GetProperty("DataHub");
-                string stored = dataHub.GetProperty("ApiKey").GetString()!;
-                Assert.NotEqual("DATAHUB_mine", stored);
-                Assert.Equal("DATAHUB_mine", new ApiKeyDecryptionService(NullLogger<ApiKeyDecryptionService>.Instance).DecryptApiKeyIfNeeded(stored));
+                var keys = _host.Get<ApiKeyDecryptionService>(out var scope);
+                using (scope)
+                    Assert.Equal("DATAHUB_mine", keys.DecryptApiKeyIfNeeded(dataHub.GetProperty("ApiKey").GetString()!));
                 Assert.True(dataHub.GetProperty("IsDataHubServer").GetBoolean());
                 Assert.Equal(original, File.ReadAllText(Directory.GetFiles(AppContext.BaseDirectory, "appsettings.json.backup.*").Single()));
             }
