@@ -1,75 +1,73 @@
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using NorraRia.Datas.Configuration.Implementations;
-using NorraRia.Datas.Databases.Medias.Implementations;
-using NorraRia.Datas.Databases.Scheduling.Implementations;
-using NorraRia.Datas.Databases.Users.Implementations;
+using NorraRia.Datas.Databases.Medias.Interfaces;
+using NorraRia.Datas.Databases.Scheduling.Interfaces;
 using Xunit;
 
 namespace BackEnd.Tests
 {
-    /// <summary>The migration's stored procedures, run by the SQL Server stand-in from the text the migration created.</summary>
-    public class StoredProcedureTests
+    /// <summary>The migration at start and its stored procedures, run by the SQL Server stand-in from the text the migration created.</summary>
+    public class StoredProcedureTests : IClassFixture<ProgramHost>
     {
-        private static UpdateDatabaseStructure Structure(SqlDatabase db, ILogger<UpdateDatabaseStructure> logger) =>
-            new UpdateDatabaseStructure(db.Configuration, logger, new LogsRepository(db.Configuration, NullLogger<LogsRepository>.Instance));
+        private readonly ProgramHost _host;
+
+        public StoredProcedureTests(ProgramHost host) => _host = host;
 
         [Fact]
-        public async Task TheMigrationCreatesEachProcedureOnceAndAReplayKeepsThem()
+        public async Task TheMigrationAtStartCreatesItsTablesAndEachProcedureOnceAndAReplayKeepsThem()
         {
-            using var db = new SqlDatabase();
-            var log = new RecordingLogger();
-            var structure = Structure(db, log);
-
-            Assert.Null(await structure.UpdateDatabaseDefinitionSQLAsync());
+            var db = _host.Database;
+            Assert.Equal(1, db.Execute("SELECT COUNT(*) FROM sys.tables WHERE name = 'RecordSetCache'"));
             Assert.Equal(12, db.Execute("SELECT COUNT(*) FROM sys.procedures"));
+            // The seeded device info task carries the type the scheduler runs.
+            Assert.Equal((int)NorraRia.Models.Scheduling.TaskType.DeviceInfoUpdate, db.Execute("SELECT TaskType FROM ScheduledTasks WHERE TaskName = 'Device Info Update'"));
 
             // Without a version row the whole upgrade replays; the procedures' versions match, so none is dropped or created again.
-            log.Lines.Clear();
+            var log = new RecordingLogger();
             db.Execute("DELETE FROM databaseVersion");
-            Assert.Null(await structure.UpdateDatabaseDefinitionSQLAsync());
+            using (var scope = _host.Services.CreateScope())
+                Assert.Null(await ActivatorUtilities.CreateInstance<UpdateDatabaseStructure>(scope.ServiceProvider, log).UpdateDatabaseDefinitionSQLAsync());
             Assert.DoesNotContain(log.Lines, l => l.StartsWith("Error") || l.Contains("Procédure stockée") || l.Contains("procedure created"));
             Assert.Equal(12, db.Execute("SELECT COUNT(*) FROM sys.procedures"));
             // ... and the default scheduled tasks are not seeded a second time.
             Assert.Equal(1, db.Execute("SELECT COUNT(*) FROM ScheduledTasks WHERE TaskName = 'RecordSet Update'"));
-            // The seeded device info task carries the type the scheduler runs.
-            Assert.Equal((int)NorraRia.Models.Scheduling.TaskType.DeviceInfoUpdate, db.Execute("SELECT TaskType FROM ScheduledTasks WHERE TaskName = 'Device Info Update'"));
         }
 
         [Fact]
         public async Task AMediaFolderPathComesFromItsParentsAndLeadsBackToTheMedia()
         {
-            using var db = new SqlDatabase();
-            Assert.Null(await Structure(db, NullLogger<UpdateDatabaseStructure>.Instance).UpdateDatabaseDefinitionSQLAsync());
             // The root of the medias is found by its title; the migration leaves its name empty.
             const string insert = "INSERT INTO MediaItems (type, level, name, title, dirType, company_ID) VALUES (1, @p0, @p1, @p2, @p3, 1)";
-            int root = Add(db, insert, 0, "", "Medias", 1);
-            int folder = Add(db, insert, root, "Films", "Films", 1);
-            int clip = Add(db, insert, folder, "clip.mp4", "Clip", 0);
-            var media = new MediaItemRepository(db.Configuration, NullLogger<MediaItemRepository>.Instance, new LogsRepository(db.Configuration, NullLogger<LogsRepository>.Instance));
-
-            Assert.Equal(@"Films\clip.mp4", await media.GetMediaFullPathSQLAsync(clip));
-            Assert.Equal(clip, await media.GetIDFromNameSQLAsync(@"Medias\Films\clip.mp4"));
-            Assert.Equal(-1, await media.GetIDFromNameSQLAsync(@"Medias\Series\clip.mp4"));
-            Assert.Equal(new[] { root, folder, clip }, (await media.GetMediaItemsHierarchyAsync(1, root)).Select(m => m.compteur));
+            int root = Add(_host.Database, insert, 0, "", "Medias", 1);
+            int folder = Add(_host.Database, insert, root, "Films", "Films", 1);
+            int clip = Add(_host.Database, insert, folder, "clip.mp4", "Clip", 0);
+            var media = _host.Get<IMediaItemRepository>(out var scope);
+            using (scope)
+            {
+                Assert.Equal(@"Films\clip.mp4", await media.GetMediaFullPathSQLAsync(clip));
+                Assert.Equal(clip, await media.GetIDFromNameSQLAsync(@"Medias\Films\clip.mp4"));
+                Assert.Equal(-1, await media.GetIDFromNameSQLAsync(@"Medias\Series\clip.mp4"));
+                Assert.Equal(new[] { root, folder, clip }, (await media.GetMediaItemsHierarchyAsync(1, root)).Select(m => m.compteur));
+            }
         }
 
         [Fact]
         public async Task TheLevelsUnderAScheduleLevelComeParentsFirstAndAFullNameLeadsBackToItsLevel()
         {
-            using var db = new SqlDatabase();
-            Assert.Null(await Structure(db, NullLogger<UpdateDatabaseStructure>.Instance).UpdateDatabaseDefinitionSQLAsync());
             const string insert = "INSERT INTO ScheduleLevels (level, name, company_ID) VALUES (@p0, @p1, @p2)";
-            int master = Add(db, insert, 0, "Master Level", 1);
-            int paris = Add(db, insert, master, "Paris", 1);
-            int hall = Add(db, insert, paris, "Hall", 1);
-            Add(db, insert, master, "Lyon", 2);
-            var levels = new ScheduleLevelRepository(db.Configuration, NullLogger<ScheduleLevelRepository>.Instance, new LogsRepository(db.Configuration, NullLogger<LogsRepository>.Instance));
-
-            Assert.Equal(new[] { master, paris, hall }, (await levels.GetScheduleLevelsHierarchyAsync(1, master, null)).Select(l => l.compteur));
-            Assert.Equal(@"Paris\Hall", await levels.GetFullScheduleLevelNameAsync(hall));
-            Assert.Equal(hall, await levels.GetScheduleLevelIdFromPathAsync(@"Paris\Hall", 1));
+            int master = Add(_host.Database, insert, 0, "Master Level", 1);
+            int paris = Add(_host.Database, insert, master, "Paris", 1);
+            int hall = Add(_host.Database, insert, paris, "Hall", 1);
+            Add(_host.Database, insert, master, "Lyon", 2);
+            var levels = _host.Get<IScheduleLevelRepository>(out var scope);
+            using (scope)
+            {
+                Assert.Equal(new[] { master, paris, hall }, (await levels.GetScheduleLevelsHierarchyAsync(1, master, null)).Select(l => l.compteur));
+                Assert.Equal(@"Paris\Hall", await levels.GetFullScheduleLevelNameAsync(hall));
+                Assert.Equal(hall, await levels.GetScheduleLevelIdFromPathAsync(@"Paris\Hall", 1));
+            }
         }
 
         /// <summary>Runs an INSERT with the values as @p0, @p1, ... and returns the new row's identity.</summary>
