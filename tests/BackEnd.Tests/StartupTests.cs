@@ -1,11 +1,14 @@
 using System.Net;
 using System.Security.Claims;
+using System.Text.Json;
 using FenleVia.Middleware;
 using FenleVia.Services;
+using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Configuration;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using NorraRia.Datas.Common.Middleware.Network;
+using NorraRia.Datas.Common.Security;
 using NorraRia.Datas.Common.Services.Implementations;
 using Serilog.Events;
 using Serilog.Parsing;
@@ -13,27 +16,53 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-    public class StartupTests
+    public class StartupTests : IClassFixture<StartupTests.StartupHost>
     {
-        [Fact]
-        public async Task SwaggerIsRefusedToAnAddressOutsideTheWhitelistAndServedToOneInIt()
+        /// <summary>The Swagger whitelist on, and a plaintext Claude key in the settings, as an operator starts the server.</summary>
+        public class StartupHost : ProgramHost
         {
-            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-            {
-                ["Swagger:RequireIpWhitelist"] = "true",
-                ["Swagger:AllowedIPs"] = "10.0.0.5, 192.168.1.7"
-            }).Build();
-            int served = 0;
-            var middleware = new IpWhitelistMiddleware(_ => { served++; return Task.CompletedTask; }, configuration, NullLogger<IpWhitelistMiddleware>.Instance);
+            public StartupHost() : base(new() { ["Swagger:RequireIpWhitelist"] = "true", ["Swagger:AllowedIPs"] = "10.0.0.5, 192.168.1.7", ["AIProviders:Claude:ApiKey"] = "sk-claude" }) { }
+        }
 
-            var refused = Request("/swagger/v1/swagger.json", IPAddress.Parse("10.0.0.6"));
-            await middleware.InvokeAsync(refused);
-            Assert.Equal((403, 0), (refused.Response.StatusCode, served));
+        private readonly StartupHost _host;
 
+        public StartupTests(StartupHost host) => _host = host;
+
+        [Fact]
+        public async Task SwaggerIsRefusedToAnAddressOutsideTheWhitelistAndServedToOneInItWithoutTheLoginPage()
+        {
+            var server = (TestServer)_host.Services.GetRequiredService<IServer>();
+            Task<HttpContext> Get(string path, IPAddress address) => server.SendAsync(c => { c.Request.Path = path; c.Connection.RemoteIpAddress = address; });
+
+            Assert.Equal(403, (await Get("/FenleVia/swagger/v1/swagger.json", IPAddress.Parse("10.0.0.6"))).Response.StatusCode);
             // The listed address, as a dual-stack socket reports it
-            await middleware.InvokeAsync(Request("/swagger/index.html", IPAddress.Parse("10.0.0.5").MapToIPv6()));
-            await middleware.InvokeAsync(Request("/api/oauth/lookup", IPAddress.Parse("10.0.0.6")));
-            Assert.Equal(2, served);
+            var served = await Get("/FenleVia/swagger/v1/swagger.json", IPAddress.Parse("10.0.0.5").MapToIPv6());
+            Assert.Equal(200, served.Response.StatusCode);
+            Assert.DoesNotContain("\"/Login", await new StreamReader(served.Response.Body).ReadToEndAsync());
+            Assert.Equal(200, (await Get("/health", IPAddress.Parse("10.0.0.6"))).Response.StatusCode);
+        }
+
+        [Fact]
+        public void APlaintextAIKeyIsWrittenEncryptedIntoTheAppSettingsAtStartAfterABackup()
+        {
+            string appSettings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+            string backup = Directory.GetFiles(AppContext.BaseDirectory, "appsettings.json.backup.*").Single();
+            try
+            {
+                string stored = JsonDocument.Parse(File.ReadAllText(appSettings)).RootElement.GetProperty("AIProviders").GetProperty("Claude").GetProperty("ApiKey").GetString()!;
+                Assert.StartsWith("Encrypted:", stored);
+                var keys = _host.Get<ApiKeyDecryptionService>(out var scope);
+                using (scope)
+                {
+                    Assert.Equal("sk-claude", keys.DecryptApiKeyIfNeeded(stored));
+                    Assert.Throws<InvalidOperationException>(() => keys.DecryptApiKeyIfNeeded("Encrypted:" + Convert.ToBase64String(new byte[40])));
+                }
+            }
+            finally
+            {
+                File.Copy(backup, appSettings, true);
+                File.Delete(backup);
+            }
         }
 
         [Fact]
