@@ -970,7 +970,7 @@ internal class Program
         WriteLog("init FenleVia P5");
 
         // Ajout des contrôleurs API MVC avec configuration JSON serialization
-        builder.Services.AddControllers().AddJsonOptions(options =>
+        builder.Services.AddControllersWithViews().AddJsonOptions(options =>
         {
             // Configuration complète de JsonSerializerOptions
             options.JsonSerializerOptions.PropertyNamingPolicy = null; // Préserve la casse des propriétés
@@ -1396,6 +1396,7 @@ This API supports different response formats via the X-API-Format header:
         }
 
         app.MapControllers();
+        app.MapControllerRoute("default", "{controller}/{action=Index}");
 
         // Endpoints Health Check pour vérification de liveness (/health)
         app.MapHealthChecks("/health");

@@ -29,6 +29,15 @@ namespace BackEnd.Tests
         public StartupTests(StartupHost host) => _host = host;
 
         [Fact]
+        public async Task TheLoginPageIsServedUnderThePathBaseAndWithout()
+        {
+            var page = await _host.Client().GetAsync("/FenleVia/Login");
+            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+            Assert.Contains("<title>TVTools API - Login</title>", await page.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.OK, (await _host.Client().GetAsync("/Login")).StatusCode);
+        }
+
+        [Fact]
         public async Task SwaggerIsRefusedToAnAddressOutsideTheWhitelistAndServedToOneInItWithoutTheLoginPage()
         {
             var server = (TestServer)_host.Services.GetRequiredService<IServer>();
