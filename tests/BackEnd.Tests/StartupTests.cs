@@ -54,11 +54,12 @@ namespace BackEnd.Tests
         [Fact]
         public void APlaintextAIKeyIsWrittenEncryptedIntoTheAppSettingsAtStartAfterABackup()
         {
-            string appSettings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
-            string backup = Directory.GetFiles(AppContext.BaseDirectory, "appsettings.json.backup.*").Single();
+            string[] backups = Directory.GetFiles(AppContext.BaseDirectory, "appsettings.json.backup.*");
             try
             {
-                string stored = JsonDocument.Parse(File.ReadAllText(appSettings)).RootElement.GetProperty("AIProviders").GetProperty("Claude").GetProperty("ApiKey").GetString()!;
+                Assert.NotEmpty(backups);
+                var claude = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))).RootElement.GetProperty("AIProviders").GetProperty("Claude");
+                string stored = claude.GetProperty("ApiKey").GetString()!;
                 Assert.StartsWith("Encrypted:", stored);
                 var keys = _host.Get<ApiKeyDecryptionService>(out var scope);
                 using (scope)
@@ -69,8 +70,7 @@ namespace BackEnd.Tests
             }
             finally
             {
-                File.Copy(backup, appSettings, true);
-                File.Delete(backup);
+                foreach (var backup in backups) File.Delete(backup);
             }
         }
 
