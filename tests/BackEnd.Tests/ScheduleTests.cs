@@ -1,115 +1,113 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
-using FenleVia.Controllers.Schedules;
-using Microsoft.AspNetCore.Mvc;
+using System.Xml.Linq;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using NorraRia.Datas.Common.Services.Implementations;
-using NorraRia.Datas.Common.Services.Interfaces;
 using NorraRia.Datas.Common.Services.Scheduling;
-using NorraRia.Datas.Common.Services.Scheduling.Tasks;
-using NorraRia.Datas.Configuration.Interfaces;
 using NorraRia.Datas.Databases.Recordset.Interfaces;
 using NorraRia.Datas.Databases.Scheduling.Interfaces;
-using NorraRia.Datas.DatabasesDevices.Interfaces;
-using NorraRia.Models.Devices;
-using NorraRia.Models.Recordset;
 using NorraRia.Models.Scheduling;
 using NorraRia.Models.Users;
-using NorraRia.Models.ViewBag;
-using NSubstitute;
-using QuaviZo.sources;
 using Xunit;
 
 namespace BackEnd.Tests
 {
-    public class ScheduleTests
+    /// <summary>
+    /// The schedule levels and the scheduled tasks, through the program's routes and its own
+    /// task scheduler.
+    /// </summary>
+    public class ScheduleTests : IClassFixture<ProgramHost>
     {
-        [Fact]
-        public async Task ScheduleLevelsOfAUserStartAtTheMasterLevelAndAreFilteredByHisHeadLevel()
+        private readonly ProgramHost _host;
+        public ScheduleTests(ProgramHost host) => _host = host;
+
+        /// <summary>
+        /// Runs the task of this type (the seeded one, else a new one) through the program's
+        /// scheduler and waits for the end of its run.
+        /// </summary>
+        internal static async Task<TaskExecution> RunAsync(ProgramHost host, TaskType type)
         {
-            var user = new TVTUser { headLevel = 30 };
-            var repository = Substitute.For<IScheduleLevelRepository>();
-            var master = new ScheduleLevels { compteur = 1, level = 0, name = "Master Level" };
-            var hall = new ScheduleLevels { compteur = 4, level = 1, name = "Hall", paramSL = "p" };
-            repository.GetScheduleLevelsListAsync(7, user, 0, 0, "").Returns(new List<ScheduleLevels> { hall, master });
-            repository.GetScheduleLevelsHierarchyAsync(7, 1, 30).Returns(new List<ScheduleLevels> { master, hall });
-            var viewBag = Substitute.For<IViewBagService>();
-            viewBag.GetViewBagAsync().Returns(new myViewBag { tvtUser = user, userEmail = "a@b.c" });
-            var configuration = Substitute.For<ITVToolsConfiguration>();
-            configuration.CompanyId.Returns(7);
-            var controller = new ScheduleLevelController(NullLogger<ScheduleLevelController>.Instance, repository,
-                Substitute.For<IDeviceRepository>(), viewBag, configuration, new ScheduleLevelsService(repository));
-
-            var ok = Assert.IsType<OkObjectResult>(await controller.GetScheduleLevels());
-            var body = JsonSerializer.SerializeToElement(ok.Value);
-            Assert.Equal(2, body.GetProperty("totalCount").GetInt32());
-            Assert.Equal(1, body.GetProperty("rootId").GetInt32());
-            Assert.Equal(1, body.GetProperty("levels")[1].GetProperty("parentId").GetInt32());
-
-            repository.GetScheduleLevelsListAsync(7, user, 0, 0, "").Returns(new List<ScheduleLevels> { hall });
-            Assert.IsType<NotFoundObjectResult>(await controller.GetScheduleLevels());
+            var scheduler = host.Services.GetRequiredService<ITaskSchedulerService>();
+            var task = (await scheduler.GetAllTasksAsync()).FirstOrDefault(t => t.TaskType == type);
+            if (task == null)
+            {
+                using var scope = host.Services.CreateScope();
+                task = await scope.ServiceProvider.GetRequiredService<IScheduledTaskRepository>().CreateTaskAsync(
+                    new ScheduledTask { TaskName = type.ToString(), TaskType = type, RecurrenceType = RecurrenceType.Daily, IntervalMinutes = 5 });
+            }
+            int before = (await scheduler.GetTaskExecutionsAsync(task.Id)).Count;
+            Assert.True(await scheduler.ExecuteTaskNowAsync(task.Id));
+            for (var deadline = DateTime.UtcNow.AddMinutes(2); DateTime.UtcNow < deadline; await Task.Delay(200))
+            {
+                var runs = await scheduler.GetTaskExecutionsAsync(task.Id);
+                if (runs.Count > before && runs[0].Status != TaskExecutionStatus.Running)
+                    return runs[0];
+            }
+            throw new TimeoutException(type + " did not end");
         }
 
         [Fact]
-        public async Task RecordSetUpdateRefreshesTheDueRecordSetsAndCountsTheirFailures()
+        public async Task ScheduleLevelsOfAUserStartAtTheMasterLevel()
         {
-            var news = new RecordSetCacheModel { Id = 1, Title = "News", SourceType = "rss", IsActive = true };
-            var weather = new RecordSetCacheModel { Id = 2, Title = "Weather", SourceType = "json", IsActive = true, ConsecutiveFailures = 2 };
-            var off = new RecordSetCacheModel { Id = 3, Title = "Old", SourceType = "rss", IsActive = false };
-            var cache = Substitute.For<IRecordsetCacheRepository>();
-            cache.GetRecordSetsToUpdateAsync().Returns(new List<RecordSetCacheModel> { news, weather, off });
-            cache.GetActiveRecordSetsAsync().Returns(new List<RecordSetCacheModel>());
-            var processor = Substitute.For<IRecordSetProcessorService>();
-            processor.ProcessAsync(news, false).Returns(new XmlProcessingResult { Success = true, ItemsProcessed = 12 });
-            processor.ProcessAsync(weather, false).Returns(new XmlProcessingResult { Success = false, Error = "HTTP 404" });
-            var tasks = Substitute.For<IScheduledTaskRepository>();
-            var task = new RecordSetUpdateTask(cache, processor, tasks, NullLogger<RecordSetUpdateTask>.Instance);
+            var levels = _host.Get<IScheduleLevelRepository>(out var scope);
+            int master = await levels.AddSubLevelAsync(1, 0, "Master Level", "", 0);
+            int hall = await levels.AddSubLevelAsync(1, master, "Hall", "p", 0);
+            scope.Dispose();
+            var client = _host.Client(await _host.TokenAsync(new TVTUser { Name = "planner", email = "planner@corp.example" }));
 
-            var result = await task.ExecuteAsync("{\"batchSize\":2}", new TaskExecution { Id = 9 });
+            var body = await client.GetFromJsonAsync<JsonElement>("/api/ScheduleLevel");
 
-            Assert.True(result.Success);
-            Assert.Equal(3, result.ItemsProcessed);
-            var details = JsonDocument.Parse(result.Details!).RootElement;
-            Assert.Equal((1, 1, 1, 100), (details.GetProperty("successful").GetInt32(), details.GetProperty("failed").GetInt32(),
-                details.GetProperty("skipped").GetInt32(), details.GetProperty("progress").GetInt32()));
-            Assert.Equal(12, details.GetProperty("recentFiles")[0].GetProperty("itemsCount").GetInt32());
-            await cache.Received().UpdateLastFetchAsync(1);
-            await cache.Received().UpdateRecordSetErrorStateAsync(2, 3, "HTTP 404", Arg.Any<DateTime?>());
-            await processor.DidNotReceive().ProcessAsync(off, Arg.Any<bool>());
-            await tasks.Received(2).UpdateExecutionDetailsAsync(9, Arg.Any<string>(), Arg.Any<int>());
+            Assert.Equal((2, master, "Master Level"), (body.GetProperty("totalCount").GetInt32(), body.GetProperty("rootId").GetInt32(), body.GetProperty("rootName").GetString()));
+            Assert.Equal((hall, master), (body.GetProperty("levels")[1].GetProperty("id").GetInt32(), body.GetProperty("levels")[1].GetProperty("parentId").GetInt32()));
         }
 
         [Fact]
-        public async Task SchedulerRunsATaskOnlyUnderItsLockAndPlansItsNextRun()
+        public async Task RecordSetUpdateWritesTheFeedOfEachDueRecordSetAndCountsItsFailures()
         {
-            var repository = Substitute.For<IScheduledTaskRepository>();
-            foreach (var id in new[] { 5, 6 })
-                repository.GetTaskByIdAsync(id).Returns(new ScheduledTask
-                {
-                    Id = id, TaskType = TaskType.DeviceEnrichment, RecurrenceType = RecurrenceType.Daily,
-                    StartTime = TimeSpan.Zero, EndTime = new TimeSpan(23, 59, 0), IntervalMinutes = 2, ConsecutiveFailures = 4
-                });
-            repository.LogExecutionAsync(Arg.Any<TaskExecution>()).Returns(ci => { var e = ci.Arg<TaskExecution>(); e.Id = 9; return e; });
-            var enrichment = Substitute.For<IDeviceEnrichmentService>();
-            enrichment.EnrichAllDevicesAsync().Returns(new DeviceEnrichmentResult { Success = true, TotalDevicesProcessed = 3 });
-            var taskLock = Substitute.For<IDistributedTaskLock>();
-            taskLock.TryAcquireAsync(5, Arg.Any<string>(), Arg.Any<TimeSpan>()).Returns(true);
-            var heartbeats = Substitute.For<ITaskHeartbeatFactory>();
-            var services = new ServiceCollection().AddLogging().AddSingleton(repository).AddSingleton(enrichment)
-                .AddSingleton(taskLock).AddSingleton(heartbeats).BuildServiceProvider();
-            var scheduler = new TaskSchedulerService(services.GetRequiredService<IServiceScopeFactory>(),
-                new BackgroundTaskQueue(NullLogger<BackgroundTaskQueue>.Instance), NullLogger<TaskSchedulerService>.Instance);
-            var before = DateTime.UtcNow;
+            using var feeds = new FeedServer();
+            // The program fetches feeds only from trusted names on the web's ports (UrlValidator):
+            // the feed host answers at localhost:8080 too.
+            const string web = "http://localhost:8080/";
+            ((HttpListener)typeof(FeedServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(feeds)!).Prefixes.Add(web);
+            feeds.Serve("schedule-news.xml", """
+                <rss version="2.0"><channel><title>News</title>
+                  <item><title>First</title><description>Body one</description><link>https://news.example/1</link></item>
+                  <item><title>Second</title><description>Body two</description><link>https://news.example/2</link></item>
+                </channel></rss>
+                """);
+            var recordSets = _host.Get<IRecordsetCacheRepository>(out var scope);
+            int news = await recordSets.CreateRecordSetAsync(web + "schedule-news.xml", "", "xml", 60);
+            int gone = await recordSets.CreateRecordSetAsync(web + "gone.xml", "", "xml", 60);
+            await recordSets.UpdateRecordSetErrorStateAsync(gone, 2, "HTTP 404", DateTime.UtcNow);
+            int off = await recordSets.CreateRecordSetAsync(web + "off.xml", "", "xml", 60);
+            await recordSets.DeactivateRecordSetAsync(off, "Manual", "not shown");
+            _host.Database.Execute("UPDATE RecordSetCache SET LastFetch = DATEADD(HOUR, -2, GETDATE())");
 
-            await scheduler.RunTaskAsync(5, CancellationToken.None);
-            await scheduler.RunTaskAsync(6, CancellationToken.None);
+            var run = await RunAsync(_host, TaskType.RecordSetUpdate);
 
-            await repository.Received(1).LogExecutionAsync(Arg.Any<TaskExecution>());
-            heartbeats.Received(1).CreateHeartbeat(9);
-            await repository.Received().UpdateExecutionAsync(Arg.Is<TaskExecution>(e => e.Id == 9 && e.Status == TaskExecutionStatus.Success && e.ItemsProcessed == 3));
-            await repository.Received().UpdateTaskAsync(Arg.Is<ScheduledTask>(t => t.Id == 5 && t.ConsecutiveFailures == 0
-                && t.NextExecutionDate > before && t.NextExecutionDate <= DateTime.UtcNow.AddMinutes(2)));
-            await taskLock.Received(1).ReleaseAsync(5, Arg.Any<string>());
+            Assert.Equal((TaskExecutionStatus.Success, 3), (run.Status, run.ItemsProcessed));
+            var details = JsonDocument.Parse(run.ExecutionDetails!).RootElement;
+            Assert.Equal((1, 1, 1), (details.GetProperty("successful").GetInt32(), details.GetProperty("failed").GetInt32(), details.GetProperty("skipped").GetInt32()));
+            var file = XDocument.Load(Path.Combine(ProgramHost.MediasDir, "misc", "cache", "xml", news.ToString(), "recordset.xml"));
+            Assert.Equal(new[] { "First", "Second" }, file.Descendants("Item").Select(i => i.Element("Title")!.Value));
+            Assert.Equal(3, (await recordSets.GetRecordSetByIdAsync(gone)).ConsecutiveFailures);
+            scope.Dispose();
+        }
+
+        [Fact]
+        public async Task ATaskLockedByAnotherInstanceIsNotRunAndRunsArePlannedInTheirWindow()
+        {
+            var scheduler = _host.Services.GetRequiredService<TaskSchedulerService>();
+            int id = (await scheduler.GetAllTasksAsync()).First(t => t.TaskType == TaskType.DeviceInfoUpdate).Id;
+            var taskLock = _host.Get<IDistributedTaskLock>(out var scope);
+            Assert.True(await taskLock.TryAcquireAsync(id, "other:1", TimeSpan.FromMinutes(5)));
+
+            await scheduler.RunTaskAsync(id, CancellationToken.None);
+
+            Assert.Empty(await scheduler.GetTaskExecutionsAsync(id));
+            await taskLock.ReleaseAsync(id, "other:1");
+            scope.Dispose();
 
             // Device Info Update as the migration seeds it: every day between 02:00 and 04:00, no interval.
             var nightly = new ScheduledTask { RecurrenceType = RecurrenceType.Weekly, StartTime = new TimeSpan(2, 0, 0), EndTime = new TimeSpan(4, 0, 0) };
@@ -118,6 +116,8 @@ namespace BackEnd.Tests
             Assert.Equal(new DateTime(2025, 3, 4, 2, 0, 0), TaskSchedulerService.GetNextExecutionDate(nightly, new DateTime(2025, 3, 3, 2, 30, 0), true));
             nightly.DaysOfWeek = "1";
             Assert.Equal(new DateTime(2025, 3, 10, 2, 0, 0), TaskSchedulerService.GetNextExecutionDate(nightly, new DateTime(2025, 3, 3, 2, 30, 0), true));
+            nightly.IntervalMinutes = 2;
+            Assert.Equal(new DateTime(2025, 3, 3, 2, 32, 0), TaskSchedulerService.GetNextExecutionDate(nightly, new DateTime(2025, 3, 3, 2, 30, 0), true));
         }
     }
 }

@@ -48,13 +48,16 @@ namespace NorraRia.Datas.Common.Services.Implementations.RecordSet
                 Encoding = new UTF8Encoding(false)
             };
 
-            using (var stringWriter = new StringWriter())
-            using (var xmlWriter = XmlWriter.Create(stringWriter, settings))
+            using (var stream = new MemoryStream())
             {
-                xml.Save(xmlWriter);
-                // Read inside the using block before the writer is disposed; XDocument.Save has
-                // already flushed the writer.
-                return stringWriter.ToString();
+                using (var xmlWriter = XmlWriter.Create(stream, settings))
+                {
+                    xml.Save(xmlWriter);
+                }
+                // XDocument.Save does not flush the writer: the stream is read once the writer is
+                // disposed. It holds the document in the UTF-8 of the settings, which a
+                // StringWriter would declare as utf-16.
+                return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
 
