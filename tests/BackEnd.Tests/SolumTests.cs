@@ -1,18 +1,50 @@
 using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraRia.Datas.Common.Services.EpaperBooking.Implementations;
 using NorraRia.Datas.Common.Services.EpaperBooking.Implementations.ImageGeneration;
 using NorraRia.Datas.Common.Services.Solum;
 using NorraRia.Datas.Configuration.Interfaces;
+using NorraRia.Datas.Databases.Solum.Interfaces;
+using NorraRia.Models.Scheduling;
 using NorraRia.Models.Solum;
 using QuaviZo.sources;
 using Xunit;
 
 namespace BackEnd.Tests
 {
-    public class SolumTests
+    public class SolumTests : IClassFixture<ProgramHost>
     {
         private static readonly DateTime Today = DateTime.Today;
+        private readonly ProgramHost _host;
+        public SolumTests(ProgramHost host) => _host = host;
+
+        [Fact]
+        public async Task ASolumRunRenewsTheTokenKeepsTheOtherSolumSettingsAndSyncsTheLabels()
+        {
+            // The program writes the new tokens back into TVToolsDir's webaccessapi/FenleVia/appsettings.json.
+            string tvtoolsDir = Path.Combine(ProgramHost.RunDir, "solum-tvtools");
+            string settingsFile = Path.Combine(tvtoolsDir, "webaccessapi", "FenleVia", "appsettings.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(settingsFile)!);
+            File.WriteAllText(settingsFile, """
+                { "Logging": { "LogLevel": { "Default": "Warning" } },
+                  "Solum": { "BaseUrl": "https://solum.example/common/api/v2", "CompanyCode": "TVT", "StoreCode": "0001", "SchedulingMode": "SMART", "RefreshToken": "standin-solum-refresh" } }
+                """);
+            _host.Configuration.TVToolsDir = tvtoolsDir;
+
+            var run = await ScheduleTests.RunAsync(_host, TaskType.SolumManagement);
+
+            Assert.Equal((TaskExecutionStatus.Success, 2), (run.Status, run.ItemsProcessed));
+            var account = JsonNode.Parse(File.ReadAllText(Path.Combine(_host.Outside.DataDir, "solum", "account.json")))!;
+            var solum = JsonDocument.Parse(File.ReadAllText(settingsFile)).RootElement.GetProperty("Solum");
+            Assert.Equal(((string?)account["accessToken"], (string?)account["refreshToken"]), (solum.GetProperty("AccessToken").GetString(), solum.GetProperty("RefreshToken").GetString()));
+            Assert.Equal(("0001", "SMART"), (solum.GetProperty("StoreCode").GetString(), solum.GetProperty("SchedulingMode").GetString()));
+            var label = await _host.Get<ISolumLabelRepository>(out var scope).GetByLabelCodeAsync("SL0001");
+            scope.Dispose();
+            Assert.Equal((672, 960, "BW"), (label!.ImageWidth, label.ImageHeight, label.ColorDepth));
+            Assert.NotNull(label.GatewayCompteur);
+        }
 
         [Fact]
         public async Task BookingXmlGivesTheRunningMeetingThenTheFreeGapAndFillsTheDoorTemplate()

@@ -618,6 +618,18 @@ namespace NorraRia.Datas.Common.Services.Solum
                 // Écrire la section Solum mise à jour directement
                 writer.WritePropertyName("Solum");
                 writer.WriteStartObject();
+                // The section's other settings (StoreCode, SchedulingMode...) are kept as they are.
+                string[] writtenHere = { "BaseUrl", "CompanyCode", "RefreshToken", "AccessToken", "TokenExpiresAt", "LastTokenRefreshAt", "TokenRefreshIntervalMinutes" };
+                if (root.TryGetProperty("Solum", out var solum) && solum.ValueKind == JsonValueKind.Object)
+                {
+                    foreach (var property in solum.EnumerateObject())
+                    {
+                        if (!writtenHere.Contains(property.Name))
+                        {
+                            property.WriteTo(writer);
+                        }
+                    }
+                }
                 writer.WriteString("BaseUrl", _config.BaseUrl);
                 writer.WriteString("CompanyCode", _config.CompanyCode);
                 writer.WriteString("RefreshToken", refreshToken);
