@@ -2,10 +2,15 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using NorraRia.Datas.Common.Services.DeviceInfo.Interfaces;
+using NorraRia.Datas.Common.Services.Interfaces;
+using NorraRia.Datas.Databases.Devices.Implementations;
+using NorraRia.Datas.Databases.Devices.Interfaces;
 using NorraRia.Datas.Databases.Medias.Interfaces;
 using NorraRia.Datas.Databases.Scheduling.Interfaces;
 using NorraRia.Datas.DatabasesDevices.Interfaces;
 using NorraRia.Models.Devices;
+using NorraRia.Models.Scheduling;
 using NorraRia.Models.Users;
 using QuaviZo.sources;
 using Xunit;
@@ -146,6 +151,33 @@ namespace BackEnd.Tests
                 Assert.False((await Validate(used)).GetProperty("success").GetBoolean());
             Assert.True((await client.PostAsync("/DeviceRegistration/Cleanup", null)).IsSuccessStatusCode);
             Assert.Equal((true, false), (await devices.DoesRegistrationCodeExistAsync(code), await devices.DoesRegistrationCodeExistAsync(stale)));
+            scope.Dispose();
+        }
+
+        [Fact]
+        public async Task DeviceInfoUpdateAsksTheOnlinePlayersThroughTheLegacyServiceAndStoresTheirInfoAndConfigurationFiles()
+        {
+            // A player known to the devices database, online in the main one, that answers at the legacy service.
+            int id = await AddDevice("lobby", 4);
+            string players = Path.Combine(_host.Outside.DataDir, "legacy", "players");
+            File.WriteAllText(Path.Combine(players, id + ".json"), File.ReadAllText(Path.Combine(players, "1.json")));
+            // Nothing calls ComputerRepository through its interface yet: the registered class is used as it is.
+            var computers = (ComputerRepository)_host.Get<IComputerRepository>(out var scope);
+            await computers.AddComputerAsync(new TVTComputer { company_ID = 1, PCName = "lobby", machineCode = "lobby-code", type = 2, Level = 4, compteurLANVORIX = id, state = 3 });
+            var crypto = _host.Services.GetRequiredService<ICryptoService>();
+            _host.Configuration.Options.serverCompany = crypto.EncryptString("standin");
+            _host.Configuration.Options.serverPassword = crypto.EncryptString("standin");
+
+            var run = await ScheduleTests.RunAsync(_host, TaskType.DeviceInfoUpdate);
+
+            Assert.Equal((TaskExecutionStatus.Success, 1), (run.Status, run.ItemsProcessed));
+            Assert.StartsWith("1,2.048¤2,StandIn¤3,3840x2160¤4,standin-box¤", (await computers.GetComputerByCompteurLANVORIXAsync(id))!.Param1);
+            Assert.Equal(2, _host.Database.Execute("SELECT COUNT(*) FROM ComputersConfigIndex WHERE ConfigType IN ('IniFile', 'License')"));
+
+            // Asked again with the same answers, the player stores no file twice.
+            await scope.ServiceProvider.GetRequiredService<IDeviceInfoUpdateService>().UpdateDevicesInfoAsync([id], forceUpdate: true);
+            Assert.Equal(2, _host.Database.Execute("SELECT COUNT(*) FROM ComputersConfigIndex"));
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(ProgramHost.MediasDir, "misc", "cache", "deviceconfigs"), $"device_{id}_*", SearchOption.AllDirectories).Length);
             scope.Dispose();
         }
     }
