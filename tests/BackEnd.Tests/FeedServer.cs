@@ -7,20 +7,22 @@ namespace BackEnd.Tests
 {
     /// <summary>
     /// An internet host on this machine, serving what a test gives it (a feed, its images) to the
-    /// program over HTTP; a path not given answers 404.
+    /// program over HTTP; a path not given answers 404. The program fetches feeds only from trusted
+    /// names on the web's ports (UrlValidator): such a host is given its address, e.g.
+    /// http://localhost:8080/.
     /// </summary>
     public sealed class FeedServer : IDisposable
     {
         private readonly HttpListener _listener = new();
         private readonly ConcurrentDictionary<string, (int Status, string Type, byte[] Body)> _paths = new();
 
-        public FeedServer()
+        public FeedServer(string? baseUrl = null)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            BaseUrl = $"http://127.0.0.1:{port}/";
+            BaseUrl = baseUrl ?? $"http://127.0.0.1:{port}/";
             _listener.Prefixes.Add(BaseUrl);
             _listener.Start();
             _ = AnswerAsync();

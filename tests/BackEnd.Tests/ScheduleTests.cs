@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Reflection;
 using System.Text.Json;
 using System.Xml.Linq;
 using Microsoft.Extensions.DependencyInjection;
@@ -65,11 +63,8 @@ namespace BackEnd.Tests
         [Fact]
         public async Task RecordSetUpdateWritesTheFeedOfEachDueRecordSetAndCountsItsFailures()
         {
-            using var feeds = new FeedServer();
-            // The program fetches feeds only from trusted names on the web's ports (UrlValidator):
-            // the feed host answers at localhost:8080 too.
             const string web = "http://localhost:8080/";
-            ((HttpListener)typeof(FeedServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(feeds)!).Prefixes.Add(web);
+            using var feeds = new FeedServer(web);
             feeds.Serve("schedule-news.xml", """
                 <rss version="2.0"><channel><title>News</title>
                   <item><title>First</title><description>Body one</description><link>https://news.example/1</link></item>
