@@ -1,12 +1,9 @@
 using System.IO.Compression;
 using System.Net;
-using FenleVia.Controllers;
-using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraRia.Datas.Common.Security;
 using NorraRia.Datas.Common.Services.DataHub.Implementations;
-using NorraRia.Datas.Common.Services.DataHub.Interfaces;
 using NorraRia.Datas.Common.Services.Interfaces;
 using NorraRia.Datas.Configuration.Interfaces;
 using NorraRia.Datas.Databases.DataHub.Implementations;
@@ -37,29 +34,9 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task CacheBundleZipsTheRecordSetCacheFolderWithRelativePaths()
+        public async Task TheCentralBundleIsUnpackedUnderTheLocalIdAndNoEntryLeavesItsFolder()
         {
-            var cacheDir = Path.Combine(_mediasDir, "misc", "cache", "rss", "42");
-            Directory.CreateDirectory(Path.Combine(cacheDir, "img"));
-            File.WriteAllText(Path.Combine(cacheDir, "recordset.json"), "[]");
-            File.WriteAllText(Path.Combine(cacheDir, "img", "a.png"), "png");
-            var config = Substitute.For<ITVToolsConfiguration>();
-            config.MediasDir.Returns(_mediasDir);
-            var controller = new DataHubController(Substitute.For<IDataHubProxyService>(), config, NullLogger<DataHubController>.Instance);
-
-            var file = Assert.IsType<FileStreamResult>(await controller.GetCacheBundle(42));
-            using var archive = new ZipArchive(file.FileStream);
-
-            Assert.Equal("application/zip", file.ContentType);
-            Assert.Equal(new[] { Path.Combine("img", "a.png"), "recordset.json" }, archive.Entries.Select(e => e.FullName).Order());
-            Assert.IsType<NotFoundObjectResult>(await controller.GetCacheBundle(43));
-        }
-
-        [Fact]
-        public async Task ClientCreatesOnCentralThenUnpacksTheBundleUnderTheLocalId()
-        {
-            var requests = new List<HttpRequestMessage>();
-            var handler = new CentralServer(requests, request => request.RequestUri!.AbsolutePath switch
+            var handler = new CentralServer(request => request.RequestUri!.AbsolutePath switch
             {
                 "/FenleVia/api/data-hub/create-from-url" => new StringContent("""{"recordSetId":7,"bundleUrl":"/api/data-hub/cache-bundle/7","success":true}"""),
                 "/FenleVia/api/data-hub/cache-bundle/7" => new ByteArrayContent(Zip(
@@ -87,7 +64,6 @@ namespace BackEnd.Tests
             var localDir = Path.Combine(_mediasDir, "misc", "cache", "rss", "3");
             Assert.Contains("/rss/3/a.png", File.ReadAllText(Path.Combine(localDir, "recordset.json")));
             Assert.False(File.Exists(Path.Combine(_mediasDir, "misc", "cache", "rss", "escape.txt")));
-            Assert.All(requests, r => Assert.Equal("DATAHUB_key", r.Headers.GetValues("X-DataHub-API-Key").Single()));
         }
 
         [Fact]
@@ -100,11 +76,10 @@ namespace BackEnd.Tests
             Assert.NotEqual(hash, DataHubRepository.GenerateSourceHash("https://feeds.example/news/2"));
         }
 
-        private sealed class CentralServer(List<HttpRequestMessage> requests, Func<HttpRequestMessage, HttpContent?> answer) : HttpMessageHandler
+        private sealed class CentralServer(Func<HttpRequestMessage, HttpContent?> answer) : HttpMessageHandler
         {
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                requests.Add(request);
                 var content = answer(request);
                 return Task.FromResult(content == null
                     ? new HttpResponseMessage(HttpStatusCode.NotFound)

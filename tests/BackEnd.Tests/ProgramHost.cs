@@ -3,6 +3,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -39,11 +41,13 @@ namespace BackEnd.Tests
 
         private readonly Dictionary<string, string?> _settings;
         private readonly Factory _factory;
+        private readonly bool _onKestrel;
 
         public ProgramHost() : this(new Dictionary<string, string?>()) { }
 
-        /// <summary>Settings go in as host configuration, so Program.Main reads them before Build.</summary>
-        protected ProgramHost(Dictionary<string, string?> settings)
+        /// <summary>Settings go in as host configuration, so Program.Main reads them before Build.
+        /// On Kestrel the program also answers on a loopback port (Address), for another server.</summary>
+        protected ProgramHost(Dictionary<string, string?> settings, bool onKestrel = false)
         {
             _settings = settings;
             Database = new SqlDatabase();
@@ -52,14 +56,18 @@ namespace BackEnd.Tests
             Configuration.UploadPath = UploadDir;
             Configuration.MediasUrl = BaseUrl + "/medias";
             _factory = new Factory(this);
+            if (_onKestrel = onKestrel) _factory.UseKestrel(0);
             // Starts the program now: the migration at start has run when a test begins.
             using (Services.CreateScope()) { }
-            // The seeded scheduled tasks are left to the tests that run them.
-            Database.Execute("UPDATE ScheduledTasks SET IsEnabled = 0");
+            // The seeded scheduled tasks are left to the tests that run them (a spoke has no migration at start).
+            Database.Execute("IF OBJECT_ID('ScheduledTasks') IS NOT NULL UPDATE ScheduledTasks SET IsEnabled = 0");
         }
 
         public SqlDatabase Database { get; }
         internal SqlDatabase.TestConfiguration Configuration { get; }
+
+        /// <summary>The program's address on Kestrel, by the host name it allows (corsOrigin's).</summary>
+        public string Address => new UriBuilder(Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()) { Host = "localhost" }.Uri.ToString();
 
         /// <summary>The program's own container.</summary>
         public IServiceProvider Services => _factory.Services;
@@ -71,7 +79,25 @@ namespace BackEnd.Tests
                 builder.UseEnvironment("Production");
                 foreach (var setting in host._settings)
                     builder.UseSetting(setting.Key, setting.Value);
-                builder.ConfigureTestServices(services => services.AddSingleton<ITVToolsConfiguration>(host.Configuration));
+                builder.ConfigureTestServices(services => services.AddSingleton<ITVToolsConfiguration>(host.Configuration)
+                    .ConfigureHttpClientDefaults(client => client.AddHttpMessageHandler(() => new ToFeeds(host.Feeds))));
+            }
+        }
+
+        /// <summary>
+        /// The test's internet: FeedHost, the name the program's SSRF filter trusts (UrlValidator), is
+        /// this host's Feeds server, as a name server would resolve it.
+        /// </summary>
+        public const string FeedHost = "services.internal.example";
+        public FeedServer Feeds { get; } = new();
+
+        private sealed class ToFeeds(FeedServer feeds) : DelegatingHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                if (request.RequestUri!.Host == FeedHost)
+                    request.RequestUri = new Uri(new Uri(feeds.BaseUrl), request.RequestUri.PathAndQuery);
+                return base.SendAsync(request, cancellationToken);
             }
         }
 
@@ -85,7 +111,7 @@ namespace BackEnd.Tests
         /// <summary>A client that calls the API with the Bearer token (or none).</summary>
         public HttpClient Client(string? bearer = null)
         {
-            var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri(BaseUrl), AllowAutoRedirect = false });
+            var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri(_onKestrel ? Address : BaseUrl), AllowAutoRedirect = false });
             if (bearer != null)
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
             return client;
@@ -116,6 +142,7 @@ namespace BackEnd.Tests
         public void Dispose()
         {
             _factory.Dispose();
+            Feeds.Dispose();
             Database.Dispose();
         }
 

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using System.Threading.Channels;
 using NorraRia.Datas.Common.Services.DataHub.Interfaces;
+using NorraRia.Datas.Configuration.Interfaces;
 using NorraRia.Datas.Databases.DataHub.Interfaces;
 using NorraRia.Models.DataHub;
 
@@ -18,15 +19,18 @@ public class DataHubSyncController : ControllerBase
 {
     private readonly IDataHubSyncService _syncService;
     private readonly IDataHubRepository _repository;
+    private readonly ITVToolsConfiguration _tvToolsConfig;
     private readonly ILogger<DataHubSyncController> _logger;
 
     public DataHubSyncController(
         IDataHubSyncService syncService,
         IDataHubRepository repository,
+        ITVToolsConfiguration tvToolsConfig,
         ILogger<DataHubSyncController> logger)
     {
         _syncService = syncService;
         _repository = repository;
+        _tvToolsConfig = tvToolsConfig;
         _logger = logger;
     }
 
@@ -172,7 +176,7 @@ public class DataHubSyncController : ControllerBase
                 mapping = mapping,
                 activeSubscriptions = subscriptions,
                 recentActivity = recentActivity,
-                cacheDirectory = $@"D:\Medias\misc\cache\rss\{mapping.ServerRecordSetId}"
+                cacheDirectory = Path.Combine(_tvToolsConfig.MediasDir, "misc", "cache", "rss", mapping.ServerRecordSetId.ToString())
             });
         }
         catch (Exception ex)

@@ -732,7 +732,7 @@ public class DataHubRepository : IDataHubRepository
 
     #region Monitoring
 
-    public async Task<DataHubStatistics> GetStatisticsAsync()
+    public async Task<DataHubStatistics?> GetStatisticsAsync()
     {
         try
         {
@@ -766,9 +766,8 @@ public class DataHubRepository : IDataHubRepository
                 stats.TotalMappings = Convert.ToInt32(reader["TotalMappings"]);
                 stats.ActiveMappings = Convert.ToInt32(reader["ActiveMappings"]);
                 stats.TotalSubscriptions = Convert.ToInt32(reader["TotalSubscriptions"]);
-                // SUM over an empty table returns NULL, which Convert.ToInt64 cannot convert from
-                // DBNull, so an empty key table lands in the catch and yields default statistics.
-                stats.TotalRequests = Convert.ToInt64(reader["TotalRequests"]);
+                // SUM over an empty key table returns NULL: no requests.
+                stats.TotalRequests = reader["TotalRequests"] is DBNull ? 0 : Convert.ToInt64(reader["TotalRequests"]);
                 stats.LastHeartbeat = reader["LastHeartbeat"] as DateTime?;
             }
 
@@ -794,7 +793,7 @@ public class DataHubRepository : IDataHubRepository
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error getting statistics");
-            return new DataHubStatistics();
+            return null;
         }
     }
 

@@ -15,6 +15,7 @@ namespace NorraRia.Datas.Databases.DataHub.Interfaces
         /// <summary>The mapping and the subscription of clientServerId, in one transaction.</summary>
         Task<int> CreateMappingWithSubscriptionAsync(DataHubMappingDto mapping, string clientServerId);
         Task<DataHubMappingDto?> GetMappingAsync(int mappingId);
+        Task<DataHubMappingDto?> GetMappingByClientAsync(string clientServerId, int clientRecordSetId);
         Task<DataHubMappingDto?> GetMappingBySourceHashAsync(string sourceHash);
         Task UpdateMappingAccessAsync(int mappingId);
         Task UpdateMappingLastSyncAsync(int mappingId);
@@ -28,7 +29,7 @@ namespace NorraRia.Datas.Databases.DataHub.Interfaces
         Task DeleteMappingAsync(int mappingId, string reason, int inactiveDays);
         Task LogCleanupAsync(int recordSetId, int mappingId, string reason, int inactiveDays, int subscriberCount);
 
-        Task<DataHubStatistics> GetStatisticsAsync();
+        Task<DataHubStatistics?> GetStatisticsAsync();
         Task<List<DataHubActivity>> GetRecentActivityAsync(int limit = 100);
     }
 }

@@ -1151,14 +1151,13 @@ namespace NorraRia.Datas.Databases.Recordset.Implementations
 
             // Dates (non-nullables dans le modèle)
             var lastFetch = GetSafeNullableDateTime(reader, "LastFetch");
-            // A NULL LastFetch (never fetched) is replaced by the current UTC time. A model
-            // therefore cannot show that the row was never fetched; only the SQL filter in
-            // GetRecordSetsToUpdateAsync sees the NULL.
-            record.LastFetch = lastFetch ?? DateTime.UtcNow;
+            // A NULL LastFetch (never fetched) becomes DateTime.MinValue, so the row reads as
+            // never fetched.
+            record.LastFetch = lastFetch ?? DateTime.MinValue;
 
             var lastAccess = GetSafeNullableDateTime(reader, "LastAccess");
-            // Same substitution as for LastFetch. Stored values, by contrast, are local times from
-            // DateTime.Now or GETDATE.
+            // A NULL LastAccess is replaced by the current UTC time. Stored values, by contrast,
+            // are local times from DateTime.Now or GETDATE.
             record.LastAccess = lastAccess ?? DateTime.UtcNow;
 
             record.RefCount = reader.GetInt32(reader.GetOrdinal("RefCount"));

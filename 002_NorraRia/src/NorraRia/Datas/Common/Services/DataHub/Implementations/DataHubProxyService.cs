@@ -74,8 +74,9 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
                 _logger.LogInformation("[DataHub]Looking for mapping - URL: {Url}, Hash: {Hash}, ClientServerId: {ServerId}", 
                     request.SourceUrl, sourceHash, clientServerId);
 
-                // Check if mapping already exists
-                var existingMapping = await _repository.GetMappingBySourceHashAsync(sourceHash);
+                // Check if mapping already exists: the caller's own for this source first, then any server's
+                var existingMapping = await _repository.GetMappingByClientAsync(clientServerId, request.ClientRecordSetId) is { } own && own.SourceHash == sourceHash
+                    ? own : await _repository.GetMappingBySourceHashAsync(sourceHash);
 
                 if (existingMapping != null)
                 {
@@ -276,17 +277,17 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
                         var reuseMappingDto = new DataHubMappingDto
                         {
                             ClientServerId = clientServerId,
+                            ClientRecordSetId = request.ClientRecordSetId,
                             ServerRecordSetId = existingRecordSet.Id,
                             SourceHash = sourceHash,
                             SourceUrl = request.SourceUrl,
                             CreatedByServerId = clientServerId
                         };
                         
-                        // This reuse path creates the mapping without a subscription and without
-                        // ClientRecordSetId, unlike CreateMappingWithSubscriptionAsync at the end
-                        // of the method. It also skips processing and
+                        // The caller's mapping and subscription are written as at the end of the
+                        // method; this reuse path only skips processing and
                         // MarkRecordSetAsPermanentAsync.
-                        var reuseMappingId = await _repository.CreateMappingAsync(reuseMappingDto);
+                        var reuseMappingId = await _repository.CreateMappingWithSubscriptionAsync(reuseMappingDto, clientServerId);
                         
                         return DataHubResult<RegisterSourceResponse>.Ok(new RegisterSourceResponse
                         {

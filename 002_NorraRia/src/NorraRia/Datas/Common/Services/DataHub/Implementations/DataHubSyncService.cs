@@ -16,23 +16,25 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
         private readonly IRecordsetCacheRepository _recordSetRepository;
         private readonly SecureRssOrchestratorV2 _orchestrator;
         private readonly ILogger<DataHubSyncService> _logger;
+
+        // The service is scoped: the run state below is static, so every request's instance sees it.
         /// <summary>
         /// One slot guards SynchronizeAllMappingsAsync only. SynchronizeMappingAsync can still run
         /// alongside a batch.
         /// </summary>
-        private readonly SemaphoreSlim _syncSemaphore;
+        private static readonly SemaphoreSlim _syncSemaphore = new SemaphoreSlim(1, 1); // Only one sync at a time
 
         /// <summary>
         /// Read by GetSyncStatusAsync, possibly from another thread than the one running the batch.
         /// </summary>
-        private volatile bool _isRunning;
-        private DateTime? _lastSyncTime;
+        private static volatile bool _isRunning;
+        private static DateTime? _lastSyncTime;
         /// <summary>
         /// Increased for every failed mapping, whether called alone or in a batch, and never reset.
-        /// It is a running total since this instance was created.
+        /// It is a running total since the program started.
         /// </summary>
-        private int _failedCount;
-        private string _currentOperation = "Idle";
+        private static int _failedCount;
+        private static string _currentOperation = "Idle";
 
         /// <summary>
         /// Constructor
@@ -47,7 +49,6 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
             _recordSetRepository = recordSetRepository;
             _orchestrator = orchestrator;
             _logger = logger;
-            _syncSemaphore = new SemaphoreSlim(1, 1); // Only one sync at a time
         }
 
         /// <summary>
@@ -191,7 +192,7 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
             }
             catch (Exception ex)
             {
-                _failedCount++;
+                Interlocked.Increment(ref _failedCount);
                 _logger.LogError(ex, "[DataHub]Error synchronizing mapping {MappingId}", mappingId);
                 return false;
             }
