@@ -838,6 +838,10 @@ internal class Program
                 // Enregistrer le service client DataHub
                 builder.Services.AddScoped<IDataHubClientService, DataHubClientService>();
                 WriteLog("DataHub client service registered");
+
+                // Le seul client de ce service : le plugin qui passe par le serveur central avant le téléchargement (PreDownload)
+                builder.Services.AddScoped<IRssUniversalPlugin, DataHubIntegrationPlugin>();
+                WriteLog("DataHub integration plugin registered");
                 
                 // Fonctionnalités serveur RSS non disponibles sur les spokes
                 WriteLog("DataHub client mode - RSS.app features not available");

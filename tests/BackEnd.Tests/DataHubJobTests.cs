@@ -3,7 +3,10 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using NorraRia.Datas.Common.Services.Scheduling;
 using NorraRia.Datas.Configuration.Interfaces;
+using NorraRia.Datas.Databases.Recordset.Interfaces;
+using NorraRia.Models.Scheduling;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -15,7 +18,23 @@ namespace BackEnd.Tests
     public class DataHubJobTests : IClassFixture<DataHubJobTests.Hub>
     {
         /// <summary>The hub, on a loopback port too, so a spoke's DataHubClient reaches it over HTTP.</summary>
-        public sealed class Hub : ProgramHost { public Hub() : base(new(), onKestrel: true) { } }
+        public sealed class Hub : ProgramHost { public Hub() : base(new() { ["RssApp:Enabled"] = "true" }, onKestrel: true) { } }
+
+        /// <summary>A spoke in client mode, its medias apart from the hub's.</summary>
+        private sealed class Spoke : ProgramHost
+        {
+            public Spoke(string central, string key) : base(new()
+            {
+                ["DataHub:IsDataHubServer"] = "false", ["DataHub:CentralServerUrl"] = central, ["DataHub:ApiKey"] = key, ["RssApp:Enabled"] = "true"
+            })
+            {
+                Configuration.MediasDir = Directory.CreateDirectory(Path.Combine(RunDir, "spoke-medias")).FullName;
+                // A spoke runs no migration at start: its tables come from the program's own.
+                Get<IUpdateDatabaseStructure>(out var scope).UpdateDatabaseDefinitionSQLAsync().Wait();
+                scope.Dispose();
+                Database.Execute("UPDATE ScheduledTasks SET IsEnabled = 0");
+            }
+        }
 
         private const string Feed = """
             <rss version="2.0"><channel><title>News</title><link>https://news.example/</link>
@@ -108,6 +127,28 @@ namespace BackEnd.Tests
 
             Assert.Equal(0, _hub.Database.Execute($"SELECT COUNT(*) FROM DataHubMappings WHERE Id = {unused}"));
             Assert.Equal(1, _hub.Database.Execute($"SELECT COUNT(*) FROM DataHubCleanupLog WHERE MappingId = {unused}"));
+        }
+
+        [Fact]
+        public async Task ASpokeTakesItsSocialRecordSetFromTheHub()
+        {
+            const string url = "https://www.instagram.com/acme/";
+            using var spoke = new Spoke(_hub.Address, await _hub.DataHubKeyAsync("spoke-i", "read"));
+            int local = await spoke.Get<IRecordsetCacheRepository>(out var scope).CreateRecordSetAsync(url, "", "RSSAPP", 15);
+            scope.Dispose();
+            spoke.Database.Execute("UPDATE RecordSetCache SET LastFetch = DATEADD(HOUR, -2, GETDATE())");
+            var scheduler = spoke.Services.GetRequiredService<ITaskSchedulerService>();
+            var update = (await scheduler.GetAllTasksAsync()).First(t => t.TaskType == TaskType.RecordSetUpdate);
+
+            Assert.True(await scheduler.ExecuteTaskNowAsync(update.Id));
+
+            for (int i = 0; i < 300 && (await scheduler.GetTaskExecutionsAsync(update.Id)).FirstOrDefault()?.Status is null or TaskExecutionStatus.Running; i++)
+                await Task.Delay(100);
+            Assert.Equal(1, _hub.Database.Execute($"SELECT COUNT(*) FROM DataHubMappings WHERE ClientServerId = 'spoke-i' AND ClientRecordSetId = {local}"));
+            Assert.Equal(0, spoke.Database.Execute($"SELECT ConsecutiveFailures FROM RecordSetCache WHERE Id = {local}"));
+            var items = JsonDocument.Parse(File.ReadAllText(Path.Combine(spoke.Configuration.MediasDir, "misc", "cache", "rss", local.ToString(), "recordset.json"))).RootElement;
+            Assert.Equal(("acme: post 1", "Post 1 of acme on instagram.com", url + "posts/1"),
+                (items[0].GetProperty("Title").GetString(), items[0].GetProperty("Description").GetString(), items[0].GetProperty("Link").GetString()));
         }
 
         /// <summary>Serves the feed on the host's internet; returns its URL there.</summary>

@@ -106,7 +106,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
                 CurrentStage = ProcessingStage.PreProcessing
             };
             foreach (var plugin in _plugins
-                .Where(p => p.IsEnabled && (p.SupportedStages & ProcessingStage.PreProcessing) != 0)
+                .Where(p => p.IsEnabled && (p.SupportedStages & (ProcessingStage.PreDownload | ProcessingStage.PreProcessing)) != 0)
                 .OrderByDescending(p => p.Priority))
             {
                 try

@@ -575,7 +575,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                                 }
 
                                 // Convertir les items JSON en XML RSS
-                                var rssXml = ConvertJsonItemsToRssXml(jsonItems, channelTitle, channelDescription);
+                                var rssXml = ConvertJsonItemsToRssXml(jsonItems, channelTitle, channelDescription, originalUrl);
 
                                 // Définir le contenu XML pour le pipeline
                                 context.RawXml = rssXml;
@@ -753,7 +753,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
         /// <summary>
         /// Convertit les items du recordset.json en XML RSS pour le pipeline
         /// </summary>
-        private string ConvertJsonItemsToRssXml(JsonElement jsonItems, string channelTitle = null, string channelDescription = null)
+        private string ConvertJsonItemsToRssXml(JsonElement jsonItems, string channelTitle = null, string channelDescription = null, string channelLink = null)
         {
             try
             {
@@ -798,7 +798,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                 var channel = new System.Xml.Linq.XElement("channel",
                     new System.Xml.Linq.XElement("title", channelTitle),
                     new System.Xml.Linq.XElement("description", channelDescription),
-                    new System.Xml.Linq.XElement("link", "http://localhost")
+                    new System.Xml.Linq.XElement("link", channelLink)
                 );
 
                 // Convertir chaque item JSON en XML RSS
@@ -807,28 +807,28 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                     var itemElement = new List<System.Xml.Linq.XElement>();
 
                     // Titre
-                    if (item.TryGetProperty("title", out var titleProp) &&
+                    if (item.TryGetProperty("Title", out var titleProp) &&
                         titleProp.ValueKind == JsonValueKind.String)
                     {
                         itemElement.Add(new System.Xml.Linq.XElement("title", titleProp.GetString()));
                     }
 
                     // Description
-                    if (item.TryGetProperty("description", out var descProp) &&
+                    if (item.TryGetProperty("Description", out var descProp) &&
                         descProp.ValueKind == JsonValueKind.String)
                     {
                         itemElement.Add(new System.Xml.Linq.XElement("description", descProp.GetString()));
                     }
 
                     // Link
-                    if (item.TryGetProperty("link", out var linkProp) &&
+                    if (item.TryGetProperty("Link", out var linkProp) &&
                         linkProp.ValueKind == JsonValueKind.String)
                     {
                         itemElement.Add(new System.Xml.Linq.XElement("link", linkProp.GetString()));
                     }
 
                     // Date de publication
-                    if (item.TryGetProperty("date", out var dateProp) &&
+                    if (item.TryGetProperty("PubDate", out var dateProp) &&
                         dateProp.ValueKind == JsonValueKind.String)
                     {
                         var dateStr = dateProp.GetString();
@@ -862,29 +862,14 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                         itemElement.Add(new System.Xml.Linq.XElement(dcNamespace + "creator", authorProp.GetString()));
                     }
 
-                    // Media (premier élément)
-                    if (item.TryGetProperty("media", out var mediaProp) &&
-                        mediaProp.ValueKind == JsonValueKind.Array)
+                    // Media : l'adresse du champ Enclosure, sans attribut length, de type image/jpeg
+                    if (item.TryGetProperty("Enclosure", out var urlProp) &&
+                        urlProp.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(urlProp.GetString()))
                     {
-                        // Only the first media entry becomes an enclosure, and it has no length
-                        // attribute. The type defaults to image/jpeg.
-                        var firstMedia = mediaProp.EnumerateArray().FirstOrDefault();
-                        if (firstMedia.ValueKind == JsonValueKind.Object &&
-                            firstMedia.TryGetProperty("url", out var urlProp) &&
-                            urlProp.ValueKind == JsonValueKind.String)
-                        {
-                            var mediaType = "image/jpeg"; // Par défaut
-                            if (firstMedia.TryGetProperty("type", out var typeProp) &&
-                                typeProp.ValueKind == JsonValueKind.String)
-                            {
-                                mediaType = typeProp.GetString();
-                            }
-
-                            itemElement.Add(new System.Xml.Linq.XElement("enclosure",
-                                new System.Xml.Linq.XAttribute("url", urlProp.GetString()),
-                                new System.Xml.Linq.XAttribute("type", mediaType)
-                            ));
-                        }
+                        itemElement.Add(new System.Xml.Linq.XElement("enclosure",
+                            new System.Xml.Linq.XAttribute("url", urlProp.GetString()),
+                            new System.Xml.Linq.XAttribute("type", "image/jpeg")
+                        ));
                     }
 
                     // An item with no string fields still produces an empty <item/>.
