@@ -7,22 +7,20 @@ namespace BackEnd.Tests
 {
     /// <summary>
     /// An internet host on this machine, serving what a test gives it (a feed, its images) to the
-    /// program over HTTP; a path not given answers 404. The program fetches feeds only from trusted
-    /// names on the web's ports (UrlValidator): such a host is given its address, e.g.
-    /// http://localhost:8080/.
+    /// program over HTTP; a path not given answers 404.
     /// </summary>
     public sealed class FeedServer : IDisposable
     {
         private readonly HttpListener _listener = new();
         private readonly ConcurrentDictionary<string, (int Status, string Type, byte[] Body)> _paths = new();
 
-        public FeedServer(string? baseUrl = null)
+        public FeedServer()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            BaseUrl = baseUrl ?? $"http://127.0.0.1:{port}/";
+            BaseUrl = $"http://127.0.0.1:{port}/";
             _listener.Prefixes.Add(BaseUrl);
             _listener.Start();
             _ = AnswerAsync();

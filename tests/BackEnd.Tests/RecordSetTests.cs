@@ -41,10 +41,7 @@ namespace BackEnd.Tests
             Assert.Contains("https://feeds.example/a.jpg", result.TransformedXml);
         }
 
-        /// <summary>
-        /// The pipeline's media step on its own: the test host cannot serve media the SSRF filter lets
-        /// through (a loopback address, a port other than 80/443/8080/8443).
-        /// </summary>
+        /// <summary>The pipeline's media step on its own: its cache rule.</summary>
         [Fact]
         public async Task AnItemsImageIsDownloadedIntoTheRecordSetCacheRewrittenAndNotFetchedAgain()
         {

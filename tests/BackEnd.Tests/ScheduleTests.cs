@@ -63,8 +63,8 @@ namespace BackEnd.Tests
         [Fact]
         public async Task RecordSetUpdateWritesTheFeedOfEachDueRecordSetAndCountsItsFailures()
         {
-            const string web = "http://localhost:8080/";
-            using var feeds = new FeedServer(web);
+            var feeds = _host.Feeds;
+            string web = $"http://{ProgramHost.FeedHost}/";
             feeds.Serve("schedule-news.xml", """
                 <rss version="2.0"><channel><title>News</title>
                   <item><title>First</title><description>Body one</description><link>https://news.example/1</link></item>
