@@ -158,14 +158,6 @@ namespace BackEnd.Tests
             return $"https://{ProgramHost.FeedHost}/{path}";
         }
 
-        /// <summary>A client of the hub with a DataHub key of its own.</summary>
-        internal static async Task<HttpClient> SpokeOfAsync(ProgramHost hub, string serverId)
-        {
-            var client = hub.Client();
-            client.DefaultRequestHeaders.Add("X-DataHub-API-Key", await hub.DataHubKeyAsync(serverId, "read"));
-            return client;
-        }
-
         /// <summary>create-from-url for the feed; returns the hub's RecordSet id.</summary>
         internal static async Task<int> CreateAsync(HttpClient spoke, string url, int localId)
         {
@@ -175,7 +167,7 @@ namespace BackEnd.Tests
             return JsonDocument.Parse(body).RootElement.GetProperty("recordSetId").GetInt32();
         }
 
-        private Task<HttpClient> SpokeAsync(string serverId) => SpokeOfAsync(_hub, serverId);
+        private Task<HttpClient> SpokeAsync(string serverId) => _hub.SpokeAsync(serverId);
 
         private Task<int> CreateAsync(HttpClient spoke, int localId) => CreateAsync(spoke, _url, localId);
 
@@ -197,7 +189,7 @@ namespace BackEnd.Tests
         public async Task TheCycleSyncsTheMappingsAndTheStatusAndDebugTellIt()
         {
             string url = DataHubJobTests.FeedUrl(_hub, "cycle.xml", "<rss version=\"2.0\"><channel><title>News</title><item><title>First</title></item></channel></rss>");
-            var spoke = await DataHubJobTests.SpokeOfAsync(_hub, "spoke-a");
+            var spoke = await _hub.SpokeAsync("spoke-a");
             int id = await DataHubJobTests.CreateAsync(spoke, url, 12);
             Assert.IsType<DBNull>(_hub.Database.Execute("SELECT LastSyncedAt FROM DataHubMappings"));
 

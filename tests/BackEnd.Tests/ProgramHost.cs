@@ -155,6 +155,14 @@ namespace BackEnd.Tests
             return key;
         }
 
+        /// <summary>A client of a spoke server: the DataHub key of its own, at the read level.</summary>
+        public async Task<HttpClient> SpokeAsync(string serverId)
+        {
+            var client = Client();
+            client.DefaultRequestHeaders.Add("X-DataHub-API-Key", await DataHubKeyAsync(serverId, "read"));
+            return client;
+        }
+
         public void Dispose()
         {
             _factory.Dispose();

@@ -81,7 +81,7 @@ namespace BackEnd.Tests
             """;
 
         private readonly PluginHost _host;
-        private string? _key;
+        private HttpClient? _spoke;
 
         public RecordSetJobTests(PluginHost host) => _host = host;
 
@@ -137,21 +137,14 @@ namespace BackEnd.Tests
             Assert.Contains("HTML", await response.Content.ReadAsStringAsync());
         }
 
-        private async Task<HttpResponseMessage> CreateFromUrlAsync(string url)
-        {
-            var client = _host.Client();
-            client.DefaultRequestHeaders.Add("X-DataHub-API-Key", _key ??= await _host.DataHubKeyAsync("spoke-" + Guid.NewGuid().ToString("N")[..8], "read"));
-            return await client.PostAsJsonAsync("/FenleVia/api/data-hub/create-from-url", new { SourceUrl = url, LocalRecordSetId = 12 });
-        }
+        /// <summary>The spoke calling create-from-url.</summary>
+        private async Task<HttpClient> SpokeAsync() => _spoke ??= await _host.SpokeAsync("spoke-" + Guid.NewGuid().ToString("N")[..8]);
+
+        private async Task<HttpResponseMessage> CreateFromUrlAsync(string url) =>
+            await (await SpokeAsync()).PostAsJsonAsync("/FenleVia/api/data-hub/create-from-url", new { SourceUrl = url, LocalRecordSetId = 12 });
 
         /// <summary>Creates (or refreshes) the RecordSet of the source through create-from-url; returns its id.</summary>
-        private async Task<int> CreateAsync(string url)
-        {
-            var response = await CreateFromUrlAsync(url);
-            string body = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, body);
-            return JsonDocument.Parse(body).RootElement.GetProperty("recordSetId").GetInt32();
-        }
+        private async Task<int> CreateAsync(string url) => await DataHubJobTests.CreateAsync(await SpokeAsync(), url, 12);
 
         private static string CacheDir(int id) => Path.Combine(ProgramHost.MediasDir, "misc", "cache", "rss", id.ToString());
 

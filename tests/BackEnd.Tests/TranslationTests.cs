@@ -78,13 +78,7 @@ namespace BackEnd.Tests
         }
 
         /// <summary>A client of a DataHub spoke, whose key the routes ask for.</summary>
-        private async Task<HttpClient> ClientAsync()
-        {
-            if (_client != null) return _client;
-            _client = _host.Client();
-            _client.DefaultRequestHeaders.Add("X-DataHub-API-Key", await _host.DataHubKeyAsync("spoke-" + Guid.NewGuid().ToString("N")[..8], "read"));
-            return _client;
-        }
+        private async Task<HttpClient> ClientAsync() => _client ??= await _host.SpokeAsync("spoke-" + Guid.NewGuid().ToString("N")[..8]);
 
         private async Task<JsonElement> PostAsync(string route, object request)
         {
