@@ -539,6 +539,8 @@ internal class Program
         // RecordSet Security Configuration
         builder.Services.Configure<SecurityConfiguration>(
             builder.Configuration.GetSection("RecordSetCache:Security"));
+        builder.Services.Configure<NorraRia.Datas.Common.Security.Validation.SecurityConfiguration>(
+            builder.Configuration.GetSection("RecordSetCache:Security"));
         builder.Services.AddScoped<ISecurityValidator, SecurityValidator>();
         
         // HTTP Client for secure downloads with automatic decompression

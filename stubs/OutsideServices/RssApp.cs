@@ -2,10 +2,10 @@
 // (RssApp:BaseUrl = http://127.0.0.1:<port>/rssapp/v1/, header "Authorization: Bearer key:secret").
 // GET v1/feeds?limit=&offset= lists the feeds ({"data": [...], "total": n}); POST v1/feeds {"url"}
 // creates a feed for a source URL: {id, title, description, source_url, rss_feed_url}. The
-// rss_feed_url, feeds/<id>.xml on this server, serves RSS 2.0 whose items are made from the source
-// URL. The credentials it accepts are rssapp/api-key.txt in the data folder ("key:secret", written
-// as "standin-rssapp-key:standin-rssapp-secret" when missing); others get 401. Feeds are kept in
-// rssapp/feeds.json.
+// rss_feed_url, feeds/<id>.xml on this server, serves RSS 2.0 whose items (with a category and a
+// dc:creator) are made from the source URL. The credentials it accepts are rssapp/api-key.txt in
+// the data folder ("key:secret", written as "standin-rssapp-key:standin-rssapp-secret" when
+// missing); others get 401. Feeds are kept in rssapp/feeds.json.
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 
@@ -15,6 +15,7 @@ static class RssApp
 {
     public const string DefaultCredentials = "standin-rssapp-key:standin-rssapp-secret";
     const int ItemsPerFeed = 3;
+    static readonly XNamespace Dc = "http://purl.org/dc/elements/1.1/";
 
     public static void Map(RouteGroupBuilder group, string dir)
     {
@@ -96,9 +97,11 @@ static class RssApp
                     new XElement("link", link),
                     new XElement("guid", link),
                     new XElement("description", $"Post {n} of {name} on {source.Host.Replace("www.", "")}"),
+                    new XElement("category", source.Host.Replace("www.", "")),
+                    new XElement(Dc + "creator", name),
                     new XElement("pubDate", created.AddHours(1 - n).ToString("R")));
             });
-            var rss = new XElement("rss", new XAttribute("version", "2.0"),
+            var rss = new XElement("rss", new XAttribute("version", "2.0"), new XAttribute(XNamespace.Xmlns + "dc", Dc.NamespaceName),
                 new XElement("channel",
                     new XElement("title", (string?)feed["title"]),
                     new XElement("link", source.ToString()),

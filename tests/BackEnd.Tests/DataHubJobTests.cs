@@ -17,8 +17,17 @@ namespace BackEnd.Tests
     /// </summary>
     public class DataHubJobTests : IClassFixture<DataHubJobTests.Hub>
     {
-        /// <summary>The hub, on a loopback port too, so a spoke's DataHubClient reaches it over HTTP.</summary>
-        public sealed class Hub : ProgramHost { public Hub() : base(new() { ["RssApp:Enabled"] = "true" }, onKestrel: true) { } }
+        /// <summary>The hub, on a loopback port too, so a spoke's DataHubClient reaches it over HTTP; its
+        /// URL check allows the feeds' port.</summary>
+        public sealed class Hub : ProgramHost
+        {
+            public Hub() : base(new()
+            {
+                ["RssApp:Enabled"] = "true", ["RecordSetCache:Security:AllowedPorts:0"] = "443", ["RecordSetCache:Security:AllowedPorts:1"] = FeedPort
+            }, onKestrel: true) { }
+        }
+
+        private const string FeedPort = "15420";
 
         /// <summary>A spoke in client mode, its medias apart from the hub's.</summary>
         private sealed class Spoke : ProgramHost
@@ -50,7 +59,7 @@ namespace BackEnd.Tests
         public DataHubJobTests(Hub hub)
         {
             _hub = hub;
-            _url = FeedUrl(_hub, _path, Feed);
+            _url = FeedUrl(_hub, _path, Feed).Replace(ProgramHost.FeedHost, ProgramHost.FeedHost + ":" + FeedPort);
         }
 
         [Fact]
@@ -149,6 +158,7 @@ namespace BackEnd.Tests
             var items = JsonDocument.Parse(File.ReadAllText(Path.Combine(spoke.Configuration.MediasDir, "misc", "cache", "rss", local.ToString(), "recordset.json"))).RootElement;
             Assert.Equal(("acme: post 1", "Post 1 of acme on instagram.com", url + "posts/1"),
                 (items[0].GetProperty("Title").GetString(), items[0].GetProperty("Description").GetString(), items[0].GetProperty("Link").GetString()));
+            Assert.Equal(("instagram.com", "acme"), (items[0].GetProperty("Category").GetString(), items[0].GetProperty("Rights").GetString()));
         }
 
         /// <summary>Serves the feed on the host's internet; returns its URL there.</summary>

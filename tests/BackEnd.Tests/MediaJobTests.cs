@@ -172,6 +172,10 @@ namespace BackEnd.Tests
 
             var hits = await Json(await _client.GetAsync("/Database/file/search?term=news&includeSubdir=true"));
             Assert.Equal(_host.News, hits.GetProperty("Files").EnumerateArray().Single().GetProperty("FileId").GetInt32());
+            // A folder found by the folder search has the path the folder listing gives it.
+            var found = (await Json(await _client.GetAsync("/Database/folder/search?term=Sub"))).GetProperty("Directories").EnumerateArray().Single();
+            var listed = (await Json(await _client.GetAsync($"/Database/folder/{_host.Agence}/content"))).GetProperty("Directories").EnumerateArray().Single();
+            Assert.Equal(listed.GetProperty("Path").GetString(), found.GetProperty("Path").GetString());
         }
 
         [Fact]

@@ -2013,15 +2013,15 @@ public class MediaService : IMediaService
                 foreach (var item in mediaItems)
                 {
                     // The access check uses the parent folder's path, not the item's own path.
-                    var origName = await getFullMediaItemName(item.level, "");
-                    origName = origName.TrimEnd('\\');
+                    var fullName = await getFullMediaItemName(item.level, "");
+                    var origName = fullName.TrimEnd('\\');
 
                     // Vérifier les droits d'accès
                     var mtype = mediaType==1 ? 0 : mediaType;
                     var _ = await verifyIfUserCanAccessMedia(myTVTUser, origName, mtype, false, null, false);
                     if (_ != null)
                     {
-                        var ang = await addMediaItem(myTVTUser, item, origName, mediaType, 0, false, 0);
+                        var ang = await addMediaItem(myTVTUser, item, fullName, mediaType, 0, false, 0);
                         if (ang != null)
                         {
                             results.Add(ang);

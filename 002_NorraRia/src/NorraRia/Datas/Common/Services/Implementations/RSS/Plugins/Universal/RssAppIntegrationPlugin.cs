@@ -842,17 +842,17 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                     }
 
                     // Catégorie
-                    if (item.TryGetProperty("category", out var categoryProp) &&
+                    if (item.TryGetProperty("Category", out var categoryProp) &&
                         categoryProp.ValueKind == JsonValueKind.String)
                     {
                         itemElement.Add(new System.Xml.Linq.XElement("category", categoryProp.GetString()));
                     }
 
                     // Rights (dc:rights)
-                    if (item.TryGetProperty("rights", out var rightsProp) &&
+                    if (item.TryGetProperty("Rights", out var rightsProp) &&
                         rightsProp.ValueKind == JsonValueKind.String)
                     {
-                        // "rights" becomes dc:creator, with "author" as fallback. This matches the
+                        // "Rights" becomes dc:creator, with "author" as fallback. This matches the
                         // Rights = "dc:creator" entry in the saved mapping.
                         itemElement.Add(new System.Xml.Linq.XElement(dcNamespace + "creator", rightsProp.GetString()));
                     }
