@@ -361,9 +361,12 @@ public class DatabaseController : GenericMediaController
         };
 
         // The Location route value is read from the "id" key of the returned record; if the
-        // service returns no record, recordId is null and the generated link has no record
-        // segment, while the body still reports success.
-        return CreatedAtAction(nameof(GetRecord), new { id, recordId = recordDto?["id"] }, response);
+        // service returns no record, the 201 is sent without a Location header, while the body
+        // still reports success.
+        var newRecordId = recordDto?["id"];
+        if (newRecordId == null)
+            return StatusCode(201, response);
+        return CreatedAtAction(nameof(GetRecord), new { id, recordId = newRecordId }, response);
     }
 
     /// <summary>
