@@ -190,7 +190,8 @@ namespace BackEnd.Tests
             // A database shared with everyone (Flag1 16) answers outside the user's folders.
             string shared = Directory.CreateDirectory(Path.Combine(ProgramHost.MediasDir, "misc", "Databases", "MediaShared")).FullName;
             File.WriteAllText(Path.Combine(shared, "board.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><TVTDatabase><Flag1>16</Flag1><FIELDS><Id>0</Id><Text>0</Text></FIELDS></TVTDatabase>");
-            await Json(await _client.GetAsync($"/Database/file/{_host.Board}/metadata"));
+            var metadata = await Json(await _client.GetAsync($"/Database/file/{_host.Board}/metadata"));
+            Assert.Matches(@"^\d{2}/\d{2}/\d{4} \d{2}:\d{2}:\d{2}$", metadata.GetProperty("LastModified").GetString());
         }
 
         [Fact]

@@ -416,6 +416,7 @@ namespace FenleVia.Controllers
                 IsDirectory = isDir,
                 FileType = !isDir ? Path.GetExtension(angItem.text).TrimStart('.') : "",
                 SubType = angItem.subtype,
+                LastModified = angItem.lastModified,
                 Path = CleanFileUrl(angItem.fileUrl, angItem.text, isDir),
                 HasChildren = angItem.hasItems,
                 RootName = angItem.root,
