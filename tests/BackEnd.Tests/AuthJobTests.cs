@@ -212,6 +212,9 @@ namespace BackEnd.Tests
             var listed = await Listed();
             Assert.Equal(("Europe", "DATAHUB_..."), (listed.GetProperty("WorkspaceName").GetString(), listed.GetProperty("LookupApiKey").GetString()));
             Assert.Equal("already_exists", (await (await Add("eu1", eu1.BaseUrl)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+            // Only an Admin key manages the servers.
+            Assert.Equal(HttpStatusCode.Forbidden, (await Hub(await _host.DataHubKeyAsync("reader", "read")).PostAsJsonAsync(Servers,
+                new OAuthFederatedServer { ServerId = "eu2", ServerUrl = eu1.BaseUrl, LookupApiKey = "DATAHUB_secret-eu2" })).StatusCode);
             Assert.Equal("connection_failed", (await (await Add("us1", eu1.BaseUrl + "us1")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
 
             Assert.True((await admin.PostAsync($"{Servers}/{id}/toggle?active=false", null)).IsSuccessStatusCode);

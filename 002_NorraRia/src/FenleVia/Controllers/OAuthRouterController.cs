@@ -106,6 +106,7 @@ public class OAuthRouterController : ControllerBase
     /// </summary>
     [HttpPost("servers")]
     [Authorize]
+    [RequireAccessLevel("Admin")]
     [ProducesResponseType(typeof(object), 201)]
     [ProducesResponseType(400)]
     [ProducesResponseType(401)]
@@ -165,6 +166,7 @@ public class OAuthRouterController : ControllerBase
     /// </summary>
     [HttpPut("servers/{id}")]
     [Authorize]
+    [RequireAccessLevel("Admin")]
     [ProducesResponseType(200)]
     [ProducesResponseType(400)]
     [ProducesResponseType(401)]
@@ -201,6 +203,7 @@ public class OAuthRouterController : ControllerBase
     /// </summary>
     [HttpDelete("servers/{id}")]
     [Authorize]
+    [RequireAccessLevel("Admin")]
     [ProducesResponseType(200)]
     [ProducesResponseType(401)]
     [ProducesResponseType(404)]
@@ -231,6 +234,7 @@ public class OAuthRouterController : ControllerBase
     /// </summary>
     [HttpPost("servers/{id}/toggle")]
     [Authorize]
+    [RequireAccessLevel("Admin")]
     [ProducesResponseType(200)]
     [ProducesResponseType(401)]
     [ProducesResponseType(404)]
@@ -290,6 +294,7 @@ public class OAuthRouterController : ControllerBase
     /// </summary>
     [HttpPost("servers/test")]
     [Authorize]
+    [RequireAccessLevel("Admin")]
     [ProducesResponseType(typeof(OAuthServerInfo), 200)]
     [ProducesResponseType(400)]
     [ProducesResponseType(401)]
