@@ -16,7 +16,7 @@ namespace FenleVia.Services
                 return Task.FromResult(string.Empty);
             // Simple sanitization - remove script tags and dangerous attributes
             var sanitized = Regex.Replace(html, @"<script\b[^<]*(?:(?!<\/script>)<[^<]*)*<\/script>", string.Empty, RegexOptions.IgnoreCase);
-            sanitized = Regex.Replace(sanitized, @"\son\w+\s*=\s*""[^""]*""", string.Empty, RegexOptions.IgnoreCase);
+            sanitized = Regex.Replace(sanitized, @"\son\w+\s*=\s*(?:""[^""]*""|[^\s>'""]+)", string.Empty, RegexOptions.IgnoreCase);
             sanitized = Regex.Replace(sanitized, @"\son\w+\s*=\s*'[^']*'", string.Empty, RegexOptions.IgnoreCase);
             sanitized = Regex.Replace(sanitized, @"javascript\s*:", string.Empty, RegexOptions.IgnoreCase);
 
