@@ -271,9 +271,9 @@ public class MediaService : IMediaService
     {
         try
         {
-            // p is normalised to backslashes, but %20 is only decoded in path, which is used for
-            // logging. So p still contains any %20 when it is looked up.
-            var p = path.Replace("/", "\\");
+            // p is normalised to backslashes and %20 is decoded, as it is in path, which is used
+            // for logging.
+            var p = path.Replace("/", "\\").Replace("%20", " ");
             path = path.Replace("%20", " ");
             string res = "";
             var i4 = p.IndexOf('\\');
@@ -309,9 +309,8 @@ public class MediaService : IMediaService
                     {
                         if (firstSDir.StartsWith("databases"))
                         {
-                            // Substring(10) drops "databases\". The remaining name lacks the
-                            // "databases" head, so getIDFromName reads its first part as a folder
-                            // name.
+                            // Substring(10) drops "databases\" for the access check. The head is
+                            // put back afterwards so getIDFromName looks the name up as type 5.
                             p = firstSDir.Substring(10);
                             AjouteDebug("GetIdFromPath:database " + p);
                             var _4 = await verifyIfUserCanAccessMedia(myTVTUser, p, 5, false, null, false);
@@ -320,6 +319,7 @@ public class MediaService : IMediaService
                                 AjouteDebug("GetIdFromPath verifyIfUserCanAccessMedia not authorize! for " + path);
                                 return 0;
                             }
+                            p = "databases\\" + p;
                             ok = true;
                         }
                     }
@@ -741,9 +741,8 @@ public class MediaService : IMediaService
                                 }
                             }
                         }
-                        // For playlists, the starting item is added a second time when any of
-                        // rights slots 525/527/529 is set. The id used is the starting level, not
-                        // the slot value.
+                        // For playlists, the folder held in the first set rights slot among
+                        // 525/527/529 is also added.
                         if (type == 15)
                         {
                             var i13 = 525;
@@ -753,13 +752,13 @@ public class MediaService : IMediaService
                                 var az = myTVTUser.R.rights[i13 + i];
                                 if (az != 0)
                                 {
-                                    var mi = await _mediaItemRepository.GetByIdAsync(id);
+                                    var mi = await _mediaItemRepository.GetByIdAsync(az);
                                     if (mi != null)
                                     {
                                         ids = mi.compteur;
                                         mi.level = 0;
                                         res ??= new List<TvtAngMediaItem>();
-                                        var ang = await addMediaItem(myTVTUser, mi, root, type, notBase64, false, specialParameter);
+                                        var ang = await addMediaItem(myTVTUser, mi, await getFullMediaItemName(az, ""), type, notBase64, false, specialParameter);
                                         if (ang != null)
                                         {
 
@@ -1180,11 +1179,10 @@ public class MediaService : IMediaService
             var idname = myTVTUser.startingLevelVideos;
             res = await GetMediaItemDirectories1(id, "", idname);
             // If the user's video root is not among the ancestors, the result is cleared to an
-            // empty string, which callers treat as no access. This is a substring test, so id 12
-            // also matches inside "112".
+            // empty string, which callers treat as no access. Each listed id is compared whole.
             if (idname != 0)
             {
-                if (!res.Contains(idname.ToString()))
+                if (!res.Split(';').Contains(idname.ToString()))
                 {
                     AjouteDebug("getMediaItemDirectories " + idname + " not in result: " + res);
                     res = "";
@@ -2586,14 +2584,13 @@ public class MediaService : IMediaService
                     }
                     // Move old files to temp directory
                     File.Move(res, final);
-                    // Only the original's own width and height are drawn onto the new bitmap. When
-                    // the bitmap is smaller, the image is cropped rather than scaled.
+                    // The original is scaled to the new bitmap's width and height.
                     using (var f1 = System.Drawing.Image.FromFile(final))
                     using (var bmp = new System.Drawing.Bitmap(mi.sizex, mi.sizey, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
                     {
                         using (var g = System.Drawing.Graphics.FromImage(bmp))
                         {
-                            g.DrawImage(f1, new System.Drawing.Rectangle(0, 0, f1.Width, f1.Height));
+                            g.DrawImage(f1, new System.Drawing.Rectangle(0, 0, mi.sizex, mi.sizey));
                         }
                         bmp.Save(res, System.Drawing.Imaging.ImageFormat.Jpeg);
                     }
