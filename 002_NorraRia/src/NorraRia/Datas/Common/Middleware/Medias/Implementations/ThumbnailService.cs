@@ -262,6 +262,12 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
                             // Continuer malgré l'erreur, le thumbnail par défaut sera utilisé
                         }
 
+                        // Extraire une frame avec FFmpeg ; la carte de base ne sert qu'en cas d'échec
+                        if (TryGenerateVideoThumbnailWithFFmpeg(sourcePath, destinationPath, width, height, result))
+                        {
+                            return true;
+                        }
+
                         // Pour les vidéos, on crée un thumbnail de base avec System.Drawing
                         using (var thumb = new Bitmap(width, height))
                         using (var g = Graphics.FromImage(thumb))
@@ -276,7 +282,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
                                 thumb.Save(destinationPath, ImageFormat.Jpeg);
                                 result.ThumbnailWidth = width;
                                 result.ThumbnailHeight = height;
-                                result.GenerationMethod = "MediaFoundation";
+                                result.GenerationMethod = "Default";
                                 return true;
                             }
                         }
