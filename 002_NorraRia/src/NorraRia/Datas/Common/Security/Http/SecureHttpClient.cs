@@ -274,10 +274,13 @@ namespace NorraRia.Datas.Common.Security.Http
             var now = DateTime.UtcNow;
 
             // Nettoyage des anciennes entrées
-            rateLimitInfo.Requests.RemoveAll(timestamp => (now - timestamp).TotalMinutes > 1);
+            lock (rateLimitInfo.Requests)
+            {
+                rateLimitInfo.Requests.RemoveAll(timestamp => (now - timestamp).TotalMinutes > 1);
 
-            // Vérification de la limite
-            return rateLimitInfo.Requests.Count < DefaultRateLimitPerMinute;
+                // Vérification de la limite
+                return rateLimitInfo.Requests.Count < DefaultRateLimitPerMinute;
+            }
         }
 
         /// <summary>
@@ -294,7 +297,11 @@ namespace NorraRia.Datas.Common.Security.Http
             var now = DateTime.UtcNow;
             // Timestamps are appended in time order, so the first is the oldest; e.g. oldest 45s
             // ago gives 60000 - 45000 = 15000 ms.
-            var oldestRequest = rateLimitInfo.Requests.FirstOrDefault();
+            DateTime oldestRequest;
+            lock (rateLimitInfo.Requests)
+            {
+                oldestRequest = rateLimitInfo.Requests.FirstOrDefault();
+            }
 
             if (oldestRequest != default)
             {
@@ -349,7 +356,10 @@ namespace NorraRia.Datas.Common.Security.Http
         private void RecordRateLimitUsage(string domain)
         {
             var rateLimitInfo = _rateLimits.GetOrAdd(domain, _ => new RateLimitInfo());
-            rateLimitInfo.Requests.Add(DateTime.UtcNow);
+            lock (rateLimitInfo.Requests)
+            {
+                rateLimitInfo.Requests.Add(DateTime.UtcNow);
+            }
         }
 
         /// <summary>
