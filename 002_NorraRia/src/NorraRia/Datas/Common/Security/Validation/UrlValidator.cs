@@ -331,8 +331,8 @@ namespace NorraRia.Datas.Common.Security.Validation
             {
                 // ⚠️ CONTRÔLES IPv6
 
-                // ::1 - Localhost
-                if (ip.Equals(IPAddress.IPv6Loopback))
+                // ::1 - Localhost, :: - Adresse non spécifiée
+                if (ip.Equals(IPAddress.IPv6Loopback) || ip.Equals(IPAddress.IPv6Any))
                     return true;
 
                 // fc00::/7 - Unique Local (ULAs)
