@@ -183,8 +183,7 @@ namespace NorraRia.Datas.Common.Security.Xml
             }
             catch (Exception ex)
             {
-                // Catch-all with risk 5. Exceptions from the depth check, such as a very deep
-                // recursion, would be reported here.
+                // Catch-all with risk 5. Exceptions from the depth check would be reported here.
                 result.AddError($"Erreur inattendue lors du parsing: {ex.Message}");
                 result.XmlValidation.AddError($"UNEXPECTED_ERROR: {ex.Message}");
                 result.XmlValidation.RiskScore = 5;
@@ -445,12 +444,21 @@ namespace NorraRia.Datas.Common.Security.Xml
         /// </summary>
         private int GetMaxDepth(XElement element, int currentDepth = 1)
         {
-            // Recursive, so the call depth follows the document's nesting. This runs only after
-            // the reader has already parsed the whole tree.
-            if (!element.HasElements)
-                return currentDepth;
+            // Iterative with an explicit stack, so the call depth does not follow the document's
+            // nesting. This runs only after the reader has already parsed the whole tree.
+            var maxDepth = currentDepth;
+            var stack = new Stack<(XElement Element, int Depth)>();
+            stack.Push((element, currentDepth));
+            while (stack.Count > 0)
+            {
+                var (current, depth) = stack.Pop();
+                if (depth > maxDepth)
+                    maxDepth = depth;
+                foreach (var child in current.Elements())
+                    stack.Push((child, depth + 1));
+            }
 
-            return element.Elements().Max(child => GetMaxDepth(child, currentDepth + 1));
+            return maxDepth;
         }
     }
 }
