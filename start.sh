@@ -112,7 +112,7 @@ fi
 
 stop_one fenlevia
 # The Claude stand-in's key comes from the environment: a plaintext key in appsettings.json would be
-# rewritten encrypted, with a backup, into every copy the program starts from (the tests' too).
+# rewritten encrypted into every copy the program starts from (the tests' too).
 (cd "$APP" && AIProviders__Claude__ApiKey=standin-claude-key exec setsid dotnet FenleVia.dll --urls "http://127.0.0.1:$PORT") > "$RUN_DIR/fenlevia.log" 2>&1 &
 echo $! > "$RUN_DIR/fenlevia.pid"
 wait_for_port "$PORT" fenlevia || { echo "FenleVia did not start: see $RUN_DIR/fenlevia.log"; exit 1; }

@@ -261,7 +261,7 @@ namespace BackEnd.Tests
                 using (scope)
                     Assert.Equal("DATAHUB_mine", keys.DecryptApiKeyIfNeeded(dataHub.GetProperty("ApiKey").GetString()!));
                 Assert.True(dataHub.GetProperty("IsDataHubServer").GetBoolean());
-                // Each host's start also backs the file up (its AI key encryption): one of the backups is the file as it was.
+                // The update backs the file up first: the backup is the file as it was.
                 Assert.Contains(original, Directory.GetFiles(AppContext.BaseDirectory, "appsettings.json.backup.*").Select(File.ReadAllText));
             }
             finally

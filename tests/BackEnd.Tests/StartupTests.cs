@@ -52,12 +52,12 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void APlaintextAIKeyIsWrittenEncryptedIntoTheAppSettingsAtStartAfterABackup()
+        public void APlaintextAIKeyIsWrittenEncryptedIntoTheAppSettingsAtStartAndNoPlaintextBackupStays()
         {
             string[] backups = Directory.GetFiles(AppContext.BaseDirectory, "appsettings.json.backup.*");
             try
             {
-                Assert.NotEmpty(backups);
+                Assert.Empty(backups);
                 var claude = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))).RootElement.GetProperty("AIProviders").GetProperty("Claude");
                 string stored = claude.GetProperty("ApiKey").GetString()!;
                 Assert.StartsWith("Encrypted:", stored);

@@ -116,13 +116,14 @@ namespace NorraRia.Datas.Common.Services.AI
                 {
                     // Créer une copie de sauvegarde
                     var backupPath = $"{appSettingsPath}.backup.{DateTime.UtcNow:yyyyMMdd_HHmmss}";
-                    // The backup is copied before the write, so the plaintext original remains on
-                    // disk in the backup file.
+                    // The backup is copied before the write and removed once the write has
+                    // succeeded, so the plaintext original does not remain on disk.
                     File.Copy(appSettingsPath, backupPath, overwrite: true);
                     _logger.LogInformation("[AIEncryption] Backup created: {BackupPath}", backupPath);
 
                     // Écrire le nouveau fichier
                     File.WriteAllText(appSettingsPath, jsonContent);
+                    File.Delete(backupPath);
                     _logger.LogInformation("[AIEncryption] appsettings.json updated with encrypted AI keys");
                 }
                 else
