@@ -183,7 +183,16 @@ public class UserAuthenticationService : IUserAuthenticationService
             }
 
             // 2. Révoquer l'ancien refresh token
-            await _refreshTokenRepository.RevokeAsync(refreshToken);
+            var revoked = await _refreshTokenRepository.RevokeAsync(refreshToken);
+            if (!revoked)
+            {
+                _logger.LogWarning("[UserAuth] Refresh token could not be revoked for user {UserId}", existingToken.UserId);
+                return new AuthenticationResult
+                {
+                    Success = false,
+                    Error = "Refresh token expired or revoked"
+                };
+            }
 
             // 3. Récupérer l'utilisateur
             var user = await _userRepository.GetUserByIdAsync(existingToken.UserId);
