@@ -96,9 +96,9 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
             {
                 var baseUrl = _serverUrl.EndsWith("/") ? _serverUrl : _serverUrl + "/";
                 _httpClient.BaseAddress = new Uri(baseUrl);
-                // This timeout is set on the shared named client and also caps the bundle
-                // download.
-                _httpClient.Timeout = TimeSpan.FromSeconds(_httpTimeoutSeconds); // Configurable timeout for API calls
+                // The client-wide timeout is disabled. Each request applies its own configurable
+                // timeout through a cancellation token.
+                _httpClient.Timeout = System.Threading.Timeout.InfiniteTimeSpan; // Per-request timeouts apply instead
             }
 
             _logger.LogInformation(
@@ -525,7 +525,8 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
             }
 
             // The response is returned undisposed. Callers read its body and status.
-            var response = await _httpClient.SendAsync(request);
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(_httpTimeoutSeconds));
+            var response = await _httpClient.SendAsync(request, cts.Token);
             return response;
         }
 
@@ -786,9 +787,8 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
 
                 // Use configurable timeout for bundle download
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(_bundleDownloadTimeoutSeconds));
-                // Per-request token for the bundle timeout. The client-wide HttpClient.Timeout set
-                // in the constructor still applies, so the shorter of the two limits wins. A
-                // bundle timeout above HttpTimeoutSeconds cannot extend the request itself.
+                // Per-request token for the bundle timeout. The client-wide HttpClient.Timeout is
+                // disabled in the constructor, so this limit alone bounds the download.
                 var response = await _httpClient.SendAsync(request, cts.Token);
 
                 if (!response.IsSuccessStatusCode)
