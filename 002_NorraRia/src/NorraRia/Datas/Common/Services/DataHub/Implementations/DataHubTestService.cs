@@ -554,8 +554,8 @@ namespace NorraRia.Datas.Common.Services.DataHub.Implementations
                         using var countCmd = new SqlCommand($"SELECT COUNT(*) FROM {table}", connection);
                         var count = (int)await countCmd.ExecuteScalarAsync();
 
-                        // Truncate (DataHubSubscriptions first due to FK, then others)
-                        using var truncateCmd = new SqlCommand($"TRUNCATE TABLE {table}", connection);
+                        // Delete (DataHubSubscriptions first due to FK, then others); TRUNCATE is refused on FK-referenced tables
+                        using var truncateCmd = new SqlCommand($"DELETE FROM {table}", connection);
                         await truncateCmd.ExecuteNonQueryAsync();
 
                         totalDeleted += count;
