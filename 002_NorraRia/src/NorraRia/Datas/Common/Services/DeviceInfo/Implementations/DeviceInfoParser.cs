@@ -154,9 +154,9 @@ namespace NorraRia.Datas.Common.Services.DeviceInfo.Implementations
                             }
                         }
                         // Parse Android version
-                        else if (line.Contains("Android") && line.Contains("version"))
+                        else if (line.Contains("Android") && (line.Contains("version") || line.Contains("is running")))
                         {
-                            var match = Regex.Match(line, @"version ([\d.]+)");
+                            var match = Regex.Match(line, @"(?:version|Android) ([\d.]+)");
                             if (match.Success)
                             {
                                 deviceInfo.AndroidVersion = match.Groups[1].Value;
