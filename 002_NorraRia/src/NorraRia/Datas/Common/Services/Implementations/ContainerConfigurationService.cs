@@ -1143,7 +1143,7 @@ namespace NorraRia.Datas.Common.Services.Implementations
             // Attributes
             foreach (var attr in element.Attributes())
             {
-                html.Append($" <span class='xml-attribute'>{attr.Name}</span>=<span class='xml-value'>\"{HttpUtility.HtmlEncode(attr.Value)}\"</span>");
+                html.Append($" <span class='xml-attribute'>{HttpUtility.HtmlEncode(attr.Name.ToString())}</span>=<span class='xml-value'>\"{HttpUtility.HtmlEncode(attr.Value)}\"</span>");
             }
 
             html.Append("<span class='xml-element'>&gt;</span>");
@@ -1455,7 +1455,8 @@ namespace NorraRia.Datas.Common.Services.Implementations
             }
 
             // Si c'est une URL, la rendre cliquable
-            if (Uri.IsWellFormedUriString(value, UriKind.Absolute))
+            if (Uri.IsWellFormedUriString(value, UriKind.Absolute) &&
+                (value.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || value.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
             {
                 var displayValue = value.Length > 50 ? value.Substring(0, 50) + "..." : value;
                 return $"<a href='{HttpUtility.HtmlEncode(value)}' target='_blank' title='{HttpUtility.HtmlEncode(value)}'>{HttpUtility.HtmlEncode(displayValue)}</a>";
