@@ -290,8 +290,9 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
                             itemChanged = true;
                         }
                         _logger.LogInformation("[TranslationStep] ✅ Cache complet pour cet item");
-                        // Cache hits bypass the itemChanged count at the end of the loop, so items
-                        // served fully from cache are not counted in translatedCount.
+                        // Items served fully from cache are counted here, since they skip the
+                        // itemChanged count at the end of the loop.
+                        if (itemChanged) translatedCount++;
                         continue;
                     }
 
@@ -385,8 +386,8 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Pipeline.Steps
                         // Continue processing other items even if one fails
                     }
 
-                    // Counts only items changed on the API path, since cache-hit items exit the
-                    // loop early.
+                    // Counts items changed on the API path; cache-hit items are counted before
+                    // they exit the loop early.
                     if (itemChanged) translatedCount++;
                 }
 
