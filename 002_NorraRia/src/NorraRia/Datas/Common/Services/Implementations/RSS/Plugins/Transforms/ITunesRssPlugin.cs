@@ -237,9 +237,12 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Transforms
                 var existingDescription = item.Element("description")?.Value;
                 if (string.IsNullOrWhiteSpace(existingDescription))
                 {
-                    // Added as a new element; a blank existing description stays in place next to
-                    // it.
-                    item.Add(new XElement("description", new XCData(itunesSummary)));
+                    // Fills a blank existing description, or adds one when none exists.
+                    var descriptionElement = item.Element("description");
+                    if (descriptionElement != null)
+                        descriptionElement.ReplaceNodes(new XCData(itunesSummary));
+                    else
+                        item.Add(new XElement("description", new XCData(itunesSummary)));
                     metadataCount++;
                     hasChanges = true;
                 }
