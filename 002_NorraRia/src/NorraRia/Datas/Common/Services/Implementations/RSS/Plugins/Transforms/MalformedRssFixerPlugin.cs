@@ -25,7 +25,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Transforms
 
         // Patterns pour détecter les problèmes courants (compilés une fois pour les performances)
         private static readonly Regex RFC822_PATTERN = new Regex(
-            @"^(Mon|Tue|Wed|Thu|Fri|Sat|Sun),\s\d{1,2}\s(Jan|Feb|Mar|Apr|May|Jun|Jul|Aug|Sep|Oct|Nov|Dec)\s\d{4}\s\d{2}:\d{2}:\d{2}\s(GMT|[+-]\d{4})$",
+            @"^(Mon|Tue|Wed|Thu|Fri|Sat|Sun),\s\d{1,2}\s(Jan|Feb|Mar|Apr|May|Jun|Jul|Aug|Sep|Oct|Nov|Dec)\s\d{4}\s\d{2}:\d{2}:\d{2}\s(GMT|UT|[ECMP][SD]T|[A-IK-Z]|[+-]\d{4})$",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
         
         private static readonly string[] COMMON_DATE_FORMATS = new[]
@@ -185,7 +185,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Transforms
             // Ajouter le titre du channel manquant
             if (string.IsNullOrWhiteSpace(channel.Element("title")?.Value))
             {
-                channel.Add(new XElement("title", "Sans titre"));
+                SetOrAddChild(channel, "title", "Sans titre");
                 warnings.Add("Titre du channel manquant - ajouté 'Sans titre'");
                 fixes++;
             }
@@ -201,11 +201,11 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Transforms
 
                 if (!string.IsNullOrWhiteSpace(altLink))
                 {
-                    channel.Add(new XElement("link", altLink));
+                    SetOrAddChild(channel, "link", altLink);
                 }
                 else
                 {
-                    channel.Add(new XElement("link", "http://example.com")); // Valeur par défaut
+                    SetOrAddChild(channel, "link", "http://example.com"); // Valeur par défaut
                 }
                 warnings.Add("Lien du channel manquant - ajouté valeur par défaut");
                 fixes++;
@@ -217,7 +217,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Transforms
                 // This reads the title after the earlier step, so a title added there is used.
                 // With none, the result is "Flux RSS: Sans titre".
                 var title = channel.Element("title")?.Value ?? "Sans titre";
-                channel.Add(new XElement("description", $"Flux RSS: {title}"));
+                SetOrAddChild(channel, "description", $"Flux RSS: {title}");
                 warnings.Add("Description du channel manquante - générée depuis le titre");
                 fixes++;
             }
@@ -277,8 +277,8 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Transforms
         }
 
         /// <summary>
-        /// Every pubDate, lastBuildDate or date element in any namespace is checked, not only the
-        /// five sampled during detection.
+        /// Every pubDate or lastBuildDate element in any namespace is checked, not only the five
+        /// sampled during detection. Date elements keep their own ISO form and are left as is.
         /// </summary>
         private int FixInvalidDates(XDocument document, List<string> warnings)
         {
@@ -291,7 +291,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Transforms
             foreach (var dateElement in dateElements)
             {
                 var dateStr = dateElement.Value;
-                if (string.IsNullOrWhiteSpace(dateStr) || IsValidRfc822Date(dateStr))
+                if (string.IsNullOrWhiteSpace(dateStr) || dateElement.Name.LocalName == "date" || IsValidRfc822Date(dateStr))
                     continue;
 
                 // Tenter de corriger la date
@@ -500,10 +500,19 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Transforms
 
         #region Helper Methods
 
+        private static void SetOrAddChild(XElement parent, string name, string value)
+        {
+            var existing = parent.Element(name);
+            if (existing == null)
+                parent.Add(new XElement(name, value));
+            else
+                existing.Value = value;
+        }
+
         /// <summary>
         /// A date counts as valid if it fits the pattern or the exact "r" form. The pattern needs
-        /// an English day and month, a four-digit year, a two-digit time and "GMT" or a numeric
-        /// offset. Named zones such as "EST" fail and get rewritten.
+        /// an English day and month, a four-digit year, a two-digit time and an RFC 822 zone
+        /// name such as "GMT" or "EST", or a numeric offset.
         /// </summary>
         private bool IsValidRfc822Date(string dateStr)
         {
