@@ -128,7 +128,8 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                 var enrichedCount = 0;
 
                 // Extract from channel level
-                var channel = doc.Root?.Element("channel");
+                var channel = doc.Root?.Elements().FirstOrDefault(e => e.Name.LocalName == "channel")
+                    ?? (doc.Root?.Name.LocalName == "feed" ? doc.Root : null);
                 if (channel != null)
                 {
                     var channelMetadata = ExtractDublinCoreElements(channel, dc);
@@ -154,7 +155,9 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                 {
                     // Items are paired with context.Items by position, so this relies on both
                     // lists being in the same order; XML items beyond the list count are skipped.
-                    var items = doc.Descendants("item").ToList();
+                    var items = doc.Descendants()
+                        .Where(e => e.Name.LocalName == "item" || e.Name.LocalName == "entry")
+                        .ToList();
                     var itemIndex = 0;
 
                     foreach (var item in items)
