@@ -349,7 +349,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                             Name, existingFeedId, context.RecordSetId);
                         // A feed rebuilt from the cache carries only an id, a URL and a source.
                         // Its Platform, Title and Description stay at their defaults, and
-                        // UpdateMetadataAsync later writes those defaults into metadata.json.
+                        // UpdateMetadataAsync keeps the values already stored in metadata.json.
                         rssFeed = new RssAppFeed
                         {
                             Id = existingFeedId,
@@ -967,6 +967,8 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                             }
                         }
 
+                        desc = descEl.Value;
+
                         // RSS.app coupe souvent les titres longs avec "..." et duplique en description
                         // Si le titre est tronqué avec "..." (NE PLUS utiliser le marqueur [TRUNCATED])
                         // Les plugins AI seront responsables de créer de bons titres pour les titres trop longs
@@ -1335,6 +1337,16 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
                     ["Description"] = rssFeed.Description
                 };
 
+                if (metadata.TryGetValue("RssApp", out var previousRssApp) &&
+                    previousRssApp is JsonElement previous &&
+                    previous.ValueKind == JsonValueKind.Object)
+                {
+                    KeepStoredIfUnset(rssAppInfo, previous, "Platform", rssFeed.Platform);
+                    KeepStoredIfUnset(rssAppInfo, previous, "CreatedAt", rssFeed.CreatedAt);
+                    KeepStoredIfUnset(rssAppInfo, previous, "Title", rssFeed.Title);
+                    KeepStoredIfUnset(rssAppInfo, previous, "Description", rssFeed.Description);
+                }
+
                 metadata["RssApp"] = rssAppInfo;
 
                 // Sauvegarder
@@ -1347,6 +1359,16 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS.Plugins.Universal
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "[{Plugin}] Failed to update metadata", Name);
+            }
+        }
+
+        private static void KeepStoredIfUnset<T>(Dictionary<string, object> info, JsonElement previous, string key, T value)
+        {
+            if (EqualityComparer<T>.Default.Equals(value, default) &&
+                previous.TryGetProperty(key, out var stored) &&
+                stored.ValueKind != JsonValueKind.Null)
+            {
+                info[key] = stored.Clone();
             }
         }
 
