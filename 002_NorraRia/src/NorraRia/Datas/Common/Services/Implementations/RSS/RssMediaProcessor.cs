@@ -150,11 +150,12 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS
                             var mediasRoot = _tvToolsConfig.MediasDir ?? options.MediasDir ?? "d:\\Medias";
                             var existingFilePath = Path.Combine(mediasRoot, "misc", "cache", "rss", recordSetId.ToString(), existingFileName);
 
-                            // Supprimer le fichier existant s'il existe
+                            // Mettre de côté le fichier existant s'il existe (restauré si le re-téléchargement échoue)
+                            var backupFilePath = existingFilePath + ".bak";
                             if (File.Exists(existingFilePath))
                             {
                                 _logger.LogInformation($"[RSS_MEDIA] Item {itemIndex}: Suppression du fichier en cache pour re-téléchargement (ForceRefreshMedia): {existingFileName}");
-                                File.Delete(existingFilePath);
+                                File.Move(existingFilePath, backupFilePath, true);
                             }
 
                             statistics.MediaWithUrlCount++;
@@ -165,6 +166,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS
                             {
                                 _logger.LogWarning($"[RSS_MEDIA][SECURITY] URL de média bloquée - {mediaUrl}: {validationResultForce.BlockedReason}");
                                 statistics.FailedCount++;
+                                if (File.Exists(backupFilePath)) { File.Move(backupFilePath, existingFilePath, true); processedMediaFiles.Add(existingFileName); }
                                 continue;
                             }
 
@@ -186,10 +188,12 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS
                             {
                                 _logger.LogWarning($"[RSS_MEDIA] Échec téléchargement média {statistics.MediaWithUrlCount}: {mediaUrl} - {downloadResultForced.ErrorMessage}");
                                 statistics.FailedCount++;
+                                if (File.Exists(backupFilePath)) { File.Move(backupFilePath, existingFilePath, true); processedMediaFiles.Add(existingFileName); }
                                 continue;
                             }
 
                             fileSizeForced = downloadResultForced.ContentLength;
+                            if (File.Exists(backupFilePath)) File.Delete(backupFilePath);
                             enclosureElement.SetValue(tvtCloudPathForced);
                             processedMediaFiles.Add(fileNameForced);
                             // The mapping is stored with a fixed "image/jpeg" type whatever the
@@ -214,7 +218,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS
                             // This is a second limit on top of the item position. Once the
                             // download count reaches MaxItems, later eligible items keep their
                             // remote URL.
-                            if (downloadsCount >= maxMediaDownloads)
+                            if (maxMediaDownloads > 0 && downloadsCount >= maxMediaDownloads)
                             {
                                 _logger.LogInformation($"[RSS_MEDIA] Limite de {maxMediaDownloads} téléchargements atteinte, arrêt des nouveaux téléchargements");
                                 continue;
@@ -320,7 +324,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS
                 {
                     // The PreserveRecentFiles flag is what enables cleanup. The list passed in
                     // holds every file name kept or written during this run.
-                    await CleanupOrphanedMediaFilesAsync(recordSetId, processedMediaFiles, options.MediasDir);
+                    await CleanupOrphanedMediaFilesAsync(recordSetId, processedMediaFiles, _tvToolsConfig.MediasDir ?? options.MediasDir ?? "d:\\Medias");
                 }
 
                 // The returned XML is re-serialized from the parsed document, so formatting can
@@ -355,9 +359,11 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS
                     return;
                 }
 
-                // Récupérer tous les fichiers médias du RecordSet (nouveau format : dcfile*.*)
+                // Récupérer tous les fichiers médias du RecordSet (formats dcfile*.* et media_*.*)
                 var allMediaFiles = Directory.GetFiles(mediaDirectory, "dcfile*.*")
+                    .Concat(Directory.GetFiles(mediaDirectory, "media_*.*"))
                     .Select(Path.GetFileName)
+                    .Where(name => name != "media_mapping.json")
                     .ToList();
 
                 // Trouver les fichiers orphelins (dans le dossier mais pas dans activeMediaFiles)
