@@ -247,7 +247,7 @@ namespace NorraRia.Datas.Common.Services.Implementations.RSS
                     var urls = new List<string>();
 
                     // Extraire les enclosures
-                    var enclosures = doc.Descendants("Media");
+                    var enclosures = doc.Descendants("Enclosure");
                     foreach (var enclosure in enclosures)
                     {
                         var url = enclosure.Value?.Trim();
