@@ -1223,6 +1223,10 @@ namespace NorraRia.Datas.Common.Services.Implementations.RecordSet
 
                         _logger.LogInformation($"[ImprovedService] Cache copié de {temporaryCacheDir} vers {existingCacheDir}");
                     }
+                    else if (Directory.Exists(backupDir))
+                    {
+                        throw new DirectoryNotFoundException($"Cache temporaire introuvable : {temporaryCacheDir}");
+                    }
 
                     // 6. Mettre à jour la date du dernier fetch du RecordSet original
                     await _recordsetRepo.UpdateLastFetchAsync(recordSetId);
