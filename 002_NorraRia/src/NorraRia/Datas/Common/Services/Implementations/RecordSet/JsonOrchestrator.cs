@@ -147,8 +147,29 @@ namespace NorraRia.Datas.Common.Services.Implementations.RecordSet
                 var metadataPath = Path.Combine(cachePath, "metadata.json");
                 var metadataOptions = new JsonSerializerOptions { WriteIndented = true };
                 // Rewriting metadata.json replaces the whole file, so a Mapping stored by
-                // ConfigureMappingAsync is lost on every process or refresh.
-                await File.WriteAllTextAsync(metadataPath, JsonSerializer.Serialize(metadata, metadataOptions));
+                // ConfigureMappingAsync is first carried over from the previous file.
+                var metadataContent = JsonSerializer.Serialize(metadata, metadataOptions);
+                if (File.Exists(metadataPath))
+                {
+                    try
+                    {
+                        using (var existing = JsonDocument.Parse(await File.ReadAllTextAsync(metadataPath)))
+                        {
+                            if (existing.RootElement.ValueKind == JsonValueKind.Object
+                                && existing.RootElement.TryGetProperty("Mapping", out var existingMapping))
+                            {
+                                var merged = JsonSerializer.Deserialize<Dictionary<string, object>>(metadataContent);
+                                merged["Mapping"] = existingMapping.Clone();
+                                metadataContent = JsonSerializer.Serialize(merged, metadataOptions);
+                            }
+                        }
+                    }
+                    catch (JsonException)
+                    {
+                        // Unreadable previous metadata: it is replaced as before.
+                    }
+                }
+                await File.WriteAllTextAsync(metadataPath, metadataContent);
 
                 _logger.LogInformation($"[JSON_ORCHESTRATOR] Traitement terminé : {items.Count} items traités");
 
