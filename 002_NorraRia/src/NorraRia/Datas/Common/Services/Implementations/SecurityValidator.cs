@@ -90,11 +90,11 @@ namespace NorraRia.Datas.Common.Services.Implementations
 
             // Remplacer les caractères dangereux
             var invalidChars = Path.GetInvalidFileNameChars()
-                .Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|', '.', ' ' })
+                .Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|', ' ' })
                 .Distinct();
 
-            // Dots are replaced here too, so "photo.jpg" becomes "photo_jpg". After this loop,
-            // GetExtension below normally finds no extension at all.
+            // Dots are kept, so "photo.jpg" stays "photo.jpg" and GetExtension below still
+            // finds its extension.
             foreach (var c in invalidChars)
             {
                 fileName = fileName.Replace(c, '_');
