@@ -111,7 +111,7 @@ namespace NorraRia.Datas.Common.Services.Implementations
         private void InitializeDefaultValues()
         {
             // Sessions
-            if (!_cacheService.TryGetValue(SessionsCache, 0, out QuaviZo.sources.ClientState firstSession))
+            if (!_cacheService.TryGetValue(SessionsCache, "Collection", out Dictionary<int, QuaviZo.sources.ClientState> existingSessions))
             {
                 // The empty collection is written only when the probe finds nothing, so a new
                 // instance does not wipe values already in a shared cache.
@@ -119,19 +119,19 @@ namespace NorraRia.Datas.Common.Services.Implementations
             }
 
             // PPC States
-            if (!_cacheService.TryGetValue(PPCStatesCache, 0, out QuaviZo.sources.PPCState firstPpcState))
+            if (!_cacheService.TryGetValue(PPCStatesCache, "Collection", out Dictionary<int, QuaviZo.sources.PPCState> existingPpcStates))
             {
                 _cacheService.Set(PPCStatesCache, "Collection", new Dictionary<int, QuaviZo.sources.PPCState>());
             }
 
             // Sync Groups
-            if (!_cacheService.TryGetValue(SyncGroupsCache, "", out QuaviZo.sources.ClientSynchroHead firstSyncGroup))
+            if (!_cacheService.TryGetValue(SyncGroupsCache, "Collection", out Dictionary<string, QuaviZo.sources.ClientSynchroHead> existingSyncGroups))
             {
                 _cacheService.Set(SyncGroupsCache, "Collection", new Dictionary<string, QuaviZo.sources.ClientSynchroHead>());
             }
 
             // Master DB Versions
-            if (!_cacheService.TryGetValue(MasterDBVersionsCache, 0, out QuaviZo.sources.MasterDBVersion firstDbVersion))
+            if (!_cacheService.TryGetValue(MasterDBVersionsCache, "Collection", out Dictionary<int, QuaviZo.sources.MasterDBVersion> existingDbVersions))
             {
                 _cacheService.Set(MasterDBVersionsCache, "Collection", new Dictionary<int, QuaviZo.sources.MasterDBVersion>());
             }
