@@ -176,8 +176,8 @@ public static class TolerantRssParser
 					var item = new RssItem
 					{
 						Title = GetElementValueNs(entry, AtomNs, "title"),
-						Description = GetElementValueNs(entry, AtomNs, "summary") ?? GetElementValueNs(entry, AtomNs, "content"),
-						PubDate = ParseDate(GetElementValueNs(entry, AtomNs, "published") ?? GetElementValueNs(entry, AtomNs, "updated")),
+						Description = string.IsNullOrEmpty(GetElementValueNs(entry, AtomNs, "summary")) ? GetElementValueNs(entry, AtomNs, "content") : GetElementValueNs(entry, AtomNs, "summary"),
+						PubDate = ParseDate(string.IsNullOrEmpty(GetElementValueNs(entry, AtomNs, "published")) ? GetElementValueNs(entry, AtomNs, "updated") : GetElementValueNs(entry, AtomNs, "published")),
 						Guid = GetElementValueNs(entry, AtomNs, "id")
 					};
 					
@@ -276,7 +276,7 @@ public static class TolerantRssParser
 						PubDate = ParseDate(string.IsNullOrEmpty(pub) ? dcPub : pub),
 						Guid = GetElementValueAnyNs(itemElement, "guid") ?? GetElementValueNs(itemElement, DcNs, "identifier"),
 						Category = GetElementValueAnyNs(itemElement, "category") ?? GetElementValueNs(itemElement, DcNs, "subject"),
-						Author = GetElementValueAnyNs(itemElement, "author") ?? GetElementValueNs(itemElement, DcNs, "creator")
+						Author = string.IsNullOrEmpty(GetElementValueAnyNs(itemElement, "author")) ? GetElementValueNs(itemElement, DcNs, "creator") : GetElementValueAnyNs(itemElement, "author")
 					};
 					
 					// Vérifier s'il y a un contenu plus riche dans content:encoded
@@ -348,7 +348,7 @@ public static class TolerantRssParser
 		}
 		
 		// Chercher dans la description
-		var description = GetElementValueAnyNs(item, "description");
+		var description = item.Elements().FirstOrDefault(e => e.Name.LocalName.Equals("description", StringComparison.OrdinalIgnoreCase))?.Value;
 		if (!string.IsNullOrEmpty(description))
 		{
 			// Chercher une balise img dans le HTML de la description
@@ -387,7 +387,7 @@ public static class TolerantRssParser
 		}
 		
 		// Chercher aussi dans le contenu HTML
-		var content = GetElementValueNs(entry, AtomNs, "content");
+		var content = entry.Element(AtomNs + "content")?.Value;
 		if (!string.IsNullOrEmpty(content))
 		{
 			var match = Regex.Match(content, @"<img[^>]+src=[""']([^""']+)[""']", RegexOptions.IgnoreCase);
