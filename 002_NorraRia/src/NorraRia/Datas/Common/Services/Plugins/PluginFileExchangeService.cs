@@ -341,7 +341,18 @@ namespace NorraRia.Datas.Common.Services.Plugins
             try
             {
                 // Basic HTML sanitization
-                var sanitized = System.Text.RegularExpressions.Regex.Replace(html, @"<script\b[^<]*(?:(?!<\/script>)<[^<]*)*<\/script>", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                // Script blocks (closed or unclosed), event-handler attributes and script URLs are
+                // removed, repeating until the text no longer changes.
+                var sanitized = html;
+                string previous;
+                do
+                {
+                    previous = sanitized;
+                    sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"<script\b[^<]*(?:(?!<\/script>)<[^<]*)*<\/script>", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"<script\b[\s\S]*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"<(?:[^>""']|""[^""]*""|'[^']*')*>?",
+                        tag => System.Text.RegularExpressions.Regex.Replace(tag.Value, @"(?<=[\s/""'])on\w+\s*=\s*(?:""[^""]*""|'[^']*'|[^\s>]+)|(?:java|vb)\s*script\s*:", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
+                } while (sanitized != previous);
 
                 return new PluginInterfaces.ServiceResponse
                 {
