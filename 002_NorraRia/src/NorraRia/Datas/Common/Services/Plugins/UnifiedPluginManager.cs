@@ -396,22 +396,29 @@ namespace NorraRia.Datas.Common.Services.Plugins
                 _logger.LogInformation("Reloading plugins");
 
                 // Disposer les anciens plugins
-                foreach (var plugins in _pluginsByStage.Values)
+                List<IRssUniversalPlugin> oldPlugins;
+                lock (_lockObject)
                 {
-                    foreach (var plugin in plugins)
+                    oldPlugins = _pluginsByStage.Values.SelectMany(list => list).ToList();
+                    foreach (var plugins in _pluginsByStage.Values)
                     {
-                        try
-                        {
-                            await plugin.DisposeAsync();
-                        }
-                        catch (Exception ex)
-                        {
-                            _logger.LogError(ex, "Error disposing plugin {PluginId}", plugin.PluginId);
-                        }
+                        // Lists are emptied in place rather than removed, so every stage key remains
+                        // for the reload below.
+                        plugins.Clear();
                     }
-                    // Lists are emptied in place rather than removed, so every stage key remains
-                    // for the reload below.
-                    plugins.Clear();
+                    _allPlugins.Clear();
+                }
+
+                foreach (var plugin in oldPlugins)
+                {
+                    try
+                    {
+                        await plugin.DisposeAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Error disposing plugin {PluginId}", plugin.PluginId);
+                    }
                 }
 
                 // Recharger
