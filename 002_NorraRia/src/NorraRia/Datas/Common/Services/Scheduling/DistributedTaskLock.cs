@@ -141,11 +141,12 @@ public class DistributedTaskLock : IDistributedTaskLock
             using (var connection = new SqlConnection(_connectionString))
             {
                 await connection.OpenAsync();
+                using var transaction = connection.BeginTransaction();
 
                 // Erst ausbuchen, dann neu einbuchen
                 using (var releaseCommand = new SqlCommand(
                     "DELETE FROM TaskLocks WHERE TaskId = @TaskId AND LockedBy = @InstanceId",
-                    connection))
+                    connection, transaction))
                 {
                     releaseCommand.Parameters.AddWithValue("@TaskId", taskId);
                     releaseCommand.Parameters.AddWithValue("@InstanceId", instanceId);
@@ -163,7 +164,7 @@ public class DistributedTaskLock : IDistributedTaskLock
                     using (var acquireCommand = new SqlCommand(
                         @"INSERT INTO TaskLocks (TaskId, LockedBy, LockedAt, ExpiresAt)
                       VALUES (@TaskId, @InstanceId, GETUTCDATE(), DATEADD(MINUTE, @Minutes, GETUTCDATE()))",
-                        connection))
+                        connection, transaction))
                     {
                         acquireCommand.Parameters.AddWithValue("@TaskId", taskId);
                         acquireCommand.Parameters.AddWithValue("@InstanceId", instanceId);
@@ -173,6 +174,7 @@ public class DistributedTaskLock : IDistributedTaskLock
                         acquireCommand.Parameters.AddWithValue("@Minutes", (int)duration.TotalMinutes);
 
                         await acquireCommand.ExecuteNonQueryAsync();
+                        await transaction.CommitAsync();
                         _logger.LogDebug($"Lock extended for task {taskId} by {duration.TotalMinutes} minutes");
                         return true;
                     }
