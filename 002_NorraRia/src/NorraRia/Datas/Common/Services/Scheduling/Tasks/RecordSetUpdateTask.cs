@@ -21,8 +21,8 @@ namespace NorraRia.Datas.Common.Services.Scheduling.Tasks
             // serializer options keep member names unchanged.
             var uiProgress = new
             {
-                processed = totalRecordSets,
-                totalRecordSets = batchResult.TotalRecordSets,
+                processed = batchResult.TotalRecordSets,
+                totalRecordSets = totalRecordSets,
                 successful = batchResult.SuccessCount,
                 failed = batchResult.FailureCount,
                 skipped = batchResult.SkippedCount,
