@@ -249,11 +249,10 @@ namespace NorraRia.Datas.Common.Services.Solum
                 // Check if response is empty or whitespace
                 if (string.IsNullOrWhiteSpace(responseContent))
                 {
-                    // An empty 2xx body returns null, the same value as an error, so callers
-                    // cannot tell "no schedules" from a failure. DeleteAllSchedulesAsync counts
-                    // both as "nothing to delete".
+                    // An empty 2xx body returns an empty response, so callers can tell
+                    // "no schedules" from a failure, which returns null.
                     _logger.LogWarning("[SOLUM] Empty response body for label {LabelCode} - no schedules found", labelCode);
-                    return null;
+                    return new SolumScheduleResponse();
                 }
 
                 // Parse JSON response
@@ -297,9 +296,14 @@ namespace NorraRia.Datas.Common.Services.Solum
                 // First, get current schedules
                 var currentSchedules = await GetSchedulesAsync(labelCode);
 
-                // A lookup failure here also counts as success, because GetSchedulesAsync returns
-                // null on errors.
-                if (currentSchedules == null || currentSchedules.ScheduleList == null || currentSchedules.ScheduleList.Count == 0)
+                // GetSchedulesAsync returns null on errors, so a failed lookup is a failure here.
+                if (currentSchedules == null)
+                {
+                    _logger.LogError("[SOLUM] Could not retrieve schedules for label {LabelCode}, delete aborted", labelCode);
+                    return false;
+                }
+
+                if (currentSchedules.ScheduleList == null || currentSchedules.ScheduleList.Count == 0)
                 {
                     _logger.LogInformation("[SOLUM] No schedules found for label {LabelCode}, nothing to delete", labelCode);
                     return true; // Consider it successful if there's nothing to delete
