@@ -44,6 +44,7 @@ namespace NorraRia.Datas.Common.Services.Solum
             var uploadedCount = 0;
             var skippedCount = 0;
             string? scheduleTimestamp = null;
+            var uploadFailed = false;
             // The initial Mode only reflects the force flag. The simple path replaces the result
             // object, and a run with nothing to send sets Mode to NO_CHANGES.
             var result = new SolumOperationResult
@@ -854,6 +855,7 @@ namespace NorraRia.Datas.Common.Services.Solum
                     // ahead.
                     if (!currentResponse.IsSuccessStatusCode)
                     {
+                        uploadFailed = true;
                         _logger.LogError(
                             "[SOLUM]  UPLOAD: [OK]CURRENT upload FAILED for Page {DisplayedPage}", displayedPage);
                         _logger.LogError("[SOLUM]      Status Code: {StatusCode}",
@@ -1010,6 +1012,7 @@ namespace NorraRia.Datas.Common.Services.Solum
                     // touched for that page.
                     if (!nextResponse.IsSuccessStatusCode)
                     {
+                        uploadFailed = true;
                         _logger.LogError("[SOLUM]  UPLOAD: [OK]Upload FAILED for Page {NextPage}",
                             nextPageNumber);
                         _logger.LogError("[SOLUM]      Status Code: {StatusCode}",
@@ -1259,7 +1262,8 @@ namespace NorraRia.Datas.Common.Services.Solum
                 }
 
                 // ========== 9. UPDATE CACHE ==========
-                solumCache.LastRefreshAt = DateTime.UtcNow;
+                if (!uploadFailed)
+                    solumCache.LastRefreshAt = DateTime.UtcNow;
                 solumCache.CurrentlyDisplayedPage = displayedPage;
 
                 // The cache travels inside the computed state and is saved together with it under
