@@ -119,6 +119,8 @@ namespace NorraRia.Datas.Common.Utilities
 
             if (name.Contains('/'))
                 return -1;
+            if (name.Contains('\\'))
+                return -1;
 
             // Dropping the extension first lets exactly one dot through; a second dot left in the
             // stem is rejected below.
@@ -353,6 +355,8 @@ namespace NorraRia.Datas.Common.Utilities
         public static bool valideNomDirectory(string name)
         {
             bool bisValide = true;
+            if (name != null && (name.IndexOfAny(new[] { '/', '\\' }) >= 0 || name == ".."))
+                return false;
             var nNomSansExtension = System.IO.Path.GetFileNameWithoutExtension(name);
             try
             {
