@@ -22,12 +22,12 @@ public static class SerializationUtils
             // from BaseStream after Serialize returns.
             MemoryStream memoryStream = new MemoryStream();
             XmlSerializer xs = new XmlSerializer(pObject.GetType());
-            XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
+            XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, new UTF8Encoding(false));
             xmlTextWriter.Formatting = Formatting.Indented;
             xs.Serialize(xmlTextWriter, pObject);
             memoryStream = (MemoryStream)xmlTextWriter.BaseStream;
-            // The bytes are written with UTF8Encoding from Encoding.UTF8, so the output may start
-            // with a byte-order mark.
+            // The bytes are written with a UTF8Encoding that emits no byte-order mark, so the output
+            // starts directly with the XML text.
             XmlizedString = UTF8ByteArrayToString(memoryStream.ToArray());
         }
         catch (Exception ex)
