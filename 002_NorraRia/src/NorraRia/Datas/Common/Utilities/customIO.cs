@@ -39,9 +39,9 @@ public static class customIO
             }
             string newfn = fn.Substring(0, idx);
             fn = fn.Substring(idx + 1);
-            if (idx != -1)
+            idx = fn.IndexOf('\\');
+            if (idx != -1 && newfn.StartsWith(@"\\", StringComparison.OrdinalIgnoreCase))
             {
-                idx = fn.IndexOf('\\');
                 newfn = newfn + "\\" + fn.Substring(0, idx);
                 fn = fn.Substring(idx + 1);
                 idx = fn.IndexOf('\\');
