@@ -732,9 +732,10 @@ namespace NorraRia.Datas.Configuration.Implementations
                 {
                     // Déchiffrement des informations sensibles
                     string keyValue = _cryptoService.DecryptString(options.encrypted);
-                    TVTOptionsSecure optionsSecure = (TVTOptionsSecure)DeserializeObjectString(keyValue, new TVTOptionsSecure());
+                    TVTOptionsSecure defaultSecure = new TVTOptionsSecure();
+                    TVTOptionsSecure optionsSecure = (TVTOptionsSecure)DeserializeObjectString(keyValue, defaultSecure);
                     
-                    if (optionsSecure != null)
+                    if (optionsSecure != null && !ReferenceEquals(optionsSecure, defaultSecure))
                     {
                         // Transférer les valeurs déchiffrées
                         options.serverPassword = optionsSecure.serverPassword;
