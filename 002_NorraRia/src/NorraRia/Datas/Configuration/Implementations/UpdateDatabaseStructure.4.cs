@@ -39,7 +39,7 @@ namespace NorraRia.Datas.Configuration.Implementations
                             WHERE ExpiresAt < GETUTCDATE();
                             
                             -- Essayer d''acquérir le verrou
-                            IF NOT EXISTS (SELECT 1 FROM TaskLocks WHERE TaskId = @TaskId)
+                            IF NOT EXISTS (SELECT 1 FROM TaskLocks WITH (UPDLOCK, HOLDLOCK) WHERE TaskId = @TaskId)
                             BEGIN
                                 INSERT INTO TaskLocks (TaskId, LockedBy, LockedAt, ExpiresAt)
                                 VALUES (@TaskId, @InstanceId, GETUTCDATE(), DATEADD(SECOND, @LockDuration, GETUTCDATE()));
@@ -156,9 +156,9 @@ namespace NorraRia.Datas.Configuration.Implementations
             {
                 // This script has no existence check, so it fails once the procedure exists; the
                 // catch below turns that into a logged error and sets _error. Its WHERE uses
-                // Status = 2 for running executions, while CleanZombieTasks treats 1 as running.
+                // Status = 1 for running executions, as CleanZombieTasks does.
                 var sql = @"
--- Version: 1.0.0
+-- Version: 1.0.1
 CREATE PROCEDURE UpdateTaskHeartbeat
     @ExecutionId INT
 AS
@@ -167,7 +167,7 @@ BEGIN
     
     UPDATE TaskExecutions 
     SET LastHeartbeat = GETUTCDATE()
-    WHERE Id = @ExecutionId AND Status = 2; -- Running
+    WHERE Id = @ExecutionId AND Status = 1; -- Running
     
     RETURN @@ROWCOUNT;
 END";
