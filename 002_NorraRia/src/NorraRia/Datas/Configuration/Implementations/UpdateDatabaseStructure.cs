@@ -229,13 +229,13 @@ namespace NorraRia.Datas.Configuration.Implementations
                     if (getPathProcedureExists)
                     {
                         getPathProcedureVersion = await GetProcedureVersionAsync(myConnection, "GetMediaFullPath");
-                        // The literal "1.0.2" must match the "-- Version:" line in the CREATE text
+                        // The literal "1.0.3" must match the "-- Version:" line in the CREATE text
                         // of CreateGetMediaFullPathProcedureAsync. Changing the procedure body
                         // without raising both leaves older databases on the previous definition,
                         // and raising only one makes the procedure be dropped and recreated on
                         // every run. An empty version (no marker found, or a lookup that failed)
                         // also counts as a mismatch.
-                        if (getPathProcedureVersion != "1.0.2")
+                        if (getPathProcedureVersion != "1.0.3")
                         {
                             // Supprimer l'ancienne version
                             await DropProcedureAsync(myConnection, "GetMediaFullPath");
@@ -248,9 +248,9 @@ namespace NorraRia.Datas.Configuration.Implementations
                     if (getIdProcedureExists)
                     {
                         getIdProcedureVersion = await GetProcedureVersionAsync(myConnection, "GetMediaIdFromPath");
-                        // Same rule as above: "1.0.1" must equal the version line in the
+                        // Same rule as above: "1.0.2" must equal the version line in the
                         // GetMediaIdFromPath CREATE text.
-                        if (getIdProcedureVersion != "1.0.1")
+                        if (getIdProcedureVersion != "1.0.2")
                         {
                             // Supprimer l'ancienne version
                             await DropProcedureAsync(myConnection, "GetMediaIdFromPath");
@@ -261,9 +261,9 @@ namespace NorraRia.Datas.Configuration.Implementations
                     if (heartbeatProcedureExists)
                     {
                         heartbeatProcedureVersion = await GetProcedureVersionAsync(myConnection, "UpdateTaskHeartbeat");
-                        // Same rule as above: "1.0.0" must equal the version line written by
+                        // Same rule as above: "1.0.1" must equal the version line written by
                         // CreateUpdateTaskHeartbeatProcedureAsync.
-                        if (heartbeatProcedureVersion != "1.0.0")
+                        if (heartbeatProcedureVersion != "1.0.1")
                         {
                             // Supprimer l'ancienne version
                             await DropProcedureAsync(myConnection, "UpdateTaskHeartbeat");
@@ -320,7 +320,7 @@ namespace NorraRia.Datas.Configuration.Implementations
                 // is "name7\name42". With @includeTitles = 1, the title is used and the name only
                 // when the title is NULL.
                 string createProcedureSql = @"
--- Version: 1.0.2
+-- Version: 1.0.3
 CREATE PROCEDURE GetMediaFullPath
     @mediaCompteur INT,
     @includeTitles BIT = 0  -- Nouveau paramètre pour inclure les titres au lieu des noms si disponibles
@@ -352,6 +352,7 @@ BEGIN
     WHILE (@RootFound = 0)
     BEGIN
         -- Obtenir le parent (level) du média courant
+        SET @CurrentLevel = NULL;
         SELECT TOP 1 @CurrentLevel = level
         FROM [MediaItems]
         WHERE compteur = @CurrentCompteur
@@ -372,6 +373,7 @@ BEGIN
         FROM [MediaItems]
         WHERE compteur = @CurrentCompteur
         ORDER BY compteur ASC;
+        IF @@ROWCOUNT = 0 BREAK;
         
         -- Ajouter le parent au chemin
         INSERT INTO @Path (Compteur, Name, Title)
@@ -479,7 +481,7 @@ END";
                 // other value, a wrong root, a missing root row or a missing segment raises a
                 // severity 16 error, which reaches the client as an exception on execution.
                 string createProcedureSql = @"
--- Version: 1.0.1
+-- Version: 1.0.2
 CREATE PROCEDURE GetMediaIdFromPath
     @fullPath NVARCHAR(MAX),
     @type INT = 1  -- Paramètre de type avec valeur par défaut 1 (Medias)
@@ -518,8 +520,9 @@ BEGIN
         SET @End = CHARINDEX(@Delimiter, @CleanPath, @Start);
         IF @End = 0 SET @End = LEN(@CleanPath) + 1;
         
-        INSERT INTO @PathParts (Name)
-        VALUES (SUBSTRING(@CleanPath, @Start, @End - @Start));
+        IF LEN(SUBSTRING(@CleanPath, @Start, @End - @Start)) > 0
+            INSERT INTO @PathParts (Name)
+            VALUES (SUBSTRING(@CleanPath, @Start, @End - @Start));
         
         SET @Start = @End + 1;
     END
@@ -784,9 +787,9 @@ END";
                 if (procedureExists)
                 {
                     procedureVersion = await GetProcedureVersionAsync(myConnection, "GetFullScheduleLevelName");
-                    // "1.1.1" must equal the version line written by
+                    // "1.1.2" must equal the version line written by
                     // CreateGetFullScheduleLevelNameProcedureAsync.
-                    if (procedureVersion != "1.1.1")
+                    if (procedureVersion != "1.1.2")
                     {
                         // Supprimer l'ancienne version
                         await DropProcedureAsync(myConnection, "GetFullScheduleLevelName");
