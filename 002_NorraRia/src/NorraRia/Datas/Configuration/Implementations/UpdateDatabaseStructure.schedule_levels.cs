@@ -21,7 +21,7 @@ namespace NorraRia.Datas.Configuration.Implementations
             {
                 // SQL complet pour créer la procédure stockée
                 string createProcedureSql = @"
--- Version: 1.1.1
+-- Version: 1.1.2
 CREATE PROCEDURE GetFullScheduleLevelName
     @LevelId INT,
     @CompanyId INT = NULL,
@@ -72,6 +72,7 @@ BEGIN
     WHILE (1=1)
     BEGIN
         -- Obtenir le parent (level) du niveau courant
+        SET @CurrentLevel = NULL;
         SELECT TOP 1 @CurrentLevel = level
         FROM ScheduleLevels
         WHERE compteur = @CurrentId
@@ -105,6 +106,7 @@ BEGIN
         FROM ScheduleLevels
         WHERE compteur = @CurrentId
         ORDER BY compteur ASC;
+        IF @@ROWCOUNT = 0 BREAK;
         
         -- Ajouter le parent au chemin
         INSERT INTO @Path (Compteur, Name)
@@ -369,7 +371,7 @@ END";
             {
                 // SQL complet pour créer la procédure stockée
                 string createProcedureSql = @"
--- Version: 1.0.0
+-- Version: 1.0.1
 CREATE PROCEDURE GetScheduleLevelIdFromPath
     @fullPath NVARCHAR(MAX),
     @companyId INT,
@@ -414,8 +416,9 @@ BEGIN
         SET @End = CHARINDEX(@Delimiter, @CleanPath, @Start);
         IF @End = 0 SET @End = LEN(@CleanPath) + 1;
         
-        INSERT INTO @PathParts (Name)
-        VALUES (SUBSTRING(@CleanPath, @Start, @End - @Start));
+        IF LEN(SUBSTRING(@CleanPath, @Start, @End - @Start)) > 0
+            INSERT INTO @PathParts (Name)
+            VALUES (SUBSTRING(@CleanPath, @Start, @End - @Start));
         
         SET @Start = @End + 1;
     END
@@ -545,9 +548,9 @@ END";
                 {
                     procedureVersion = await GetProcedureVersionAsync(myConnection, "GetScheduleLevelIdFromPath");
 
-                    // Only an exact "1.0.0" header keeps the existing procedure; anything else is
+                    // Only an exact "1.0.1" header keeps the existing procedure; anything else is
                     // dropped and recreated.
-                    if (procedureVersion != "1.0.0")
+                    if (procedureVersion != "1.0.1")
                     {
                         await DropProcedureAsync(myConnection, "GetScheduleLevelIdFromPath");
                         procedureExists = false;
