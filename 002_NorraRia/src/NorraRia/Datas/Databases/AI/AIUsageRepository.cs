@@ -220,7 +220,7 @@ namespace NorraRia.Datas.Databases.AI
                 {
                     stats.ByApplication.Add(new AIUsageByApplication
                     {
-                        Application = appReader.GetString(0),
+                        Application = appReader.IsDBNull(0) ? "" : appReader.GetString(0),
                         Calls = appReader.GetInt32(1),
                         CostEuros = appReader.IsDBNull(2) ? 0 : appReader.GetDecimal(2),
                         Tokens = appReader.IsDBNull(3) ? 0 : appReader.GetInt32(3)
@@ -321,7 +321,7 @@ namespace NorraRia.Datas.Databases.AI
                 {
                     stats.ByApplication.Add(new AIUsageByApplication
                     {
-                        Application = appReader.GetString(0),
+                        Application = appReader.IsDBNull(0) ? "" : appReader.GetString(0),
                         Calls = appReader.GetInt32(1),
                         CostEuros = appReader.IsDBNull(2) ? 0 : appReader.GetDecimal(2),
                         Tokens = appReader.IsDBNull(3) ? 0 : appReader.GetInt32(3)
