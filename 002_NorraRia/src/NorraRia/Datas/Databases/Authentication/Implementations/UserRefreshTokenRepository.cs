@@ -197,8 +197,8 @@ namespace NorraRia.Datas.Databases.Authentication.Implementations
             catch (Exception ex)
             {
                 _logger.LogError(ex, "[UserRefreshTokenRepository] Error revoking all tokens for user {UserId}", userId);
-                // Zero on failure is indistinguishable from a user who had no live tokens.
-                return 0;
+                // A failure is rethrown so it is not mistaken for a user who had no live tokens.
+                throw;
             }
         }
 
