@@ -32,8 +32,8 @@ public class TVTBookingEltRepository : ITVTBookingEltRepository
     private readonly IIPX800Repository _ipx800Repository;
     private readonly IRessourceRepository _ressourceRepository;
     /// <summary>
-    /// Holds the message of the most recent exception in any method. Each catch overwrites it, and
-    /// nothing here reads it back.
+    /// Holds the message of the most recent exception in any method. Each catch overwrites it.
+    /// UpdateCompleteAsync clears it before the record update and reads it back afterwards.
     /// </summary>
     private string error = "";
 
@@ -214,6 +214,7 @@ public class TVTBookingEltRepository : ITVTBookingEltRepository
                 // to attach the buildings to this record. If the insert failed, AddAsync has
                 // already logged the error, and the id stays 0.
                 await AddAsync(myConnection, user, companyId);
+                if (user.idBElt == 0) return;
                 user.modifs = false;
                 if (user.Batiments != null && user.Batiments.Count > 0)
                 {
@@ -224,8 +225,9 @@ public class TVTBookingEltRepository : ITVTBookingEltRepository
             {
                 if (user.modifs)
                 {
+                    error = "";
                     await UpdateAsync(myConnection, user);
-                    user.modifs = false;
+                    if (error.Length == 0) user.modifs = false;
                 }
                 if (user.Batiments != null && user.Batiments.Count > 0)
                 {
