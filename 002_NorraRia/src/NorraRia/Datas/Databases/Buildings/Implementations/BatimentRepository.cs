@@ -164,10 +164,9 @@ namespace NorraRia.Datas.Databases.Buildings.Implementations
                         {
                             for (int k = 0; k < milb[i].Rooms.Count; k++)
                             {
-                                // Each room is stamped with the bookingElt argument. In mode 1
-                                // that argument is a Site id, so idBElt then holds the building id
-                                // rather than a booking element id.
-                                milb[i].Rooms[k].idBElt = bookingElt;
+                                // Each room is stamped with the booking element id read from its
+                                // building row, which is the right value in both modes.
+                                milb[i].Rooms[k].idBElt = milb[i].bookingElt;
                             }
                         }
                         var floors = await _floorRepository.GetFloorsAsync(milb[i].id, 0);
