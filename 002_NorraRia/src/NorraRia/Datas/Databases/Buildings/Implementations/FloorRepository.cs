@@ -276,6 +276,7 @@ namespace NorraRia.Datas.Databases.Buildings.Implementations
                 {
                     error = err.Message;
                     AjouteDebugSQL("FloorUpdateSQL: error:" + error);
+                    throw;
                 }
             }
         }
@@ -287,8 +288,8 @@ namespace NorraRia.Datas.Databases.Buildings.Implementations
                 try
                 {
                     await myConnection.OpenAsync();
-                    // Errors inside the inner DeleteAsync are caught and logged there. This outer
-                    // catch only sees failures to open the connection.
+                    // Errors inside the inner DeleteAsync are logged and rethrown there. This outer
+                    // catch logs them again, along with failures to open the connection.
                     await DeleteAsync(myConnection, id);
                 }
                 catch (Exception err)
@@ -318,6 +319,7 @@ namespace NorraRia.Datas.Databases.Buildings.Implementations
             {
                 error = err.Message;
                 AjouteDebugSQL("FloorDeleteSQL: duration of SQL: " + err.Message);
+                throw;
             }
         }
 
@@ -342,6 +344,7 @@ namespace NorraRia.Datas.Databases.Buildings.Implementations
             {
                 error = err.Message;
                 AjouteDebugSQL("FloorDeleteAllSQL error:" + err.Message);
+                throw;
             }
         }
 
@@ -402,7 +405,7 @@ namespace NorraRia.Datas.Databases.Buildings.Implementations
                     myCommand.CommandText = "Select @@Identity";
                     var result = await myCommand.ExecuteScalarAsync();
                     // The new key is written back into the caller's Floor. Convert.ToInt32 of a
-                    // DBNull result throws, and the catch below then logs it, so user.id keeps its
+                    // DBNull result throws, and the catch below then logs and rethrows it, so user.id keeps its
                     // old value.
                     user.id = Convert.ToInt32(result);
                 }
@@ -411,6 +414,7 @@ namespace NorraRia.Datas.Databases.Buildings.Implementations
             {
                 error = err.Message;
                 AjouteDebugSQL("FloorAddSQL: error:" + error);
+                throw;
             }
         }
     }
