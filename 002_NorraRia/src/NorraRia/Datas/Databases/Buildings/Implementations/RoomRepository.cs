@@ -582,6 +582,7 @@ namespace NorraRia.Datas.Databases.Buildings.Implementations
             {
                 error = e.Message;
                 AjouteDebugSQL("RoomAddSQL: error:" + error);
+                throw;
             }
         }
 
