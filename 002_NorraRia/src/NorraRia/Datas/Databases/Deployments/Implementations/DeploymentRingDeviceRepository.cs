@@ -38,7 +38,11 @@ public class DeploymentRingDeviceRepository : IDeploymentRingDeviceRepository
             // The existing ring rows are removed before the empty check, so passing null or an
             // empty list clears the ring rather than leaving it untouched. Saving therefore
             // replaces the ring's list; it does not add to it.
-            await DeleteRingDevicesAsync(deploymentConfigId, ringNumber);
+            if (!await DeleteRingDevicesAsync(deploymentConfigId, ringNumber))
+            {
+                throw new InvalidOperationException(
+                    $"Could not remove existing devices for Ring{ringNumber} of config {deploymentConfigId}");
+            }
 
             if (devices == null || devices.Count == 0)
             {
