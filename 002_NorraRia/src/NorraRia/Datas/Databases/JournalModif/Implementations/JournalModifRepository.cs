@@ -178,15 +178,15 @@ public class JournalModifRepository : IJournalModifRepository
         {
             await connection.OpenAsync();
             
-            // Parentheses matter: the OR branch has no machine, type or numID filter, so any row
-            // finished after dt on any item, from any machine including this one, also matches.
+            // Parentheses matter: the machine, type and numID filters apply to both branches, so
+            // only rows for this item from other machines match, either still open or finished after dt.
             const string query = @"SELECT JournalModif.[user], JournalModif.[done] FROM JournalModif 
                                 WHERE (
-                                    ((JournalModif.[IDMachine] <> @IDMachine) AND 
+                                    (JournalModif.[IDMachine] <> @IDMachine) AND 
                                     (JournalModif.[type] = @type) AND 
                                     (JournalModif.[numID] = @numID) AND 
-                                    ((JournalModif.[done] = 0))) OR 
-                                    (((JournalModif.[unlockDate] > @maDate) AND (JournalModif.[done] = 1)))
+                                    ((JournalModif.[done] = 0) OR 
+                                    ((JournalModif.[unlockDate] > @maDate) AND (JournalModif.[done] = 1)))
                                 )";
             
             using var command = new SqlCommand(query, connection);
