@@ -83,13 +83,15 @@ namespace NorraRia.Datas.Databases.RSS.Implementations
                 // failed cleanup never blocks acquiring a slot.
                 await CleanupOldEntriesInternalAsync(connection);
 
+                using var transaction = connection.BeginTransaction();
+
                 const string checkSql = @"
                     SELECT TOP 1 LastRequestAt
-                    FROM RssAppRateLimit
+                    FROM RssAppRateLimit WITH (UPDLOCK, HOLDLOCK)
                     WHERE LastRequestAt > @MinTime
                     ORDER BY LastRequestAt DESC";
 
-                using var checkCmd = new SqlCommand(checkSql, connection);
+                using var checkCmd = new SqlCommand(checkSql, connection, transaction);
 
                 // The cutoff is computed from one captured UTC time, which is also the value
                 // stored below, so check and insert agree on "now".
@@ -103,19 +105,20 @@ namespace NorraRia.Datas.Databases.RSS.Implementations
                     return false;
                 }
 
-                // The check and this insert are separate statements with no transaction, so two
-                // processes checking at the same moment can both get a slot.
+                // The check and this insert run in one transaction with the check holding its
+                // locks, so two processes checking at the same moment cannot both get a slot.
                 const string insertSql = @"
                     INSERT INTO RssAppRateLimit (LastRequestAt, ProcessId, OperationName, CreatedAt)
                     VALUES (@Now, @ProcessId, @OperationName, @CreatedAt)";
 
-                await using var insertCmd = new SqlCommand(insertSql, connection);
+                await using var insertCmd = new SqlCommand(insertSql, connection, transaction);
                 insertCmd.Parameters.AddWithValue("@Now", now);
                 insertCmd.Parameters.AddWithValue("@ProcessId", processId);
                 insertCmd.Parameters.AddWithValue("@OperationName", operationName);
                 insertCmd.Parameters.AddWithValue("@CreatedAt", now);
 
                 await insertCmd.ExecuteNonQueryAsync();
+                transaction.Commit();
 
                 _logger.LogDebug("[RssAppRateLimiterRepo] Slot acquired for {ProcessId}/{Operation}", processId, operationName);
                 return true;
