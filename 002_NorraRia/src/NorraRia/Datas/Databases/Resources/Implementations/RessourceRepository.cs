@@ -173,6 +173,7 @@ namespace NorraRia.Datas.Databases.Resources.Implementations
             {
                 error = e.Message;
                 AjouteDebugSQL("ressourcesUpdateSQL error:" + error);
+                throw;
             }
         }
         //_____________________________________________________________________
@@ -284,8 +285,8 @@ namespace NorraRia.Datas.Databases.Resources.Implementations
                         {
                             await UpdateAsync(myConnection, newress);
                             // The modified flag is cleared only after UpdateAsync returns;
-                            // UpdateAsync logs and swallows its own errors, so the flag is cleared
-                            // even when the row was not written.
+                            // UpdateAsync logs and rethrows its errors, so the flag stays set
+                            // when the row was not written.
                             newress.modifs = false;
                         }
                     }
