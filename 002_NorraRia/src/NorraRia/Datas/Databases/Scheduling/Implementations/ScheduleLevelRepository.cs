@@ -422,9 +422,12 @@ namespace NorraRia.Datas.Databases.Scheduling.Implementations
                     // Delete each schedule
                     foreach (int scheduleId in scheduleIds)
                     {
-                        // The except value is passed on to DestroyScheduleAsync here, whereas
-                        // DeleteAllSchedulesForLevel2Async filters it out of the list and passes
-                        // 0.
+                        // The schedule whose key equals except is skipped here, and the except
+                        // value is still passed on to DestroyScheduleAsync.
+                        if (scheduleId == except)
+                        {
+                            continue;
+                        }
                         await DestroyScheduleAsync(connection, scheduleId, 0, except);
                     }
                 }
