@@ -101,6 +101,7 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations.Configuration
                 command.Parameters.AddWithValue("@IptvConfig", configuration.IptvConfig ?? (object)DBNull.Value);
 
                 int rowsAffected = await command.ExecuteNonQueryAsync();
+                ClearCachedCredentials();
                 return rowsAffected > 0;
             }
             catch (Exception ex)
@@ -150,6 +151,7 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations.Configuration
                 command.Parameters.AddWithValue("@Password", password ?? (object)DBNull.Value);
 
                 await command.ExecuteNonQueryAsync();
+                ClearCachedCredentials();
                 return "OK changeCompany";
             }
             catch (Exception ex)
@@ -194,6 +196,7 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations.Configuration
                 updateCommand.Parameters.AddWithValue("@Password", password ?? (object)DBNull.Value);
                 
                 object? result = await updateCommand.ExecuteScalarAsync();
+                ClearCachedCredentials();
                 return result != null && result != DBNull.Value ? Convert.ToInt32(result) : 0;
             }
             catch (Exception ex)
@@ -338,6 +341,16 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations.Configuration
             {
                 _logger.LogError(ex, "Error updating master DB version for ID {Id}: {Message}", id, ex.Message);
                 return "0";
+            }
+        }
+
+        private static void ClearCachedCredentials()
+        {
+            lock (_cacheLock)
+            {
+                _cachedCompanyName = "";
+                _cachedCredentials = "";
+                _cachedCompanyId = 0;
             }
         }
 
