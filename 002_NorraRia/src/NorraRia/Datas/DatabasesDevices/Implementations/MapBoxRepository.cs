@@ -129,11 +129,10 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
                 {
                     await connection.OpenAsync();
 
-                    // Only type, param1, param2 and the two timestamps are written here. Any
-                    // param3 and param4 set on the item are not stored by this insert.
+                    // Type, param1 to param4 and the two timestamps are written here.
                     string sql = @"
-                    INSERT INTO MapBox ([type], [param1], [param2], [asked], [last])
-                    VALUES (@Type, @Param1, @Param2, @Asked, @Last);
+                    INSERT INTO MapBox ([type], [param1], [param2], [param3], [param4], [asked], [last])
+                    VALUES (@Type, @Param1, @Param2, @Param3, @Param4, @Asked, @Last);
                     SELECT SCOPE_IDENTITY();";
 
                     using (var command = new SqlCommand(sql, connection))
@@ -149,6 +148,8 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
                         // Handle string parameters with null checks
                         AddTextParameter(command, "@Param1", item.param1);
                         AddTextParameter(command, "@Param2", item.param2);
+                        AddTextParameter(command, "@Param3", item.param3);
+                        AddTextParameter(command, "@Param4", item.param4);
 
                         // Execute and get the new ID
                         object result = await command.ExecuteScalarAsync();
