@@ -22,6 +22,7 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
         private readonly string _connectionString;
         private readonly string _connectionStringRead;
         private readonly ILogger<PPCCommandRepository> _logger;
+        private static readonly SemaphoreSlim _stateLock = new SemaphoreSlim(1, 1);
         #endregion
 
         #region Constructor
@@ -352,6 +353,8 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
             
             await using var connection = new SqlConnection(_connectionString);
             
+            // Serialize state updates so concurrent targets do not overwrite each other
+            await _stateLock.WaitAsync();
             try
             {
                 await connection.OpenAsync();
@@ -402,6 +405,10 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
                 _logger.LogError(ex, "Error updating PPC command state for target {TargetId} in PPC {PpcId}: {Message}", 
                     targetSessionId, ppcId, ex.Message);
                 return false;
+            }
+            finally
+            {
+                _stateLock.Release();
             }
         }
         
