@@ -932,12 +932,11 @@ internal class Program
         builder.Services.AddScoped<DistributedRssAppRateLimiter>();
 
         // Each IRssUniversalPlugin registration adds an entry for enumeration. When this flag is
-        // true, RssAppIntegrationPlugin is added a second time on top of the earlier unconditional
-        // registration, and the client is re-registered as a typed client.
+        // true, the client is re-registered as a typed client; RssAppIntegrationPlugin keeps its
+        // earlier unconditional registration.
         if (rssAppEnabled)
         {
             builder.Services.AddHttpClient<IRssAppClient, RssAppClient>();
-            builder.Services.AddScoped<IRssUniversalPlugin, RssAppIntegrationPlugin>();
             WriteLog("RSS.app integration enabled");
         }
         else
