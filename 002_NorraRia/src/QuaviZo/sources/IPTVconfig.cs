@@ -171,6 +171,10 @@ namespace QuaviZo.sources
                     st = st + "\\" + sit.Substring(0, (int)numCar);
                     sit = sit.Substring((int)numCar + 1);
                     numCar = sit.IndexOf('\\');
+                    if (numCar == -1)
+                    {
+                        TVTCreateDirectory(st);
+                    }
                     // Each pass adds one more segment and creates that directory. The loop stops
                     // before the segment after the last '\\', which is the file name.
                     while (numCar != -1)
@@ -853,8 +857,8 @@ namespace QuaviZo.sources
 
         /// <summary>
         /// The new instance runs the constructor, so putCountrys has already run on it. Elements
-        /// are duplicated through each type's copy method. The group and tariff links inside them
-        /// depend on those methods.
+        /// are duplicated through each type's copy method, DRM entries field by field. The group
+        /// and tariff links inside them depend on those methods.
         /// </summary>
         public IPTVConfig copy()
         {
@@ -926,6 +930,13 @@ namespace QuaviZo.sources
                     ipc.IPTVTariffs.Add(IPTVTariffs[i].copy());
                 }
             }
+            if (IPTVDRMS.Count > 0)
+            {
+                for (int i = 0; i < IPTVDRMS.Count; i++)
+                {
+                    ipc.IPTVDRMS.Add(new IPTVDRM { name = IPTVDRMS[i].name, compteur = IPTVDRMS[i].compteur, type = IPTVDRMS[i].type, url = IPTVDRMS[i].url });
+                }
+            }
 
             // The id counters are carried over along with the lists they number.
             ipc.uniqueID = uniqueID;
@@ -936,6 +947,7 @@ namespace QuaviZo.sources
             ipc.uniqueIDLocation = uniqueIDLocation;
             ipc.uniqueIDDevice = uniqueIDDevice;
             ipc.uniqueIDTariff = uniqueIDTariff;
+            ipc.uniqueIDDrm = uniqueIDDrm;
             return ipc;
         }
 
