@@ -72,6 +72,7 @@ namespace QuaviZo.sources
             }
             catch (Exception msg)
             {
+                retour = null;
                 System.Console.WriteLine("error: " + msg.Message.ToString());
             }
             return retour;
@@ -91,6 +92,7 @@ namespace QuaviZo.sources
             }
             catch (Exception msg)
             {
+                retour = null;
                 System.Console.WriteLine("error: " + msg.Message.ToString());
             }
             return retour;
