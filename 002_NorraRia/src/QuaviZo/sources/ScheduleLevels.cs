@@ -1015,7 +1015,8 @@ namespace QuaviZo.sources
         /// <summary>
         /// Packs the fields back into paramSL and paramSL1, which putArgument can read again. A
         /// field is written only when it differs from its default (0, "", false, an empty list, or
-        /// 2 for masterMode). Leaving it out makes putArgument restore that same default.
+        /// 2 for masterMode); publishMode is always written. Leaving it out makes putArgument
+        /// restore that same default.
         /// </summary>
         public void faitArgument()
         {
@@ -1028,8 +1029,7 @@ namespace QuaviZo.sources
                 paramSL = addArgument(paramSL, 2, numLevel.ToString());
             if (viewMode != 0)
                 paramSL = addArgument(paramSL, 3, viewMode.ToString());
-            if (publishMode != 0)
-                paramSL = addArgument(paramSL, 4, publishMode.ToString());
+            paramSL = addArgument(paramSL, 4, publishMode.ToString());
             if (timeSlot != 0)
                 paramSL = addArgument(paramSL, 5, timeSlot.ToString());
             if (masterMode != 2)
