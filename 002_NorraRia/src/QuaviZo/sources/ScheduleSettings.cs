@@ -156,8 +156,8 @@ namespace QuaviZo.sources
 		}
 
 		/// <summary>
-		/// The two steps are caught separately. If serialization fails, the file is still created
-		/// or overwritten with an empty string.
+		/// The two steps are caught separately. If serialization fails, the error is printed and
+		/// the file is left untouched.
 		/// </summary>
 		public static void SerializeObject( object pObject, string filename )
 		{
@@ -175,6 +175,7 @@ namespace QuaviZo.sources
 			catch ( Exception e )
 			{
 				System.Console.WriteLine( "error:" +e.Message.ToString());
+				return;
 			}
 	
 			try
@@ -205,10 +206,10 @@ namespace QuaviZo.sources
 				int pos = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"",0,StringComparison.OrdinalIgnoreCase);
 				if (pos ==-1)
 				{
-					// Adds the XML declaration and both namespaces only when the root tag is
-					// written exactly as "<irregularWallConfig>". A root that already has
-					// attributes or whitespace is left untouched.
-					s = s.Replace("<irregularWallConfig>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><irregularWallConfig xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+					// Adds both namespaces, and the XML declaration when the text has none, only
+					// when the root tag is written exactly as "<irregularWallConfig>". A root that
+					// already has attributes or whitespace is left untouched.
+					s = s.Replace("<irregularWallConfig>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<irregularWallConfig xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
 				}
 				// Built before parsing, so a failure inside Deserialize returns this default
 				// object. Only a failure before this point, such as a null string, returns null.
@@ -244,7 +245,7 @@ namespace QuaviZo.sources
 				{
 					// Same bare-tag patch as in loadFromString, applied after the file has been
 					// fully read.
-					s = s.Replace("<irregularWallConfig>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><irregularWallConfig xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+					s = s.Replace("<irregularWallConfig>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<irregularWallConfig xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
 				}
 				
 				temp = new irregularWallConfig();
@@ -653,7 +654,7 @@ namespace QuaviZo.sources
 		}
 		/// <summary>
 		/// Serialization and the file write share one try block. Here a serialization failure
-		/// leaves any existing file untouched, unlike irregularWallConfig.SerializeObject.
+		/// leaves any existing file untouched, as in irregularWallConfig.SerializeObject.
 		/// </summary>
 		public static void SerializeObject(object pObject, string filename)
 		{
