@@ -573,7 +573,7 @@ namespace QuaviZo.sources
 							// originals are saved here and restored afterwards.
 							var iF = dateFrom;
 							var iT = dateTo;
-							var iM = modeE;
+							var iM = mode;
 							var iD = deviceID;
 							var dtf1 = DateTime.Now;
 							dtf1 = new DateTime(dtf1.Year, dtf1.Month, dtf1.Day);
@@ -619,7 +619,7 @@ namespace QuaviZo.sources
 					case 3: //Question par Question
 						var iF1 = dateFrom;
 						var iT1 = dateTo;
-						var iM1 = modeE;
+						var iM1 = mode;
 						var iD1 = deviceID;
 						var dtf = DateTime.Now;
 						dtf = new DateTime(dtf.Year, dtf.Month, dtf.Day);
