@@ -173,7 +173,7 @@ namespace QuaviZo.sources
                 string fn = filename;
 
                 // For C:\a\b\f.xml, path is first "C:", then "C:\a" is added before the loop and
-                // "C:\a\b" inside it; only the directories built in the loop are created.
+                // "C:\a\b" inside it; "C:\a" and every directory built in the loop are created.
                 int idx = fn.IndexOf('\\');
                 if (fn.StartsWith(@"\\", StringComparison.Ordinal))
                 {
@@ -186,8 +186,14 @@ namespace QuaviZo.sources
                 if (idx != -1)
                 {
                     idx = fn.IndexOf('\\');
+                    if (idx == -1)
+                    {
+                        TELREVEXCreateDirectory(path);
+                        return;
+                    }
                     path = path + "\\" + fn.Substring(0, idx);
                     fn = fn.Substring(idx + 1);
+                    TELREVEXCreateDirectory(path);
                     idx = fn.IndexOf('\\');
                 }
                 while (idx != -1)
