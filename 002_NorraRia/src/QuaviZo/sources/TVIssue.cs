@@ -48,6 +48,7 @@ namespace QuaviZo.sources
 		/// </summary>
 		public void traiteStats()
 		{
+			int last = snumber;
 			if (type == 1)
 			{
 				if (answer1 == "")
@@ -59,39 +60,48 @@ namespace QuaviZo.sources
 					return;
 				}
 				snumber = 2;
+				last = 2;
 				// Gaps are counted as well, so answers 1, 2 and 5 filled give 3 even though answer
 				// 5 is the third one.
 				if (answer3 != "")
 				{
 					snumber++;
+					last = 3;
 				}
 				if (answer4 != "")
 				{
 					snumber++;
+					last = 4;
 				}
 				if (answer5 != "")
 				{
 					snumber++;
+					last = 5;
 				}
 				if (answer6 != "")
 				{
 					snumber++;
+					last = 6;
 				}
 				if (answer7 != "")
 				{
 					snumber++;
+					last = 7;
 				}
 				if (answer8 != "")
 				{
 					snumber++;
+					last = 8;
 				}
 				if (answer9 != "")
 				{
 					snumber++;
+					last = 9;
 				}
 				if (answer10 != "")
 				{
 					snumber++;
+					last = 10;
 				}
 			}
 			if (total == null)
@@ -115,8 +125,9 @@ namespace QuaviZo.sources
 				return;
 			}
 			double v;
-			// Only values 2 to 10 compute anything; any other snumber leaves every stat at 0.
-			switch (snumber)
+			// For type 1 the highest filled answer picks the case, else snumber. Only values 2 to 10
+			// compute anything; any other value leaves every stat at 0.
+			switch (last)
 			{
 				case 2:
 					if (total != null && total.total != 0)
