@@ -232,14 +232,13 @@ namespace QuaviZo.sources
 
 
                 // If the namespaces are missing, the bare root tag is replaced by one carrying
-                // them and an XML declaration in front.
+                // them, with an XML declaration in front when the string has none.
                 idx = s.IndexOf(@"xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""", StringComparison.OrdinalIgnoreCase);
                 if (idx == -1)
                 {
                      // Only an exact "<TVTAwesomiumParams>" with no attributes is rewritten. If
-                     // the string already had its own declaration, this adds a second one and
-                     // parsing fails.
-                     s = s.Replace(@"<TVTAwesomiumParams>", @"<?xml version=""1.0"" encoding=""utf-8""?><TVTAwesomiumParams xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"">");
+                     // the string already had its own declaration, no second one is added.
+                     s = s.Replace(@"<TVTAwesomiumParams>", (s.IndexOf(@"<?xml") != -1 ? "" : @"<?xml version=""1.0"" encoding=""utf-8""?>") + @"<TVTAwesomiumParams xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"">");
                 }
 
                           
@@ -284,7 +283,7 @@ namespace QuaviZo.sources
                
                 if (idx == -1)
                 {
-                    TmpStr = TmpStr.Replace(@"<TVTAwesomiumParams>", @"<?xml version=""1.0"" encoding=""utf-8""?><TVTAwesomiumParams xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"">");
+                    TmpStr = TmpStr.Replace(@"<TVTAwesomiumParams>", (TmpStr.IndexOf(@"<?xml") != -1 ? "" : @"<?xml version=""1.0"" encoding=""utf-8""?>") + @"<TVTAwesomiumParams xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"">");
                 }
     
 
