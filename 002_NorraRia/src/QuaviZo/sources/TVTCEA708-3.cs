@@ -58,8 +58,7 @@ namespace QuaviZo.sources
 		}
 
 		/// <summary>
-		/// As in the sensor list, a serialization failure still overwrites the file with an empty
-		/// string.
+		/// As in the sensor list, a serialization failure leaves the file untouched.
 		/// </summary>
 		public static void SerializeObject(object pObject, string filename)
 		{
@@ -77,6 +76,7 @@ namespace QuaviZo.sources
 			catch (Exception e)
 			{
 				Console.WriteLine("error:" + e.Message.ToString());
+				return;
 			}
 
 			try
@@ -94,8 +94,7 @@ namespace QuaviZo.sources
 		}
 
 		/// <summary>
-		/// Failures are swallowed without setting the error field, so a bad string just returns an
-		/// empty instance.
+		/// Failures set the error field, and a bad string returns an empty instance.
 		/// </summary>
 		public TVTCEAHead loadFromString(string s)
 		{
@@ -109,7 +108,7 @@ namespace QuaviZo.sources
 			}
 			catch (Exception e)
 			{
-				string error = "in EcranCommandParams load: " + e.Message.ToString();
+				error = "in EcranCommandParams load: " + e.Message.ToString();
 			}
 			return r;
 		}
@@ -226,6 +225,7 @@ namespace QuaviZo.sources
 			catch (Exception e)
 			{
 				Console.WriteLine("error:" + e.Message.ToString());
+				return;
 			}
 
 			try
@@ -242,7 +242,7 @@ namespace QuaviZo.sources
 		}
 
 		/// <summary>
-		/// Failures leave error untouched and return an empty instance.
+		/// Failures set error and return an empty instance.
 		/// </summary>
 		public TVTCEAHeadF loadFromString(string s)
 		{
@@ -256,7 +256,7 @@ namespace QuaviZo.sources
 			}
 			catch (Exception e)
 			{
-				string error = "in EcranCommandParams load: " + e.Message.ToString();
+				error = "in EcranCommandParams load: " + e.Message.ToString();
 			}
 			return r;
 		}
