@@ -41,8 +41,8 @@ namespace QuaviZo.sources
 		}
 
 		/// <summary>
-		/// Serialising and writing are separate tries: if serialising fails, the file is still
-		/// created with an empty string, which erases the previous content.
+		/// Serialising and writing are separate tries: if serialising fails, the file is not
+		/// written, so its previous content is kept.
 		/// </summary>
 		public static void SerializeObject(object pObject, string filename)
 		{
@@ -60,6 +60,7 @@ namespace QuaviZo.sources
 			catch ( Exception e)
 			{
 				Console.WriteLine("error:" + e.Message.ToString());
+				return;
 			}
 
 			try
@@ -85,11 +86,11 @@ namespace QuaviZo.sources
 				sr.Close();
 				sr.Dispose();
 				// Same namespace repair as the other loaders: a bare TVTCapteurs root gets the xsi
-				// and xsd namespaces and a declaration.
+				// and xsd namespaces, and a declaration when the text has none.
 				int k = info.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
 				if ( k== -1)
 				{
-					info = info.Replace("<TVTCapteurs>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><TVTCapteurs xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+					info = info.Replace("<TVTCapteurs>", (info.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<TVTCapteurs xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
 				}
 
 				r = new TVTCapteurs();
