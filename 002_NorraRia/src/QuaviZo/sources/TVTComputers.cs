@@ -536,15 +536,31 @@ namespace QuaviZo.sources
         public TVTDeviceParameters copy()
 		{
 			TVTDeviceParameters _t = new TVTDeviceParameters();
-			// Only setParam, var0 to var2, setVar0 to setVar2, levelID, fullName and the platform
-			// blocks are copied; all other fields of the copy keep their defaults.
+			// setParam, var0 to var9, setVar0 to setVar9, offDays, generalSwitchOff, levelID,
+			// fullName and the platform blocks are copied.
 			_t.setParam = setParam;
 			_t.var0 = var0;
 			_t.var1 = var1;
 			_t.var2 = var2;
+			_t.var3 = var3;
+			_t.var4 = var4;
+			_t.var5 = var5;
+			_t.var6 = var6;
+			_t.var7 = var7;
+			_t.var8 = var8;
+			_t.var9 = var9;
 			_t.setVar0 = setVar0;
 			_t.setVar1 = setVar1;
 			_t.setVar2 = setVar2;
+			_t.setVar3 = setVar3;
+			_t.setVar4 = setVar4;
+			_t.setVar5 = setVar5;
+			_t.setVar6 = setVar6;
+			_t.setVar7 = setVar7;
+			_t.setVar8 = setVar8;
+			_t.setVar9 = setVar9;
+			_t.offDays = offDays;
+			_t.generalSwitchOff = generalSwitchOff;
             _t.levelID = levelID;
             _t.fullName = fullName;
 			if(androidParams != null)
