@@ -101,6 +101,7 @@ namespace QuaviZo.sources
 			catch (Exception e)
 			{
 				Console.WriteLine("error: " + e.Message.ToString());
+				r = null;
 			}
 			return r;
 		}
@@ -132,6 +133,7 @@ namespace QuaviZo.sources
 			catch (Exception e)
 			{
 				Console.WriteLine("error: " + e.Message.ToString());
+				r = null;
 			}
 			return r;
 		}
