@@ -68,14 +68,15 @@ namespace QuaviZo.sources
 				String info = sr.ReadToEnd();
 				sr.Close();
 				sr.Dispose();
-				// Files written without the xsi namespace get it and an XML declaration added to
-				// the root tag before deserialising. The check is case-insensitive.
+				// Files written without the xsi namespace get it, and an XML declaration if none is
+				// present, added to the root tag before deserialising. The check is case-insensitive.
 				int k = info.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
 				if ( k== -1)
 				{
 					// Only an exact bare root tag is replaced; a root with other attributes is
 					// left as is.
-					info = info.Replace("<TVTDordadexParams>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><TVTDordadexParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+					string decl = info.TrimStart().StartsWith("<?xml", StringComparison.OrdinalIgnoreCase) ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
+					info = info.Replace("<TVTDordadexParams>", decl + "<TVTDordadexParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
 				}
 					
 				r = new TVTDordadexParams();
