@@ -89,6 +89,10 @@ namespace QuaviZo.sources
                 {
                     i = fname.IndexOf('\\');
                     dirname = dirname + "\\" + fname.Substring(0, i);
+                    if (!filename.StartsWith("\\\\", StringComparison.OrdinalIgnoreCase))
+                    {
+                        TVTCreateDirectory(dirname);
+                    }
                     fname = fname.Substring(i + 1);
                     i = fname.IndexOf('\\');
                     while (i != -1)
@@ -130,8 +134,8 @@ namespace QuaviZo.sources
 
 
                 // Files written by save have no <ITEMS>. The wrapper is reinserted before the
-                // first <ITEM> and closed just before </TVTOOLSGROUP>, so everything from the
-                // first ITEM to the end of the root ends up inside it.
+                // first <ITEM> and closed just after the last </ITEM>, so the elements written
+                // after the items stay directly under the root.
                 i = s.IndexOf("<ITEMS>", StringComparison.OrdinalIgnoreCase);
                 if (i == -1)
                 {
@@ -141,7 +145,8 @@ namespace QuaviZo.sources
                         string s1 = s.Substring(0, i);
                         string s2 = s.Substring(i);
                         s = s1 + "<ITEMS>" + s2;
-                        s = s.Replace("</TVTOOLSGROUP>", "</ITEMS></TVTOOLSGROUP>");
+                        int j = s.LastIndexOf("</ITEM>", StringComparison.OrdinalIgnoreCase);
+                        s = s.Insert(j + "</ITEM>".Length, "</ITEMS>");
 
                     }
                 }
@@ -236,6 +241,10 @@ namespace QuaviZo.sources
                 XmlizedString = XmlizedString.Replace("<ITEMS>", "");
                 XmlizedString = XmlizedString.Replace("</ITEMS>", "");
 
+                if (encrypted != "")
+                {
+                    Items = itg;
+                }
                 return XmlizedString;
             }
             catch (Exception e)
