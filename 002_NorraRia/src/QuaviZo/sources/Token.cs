@@ -157,6 +157,7 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 Console.WriteLine("error: " + e.Message.ToString());
+                tmp = null;
             }
             return tmp;
         }
