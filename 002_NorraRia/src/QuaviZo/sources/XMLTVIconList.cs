@@ -53,8 +53,8 @@ namespace QuaviZo.sources
             return res;
         }
         /// <summary>
-        /// Each step catches its own failure, so a failed serialization still creates the file,
-        /// holding an empty string.
+        /// Each step catches its own failure; a failed serialization leaves any existing file
+        /// untouched.
         /// </summary>
         public static void SerializeObject(object pObject, string filename)
         {
@@ -69,7 +69,7 @@ namespace QuaviZo.sources
                 memoryStream = (System.IO.MemoryStream)xmlTextWriter.BaseStream;
                 XmlizedString = UTF8ByteArrayToString(memoryStream.ToArray());
             }
-            catch (System.Exception e) { Console.WriteLine("error:" + e.Message.ToString()); }
+            catch (System.Exception e) { Console.WriteLine("error:" + e.Message.ToString()); return; }
 
             try
             {
