@@ -81,6 +81,7 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 Console.WriteLine("error:" + e.Message.ToString());
+                return;
             }
 
          
@@ -152,6 +153,7 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 error = "in EcranCommandParams load: " + e.Message.ToString();
+                tmp = null;
              
             }
             return tmp;
