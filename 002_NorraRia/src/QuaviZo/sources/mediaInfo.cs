@@ -68,8 +68,7 @@ namespace QuaviZo.sources
             return res;
         }
         /// <summary>
-        /// A failed serialization still creates or overwrites the file, which then holds an empty
-        /// string.
+        /// A failed serialization leaves the file as it was.
         /// </summary>
         public static void SerializeObject(object pObject, string filename)
         {
@@ -100,7 +99,7 @@ namespace QuaviZo.sources
                 // Write XML as String to return
                 XmlizedString = UTF8ByteArrayToString(memoryStream.ToArray());
             }
-            catch (Exception e) { Console.WriteLine("error:" + e.Message.ToString()); }
+            catch (Exception e) { Console.WriteLine("error:" + e.Message.ToString()); return; }
             // Save the file as a text file
             try
             {
