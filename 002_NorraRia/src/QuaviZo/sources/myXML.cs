@@ -2395,8 +2395,12 @@ namespace QuaviZo.sources
                 }
                 else
                 {
-                    // The result is then the new pair only.
-                    res = num.ToString() + "," + val + ";";
+                    // The new pair is added after the existing arguments.
+                    if (res != "" && !res.EndsWith(";"))
+                    {
+                        res += ";";
+                    }
+                    res = res + num.ToString() + "," + val + ";";
                 }
             }
             catch
