@@ -567,6 +567,7 @@ namespace QuaviZo.sources
                 b.nbreJours1 = nbreJours1;
                 b.exchange2007URL = exchange2007URL;
                 b.exchange2010URL = exchange2010URL;
+                b.requeaURL = requeaURL;
                 b.grrURL = grrURL;
                 b.user = user;
                 b.password = password;
@@ -1059,6 +1060,7 @@ namespace QuaviZo.sources
             }
             catch (System.Exception e)
             {
+                tp = null;
                 System.Console.WriteLine("error: " + e.Message.ToString());
             }
             return tp;
