@@ -373,15 +373,16 @@ namespace FenleVia.Controllers
         /// </summary>
         private string GetClientIP()
         {
-            // Check X-Forwarded-For header (for proxies/load balancers)
+            // Check X-Forwarded-For header, trusted only from this machine's proxy (its last entry)
+            var remoteIp = HttpContext.Connection.RemoteIpAddress;
             var forwardedFor = Request.Headers["X-Forwarded-For"].FirstOrDefault();
-            if (!string.IsNullOrWhiteSpace(forwardedFor))
+            if ((remoteIp == null || System.Net.IPAddress.IsLoopback(remoteIp)) && !string.IsNullOrWhiteSpace(forwardedFor))
             {
-                return forwardedFor.Split(',')[0].Trim();
+                return forwardedFor.Split(',')[^1].Trim();
             }
 
             // Fall back to remote IP address
-            return HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown";
+            return remoteIp?.ToString() ?? "unknown";
         }
     }
 }
