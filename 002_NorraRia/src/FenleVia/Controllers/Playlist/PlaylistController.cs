@@ -684,9 +684,13 @@ public class PlaylistController : GenericMediaController
             Record = recordDto
         };
 
+        // Without a returned record the 201 is sent without a Location header.
+        var newRecordId = recordDto?["id"];
+        if (newRecordId == null)
+            return StatusCode(201, response);
         return CreatedAtAction(
             nameof(GetPlaylistRecord),
-            new { id, recordId = recordDto?["id"] },
+            new { id, recordId = newRecordId },
             response);
     }
 
