@@ -88,7 +88,8 @@ namespace NorraRia.Datas.Common.Security.Login
             if (!existing.IsValid)
                 return Fail("Refresh token expired or revoked");
 
-            await _refreshTokenRepository.RevokeAsync(refreshToken);
+            if (!await _refreshTokenRepository.RevokeAsync(refreshToken))
+                return Fail("Refresh token expired or revoked");
 
             var user = await _userRepository.GetUserByIdAsync(existing.UserId);
             if (user == null)

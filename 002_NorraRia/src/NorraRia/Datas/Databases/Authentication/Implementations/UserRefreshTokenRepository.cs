@@ -152,7 +152,7 @@ namespace NorraRia.Datas.Databases.Authentication.Implementations
                 using var connection = new SqlConnection(_connectionString);
                 await connection.OpenAsync();
 
-                using var cmd = new SqlCommand(@"UPDATE UserRefreshTokens SET IsRevoked = 1 WHERE Token = @Token", connection);
+                using var cmd = new SqlCommand(@"UPDATE UserRefreshTokens SET IsRevoked = 1 WHERE Token = @Token AND IsRevoked = 0", connection);
                 cmd.Parameters.Add("@Token", System.Data.SqlDbType.NVarChar, 255).Value = token;
 
                 var result = await cmd.ExecuteNonQueryAsync();
@@ -162,8 +162,8 @@ namespace NorraRia.Datas.Databases.Authentication.Implementations
                     _logger.LogInformation("[UserRefreshTokenRepository] Revoked refresh token");
                 }
 
-                // False covers both an unknown token and a token string that matched nothing;
-                // revoking an already revoked token still updates the row and returns true.
+                // False covers an unknown token and one already revoked, so only one of two
+                // concurrent uses of a token revokes it.
                 return result > 0;
             }
             catch (Exception ex)
