@@ -63,9 +63,10 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 Console.WriteLine("error:" + e.Message.ToString());
+                return;
             }
-            // This runs even when serialization failed. XmlizedString is then still empty, so the
-            // target file is created or truncated to zero length.
+            // This runs only when serialization succeeded, so a failure leaves the target file
+            // untouched.
             try
             {
                 StreamWriter sw = File.CreateText(filename);
@@ -96,13 +97,13 @@ namespace QuaviZo.sources
                 sw.Close();
                 sw.Dispose();
 
-                // An older file may lack the schema-instance namespace. Only then is the XML
-                // declaration and both namespace prefixes put onto the first exact "<DesignList>"
-                // tag, so attributes using xsi: or xsd: can deserialize. A root tag that already
-                // carries attributes is not matched and stays unchanged.
+                // An older file may lack the schema-instance namespace. Only then are both
+                // namespace prefixes, and the XML declaration when the text has none, put onto the
+                // first exact "<DesignList>" tag, so attributes using xsi: or xsd: can deserialize.
+                // A root tag that already carries attributes is not matched and stays unchanged.
                 int position = st0.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (position == -1)
-                    st0 = st0.Replace("<DesignList>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><DesignList xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                    st0 = st0.Replace("<DesignList>", (st0.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<DesignList xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
 
                 wsResult = new DesignList();
                 XmlSerializer xs = new XmlSerializer(this.GetType());
@@ -111,6 +112,7 @@ namespace QuaviZo.sources
             }
             catch (Exception ee)
             {
+                wsResult = null;
                 string st39 = "in EcranCommandParams load: " + ee.Message.ToString();
             }
             return wsResult;
@@ -382,8 +384,9 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 Console.WriteLine("error:" + e.Message.ToString());
+                return;
             }
-            // This write runs even after a failed serialization and then leaves an empty file.
+            // This write runs only after a successful serialization.
             try
             {
                 StreamWriter sw = File.CreateText(filename);
@@ -416,7 +419,7 @@ namespace QuaviZo.sources
                 // "<EcranCommandParams>" root tag.
                 int position = st0.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (position == -1)
-                    st0 = st0.Replace("<EcranCommandParams>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><EcranCommandParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                    st0 = st0.Replace("<EcranCommandParams>", (st0.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<EcranCommandParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
 
                 wsResult = new EcranCommandParams();
                 XmlSerializer xs = new XmlSerializer(this.GetType());
@@ -425,6 +428,7 @@ namespace QuaviZo.sources
             }
             catch (Exception ee)
             {
+                wsResult = null;
                 string st39 = "in EcranCommandParams load: " + ee.Message.ToString();
             }
             return wsResult;
@@ -501,7 +505,7 @@ namespace QuaviZo.sources
                 memoryStream = (MemoryStream)xmlTextWriter.BaseStream;
                 XmlizedString = UTF8ByteArrayToString(memoryStream.ToArray());
                 // The write happens inside the same try as serialization, so a failed
-                // serialization leaves the file untouched, unlike DesignList.
+                // serialization leaves the file untouched, as in DesignList.
                 StreamWriter sw = File.CreateText(filename);
 
                 sw.Write(XmlizedString);
@@ -912,7 +916,7 @@ namespace QuaviZo.sources
                 // Same namespace repair, keyed to an exact "<FacebookParams>" root tag.
                 int position = st0.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (position == -1)
-                    st0 = st0.Replace("<FacebookParams>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><FacebookParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                    st0 = st0.Replace("<FacebookParams>", (st0.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<FacebookParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
 
                 result = new FacebookParams();
                 XmlSerializer xs = new XmlSerializer(this.GetType());
@@ -923,6 +927,7 @@ namespace QuaviZo.sources
             }
             catch (Exception ee)
             {
+                result = null;
                 Console.WriteLine("error: " + ee.Message.ToString());
             }
 
@@ -1045,6 +1050,7 @@ namespace QuaviZo.sources
             }
             catch (Exception ee)
             {
+                result = null;
                 Console.WriteLine("error: " + ee.Message.ToString());
             }
 
@@ -1069,6 +1075,7 @@ namespace QuaviZo.sources
             }
             catch (Exception ee)
             {
+                result = null;
                 Console.WriteLine("error: " + ee.Message.ToString());
             }
 

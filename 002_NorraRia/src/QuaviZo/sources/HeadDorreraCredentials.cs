@@ -84,6 +84,7 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 Console.WriteLine("error:" + e.Message.ToString());
+                return;
             }
 
          
@@ -109,14 +110,14 @@ namespace QuaviZo.sources
             HeadDorreraCredentials tmp = null;
             try
             {
-                // Text lacking the xsi namespace gets a declaration and the xsi/xsd namespaces on
-                // an exact <HeadDorreraCredentials> start tag. Roots with attributes are left as
-                // they are.
+                // Text lacking the xsi namespace gets the xsi/xsd namespaces, and a declaration when
+                // it has none, on an exact <HeadDorreraCredentials> start tag. Roots with attributes
+                // are left as they are.
                 int valeur = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.InvariantCultureIgnoreCase);
                 if (valeur == -1)
                 {
                     s = s.Replace("<HeadDorreraCredentials>",
-                                                                    "<?xml version=\"1.0\" encoding=\"utf-8\"?><HeadDorreraCredentials xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                                                                    (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<HeadDorreraCredentials xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
 
                 tmp = new HeadDorreraCredentials();
@@ -126,6 +127,7 @@ namespace QuaviZo.sources
             }
             catch (Exception e)
             {
+                tmp = null;
                 string errortext = "in EcranCommandParams load: " + e.Message.ToString();
             }
             return tmp;
@@ -150,7 +152,7 @@ namespace QuaviZo.sources
                 if (valeur == -1)
                 {
                     s = s.Replace("<HeadDorreraCredentials>",
-                                                                    "<?xml version=\"1.0\" encoding=\"utf-8\"?><HeadDorreraCredentials xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                                                                    (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<HeadDorreraCredentials xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
 
                 tmp = new HeadDorreraCredentials();
@@ -160,6 +162,7 @@ namespace QuaviZo.sources
             }
             catch (Exception e)
             {
+                tmp = null;
                 string errortext = "in EcranCommandParams load: " + e.Message.ToString();
             }
             return tmp;

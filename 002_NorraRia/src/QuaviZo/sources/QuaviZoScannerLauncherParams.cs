@@ -94,14 +94,14 @@ namespace QuaviZo.sources
                 string s = sr.ReadToEnd();
                 sr.Close();
 
-                // Files without the xsi namespace get an XML declaration and the xsi/xsd
-                // namespaces added, so they still deserialize. Only an exact, attribute-free
-                // <QuaviZoScannerLauncherParams> start tag is rewritten.
+                // Files without the xsi namespace get the xsi/xsd namespaces, and an XML
+                // declaration when they have none, added so they still deserialize. Only an
+                // exact, attribute-free <QuaviZoScannerLauncherParams> start tag is rewritten.
                 int valeur = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.InvariantCultureIgnoreCase);
                 if (valeur == -1)
                 {
                     s = s.Replace("<QuaviZoScannerLauncherParams>",
-                                                                    "<?xml version=\"1.0\" encoding=\"utf-8\"?><QuaviZoScannerLauncherParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                                                                    (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<QuaviZoScannerLauncherParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
 
                 tmp = new QuaviZoScannerLauncherParams();
@@ -111,6 +111,7 @@ namespace QuaviZo.sources
             }
             catch (Exception e)
             {
+                tmp = null;
                 System.Console.WriteLine("error: " + e.Message.ToString());
             }
             return tmp;

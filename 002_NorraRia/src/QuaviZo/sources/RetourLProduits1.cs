@@ -33,9 +33,9 @@ namespace QuaviZo.sources
                 int ii = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (ii == -1)
                 {
-                    // Adds the XML declaration and schema namespaces only to a bare
-                    // <RetourLProduits1> root when the xsi declaration is absent.
-                    s = s.Replace("<RetourLProduits1>", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                    // Adds the schema namespaces, and the XML declaration when the text has none,
+                    // only to a bare <RetourLProduits1> root when the xsi declaration is absent.
+                    s = s.Replace("<RetourLProduits1>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") +
                        "<RetourLProduits1 xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
                        "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }

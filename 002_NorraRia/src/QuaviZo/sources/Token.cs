@@ -112,6 +112,7 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 Console.WriteLine("error:" + e.Message.ToString());
+                return;
             }
 
             try
@@ -140,13 +141,14 @@ namespace QuaviZo.sources
                 sr.Close();
                 sr.Dispose();
                 
-                // Adds the declaration and xsi/xsd namespaces when they are absent. string.Replace
+                // Adds the xsi/xsd namespaces when they are absent, and the declaration when the
+                // text has none. string.Replace
                 // is case-sensitive, so the inner <tokens> list element is never touched.
                 int valeur = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.InvariantCultureIgnoreCase);
                 if (valeur == -1)
                 {
                     s = s.Replace("<Tokens>",
-                                  "<?xml version=\"1.0\" encoding=\"utf-8\"?><Tokens xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                                  (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<Tokens xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
 
                 tmp = new Tokens();

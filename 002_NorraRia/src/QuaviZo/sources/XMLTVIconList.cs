@@ -91,13 +91,13 @@ namespace QuaviZo.sources
             try
             {
                 // Text without the schema-instance namespace is taken to be a bare root element
-                // and gets a declaration and both namespaces added.
+                // and gets both namespaces, and a declaration when it has none, added.
                 int pos = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.CurrentCultureIgnoreCase);
                 if (pos == -1)
                 {
                     // Only an exact "<XMLTVIconList>" tag is replaced; a root with attributes or
                     // other spacing is passed on unchanged.
-                    s = s.Replace("<XMLTVIconList>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><XMLTVIconList xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                    s = s.Replace("<XMLTVIconList>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<XMLTVIconList xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
                 // This instance is discarded when deserialization succeeds and replaced by null
                 // when it fails.
@@ -108,6 +108,7 @@ namespace QuaviZo.sources
             }
             catch (System.Exception ex)
             {
+                obj = null;
                 String mes = "in EcranCommandParams load: " + ex.Message.ToString();
             }
 
@@ -129,7 +130,7 @@ namespace QuaviZo.sources
                 int pos = strs.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.CurrentCultureIgnoreCase);
                 if (pos == -1)
                 {
-                    strs = strs.Replace("<XMLTVIconList>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><XMLTVIconList xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                    strs = strs.Replace("<XMLTVIconList>", (strs.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<XMLTVIconList xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
                 obj = new XMLTVIconList();
                 System.Xml.Serialization.XmlSerializer ser = new System.Xml.Serialization.XmlSerializer(this.GetType());
@@ -138,6 +139,7 @@ namespace QuaviZo.sources
             }
             catch (System.Exception ex)
             {
+                obj = null;
                 String mes = "in EcranCommandParams load: " + ex.Message.ToString();
             }
 

@@ -116,6 +116,7 @@ namespace QuaviZo.sources
             }
             catch (Exception e)
             {
+                tmp = null;
                 string errortext = "in EcranCommandParams load: " + e.Message.ToString();
             }
             return tmp;

@@ -120,14 +120,14 @@ namespace QuaviZo.sources
             mediaInfo obj = null;
             try
             {
-                // Without the schema-instance namespace, the bare "<mediaInfo>" tag gets a
-                // declaration and both namespaces.
+                // Without the schema-instance namespace, the bare "<mediaInfo>" tag gets both
+                // namespaces, and a declaration when the text has none.
                 int pos = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.CurrentCultureIgnoreCase);
                 if (pos == -1)
                 {
                     // Only an exact "<mediaInfo>" tag is matched; any other form of the root is
                     // left as it is.
-                    s = s.Replace("<mediaInfo>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><mediaInfo xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                    s = s.Replace("<mediaInfo>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<mediaInfo xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
                 obj = new mediaInfo();
                 System.Xml.Serialization.XmlSerializer ser = new System.Xml.Serialization.XmlSerializer(this.GetType());
@@ -136,6 +136,7 @@ namespace QuaviZo.sources
             }
             catch (Exception ex)
             {
+                obj = null;
                 String mes = "in EcranCommandParams load: " + ex.Message.ToString();
             }
 
@@ -158,7 +159,7 @@ namespace QuaviZo.sources
                 int pos = strs.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.CurrentCultureIgnoreCase);
                 if (pos == -1)
                 {
-                    strs = strs.Replace("<mediaInfo>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><mediaInfo xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                    strs = strs.Replace("<mediaInfo>", (strs.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<mediaInfo xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
                 obj = new mediaInfo();
                 System.Xml.Serialization.XmlSerializer ser = new System.Xml.Serialization.XmlSerializer(this.GetType());
@@ -167,6 +168,7 @@ namespace QuaviZo.sources
             }
             catch (Exception ex)
             {
+                obj = null;
                 String mes = "in EcranCommandParams load: " + ex.Message.ToString();
             }
 

@@ -36,8 +36,8 @@ namespace QuaviZo.sources
             return byteArray;
         }
         /// <summary>
-        /// Serializes to memory first, then writes the text. If serialization fails, an empty
-        /// string is still written, so the file is truncated.
+        /// Serializes to memory first, then writes the text. If serialization fails, nothing is
+        /// written, so the file keeps its previous content.
         /// </summary>
         public static void SerializeObject(object pObject, string filename)
         {
@@ -61,6 +61,7 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 System.Console.WriteLine("error:" + e.Message.ToString());
+                return;
             }
 
 
@@ -99,6 +100,7 @@ namespace QuaviZo.sources
             }
             catch (Exception e)
             {
+                ie = null;
                 Console.WriteLine("error: " + e.Message.ToString());
             }
             return ie;

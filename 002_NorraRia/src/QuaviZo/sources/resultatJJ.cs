@@ -72,7 +72,7 @@ namespace QuaviZo.sources
         }
         /// <summary>
         /// Writes pObject as XML to filename, replacing any existing file. If serialization fails,
-        /// sbuf stays empty and an empty file is still created.
+        /// nothing is written and the existing file is kept.
         /// </summary>
         public static void SerializeObject(object pObject, string filename)
         {
@@ -92,6 +92,7 @@ namespace QuaviZo.sources
             catch (Exception msg)
             {
                 System.Console.WriteLine("error:" + msg.Message.ToString());
+                return;
             }
             try {
                 // CreateText truncates an existing file; an exception thrown by Write skips Close,
@@ -117,15 +118,15 @@ namespace QuaviZo.sources
             resultatJJ retour = null;
             try
             {
-                // Text without the xsi namespace declaration gets an XML declaration and both
-                // schema namespaces added to the root tag, so a bare <resultatJJ> root gets the
-                // same prolog and namespaces that saveMyXMLToString writes.
+                // Text without the xsi namespace declaration gets both schema namespaces, and an
+                // XML declaration when it has none, added to the root tag, so a bare <resultatJJ>
+                // root gets the same prolog and namespaces that saveMyXMLToString writes.
                 int ii = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (ii == -1)
                 {
                     // Only an exact "<resultatJJ>" tag is replaced; a root tag with attributes or
                     // different case is left as it is.
-                    s = s.Replace("<resultatJJ>", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                    s = s.Replace("<resultatJJ>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") +
                        "<resultatJJ xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
                        "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
@@ -135,7 +136,7 @@ namespace QuaviZo.sources
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(StringToUTF8ByteArray(s));
                 retour = (resultatJJ)x.Deserialize(ms);
             }
-            catch (Exception msg) { string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
+            catch (Exception msg) { retour = null; string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
             return retour;
         }
 
@@ -157,7 +158,7 @@ namespace QuaviZo.sources
                 int ii = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (ii == -1)
                 {
-                    s = s.Replace("<resultatJJ>", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                    s = s.Replace("<resultatJJ>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") +
                        "<resultatJJ xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
                        "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
@@ -168,7 +169,7 @@ namespace QuaviZo.sources
                 retour = (resultatJJ)x.Deserialize(ms);
 
             }
-            catch (Exception msg) { string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
+            catch (Exception msg) { retour = null; string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
             return retour;
         }
         /// <summary>
@@ -257,6 +258,7 @@ namespace QuaviZo.sources
             catch (Exception msg)
             {
                 System.Console.WriteLine("error:" + msg.Message.ToString());
+                return;
             }
             try
             {
@@ -283,7 +285,7 @@ namespace QuaviZo.sources
                 int ii = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (ii == -1)
                 {
-                    s = s.Replace("<resultatJJ2>", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                    s = s.Replace("<resultatJJ2>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") +
                        "<resultatJJ2 xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
                        "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
@@ -293,7 +295,7 @@ namespace QuaviZo.sources
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(StringToUTF8ByteArray(s));
                 retour = (resultatJJ2)x.Deserialize(ms);
             }
-            catch (Exception msg) { string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
+            catch (Exception msg) { retour = null; string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
             return retour;
         }
 
@@ -314,7 +316,7 @@ namespace QuaviZo.sources
                 int ii = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (ii == -1)
                 {
-                    s = s.Replace("<resultatJJ2>", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                    s = s.Replace("<resultatJJ2>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") +
                        "<resultatJJ2 xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
                        "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
@@ -325,7 +327,7 @@ namespace QuaviZo.sources
                 retour = (resultatJJ2)x.Deserialize(ms);
 
             }
-            catch (Exception msg) { string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
+            catch (Exception msg) { retour = null; string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
             return retour;
         }
         public void write(string fname)
@@ -399,7 +401,7 @@ namespace QuaviZo.sources
                 {
                     // Namespaces are added only to a bare <ResultatJJ3> root, matching the class
                     // name's capital R.
-                    s = s.Replace("<ResultatJJ3>", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                    s = s.Replace("<ResultatJJ3>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") +
                        "<ResultatJJ3 xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
                        "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
@@ -409,7 +411,7 @@ namespace QuaviZo.sources
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(StringToUTF8ByteArray(s));
                 retour = (ResultatJJ3)x.Deserialize(ms);
             }
-            catch (Exception msg) { string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
+            catch (Exception msg) { retour = null; string t = "in EcranCommandParams load: " + msg.Message.ToString(); }
             return retour;
         }
     }

@@ -624,11 +624,11 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 Console.WriteLine("error:" + e.Message);
+                return;
             }
 
 
-            // This runs even when serialization failed, so the file is then created or overwritten
-            // with empty content.
+            // This runs only when serialization succeeded, so a failure leaves the file untouched.
             try
             {
                 StreamWriter SW_2 = File.CreateText(filename);
@@ -684,14 +684,14 @@ namespace QuaviZo.sources
                 String ch = st.ReadToEnd();
                 st.Close();
                 st.Dispose();
-                // Text without the xsi namespace gets the XML declaration and the xsi/xsd
-                // namespaces injected. This only happens where the exact start tag
-                // "<generalParams>" appears. Replace is case-sensitive and ordinal, and a start
-                // tag with attributes is left unchanged.
+                // Text without the xsi namespace gets the xsi/xsd namespaces, and the XML
+                // declaration when it has none, injected. This only happens where the exact
+                // start tag "<generalParams>" appears. Replace is case-sensitive and ordinal, and
+                // a start tag with attributes is left unchanged.
                 int res = ch.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (res == -1)
                 {
-                    ch = ch.Replace("<generalParams>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><generalParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                    ch = ch.Replace("<generalParams>", (ch.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<generalParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
 
                 amp = new GeneralParams();
@@ -701,6 +701,7 @@ namespace QuaviZo.sources
             }
             catch (Exception e)
             {
+                amp = null;
                 Console.WriteLine("error: " + e.Message);
             }
 
@@ -735,7 +736,7 @@ namespace QuaviZo.sources
                 int res = s.IndexOf("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", StringComparison.OrdinalIgnoreCase);
                 if (res == -1)
                 {
-                    s = s.Replace("<generalParams>", "<?xml version=\"1.0\" encoding=\"utf-8\"?><generalParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
+                    s = s.Replace("<generalParams>", (s.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<generalParams xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
                 }
                 amp = new GeneralParams();
                 XmlSerializer xs = new XmlSerializer(this.GetType());
@@ -744,6 +745,7 @@ namespace QuaviZo.sources
             }
             catch (Exception e)
             {
+                amp = null;
                 Console.WriteLine("error: " + e.Message);
             }
 
@@ -899,6 +901,7 @@ namespace QuaviZo.sources
             catch (Exception e)
             {
                 Console.WriteLine("error:" + e.Message);
+                return;
             }
 
 
@@ -934,7 +937,7 @@ namespace QuaviZo.sources
                 {
                     // Only the exact, case-sensitive text "<Command " is rewritten. Any other form
                     // of the root tag is parsed as read.
-                    ch = ch.Replace("<Command ", "<?xml version=\"1.0\" encoding=\"utf-8\"?><Command xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" ");
+                    ch = ch.Replace("<Command ", (ch.IndexOf("<?xml") != -1 ? "" : "<?xml version=\"1.0\" encoding=\"utf-8\"?>") + "<Command xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" ");
                 }
 
                 amp = new TVTCommand();
@@ -944,6 +947,7 @@ namespace QuaviZo.sources
             }
             catch (Exception e)
             {
+                amp = null;
                 Console.WriteLine("error: " + e.Message);
             }
 

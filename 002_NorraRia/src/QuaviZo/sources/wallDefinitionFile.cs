@@ -138,6 +138,7 @@ namespace QuaviZo.sources
             }
             catch (Exception ex)
             {
+                pd = null;
                 Console.WriteLine("error: " + ex.Message.ToString());
             }
             return pd;
