@@ -267,9 +267,9 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
         {
             try
             {
-                // The separator is changed only in the name used for lookups. The %20 decoding
-                // affects only the path that is logged.
-                string name = path.Replace("/", "\\");
+                // The name used for lookups gets backslashes and its %20 decoded, as the logged
+                // path does.
+                string name = path.Replace("/", "\\").Replace("%20", " ");
                 path = path.Replace("%20", " ");
 
                 string firstDir = "";
@@ -311,6 +311,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
                             AjouteDebug("GetIdFromPath verifyIfUserCanAccessMedia not authorize! for " + path);
                             return 0;
                         }
+                        name = "databases\\" + name;
                         ok = true;
                     }
                 }
@@ -339,9 +340,8 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
             {
                 int dirID = user.startingLevelVideos;
                 res = await GetMediaItemDirectories1Async(id, "", dirID);
-                // This is a substring test on the joined ids, so an id that appears inside a
-                // longer id also counts as a match.
-                if (dirID != 0 && !res.Contains(dirID.ToString()))
+                // Each of the joined ids is compared whole.
+                if (dirID != 0 && !res.Split(';').Contains(dirID.ToString()))
                 {
                     AjouteDebug("getMediaItemDirectories " + dirID + " not in result: " + res);
                     res = "";
