@@ -235,8 +235,8 @@ public class MediaService : IMediaService
                         }
                         break;
                     case 5:
-                        var _1 = await verifyIfUserCanAccessMedia(myTVTUser, root1, 5, false, null, false);
-                        if (_1 == null)
+                        var accessible = await verifyIfUserCanAccessMedia(myTVTUser, root1, 5, false, null, false);
+                        if (accessible == null)
                         {
                             return null;
                         }
@@ -290,8 +290,8 @@ public class MediaService : IMediaService
                 {
                     p = p.Substring(res.Length + 1);
                     AjouteDebug("GetIdFromPath:media " + p);
-                    var _1 = await verifyIfUserCanAccessMedia(myTVTUser, p, 0, false, null, false);
-                    if (_1 == null)
+                    var accessible = await verifyIfUserCanAccessMedia(myTVTUser, p, 0, false, null, false);
+                    if (accessible == null)
                     {
                         AjouteDebug("GetIdFromPath verifyIfUserCanAccessMedia not authorize! for " + path);
                         return 0;
@@ -313,8 +313,8 @@ public class MediaService : IMediaService
                             // put back afterwards so getIDFromName looks the name up as type 5.
                             p = firstSDir.Substring(10);
                             AjouteDebug("GetIdFromPath:database " + p);
-                            var _4 = await verifyIfUserCanAccessMedia(myTVTUser, p, 5, false, null, false);
-                            if (_4 == null)
+                            var accessible = await verifyIfUserCanAccessMedia(myTVTUser, p, 5, false, null, false);
+                            if (accessible == null)
                             {
                                 AjouteDebug("GetIdFromPath verifyIfUserCanAccessMedia not authorize! for " + path);
                                 return 0;
@@ -960,8 +960,8 @@ public class MediaService : IMediaService
                                 }
                                 break;
                             case 5:
-                                var _1 = await verifyIfUserCanAccessMedia(myTVTUser, root, 5, false, null, false);
-                                if (_1 == null)
+                                var accessible = await verifyIfUserCanAccessMedia(myTVTUser, root, 5, false, null, false);
+                                if (accessible == null)
                                 {
                                     return null;
                                 }
@@ -2236,8 +2236,8 @@ public class MediaService : IMediaService
                     }
                     break;
                 case 5:
-                    var _1 = await verifyIfUserCanAccessMedia(myTVTUser, rootname, 5, false, null, false);
-                    if (_1 == null)
+                    var accessible = await verifyIfUserCanAccessMedia(myTVTUser, rootname, 5, false, null, false);
+                    if (accessible == null)
                     {
                         return null;
                     }
