@@ -40,6 +40,15 @@ namespace BackEnd.Tests
             }
         }
 
+        /// <summary>The top of the levels that company 1's users see, and a level of another company.</summary>
+        private async Task<(int Own, int Foreign)> Levels()
+        {
+            var levels = _host.Get<IScheduleLevelsService>(out var scope);
+            using (scope)
+                return ((await levels.GetUserScheduleLevelsHierarchyAsync(1, new TVTUser())).First().compteur,
+                    await scope.ServiceProvider.GetRequiredService<IScheduleLevelRepository>().AddSubLevelAsync(2, 0, "Other company", "", 0));
+        }
+
         /// <summary>A player's last report, seconds ago, as the device state service saves it.</summary>
         private async Task Report(int id, int secondsAgo, string? error = null)
         {
@@ -56,12 +65,15 @@ namespace BackEnd.Tests
         [Fact]
         public async Task DevicesAreGreenOrangeOrRedByTheirLastReportAndUnknownIdsAreListed()
         {
-            int live = await AddDevice("live", 4), slow = await AddDevice("slow", 4), broken = await AddDevice("broken", 4), silent = await AddDevice("silent", 4);
+            var (level, other) = await Levels();
+            int live = await AddDevice("live", level), slow = await AddDevice("slow", level), broken = await AddDevice("broken", level), silent = await AddDevice("silent", level);
+            int foreign = await AddDevice("foreign", other);
             await Report(live, 5);
             await Report(slow, 120);
             await Report(broken, 5, "Crash");
+            await Report(foreign, 5);
 
-            var body = await (await SignedIn()).GetFromJsonAsync<JsonElement>("/api/DeviceState/GetDeviceStateFromDeviceIds?" + Ids([live, slow, broken, silent, 99999, 0]));
+            var body = await (await SignedIn()).GetFromJsonAsync<JsonElement>("/api/DeviceState/GetDeviceStateFromDeviceIds?" + Ids([live, slow, broken, silent, foreign, 99999, 0]));
 
             var states = body.GetProperty("devices").EnumerateArray().ToDictionary(d => d.GetProperty("DeviceId").GetInt32());
             Assert.Equal(("Green", 2), (states[live].GetProperty("Status").GetString(), states[live].GetProperty("DeviceType").GetInt32()));
@@ -69,9 +81,10 @@ namespace BackEnd.Tests
             Assert.Equal("Erreur: Crash", states[broken].GetProperty("StatusReason").GetString());
             Assert.Equal("Diffuseur non connecté", states[silent].GetProperty("StatusReason").GetString());
             var summary = body.GetProperty("summary");
-            Assert.Equal((4, 1, 1, 2, 1), (summary.GetProperty("total").GetInt32(), summary.GetProperty("green").GetInt32(),
+            Assert.Equal((4, 1, 1, 2, 2), (summary.GetProperty("total").GetInt32(), summary.GetProperty("green").GetInt32(),
                 summary.GetProperty("orange").GetInt32(), summary.GetProperty("red").GetInt32(), summary.GetProperty("notFound").GetInt32()));
-            Assert.Equal(99999, body.GetProperty("missingIds")[0].GetInt32());
+            // A device on another company's level is answered as unknown.
+            Assert.Equal(new[] { foreign, 99999 }, body.GetProperty("missingIds").EnumerateArray().Select(id => id.GetInt32()));
         }
 
         [Fact]
@@ -86,13 +99,15 @@ namespace BackEnd.Tests
         [Fact]
         public async Task DeviceDetailsJoinTheComputerRowAndItsState()
         {
-            int live = await AddDevice("live", 4), silent = await AddDevice("silent", 4);
+            var (level, other) = await Levels();
+            int live = await AddDevice("live", level), silent = await AddDevice("silent", level), foreign = await AddDevice("foreign", other);
             await Report(live, 5);
 
-            var body = await (await SignedIn()).GetFromJsonAsync<JsonElement>("/api/DeviceState/GetDeviceDetails?" + Ids([live, silent]));
+            var body = await (await SignedIn()).GetFromJsonAsync<JsonElement>("/api/DeviceState/GetDeviceDetails?" + Ids([live, silent, foreign]));
 
             var devices = body.GetProperty("devices").EnumerateArray().ToDictionary(d => d.GetProperty("id").GetInt32());
-            Assert.Equal(("live", 4, "Hall"), (devices[live].GetProperty("name").GetString(), devices[live].GetProperty("level").GetInt32(),
+            Assert.Equal(new[] { live, silent }, devices.Keys.Order());
+            Assert.Equal(("live", level, "Hall"), (devices[live].GetProperty("name").GetString(), devices[live].GetProperty("level").GetInt32(),
                 devices[live].GetProperty("scheduleLevel").GetString()));
             Assert.True(devices[live].GetProperty("isOnline").GetBoolean());
             Assert.Equal(live, devices[live].GetProperty("state").GetProperty("DeviceId").GetInt32());
@@ -125,6 +140,23 @@ namespace BackEnd.Tests
             Assert.Equal((player, "Orange"), (device.GetProperty("DeviceId").GetInt32(), device.GetProperty("Status").GetString()));
             foreach (int unknown in new[] { playlist + 100, orphan })
                 Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Playlist/GetDeviceStateFromPlaylistId?playlistId=" + unknown)).StatusCode);
+        }
+
+        [Fact]
+        public async Task ACompanysRemoteCommandsAreThoseAimedAtItsDevices()
+        {
+            int player = await AddDevice("commanded", 4);
+            await Report(player, 5);
+            var commands = _host.Get<IPPCCommandRepository>(out var scope);
+            using (scope)
+            {
+                // An admin session's command to the player, and another session's whose id is the player's id.
+                int session = player + 700000;
+                Assert.True(await commands.InsertOrUpdatePPCCommandAsync(new PPCState { id = session, ids = { player }, idsEtat = { 0 }, idsMess = { "" } }.ToPPCCommand()));
+                Assert.True(await commands.InsertOrUpdatePPCCommandAsync(new PPCState { id = player, ids = { 999999 }, idsEtat = { 0 }, idsMess = { "" } }.ToPPCCommand()));
+
+                Assert.Equal(new[] { session }, (await commands.GetPPCCommandsByCompanyAsync(1)).Select(c => c.PPCID));
+            }
         }
 
         [Fact]

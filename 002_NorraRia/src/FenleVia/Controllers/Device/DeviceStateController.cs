@@ -20,17 +20,29 @@ namespace FenleVia.Controllers.Device
         private readonly ILogger<DeviceStateController> _logger;
         private readonly IDeviceRepository _deviceRepository;
         private readonly IDeviceStateRepository _deviceStateRepository;
+        private readonly IScheduleLevelsService _scheduleLevelsService;
 
         public DeviceStateController(
             IViewBagService viewBagService,
             ILogger<DeviceStateController> logger,
             IDeviceRepository deviceRepository,
-            IDeviceStateRepository deviceStateRepository)
+            IDeviceStateRepository deviceStateRepository,
+            IScheduleLevelsService scheduleLevelsService)
         {
             _viewBagService = viewBagService;
             _logger = logger;
             _deviceRepository = deviceRepository;
             _deviceStateRepository = deviceStateRepository;
+            _scheduleLevelsService = scheduleLevelsService;
+        }
+
+        /// <summary>
+        /// Keeps only the devices placed on a schedule level that the user can see.
+        /// </summary>
+        private async Task<List<NorraRia.Models.Devices.Device>> KeepUserDevicesAsync(List<NorraRia.Models.Devices.Device> devices, NorraRia.Models.Users.TVTUser user)
+        {
+            var levels = (await _scheduleLevelsService.GetUserScheduleLevelsHierarchyAsync(_viewBagService.Configuration.CompanyId, user)).Select(l => l.compteur).ToHashSet();
+            return devices.Where(d => levels.Contains(d.Level)).ToList();
         }
 
         /// <summary>
@@ -85,7 +97,7 @@ namespace FenleVia.Controllers.Device
                 _logger.LogInformation("GetDeviceStateFromDeviceIds: Processing {Count} device IDs", validIds.Count);
 
                 // 4. Get device states
-                var devices = await _deviceRepository.FindByIdsAsync(validIds);
+                var devices = await KeepUserDevicesAsync(await _deviceRepository.FindByIdsAsync(validIds), viewBag.tvtUser);
 
                 if (devices == null || !devices.Any())
                 {
@@ -218,6 +230,12 @@ namespace FenleVia.Controllers.Device
                     return Unauthorized(new { message = "User context not found" });
                 }
 
+                if (viewBag.tvtUser == null)
+                {
+                    _logger.LogWarning("GetDeviceDetails: No TVT user found for {Email}", viewBag.userEmail);
+                    return NotFound(new { message = "No TVT user information found" });
+                }
+
                 // 2. Validate input
                 if (ids == null || !ids.Any())
                 {
@@ -234,7 +252,7 @@ namespace FenleVia.Controllers.Device
                 var validIds = ids.Where(id => id > 0).Distinct().ToList();
 
                 // 3. Get device details and states
-                var devices = await _deviceRepository.FindByIdsAsync(validIds);
+                var devices = await KeepUserDevicesAsync(await _deviceRepository.FindByIdsAsync(validIds), viewBag.tvtUser);
 
                 if (devices == null || !devices.Any())
                 {

@@ -459,16 +459,25 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
             {
                 await connection.OpenAsync();
                
-                // Join with DeviceStates to get the company ID association
+                // The company's devices, from DeviceStates: PPCID is the command's id, so a
+                // command belongs to the company when one of its target devices does
+                var companyDevices = new HashSet<int>();
+                await using (var devicesCommand = new SqlCommand("SELECT DeviceId FROM DeviceStates WHERE CompanyId = @CompanyId", connection))
+                {
+                    devicesCommand.Parameters.AddWithValue("@CompanyId", companyId);
+                    await using var devicesReader = await devicesCommand.ExecuteReaderAsync();
+                    while (await devicesReader.ReadAsync())
+                    {
+                        companyDevices.Add(devicesReader.GetInt32(0));
+                    }
+                }
+
                 const string sql = @"
                     SELECT c.PPCID, c.EndFlag, c.StateData
-                    FROM PPCCommands c
-                    JOIN DeviceStates d ON c.PPCID = d.DeviceId
-                    WHERE d.CompanyId = @CompanyId";
+                    FROM PPCCommands c";
                     
                 await using var command = new SqlCommand(sql, connection);
                 command.CommandTimeout = 5; // 5 seconds
-                command.Parameters.AddWithValue("@CompanyId", companyId);
                 
                 await using var reader = await command.ExecuteReaderAsync();
                 while (await reader.ReadAsync())
@@ -490,7 +499,10 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
                         ppcCommand.Extra = new PPCCommandExtra();
                     }
                     
-                    commands.Add(ppcCommand);
+                    if (ppcCommand.Extra.DeviceIds.Any(companyDevices.Contains))
+                    {
+                        commands.Add(ppcCommand);
+                    }
                 }
             }
             catch (Exception ex)

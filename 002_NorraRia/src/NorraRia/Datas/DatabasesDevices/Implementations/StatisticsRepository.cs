@@ -54,6 +54,7 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
                 // Parse the statistics string
                 // Format is: "id,date¤id,date¤..."
                 var entries = statistics.Split('¤');
+                bool allSaved = true;
                 
                 // Each entry is inserted on its own with no transaction, so a failure partway
                 // leaves earlier entries stored. Sending the same list twice stores every play
@@ -72,8 +73,8 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
                         try
                         {
                             // A non-numeric or out-of-range id throws here and is caught below, so
-                            // only this entry is logged and skipped; the remaining entries still
-                            // go in.
+                            // this entry is logged and skipped and the result is false; the
+                            // remaining entries still go in.
                             int mediaId = int.Parse(parts[0]);
                             // An unparseable date never throws here: ParseDate substitutes the
                             // local current time, so the play is still saved, stamped with the
@@ -87,18 +88,19 @@ namespace NorraRia.Datas.DatabasesDevices.Implementations
                         catch (System.Exception ex)
                         {
                             _logger.LogError(ex, "Error parsing statistics entry: {Entry}", entry);
+                            allSaved = false;
                         }
                     }
                 }
 
-                // True means the connection opened and the list was walked, not that any entry was
-                // stored: a list where every entry was malformed still returns true.
-                return true;
+                // True means every entry with an id and a date was stored. An entry with fewer
+                // than two parts is still dropped without changing the result.
+                return allSaved;
             }
             catch (System.Exception ex)
             {
                 // Only connection or unexpected errors reach here; per-entry failures are handled
-                // inside the loop and never turn the result false.
+                // inside the loop.
                 _logger.LogError(ex, "Error saving statistics for device ID {DeviceId}: {Message}", deviceId, ex.Message);
                 return false;
             }
