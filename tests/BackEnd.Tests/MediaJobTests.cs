@@ -115,6 +115,12 @@ namespace BackEnd.Tests
                 await Json(await _client.GetAsync($"/Database/file/{id}"));
                 Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync($"/Media/download/download/asset/{id}/thumbnail")).StatusCode);
             }
+
+            // A png over its folder's size limit that is not reduced keeps its own size.
+            int small = _host.Add(1, _host.Videos, "Small", 1);
+            _host.Database.Execute($"UPDATE MediaItems SET sizex = 32, sizey = 24 WHERE compteur = {small}");
+            int big = await UploadAsync("big.png", Png(SKColors.Red), small);
+            Assert.Equal("64x48", $"{_host.Database.Execute($"SELECT sizex FROM MediaItems WHERE compteur = {big}")}x{_host.Database.Execute($"SELECT sizey FROM MediaItems WHERE compteur = {big}")}");
         }
 
         [Fact]
@@ -201,13 +207,16 @@ namespace BackEnd.Tests
             int secret = _host.Add(1, other, "secret.png", 0);
             File.WriteAllBytes(Path.Combine(ProgramHost.MediasDir, @"videos\MediaOther\secret.png"), Png(SKColors.Black));
             File.WriteAllBytes(Path.Combine(ProgramHost.UploadDir, "mediaother.tmp"), Png(SKColors.Black));
+            // Another user's folder in the users tree is not his either.
+            int bob = _host.Add(1, _host.Add(1, _host.Medias, "_users", 1), "bob", 1);
+            File.WriteAllBytes(Path.Combine(ProgramHost.UploadDir, "mediausers.tmp"), Png(SKColors.Black));
 
             Assert.Equal(HttpStatusCode.Unauthorized, (await _host.Client().GetAsync("/Database")).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetAsync($"/Database/folder/{_host.Shared}/content")).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetAsync($"/Database/file/search?term=board&level={_host.Shared}")).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetAsync($"/Media/download/download/asset/{secret}")).StatusCode);
-            var upload = await _client.PostAsJsonAsync("/Media/upload/finalize", new { UploadId = "mediaother", FileName = "new.png", TargetDirectoryId = other });
-            Assert.Equal(HttpStatusCode.NotFound, upload.StatusCode);
+            foreach (var (folder, upload) in new[] { (other, "mediaother"), (bob, "mediausers") })
+                Assert.Equal(HttpStatusCode.NotFound, (await _client.PostAsJsonAsync("/Media/upload/finalize", new { UploadId = upload, FileName = "new.png", TargetDirectoryId = folder })).StatusCode);
             Assert.Equal(0, _host.Database.Execute("SELECT COUNT(*) FROM MediaItems WHERE name = 'new.png'"));
         }
 

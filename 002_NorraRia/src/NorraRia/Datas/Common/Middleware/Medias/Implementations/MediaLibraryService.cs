@@ -456,10 +456,11 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
 
                             return res;
                         }
-                        else if (name.ToLower().StartsWith(@"_users\"))
+                        else if (name.ToLower().StartsWith(@"_users\") && !modeWrite)
                         {
-                            // The "_users" tree is granted without any folder check, for both
-                            // reading and writing.
+                            // The "_users" tree can be read without any folder check. Writing
+                            // falls through to the folder check, so a user writes only under
+                            // the folders granted to him.
                             return res;
                         }
                         else

@@ -2698,6 +2698,9 @@ public class MediaService : IMediaService
                     {
                         AjouteDebug("updateThumbnail cannot reduce " + res1);
                         File.Move(final, res);
+                        // The original is back, so the item keeps its original size.
+                        mi.sizex = tr.OriginalWidth;
+                        mi.sizey = tr.OriginalHeight;
                         FileInfo fi1 = new FileInfo(res);
                         // The write time is copied back from the original. Other code compares
                         // file dates, so a reduced or restored file must keep the upload's
@@ -2725,6 +2728,8 @@ public class MediaService : IMediaService
                         else
                         {
                             File.Move(final, res);
+                            mi.sizex = tr.OriginalWidth;
+                            mi.sizey = tr.OriginalHeight;
                             FileInfo fi1 = new FileInfo(res);
                             fi1.LastWriteTime = fi.LastWriteTime;
                         }

@@ -69,7 +69,7 @@ namespace NorraRia.Datas.Common.Middleware.Medias.Implementations
         /// <param name="file">The file chunk</param>
         /// <param name="metaDataObject">Metadata about the chunk</param>
         /// <param name="tempPath">Temporary path to store chunks</param>
-        /// <returns>Tuple indicating if upload is complete, response message, temp filename and destination filename</returns>
+        /// <returns>Tuple indicating if the chunk was stored, response message, and temp and destination filenames, given only with the last chunk</returns>
         public async Task<(bool Success, string ErrorMessage, string UploadPath, string MediaPath)> ProcessChunkAsync(
             IFormFile file, ChunkMetadata metaDataObject, string tempPath)
         {
