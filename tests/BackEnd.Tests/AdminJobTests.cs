@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using NorraRia.Datas.Databases.Booking.Implementations;
 using NorraRia.Datas.Databases.Booking.Interfaces;
 using NorraRia.Datas.Databases.Buildings.Implementations;
@@ -78,6 +79,8 @@ namespace BackEnd.Tests
             Assert.Equal((1, 1, "Slide 1"), (record.GetProperty("id").GetInt32(), record.GetProperty("tvtorder").GetInt32(), record.GetProperty("Titre").GetProperty("Value").GetString()));
             var file = new myXML().loadMyXML(Path.Combine(ProgramHost.MediasDir, "misc", "Databases", "Affiches", "promo", "masterDb.xml"));
             Assert.Equal(masterDb.ToString(), file.var4);
+            // A name with a folder part is refused, so no playlist folder is made outside its parent.
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/Playlist", new { ParentId = _host.Affiches, Name = "../promo" })).StatusCode);
         }
 
         [Fact]
@@ -107,14 +110,34 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task APrivateRecordSetIsStoredForItsMediaRootAndAFeaturedOneIsListed()
+        {
+            // Nothing calls these through the service's interface yet: the registered class is used as it is.
+            var admin = (NorraRia.Datas.Common.Services.Implementations.RecordSet.ImprovedRecordSetAdministrationService)
+                _host.Get<NorraRia.Datas.Common.Services.Interfaces.IRecordSetAdministrationService>(out var scope);
+            using var _ = scope;
+
+            var created = await admin.CreatePrivateRecordSetAsync("Agence", $"https://{ProgramHost.FeedHost}/agence.xml", "RSS", 7, Directory.CreateTempSubdirectory("mediaroot").FullName, 1);
+
+            Assert.True(created.Success, created.ErrorMessage);
+            Assert.Equal((true, false), (await admin.CanUserAccessRecordSetAsync(7, created.RecordSetId), await admin.CanUserAccessRecordSetAsync(8, created.RecordSetId)));
+            Assert.Equal("Agence", Assert.Single(await admin.GetRecordSetsByMediaRootAsync(7)).Title);
+            int open = await scope.ServiceProvider.GetRequiredService<NorraRia.Datas.Databases.Recordset.Interfaces.IRecordsetCacheRepository>().CreateRecordSetAsync($"https://{ProgramHost.FeedHost}/open.xml", "", "RSS", 15);
+            Assert.True(await admin.SetFeaturedAsync(open, true, 1, 1));
+            Assert.Contains(await admin.GetFeaturedRecordSetsAsync(), r => r.Id == open);
+        }
+
+        [Fact]
         public async Task TheExplorerRunsOnlySelectsOnWhitelistedTablesAndAuditsTheRest()
         {
             var client = _host.Client();
             client.DefaultRequestHeaders.Add("X-DataHub-API-Key", await _host.DataHubKeyAsync("support", "Admin"));
 
-            foreach (var query in new[] { "DELETE FROM ScheduledTasks", "SELECT * FROM Users", "SELECT Id FROM ScheduledTasks; DROP TABLE Users" })
+            // A table listed after a whitelisted one, or a whitelisted name in another database, is not whitelisted.
+            foreach (var query in new[] { "DELETE FROM ScheduledTasks", "SELECT * FROM Users", "SELECT Id FROM ScheduledTasks; DROP TABLE Users",
+                "SELECT * FROM ScheduledTasks s, Users", "SELECT * FROM master.dbo.ScheduledTasks" })
                 Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/diagnostic/query", new { Query = query })).StatusCode);
-            Assert.Equal(3, _host.Database.Execute("SELECT COUNT(*) FROM ResearchAuditLog WHERE Success = 0 AND ErrorMessage = 'Malicious query blocked'"));
+            Assert.Equal(5, _host.Database.Execute("SELECT COUNT(*) FROM ResearchAuditLog WHERE Success = 0 AND ErrorMessage = 'Malicious query blocked'"));
 
             // A query that passes the rules runs with TOP MaxRowsPerQuery.
             var result = await Json(await client.PostAsJsonAsync("/api/diagnostic/query", new { Query = " SELECT TaskName FROM [dbo].[ScheduledTasks]" }), HttpStatusCode.OK);

@@ -252,17 +252,22 @@ namespace FenleVia.Controllers
         {
             var tableNames = new List<string>();
 
-            // Pattern to match the full (possibly multi-part, bracketed or quoted) name after FROM and JOIN
+            // Pattern to match the full (possibly multi-part, bracketed or quoted) names after FROM and JOIN,
+            // each name of a comma-separated FROM list included (a name may carry an alias)
             // For Schema.TableName references every part of the name is captured
             var part = @"(?:\[(?:[^\]]|\]\])+\]|""(?:[^""]|"""")+""|[a-zA-Z0-9_@#$]+)";
-            var pattern = $@"(?:FROM|JOIN)\s+(?<part>{part})(?:\s*\.\s*(?<part>{part})?)*";
+            var name = $@"(?<name>{part}(?:\s*\.\s*(?:{part})?)*)";
+            var pattern = $@"(?:FROM|JOIN)\s+{name}(?:(?:\s+(?:AS\s+)?{part})?\s*,\s*{name})*";
             var matches = Regex.Matches(query, pattern, RegexOptions.IgnoreCase);
 
             foreach (Match match in matches)
             {
-                var parts = match.Groups["part"].Captures
-                                 .Select(c => UnquoteIdentifier(c.Value));
-                tableNames.Add(string.Join(".", parts));
+                foreach (Capture table in match.Groups["name"].Captures)
+                {
+                    var parts = Regex.Matches(table.Value, part)
+                                     .Select(c => UnquoteIdentifier(c.Value));
+                    tableNames.Add(string.Join(".", parts));
+                }
             }
 
             return tableNames.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -287,8 +292,10 @@ namespace FenleVia.Controllers
             {
                 return true;
             }
-            var lastPart = tableName.Split('.')[^1];
-            return lastPart.Length > 0 && whitelistedTables.Contains(lastPart, StringComparer.OrdinalIgnoreCase);
+            // Only the default schema may prefix a whitelisted name; another schema or database is not whitelisted
+            var parts = tableName.Split('.');
+            return parts.Length == 2 && parts[0].Equals("dbo", StringComparison.OrdinalIgnoreCase)
+                && whitelistedTables.Contains(parts[1], StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

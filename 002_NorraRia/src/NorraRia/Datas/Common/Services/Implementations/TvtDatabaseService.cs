@@ -768,11 +768,11 @@ public class TvtDatabaseService : ITvtDatabaseService
     /// Validates file name according to LightWebAuth rules.
     /// Rules: only lowercase letters, numbers, space, underscore, dash (a-z0-9 _-)
     /// PHP: $patternFichier = "/^[a-z0-9 _-]+$/";
-    /// Note: Extension is allowed
+    /// Note: Extension is allowed; a folder part is not
     /// </summary>
     private bool IsValidFileName(string name)
     {
-        if (string.IsNullOrEmpty(name))
+        if (string.IsNullOrEmpty(name) || Path.GetFileName(name) != name)
         {
             return false;
         }

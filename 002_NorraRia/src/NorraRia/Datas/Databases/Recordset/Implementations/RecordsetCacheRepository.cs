@@ -840,6 +840,49 @@ namespace NorraRia.Datas.Databases.Recordset.Implementations
         }
 
         /// <summary>
+        /// Stores the title and the visibility of a RecordSet: private flag and owner (MediaRoot and creator), active flag, featured flag and order
+        /// </summary>
+        public async Task<bool> UpdateRecordSetVisibilityAsync(RecordSetCacheModel recordSet)
+        {
+            using (var connection = new SqlConnection(_connectionString))
+            {
+                try
+                {
+                    await connection.OpenAsync();
+
+                    string query = @"UPDATE RecordSetCache 
+                                SET Title = @Title, IsPrivate = @IsPrivate, MediaRootId = @MediaRootId,
+                                    MediaRootPath = @MediaRootPath, CreatorUserId = @CreatorUserId, IsActive = @IsActive,
+                                    IsFeatured = @IsFeatured, FeaturedOrder = @FeaturedOrder, FeaturedDate = @FeaturedDate, FeaturedByUserId = @FeaturedByUserId
+                                WHERE Id = @Id";
+
+                    using (var command = new SqlCommand(query, connection))
+                    {
+                        command.Parameters.Add("@Title", SqlDbType.NVarChar, 255).Value = recordSet.Title ?? (object)DBNull.Value;
+                        command.Parameters.Add("@IsPrivate", SqlDbType.Bit).Value = recordSet.IsPrivate;
+                        command.Parameters.Add("@MediaRootId", SqlDbType.Int).Value = recordSet.MediaRootId ?? (object)DBNull.Value;
+                        command.Parameters.Add("@MediaRootPath", SqlDbType.NVarChar, 500).Value = recordSet.MediaRootPath ?? (object)DBNull.Value;
+                        command.Parameters.Add("@CreatorUserId", SqlDbType.Int).Value = recordSet.CreatorUserId ?? (object)DBNull.Value;
+                        command.Parameters.Add("@IsActive", SqlDbType.Bit).Value = recordSet.IsActive;
+                        command.Parameters.Add("@IsFeatured", SqlDbType.Bit).Value = recordSet.IsFeatured;
+                        command.Parameters.Add("@FeaturedOrder", SqlDbType.Int).Value = recordSet.FeaturedOrder ?? (object)DBNull.Value;
+                        command.Parameters.Add("@FeaturedDate", SqlDbType.DateTime2).Value = recordSet.FeaturedDate ?? (object)DBNull.Value;
+                        command.Parameters.Add("@FeaturedByUserId", SqlDbType.Int).Value = recordSet.FeaturedByUserId ?? (object)DBNull.Value;
+                        command.Parameters.Add("@Id", SqlDbType.Int).Value = recordSet.Id;
+
+                        return await command.ExecuteNonQueryAsync() > 0;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Error updating RecordSet visibility: {Message}", ex.Message);
+                    await AjouteDebugSQLAsync($"UpdateRecordSetVisibilityAsync error: {ex.Message}");
+                    return false;
+                }
+            }
+        }
+
+        /// <summary>
         /// Met à jour le type de source d'un RecordSet
         /// </summary>
         public async Task<bool> UpdateRecordSetSourceTypeAsync(int recordSetId, string sourceType)

@@ -77,6 +77,8 @@ namespace NorraRia.Datas.Databases.Recordset.Interfaces
 
         Task<bool> UpdateRecordSetTitleAsync(int recordSetId, string title);
 
+        Task<bool> UpdateRecordSetVisibilityAsync(RecordSetCacheModel recordSet);
+
         Task<bool> UpdateRecordSetSourceTypeAsync(int recordSetId, string sourceType);
 
         Task<bool> UpdateRecordSetFrequencyAsync(int recordSetId, int frequencyMinutes);

@@ -1396,6 +1396,14 @@ namespace NorraRia.Datas.Common.Services.Implementations.RecordSet
                 recordSet.MediaRootPath = mediaRootPath;
                 recordSet.CreatorUserId = creatorUserId;
                 recordSet.IsActive = true;
+                if (!await _recordsetRepo.UpdateRecordSetVisibilityAsync(recordSet))
+                {
+                    return new RecordSetOperationResult
+                    {
+                        Success = false,
+                        ErrorMessage = "RecordSet créé mais non converti en privé"
+                    };
+                }
 
                 // Calculer le chemin du cache privé
                 var cacheDir = _pathService.GetRecordSetCachePath(recordSet, _configuration.MediasDir);
@@ -1453,6 +1461,10 @@ namespace NorraRia.Datas.Common.Services.Implementations.RecordSet
                 recordSet.FeaturedOrder = displayOrder;
                 recordSet.FeaturedDate = isFeatured ? DateTime.UtcNow : null;
                 recordSet.FeaturedByUserId = isFeatured ? userId : null;
+                if (!await _recordsetRepo.UpdateRecordSetVisibilityAsync(recordSet))
+                {
+                    return false;
+                }
 
                 _logger.LogInformation("RecordSet {RecordSetId} {Action} par User {UserId}",
                     recordSetId, isFeatured ? "mis en avant" : "retiré de la mise en avant", userId);
