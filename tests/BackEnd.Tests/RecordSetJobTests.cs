@@ -137,6 +137,19 @@ namespace BackEnd.Tests
             Assert.Contains("HTML", await response.Content.ReadAsStringAsync());
         }
 
+        [Fact]
+        public async Task AFeedAnsweringAnErrorStatusIsAFailedDownload()
+        {
+            var http = _host.Get<NorraRia.Datas.Common.Security.Http.ISecureHttpClient>(out var scope);
+            using (scope)
+            {
+                var answer = await http.GetAsync($"https://{ProgramHost.FeedHost}/gone.xml");
+
+                Assert.False(answer.Success);
+                Assert.Equal(404, answer.Metadata["status_code"]);
+            }
+        }
+
         /// <summary>The spoke calling create-from-url.</summary>
         private async Task<HttpClient> SpokeAsync() => _spoke ??= await _host.SpokeAsync("spoke-" + Guid.NewGuid().ToString("N")[..8]);
 

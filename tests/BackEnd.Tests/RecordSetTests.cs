@@ -82,6 +82,7 @@ namespace BackEnd.Tests
 
         [Theory]
         [InlineData("http://127.0.0.1/feed.xml")]
+        [InlineData("http://localhost/feed.xml")]
         [InlineData("http://192.168.1.20/feed.xml")]
         [InlineData("file:///etc/passwd")]
         public async Task FeedUrlsToLocalOrPrivateHostsAreRefused(string url)

@@ -58,9 +58,9 @@ namespace FenleVia.Services
             if (string.IsNullOrEmpty(text))
                 return string.Empty;
 
-            // Remove HTML tags and decode HTML entities
-            var sanitized = Regex.Replace(text, @"<[^>]*>", string.Empty);
-            sanitized = System.Net.WebUtility.HtmlDecode(sanitized);
+            // Decode HTML entities, then remove HTML tags, so encoded markup cannot come back as tags
+            var sanitized = System.Net.WebUtility.HtmlDecode(text);
+            sanitized = Regex.Replace(sanitized, @"<[^>]*>", string.Empty);
             return sanitized;
         }
 

@@ -204,6 +204,14 @@ namespace NorraRia.Datas.Common.Security.Http
                 // Copied from Metadata so FinalUrl and "final_url" always match.
                 result.FinalUrl = result.Metadata["final_url"].ToString();
 
+                // An error status is a failed request, with its status kept in Metadata
+                if ((int)response.StatusCode >= 400)
+                {
+                    result.AddError($"HTTP {(int)response.StatusCode}");
+                    IncrementStatistic("http_errors");
+                    return result;
+                }
+
                 // 10. Succès
                 result.Success = true;
                 IncrementStatistic("successful_requests");

@@ -23,7 +23,6 @@ namespace NorraRia.Datas.Common.Security.Validation
         private static readonly HashSet<string> TrustedInternalDomains = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "services.internal.example",
-            "localhost",          // Développement local
             "tvtools.local"       // TVTools
         };
 
