@@ -17,6 +17,9 @@ namespace BackEnd.Tests
             level.slRightL.Add(new SElementRights { _userID = 12, _right = 3 });
             level.slRightL.Add(new SElementRights { _userID = 15, _right = 1 });
             level.clientName = "Durand";
+            level.jobStats = 4;
+            level.databaseLevelForEverwhereSite = 9;
+            level.InstallateurId = 2;
             level.faitArgument();
 
             var copy = new ScheduleLevels { paramSL = level.paramSL, paramSL1 = level.paramSL1 };
@@ -28,6 +31,7 @@ namespace BackEnd.Tests
             Assert.Equal("slides/hall", copy._TVSlideDir);
             Assert.Equal(new[] { "12:3", "15:1" }, copy.slRightL.Select(r => r._userID + ":" + r._right));
             Assert.Equal("Durand", copy.clientName);
+            Assert.Equal((4, 9, 2), (copy.jobStats, copy.databaseLevelForEverwhereSite, copy.InstallateurId));
             Assert.Equal(0, copy.numLevel);
         }
     }

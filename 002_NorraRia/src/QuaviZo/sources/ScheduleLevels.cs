@@ -959,7 +959,7 @@ namespace QuaviZo.sources
                     {
                     }
                 }
-                temp = getArgument(paramSL1, 23);
+                temp = getArgument(paramSL1, 27);
                 if (temp != "")
                 {
                     try
@@ -1215,14 +1215,15 @@ namespace QuaviZo.sources
                 paramSL1 = addArgument(paramSL1, 22, statsConfig);
             if (jobStats != 0)
                 paramSL1 = addArgument(paramSL1, 23, jobStats.ToString());
-            if (databaseLevelForEverwhereSite != 0)
-                paramSL1 = addArgument(paramSL1, 23, databaseLevelForEverwhereSite.ToString());
             if (databaseLevelForEmergency != 0)
                 paramSL1 = addArgument(paramSL1, 24, databaseLevelForEmergency.ToString());
             if (DistributeurId != 0)
                 paramSL1 = addArgument(paramSL1, 25, DistributeurId.ToString());
             if (InstallateurId != 0)
                 paramSL1 = addArgument(paramSL1, 26, InstallateurId.ToString());
+            // Its own slot after the others, as the numbers ascend: 23 is jobStats'.
+            if (databaseLevelForEverwhereSite != 0)
+                paramSL1 = addArgument(paramSL1, 27, databaseLevelForEverwhereSite.ToString());
 
 
 

@@ -212,7 +212,7 @@ namespace QuaviZo.sources
 
         /// <summary>
         /// Writes this template as indented UTF-8 XML and creates the parent directories first. The
-        /// file is replaced, and any failure is ignored.
+        /// file is replaced, and a failure throws an IOException that names the file.
         /// </summary>
         public void save(string filename)
         {
@@ -241,6 +241,7 @@ namespace QuaviZo.sources
             catch (Exception ex)
             {
                 string s = "fail to save " + filename + " error:" + ex.Message;
+                throw new IOException(s, ex);
             }
         }
         /// <summary>

@@ -75,6 +75,8 @@ namespace QuaviZo.sources
 			catch ( Exception e)
 			{
 				Console.WriteLine("error:" + e.Message.ToString());
+				// Rethrown, so a file that could not be written is not taken for saved.
+				throw;
 			}
 		}
 
@@ -147,6 +149,7 @@ namespace QuaviZo.sources
 			catch (Exception e)
 			{
 				Console.WriteLine("error: " + e.Message.ToString());
+				throw;
 			}
 		}
 	}

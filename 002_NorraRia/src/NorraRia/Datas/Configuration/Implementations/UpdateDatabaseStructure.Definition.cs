@@ -76,29 +76,6 @@ namespace NorraRia.Datas.Configuration.Implementations
                     AjouteDebugSQL("UpdateDatabaseDefinitionSQLAsync dllVersion=" + masterVersion.ToString() + " databaseVersion" + numVersion.ToString());
                     if (doit == 1)
                     {
-                        // Only a positive stored version is updated in place. A missing row, a
-                        // NULL or a 0 all take the INSERT path.
-                        if (numVersion > 0)
-                        {
-                            // The new version is written before any structural step runs. If a
-                            // later step throws, the database already reports masterVersion. The
-                            // next start without force then skips the upgrade.
-                            sql = $"UPDATE databaseVersion SET databaseVersion.[version]={masterVersion};";
-                            using (command = new SqlCommand(sql, connection))
-                            {
-                                await command.ExecuteNonQueryAsync();
-                            }
-                        }
-                        else
-                        {
-                            sql = $"INSERT INTO databaseVersion([version]) VALUES ('{masterVersion}');";
-                            using (command = new SqlCommand(sql, connection))
-                            {
-                                await command.ExecuteNonQueryAsync();
-                            }
-                        }
-                        AjouteDebugSQL($"updateDatabaseDefinitionSQL QuaviZoVersion={masterVersion} databaseVersion = {numVersion}");
-
                         // These procedures and indexes are ensured before the table and column
                         // list below. They therefore run against the structure that existed before
                         // this upgrade.
@@ -969,6 +946,28 @@ namespace NorraRia.Datas.Configuration.Implementations
                         await EnsureGetMediaItemsHierarchyProcedureExistsAsync(connection);
                         await EnsureMediaItemsHierarchyIndexExistsAsync(connection);
                         _logger.LogInformation("Hierarchy stored procedures and indexes created successfully");
+
+                        // The new version is written once every structural step has run, so an
+                        // upgrade that throws partway runs again on the next start.
+                        // Only a positive stored version is updated in place. A missing row, a
+                        // NULL or a 0 all take the INSERT path.
+                        if (numVersion > 0)
+                        {
+                            sql = $"UPDATE databaseVersion SET databaseVersion.[version]={masterVersion};";
+                            using (command = new SqlCommand(sql, connection))
+                            {
+                                await command.ExecuteNonQueryAsync();
+                            }
+                        }
+                        else
+                        {
+                            sql = $"INSERT INTO databaseVersion([version]) VALUES ('{masterVersion}');";
+                            using (command = new SqlCommand(sql, connection))
+                            {
+                                await command.ExecuteNonQueryAsync();
+                            }
+                        }
+                        AjouteDebugSQL($"updateDatabaseDefinitionSQL QuaviZoVersion={masterVersion} databaseVersion = {numVersion}");
                     }
                 }
             }

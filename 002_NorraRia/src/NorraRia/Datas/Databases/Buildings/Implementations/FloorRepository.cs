@@ -114,10 +114,10 @@ namespace NorraRia.Datas.Databases.Buildings.Implementations
                 {
                     error = err.Message;
                     AjouteDebugSQL("getFloorsSQL: error=" + error);
+                    // Rethrown, so a failed read is not taken for a building that has no floors.
+                    throw;
                 }
             }
-            // On any failure the method returns the rows read so far, possibly none, rather than
-            // throwing. A caller cannot tell a failed read from a building that has no floors.
             return mil;
         }
 
