@@ -142,6 +142,9 @@ namespace BackEnd.Tests
             // A query that passes the rules runs with TOP MaxRowsPerQuery.
             var result = await Json(await client.PostAsJsonAsync("/api/diagnostic/query", new { Query = " SELECT TaskName FROM [dbo].[ScheduledTasks]" }), HttpStatusCode.OK);
             Assert.Equal((2, "TaskName"), (result.GetProperty("RowCount").GetInt32(), result.GetProperty("Columns")[0].GetString()));
+            // A name holding the letters of TOP is no TOP clause, and the TOP of a DISTINCT query follows DISTINCT.
+            foreach (var query in new[] { "SELECT TaskName AS Laptop FROM ScheduledTasks", "SELECT DISTINCT TaskName FROM ScheduledTasks" })
+                Assert.Equal(2, (await Json(await client.PostAsJsonAsync("/api/diagnostic/query", new { Query = query }), HttpStatusCode.OK)).GetProperty("RowCount").GetInt32());
         }
 
         [Fact]

@@ -43,6 +43,17 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task TextsOfSeveralLinesComeBackWholeAndLanguageCodesAreTakenWhateverTheirCase()
+        {
+            var items = (await PostAsync("batch", new { Texts = new[] { "One\nTwo", "Three" }, TargetLanguage = "EN", SourceLanguage = "auto" })).GetProperty("items");
+            Assert.Equal(new[] { (0, "[en] One\nTwo"), (1, "[en] Three") }, items.EnumerateArray().Select(i => (i.GetProperty("Index").GetInt32(), i.GetProperty("Text").GetString()!)));
+
+            var translation = _host.Get<NorraRia.Datas.Common.Services.Translation.ITranslationService>(out var scope);
+            using (scope)
+                Assert.Equal(("[fr] Title", "[fr] One\nTwo"), await translation.TranslateTitleAndDescriptionAsync("Title", "One\nTwo", "fr"));
+        }
+
+        [Fact]
         public async Task OnAnApiErrorTranslateAndBatchGiveBackTheOriginalTextAndDetectionEnglish()
         {
             string keyFile = Path.Combine(_host.Outside.DataDir, "claude", "api-key.txt");

@@ -234,11 +234,11 @@ namespace FenleVia.Controllers
             // Enforce TOP N limit to prevent performance issues and bandwidth exhaustion
             var maxRows = _config.GetValue<int>("DiagnosticFeatures:LegacyExplorer:MaxRowsPerQuery");
 
-            // If no TOP clause, add one
-            if (!upperQuery.Contains("TOP") && !upperQuery.Contains("LIMIT"))
+            // If no TOP clause, add one (after DISTINCT, where T-SQL expects it)
+            if (!Regex.IsMatch(upperQuery, @"\bTOP\b") && !Regex.IsMatch(upperQuery, @"\bLIMIT\b"))
             {
-                var selectIndex = query.IndexOf("SELECT", StringComparison.OrdinalIgnoreCase);
-                query = query.Insert(selectIndex + 6, $" TOP {maxRows}");
+                var select = Regex.Match(query, @"SELECT(\s+DISTINCT\b)?", RegexOptions.IgnoreCase);
+                query = query.Insert(select.Index + select.Length, $" TOP {maxRows}");
             }
 
             return query;

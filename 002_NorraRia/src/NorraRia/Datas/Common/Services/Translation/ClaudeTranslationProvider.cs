@@ -173,8 +173,8 @@ namespace NorraRia.Datas.Common.Services.Translation
                 results.AddRange(batchResults);
             }
             
-            // Indices come from response line positions, not the model's own numbering, so the
-            // sort restores chunk order but cannot fix lines the model dropped or split.
+            // Indices come from the model's own numbering, so the sort restores chunk order; a
+            // text the model dropped has no item.
             return results.OrderBy(r => r.Index).ToList();
         }
         
@@ -292,9 +292,9 @@ Translation:";
             var numberedTexts = texts.Select((t, i) => $"{i + 1}. {t}");
             var languageNames = GetLanguageNames();
             
-            // This uses the indexer directly, so a source or target code missing from
-            // GetLanguageNames throws KeyNotFoundException, unlike the single-text path.
-            var prompt = $@"Translate these texts from {languageNames[sourceLang]} to {languageNames[targetLang]}.
+            // A source code missing from GetLanguageNames (such as "auto") is named by the code
+            // itself, and a missing target falls back to French, as on the single-text path.
+            var prompt = $@"Translate these texts from {languageNames.GetValueOrDefault(sourceLang, sourceLang)} to {languageNames.GetValueOrDefault(targetLang, "French")}.
 Return them in the same numbered format, with ONLY the translations.
 
 {string.Join("\n", numberedTexts)}
@@ -372,12 +372,12 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
 {
     try
     {
-        // Empty lines are dropped, but a translation spanning several lines keeps only its first
-        // line after the prefix.
+        // Empty lines are dropped; a line without a prefix continues the field before it.
         var lines = response.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         
         string title = originalTitle;
         string description = originalDescription;
+        string? field = null;
         
         foreach (var line in lines)
         {
@@ -387,6 +387,7 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
                 // 6 and 12 are the lengths of "TITLE:" and "DESCRIPTION:". A field the model omits
                 // keeps its original text.
                 title = trimmed.Substring(6).Trim();
+                field = "TITLE";
             }
             else if (trimmed.StartsWith("DESCRIPTION:", StringComparison.OrdinalIgnoreCase))
             {
@@ -394,6 +395,15 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
                 // "EMPTY" is the sentinel the prompt asks for when title and description match,
                 // and it becomes an empty description.
                 description = desc.Equals("EMPTY", StringComparison.OrdinalIgnoreCase) ? "" : desc;
+                field = desc.Equals("EMPTY", StringComparison.OrdinalIgnoreCase) ? null : "DESCRIPTION";
+            }
+            else if (field == "TITLE")
+            {
+                title = (title + "\n" + trimmed).TrimStart('\n');
+            }
+            else if (field == "DESCRIPTION")
+            {
+                description = (description + "\n" + trimmed).TrimStart('\n');
             }
         }
         
@@ -598,8 +608,8 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
         }
         
         /// <summary>
-        /// Indices follow surviving line positions, so a blank-free multi-line translation shifts
-        /// every later index in the chunk.
+        /// Indices follow the model's "N." numbering; a line without a number continues the
+        /// translation before it.
         /// </summary>
         private List<TranslatedItem> ParseBatchResponse(string response, int startIndex)
         {
@@ -610,26 +620,21 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i].Trim();
-                // Lines without a leading "N." are kept whole, so preamble text from the model
-                // becomes an item too.
-                var match = Regex.Match(line, @"^\d+\.\s*(.+)$");
+                // Preamble text from the model, before the first "N.", is dropped.
+                var match = Regex.Match(line, @"^(\d+)\.\s*(.+)$");
                 
                 if (match.Success)
                 {
                     results.Add(new TranslatedItem
                     {
-                        Index = startIndex + i,
-                        Text = match.Groups[1].Value
+                        Index = startIndex + int.Parse(match.Groups[1].Value) - 1,
+                        Text = match.Groups[2].Value
                     });
                 }
-                else
+                else if (results.Count > 0)
                 {
-                    // Si pas de numéro, mettre tel quel
-                    results.Add(new TranslatedItem
-                    {
-                        Index = startIndex + i,
-                        Text = line
-                    });
+                    // Si pas de numéro, la ligne continue la traduction précédente
+                    results[^1].Text += "\n" + line;
                 }
             }
             
@@ -638,9 +643,8 @@ private (string Title, string Description) ParseTitleDescriptionResponse(
         
         private Dictionary<string, string> GetLanguageNames()
         {
-            // A new dictionary is built on each call. Keys are case-sensitive, so "FR" is not
-            // found.
-            return new Dictionary<string, string>
+            // A new dictionary is built on each call. Keys ignore case, so "FR" is found.
+            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["fr"] = "French",
                 ["en"] = "English",

@@ -204,8 +204,8 @@ namespace NorraRia.Datas.Databases.Resources.Implementations
         {
         
             // Unlike the other connection-taking methods, this one has no try/catch, so a failed
-            // insert throws to the caller; the wrapper overload and the UpdateAll methods catch
-            // and log it.
+            // insert throws to the caller; the wrapper overload catches and logs it, and the
+            // UpdateAll methods log it and throw it on.
             string ressourcesInsertSQL = @"INSERT INTO ressourcesTVT(";
             ressourcesInsertSQL += "[ownerId]";
             ressourcesInsertSQL += ",[ownerType]";
@@ -296,9 +296,10 @@ namespace NorraRia.Datas.Databases.Resources.Implementations
             {
                 error = e.Message;
                 AjouteDebugSQL("FloorUpdateAllSQL error:" + error);
+                throw;
             }
             // True when at least one resource was inserted during this call. Resources inserted
-            // before an exception keep their new ids even though the loop stops there.
+            // before an exception keep their new ids, and the exception goes on to the caller.
             return isNew;
         }
         //______________________________________________________________________________________________________________
@@ -333,6 +334,7 @@ namespace NorraRia.Datas.Databases.Resources.Implementations
             {
                 error = e.Message;
                 AjouteDebugSQL("FloorUpdateAllSQL error:" + error);
+                throw;
             }
             return isNew;
         }
